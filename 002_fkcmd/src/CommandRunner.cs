@@ -78,8 +78,9 @@ namespace fkcmd {
         bErr = (gotten.Length == 0 || gotten[0] == '?');
       }
 
-      // When bErr is true a '?' reply is still printed in full, but rval stays OK so the exit
-      // status is 0 for it.
+      // When bErr is true a '?' reply is still printed in full, and the exit status is 1 for it.
+      if (bErr)
+        rval = err;
       if ((!bErr) && (gotten[0] != '+')) {
         Console.WriteLine("Unknown response (should start with ? or +): " + gotten);
         return err;

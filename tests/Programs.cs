@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+
+namespace FK.Tests
+{
+  /// <summary>
+  /// Runs the built programs in bin/ as a user does, and starts the driver stand-in for them.
+  /// </summary>
+  public static class Programs
+  {
+    public static readonly string sBin = AppDomain.CurrentDomain.BaseDirectory;
+
+    public static int Run(string sExe, string sArgs, string sDriverDir, out string sOutput)
+    {
+      ProcessStartInfo xInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(sBin, sExe) + "\" " + sArgs);
+      xInfo.UseShellExecute = false;
+      xInfo.RedirectStandardOutput = true;
+      xInfo.RedirectStandardError = true;
+      xInfo.EnvironmentVariables["FK_DRIVER_DIR"] = sDriverDir;
+      using (Process xProcess = Process.Start(xInfo))
+      {
+        sOutput = xProcess.StandardOutput.ReadToEnd();
+        xProcess.WaitForExit();
+        return xProcess.ExitCode;
+      }
+    }
+
+    public static string NewDir()
+    {
+      string sDir = Path.Combine(Path.GetTempPath(), "fktest-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+      Directory.CreateDirectory(sDir);
+      return sDir;
+    }
+
+    /// <summary>Starts bin/fkdriver serving its ports in sDir; the caller kills it.</summary>
+    public static Process StartDriver(string sDir)
+    {
+      ProcessStartInfo xInfo = new ProcessStartInfo(Path.Combine(sBin, "fkdriver"));
+      xInfo.UseShellExecute = false;
+      xInfo.RedirectStandardOutput = true;
+      xInfo.EnvironmentVariables["FK_DRIVER_DIR"] = sDir;
+      Process xDriver = Process.Start(xInfo);
+      xDriver.StandardOutput.ReadLine();
+      return xDriver;
+    }
+
+    public static object CallStatic(Type xType, string sMethod, params object[] aArgs)
+    {
+      try
+      {
+        return xType.GetMethod(sMethod, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, aArgs);
+      }
+      catch (TargetInvocationException x)
+      {
+        throw x.InnerException;
+      }
+    }
+
+    public static object Call(object xObject, string sMethod, params object[] aArgs)
+    {
+      return xObject.GetType().GetMethod(sMethod, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(xObject, aArgs);
+    }
+
+    public static object Field(Type xType, object xObject, string sName)
+    {
+      return xType.GetField(sName, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(xObject);
+    }
+  }
+}
