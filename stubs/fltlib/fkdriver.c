@@ -18,6 +18,7 @@
 #include <sys/socket.h>
 #include <sys/un.h>
 #include <unistd.h>
+#include "io.h"
 
 #define MAX_CLIENTS 64
 #define REPLY_MAX   65534
@@ -92,38 +93,6 @@ static void dispatch(char *sCmd)
   while (*sCmd == ' ')
     sCmd++;
   gaCommands[iBest].fn(sCmd);
-}
-
-static int read_all(int fd, void *p, size_t n)
-{
-  char *c = p;
-  while (n > 0) {
-    ssize_t r = read(fd, c, n);
-    if (r <= 0) {
-      if (r < 0 && errno == EINTR)
-        continue;
-      return -1;
-    }
-    c += r;
-    n -= (size_t)r;
-  }
-  return 0;
-}
-
-static int write_all(int fd, const void *p, size_t n)
-{
-  const char *c = p;
-  while (n > 0) {
-    ssize_t w = write(fd, c, n);
-    if (w <= 0) {
-      if (w < 0 && errno == EINTR)
-        continue;
-      return -1;
-    }
-    c += w;
-    n -= (size_t)w;
-  }
-  return 0;
 }
 
 /* One framed UTF-16 command in, one framed UTF-16 reply out. Returns -1 when the client is gone. */

@@ -12,43 +12,12 @@
 #include <sys/socket.h>
 #include <sys/un.h>
 #include <unistd.h>
+#include "io.h"
 
 #define HRESULT_FILE_NOT_FOUND 0x80070002u
 #define HRESULT_INVALID_HANDLE 0x80070006u
 #define HRESULT_BROKEN_PIPE    0x8007006Du
 #define HRESULT_MORE_DATA      0x800700EAu
-
-static int write_all(int fd, const void *p, size_t n)
-{
-  const char *c = p;
-  while (n > 0) {
-    ssize_t w = write(fd, c, n);
-    if (w <= 0) {
-      if (w < 0 && errno == EINTR)
-        continue;
-      return -1;
-    }
-    c += w;
-    n -= (size_t)w;
-  }
-  return 0;
-}
-
-static int read_all(int fd, void *p, size_t n)
-{
-  char *c = p;
-  while (n > 0) {
-    ssize_t r = read(fd, c, n);
-    if (r <= 0) {
-      if (r < 0 && errno == EINTR)
-        continue;
-      return -1;
-    }
-    c += r;
-    n -= (size_t)r;
-  }
-  return 0;
-}
 
 /* Sends one framed message and reads one framed reply into pOut (at most nOut bytes). */
 static uint32_t transact(int fd, const void *pIn, uint32_t nIn, void *pOut, uint32_t nOut, uint32_t *pGot)
