@@ -4,9 +4,23 @@
  * through the fltlib stand-in (fltlib.c). A command is UTF-16 text; the reply is UTF-16 text whose
  * first line starts with '+' for done or '?' for an error. Only the commands the project sends are
  * answered, keeping what they set.
+ *
+ * Open-file protection (OFP): "Backup <file>" hands the caller a read handle to the file (passed with
+ * the reply, see fltlib.c) and from then on the stand-in keeps the file's write records, as the real
+ * driver does for a protected file. It keeps a copy of the file in $FK_DRIVER_DIR/ofp; whenever the
+ * file changes (inotify) or write records are asked for, each run of bytes that differs from the copy
+ * (and any growth) becomes a BINARY_WRITE_RECORD stamped with the file's last write time, appended to
+ * WriteRecords in the file's repository folder, and the copy takes the new contents. A record of
+ * length 0 at offset 0 is a timestamp: the time the records start from. Times are milliseconds since
+ * 1601 UTC. With "OFP Notify Enable" each write is also sent as a message to the connection, which
+ * reads them with FilterGetMessage on a second connection (FRAME_ATTACH). The stand-in has no OFP
+ * policies: no writer is known (context flags 0) and no quiescent time (0 seconds).
  */
+#define _GNU_SOURCE
 #include <ctype.h>
 #include <errno.h>
+#include <fcntl.h>
+#include <limits.h>
 #include <poll.h>
 #include <signal.h>
 #include <stdarg.h>
@@ -15,17 +29,55 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <sys/inotify.h>
 #include <sys/socket.h>
+#include <sys/stat.h>
 #include <sys/un.h>
+#include <time.h>
 #include <unistd.h>
 #include "io.h"
 
 #define MAX_CLIENTS 64
+#define MAX_FILES   256
 #define REPLY_MAX   65534
+
+#define FRAME_ID     0x80000000u /* the connection asks its id; the reply holds 4 bytes */
+#define FRAME_ATTACH 0x80000001u /* + 4-byte id: this connection carries the messages of that one */
+
+/* 1601-01-01 to 1970-01-01 in milliseconds */
+#define EPOCH_1601_MS 11644473600000LL
 
 static char gsReply[REPLY_MAX];
 static size_t giReply;
 static unsigned giReloads;
+static const char *gsDir;
+static char gsRepository[PATH_MAX];
+static int giNotify = -1;
+
+/* A file under open-file protection */
+struct ofp_file {
+  char sPath[PATH_MAX];    /* the file */
+  char sRecords[PATH_MAX]; /* its WriteRecords, in its repository folder */
+  char sCopy[PATH_MAX];    /* the stand-in's copy of it, as its write records leave it */
+  int iWatch;              /* its inotify watch */
+};
+
+/* A connection; a message connection (iOwner != 0) carries the messages of connection iOwner */
+struct client {
+  int fd;
+  uint32_t iId, iOwner;
+  struct ofp_file *pFile; /* the file its Backup opened */
+  int bNotify;            /* OFP Notify Enable */
+  uint64_t iMessageId;
+};
+
+static struct ofp_file gaFiles[MAX_FILES];
+static int giFiles;
+static struct client gaClients[MAX_CLIENTS + 2];
+static struct pollfd gaPoll[MAX_CLIENTS + 2];
+static int giCount;
+static struct client *gpClient; /* the connection whose command is being answered */
+static int giPassFd = -1;       /* a descriptor the reply passes */
 
 static void reply(const char *fmt, ...)
 {
@@ -43,10 +95,449 @@ typedef void (*handler)(char *sArgs);
 
 static void cmd_help(char *sArgs);
 
+static void read_settings(void);
+
 static void cmd_reload(char *sArgs)
 {
+  read_settings();
   giReloads++;
   reply("+ Reload done\nSettings reloaded (%u)\n", giReloads);
+}
+
+/* Milliseconds since 1601 UTC */
+static int64_t ms1601(const struct timespec *pTime)
+{
+  return (int64_t)pTime->tv_sec * 1000 + pTime->tv_nsec / 1000000 + EPOCH_1601_MS;
+}
+
+/* "yyyy-MM-dd HH:mm:ss.fff" (UTC) of a time in milliseconds since 1601 */
+static const char *time_text(int64_t iTime)
+{
+  static char sText[32];
+  time_t iSeconds = (time_t)((iTime - EPOCH_1601_MS) / 1000);
+  struct tm xTm;
+
+  gmtime_r(&iSeconds, &xTm);
+  snprintf(sText, sizeof sText, "%04d-%02d-%02d %02d:%02d:%02d.%03d", xTm.tm_year + 1900, xTm.tm_mon + 1,
+           xTm.tm_mday, xTm.tm_hour, xTm.tm_min, xTm.tm_sec, (int)((iTime - EPOCH_1601_MS) % 1000));
+  return sText;
+}
+
+/* One BINARY_WRITE_RECORD (16 bytes, packed): time and offset split into 32 and 16 bits */
+static void put_record(unsigned char *p, int64_t iTime, int64_t iOffset, int32_t iLength)
+{
+  uint32_t a32[2] = { (uint32_t)iTime, (uint32_t)iOffset };
+  uint16_t a16[2] = { (uint16_t)(iTime >> 32), (uint16_t)(iOffset >> 32) };
+
+  memcpy(p, &a32[0], 4), memcpy(p + 4, &a16[0], 2);
+  memcpy(p + 6, &a32[1], 4), memcpy(p + 10, &a16[1], 2);
+  memcpy(p + 12, &iLength, 4);
+}
+
+static int64_t record_time(const unsigned char *p)
+{
+  uint32_t i32;
+  uint16_t i16;
+
+  memcpy(&i32, p, 4), memcpy(&i16, p + 4, 2);
+  return (int64_t)i32 | (int64_t)i16 << 32;
+}
+
+/* Creates the folders of a path that are missing. */
+static void make_dirs(const char *sPath)
+{
+  char s[PATH_MAX], *p;
+
+  snprintf(s, sizeof s, "%s", sPath);
+  for (p = s + 1; *p; p++)
+    if (*p == '/')
+      *p = 0, mkdir(s, 0755), *p = '/';
+  mkdir(s, 0755);
+}
+
+/* Appends records to the file's WriteRecords; a new WriteRecords starts with a timestamp record of
+ * iFrom, the time the copy was last up to date. */
+static void append_records(struct ofp_file *pFile, const unsigned char *p, size_t n, int64_t iFrom)
+{
+  unsigned char aStamp[16];
+  char sDir[PATH_MAX];
+  int fd = open(pFile->sRecords, O_WRONLY | O_APPEND);
+
+  if (fd < 0) {
+    snprintf(sDir, sizeof sDir, "%s", pFile->sRecords);
+    *strrchr(sDir, '/') = 0;
+    make_dirs(sDir);
+    fd = open(pFile->sRecords, O_WRONLY | O_APPEND | O_CREAT, 0644);
+    put_record(aStamp, iFrom, 0, 0);
+    if (fd >= 0 && write_all(fd, aStamp, 16))
+      fprintf(stderr, "fkdriver: %s: %s\n", pFile->sRecords, strerror(errno));
+  }
+  if (fd < 0 || (n > 0 && write_all(fd, p, n)))
+    fprintf(stderr, "fkdriver: %s: %s\n", pFile->sRecords, strerror(errno));
+  if (fd >= 0)
+    close(fd);
+}
+
+/* Sends a write of the file as a message to the connections that asked for them (OFP Notify Enable):
+ * the FILTER_MESSAGE_HEADER the project reads, ReplyLength @0, MessageId @8, handle @16, length @20
+ * and offset @24. */
+static void notify(struct ofp_file *pFile, int64_t iOffset, int32_t iLength)
+{
+  unsigned char aMessage[36];
+  uint32_t n = 32;
+  int i, k;
+
+  for (i = 0; i < giCount; i++) {
+    if (gaClients[i].pFile != pFile || !gaClients[i].bNotify)
+      continue;
+    for (k = 0; k < giCount; k++) {
+      if (gaClients[k].iOwner != gaClients[i].iId)
+        continue;
+      memset(aMessage, 0, sizeof aMessage);
+      memcpy(aMessage, &n, 4);
+      gaClients[i].iMessageId++;
+      memcpy(aMessage + 12, &gaClients[i].iMessageId, 8);
+      memcpy(aMessage + 24, &iLength, 4);
+      memcpy(aMessage + 28, &iOffset, 8);
+      /* a frame this small is queued whole or not at all: a connection that reads no messages loses
+       * them rather than stopping the stand-in */
+      send(gaClients[k].fd, aMessage, sizeof aMessage, MSG_DONTWAIT | MSG_NOSIGNAL);
+    }
+  }
+}
+
+/* The write records one take_writes call gathers */
+struct writes {
+  struct ofp_file *pFile;
+  int64_t iTime, iFrom;
+  unsigned char aRecords[4096];
+  size_t n;
+  int iCount;
+};
+
+static void add_write(struct writes *pWrites, int64_t iOffset, int64_t iLength)
+{
+  put_record(pWrites->aRecords + pWrites->n, pWrites->iTime, iOffset, (int32_t)iLength);
+  notify(pWrites->pFile, iOffset, (int32_t)iLength);
+  pWrites->n += 16;
+  pWrites->iCount++;
+  if (pWrites->n == sizeof pWrites->aRecords) {
+    append_records(pWrites->pFile, pWrites->aRecords, pWrites->n, pWrites->iFrom);
+    pWrites->n = 0;
+  }
+}
+
+/* Takes the writes the file had since its copy was made: each run of changed bytes (and any growth)
+ * becomes a write record at the file's last write time (a run is cut at 1 GiB, as iLength has 32
+ * bits), and the copy takes the new contents and time. Without bRecord only the copy is made. Returns
+ * the number of records, -1 when the file cannot be read. */
+static int take_writes(struct ofp_file *pFile, int bRecord)
+{
+  static unsigned char aNew[65536], aOld[65536];
+  static struct writes xWrites;
+  struct stat xNew, xOld;
+  struct timespec aTimes[2];
+  int64_t iPos = 0, iStart = -1;
+  ssize_t n, m, i;
+  int fdNew = open(pFile->sPath, O_RDONLY), fdCopy = open(pFile->sCopy, O_RDWR | O_CREAT, 0600);
+
+  if (fdNew < 0 || fdCopy < 0 || fstat(fdNew, &xNew) || fstat(fdCopy, &xOld)) {
+    if (fdNew >= 0)
+      close(fdNew);
+    if (fdCopy >= 0)
+      close(fdCopy);
+    return -1;
+  }
+  xWrites.pFile = pFile;
+  xWrites.iTime = ms1601(&xNew.st_mtim);
+  xWrites.iFrom = ms1601(&xOld.st_mtim);
+  xWrites.n = 0;
+  xWrites.iCount = 0;
+  while ((n = read(fdNew, aNew, sizeof aNew)) > 0) {
+    m = bRecord ? pread(fdCopy, aOld, (size_t)n, iPos) : -1;
+    if (!bRecord || (m == n && memcmp(aNew, aOld, (size_t)n) == 0)) {
+      if (iStart >= 0)
+        add_write(&xWrites, iStart, iPos - iStart), iStart = -1;
+      if (!bRecord && pwrite(fdCopy, aNew, (size_t)n, iPos) != n)
+        fprintf(stderr, "fkdriver: %s: %s\n", pFile->sCopy, strerror(errno));
+      iPos += n;
+      continue;
+    }
+    for (i = 0; i < n; i++) {
+      int bChanged = i >= m || aNew[i] != aOld[i];
+      if (bChanged && iStart < 0)
+        iStart = iPos + i;
+      else if (!bChanged && iStart >= 0)
+        add_write(&xWrites, iStart, iPos + i - iStart), iStart = -1;
+      else if (bChanged && iPos + i - iStart == (1 << 30))
+        add_write(&xWrites, iStart, iPos + i - iStart), iStart = iPos + i;
+    }
+    if (pwrite(fdCopy, aNew, (size_t)n, iPos) != n)
+      fprintf(stderr, "fkdriver: %s: %s\n", pFile->sCopy, strerror(errno));
+    iPos += n;
+  }
+  if (iStart >= 0)
+    add_write(&xWrites, iStart, iPos - iStart);
+  if (xWrites.n > 0)
+    append_records(pFile, xWrites.aRecords, xWrites.n, xWrites.iFrom);
+  if (ftruncate(fdCopy, iPos) == 0) {
+    aTimes[0] = aTimes[1] = xNew.st_mtim;
+    futimens(fdCopy, aTimes);
+  }
+  close(fdNew);
+  close(fdCopy);
+  return xWrites.iCount;
+}
+
+/* A string value of the product's Parameters key in the registry, as Mono keeps it (values.xml under
+ * $MONO_REGISTRY_PATH); "" when there is none. */
+static void registry_value(const char *sName, char *sOut, size_t nOut)
+{
+  char sFile[PATH_MAX], sText[65536], sKey[256], *p, *pEnd;
+  const char *sRoot = getenv("MONO_REGISTRY_PATH");
+  const char *aEntities[][2] = { { "&amp;", "&" }, { "&lt;", "<" }, { "&gt;", ">" }, { "&quot;", "\"" }, { "&apos;", "'" } };
+  size_t n = 0, k;
+  FILE *f;
+
+  *sOut = 0;
+  snprintf(sFile, sizeof sFile, "%s/LocalMachine/software/evvirix/fk/parameters/values.xml", sRoot ? sRoot : "");
+  if (!sRoot || !(f = fopen(sFile, "r")))
+    return;
+  sText[fread(sText, 1, sizeof sText - 1, f)] = 0;
+  fclose(f);
+  snprintf(sKey, sizeof sKey, "<value name=\"%s\"", sName);
+  if (!(p = strstr(sText, sKey)) || !(p = strchr(p, '>')) || p[-1] == '/' || !(pEnd = strstr(p, "</value>")))
+    return;
+  for (p++; p < pEnd && n + 1 < nOut; n++) {
+    for (k = 0; k < 5 && strncmp(p, aEntities[k][0], strlen(aEntities[k][0])); k++)
+      ;
+    sOut[n] = k < 5 ? aEntities[k][1][0] : *p;
+    p += k < 5 ? strlen(aEntities[k][0]) : 1;
+  }
+  sOut[n] = 0;
+}
+
+/* The repository root, read as FKPurge.GetFKRepository reads it: RepositoryDisk and RepositoryDirectory. */
+static void read_settings(void)
+{
+  char sDisk[PATH_MAX], sDirectory[PATH_MAX];
+
+  registry_value("RepositoryDisk", sDisk, sizeof sDisk);
+  registry_value("RepositoryDirectory", sDirectory, sizeof sDirectory);
+  snprintf(gsRepository, sizeof gsRepository, "%s%s", sDisk, sDirectory);
+}
+
+/* FKFilename.FKNameHash: sum * 131 + character, ASCII lower case folded to upper */
+static uint32_t name_hash(const char *s)
+{
+  uint32_t iSum = 0;
+
+  for (; *s; s++)
+    iSum = iSum * 131 + (uint32_t)toupper((unsigned char)*s);
+  return iSum;
+}
+
+/* The repository folder of a file, as FKPurge.DiskPathToFKPath names it: <repository>/@/<hash of the
+ * folder's path, split 2/6>/<file name>. */
+static int repository_folder(const char *sPath, char *sOut, size_t nOut)
+{
+  const char *pName = strrchr(sPath, '/');
+  char sDir[PATH_MAX], sHash[16];
+
+  if (!pName || !*gsRepository)
+    return -1;
+  snprintf(sDir, sizeof sDir, "%.*s", (int)(pName - sPath), sPath);
+  snprintf(sHash, sizeof sHash, "%08X", name_hash(sDir + (*sDir == '/')));
+  snprintf(sOut, nOut, "%s/@/%.2s/%s/%s", gsRepository, sHash, sHash + 2, pName + 1);
+  return 0;
+}
+
+/* The protected file of a path, NULL when it is not tracked */
+static struct ofp_file *find_file(const char *sPath)
+{
+  int i;
+
+  for (i = 0; i < giFiles; i++)
+    if (strcmp(gaFiles[i].sPath, sPath) == 0)
+      return &gaFiles[i];
+  return NULL;
+}
+
+/* Starts keeping the write records of a file. Its copy ($FK_DRIVER_DIR/ofp/<n>.copy, its path in
+ * <n>.path) outlives the stand-in; bKnown: the copy exists already (the stand-in starts again). */
+static struct ofp_file *track(const char *sPath, int iFile, int bKnown)
+{
+  struct ofp_file *pFile = &gaFiles[giFiles];
+  char sName[PATH_MAX];
+  FILE *f;
+
+  if (giFiles == MAX_FILES || repository_folder(sPath, sName, sizeof sName))
+    return NULL;
+  snprintf(pFile->sPath, sizeof pFile->sPath, "%s", sPath);
+  snprintf(pFile->sRecords, sizeof pFile->sRecords, "%s/WriteRecords", sName);
+  snprintf(pFile->sCopy, sizeof pFile->sCopy, "%s/ofp/%d.copy", gsDir, iFile);
+  if (!bKnown) {
+    snprintf(sName, sizeof sName, "%s/ofp", gsDir);
+    mkdir(sName, 0700);
+    snprintf(sName, sizeof sName, "%s/ofp/%d.path", gsDir, iFile);
+    if (!(f = fopen(sName, "w")) || fputs(sPath, f) < 0 || fclose(f) || take_writes(pFile, 0) < 0)
+      return NULL;
+  }
+  pFile->iWatch = inotify_add_watch(giNotify, sPath, IN_MODIFY | IN_CLOSE_WRITE);
+  giFiles++;
+  return pFile;
+}
+
+/* Tracks again the files of an earlier run of the stand-in. */
+static void track_known(void)
+{
+  char sName[PATH_MAX], sPath[PATH_MAX];
+  int i;
+  FILE *f;
+
+  for (i = 0; i < MAX_FILES; i++) {
+    snprintf(sName, sizeof sName, "%s/ofp/%d.path", gsDir, i);
+    if (!(f = fopen(sName, "r")))
+      break;
+    sPath[fread(sPath, 1, sizeof sPath - 1, f)] = 0;
+    fclose(f);
+    track(sPath, i, 1);
+  }
+}
+
+/* The file the connection's Backup opened, with its writes taken; NULL and an error reply without one */
+static struct ofp_file *open_file(void)
+{
+  if (!gpClient->pFile) {
+    reply("? No file is open for backup on this connection\n");
+    return NULL;
+  }
+  take_writes(gpClient->pFile, 1);
+  return gpClient->pFile;
+}
+
+/* Backup "<file>" (an NT path \??\X:\... or a path): opens the file for the caller, who gets the handle,
+ * and keeps its write records. Another connection's backup of the file makes it STATUS_ALREADY_COMMITTED. */
+static void cmd_backup(char *sArgs)
+{
+  struct ofp_file *pFile;
+  struct stat xStat;
+  int i, fd;
+
+  if (*sArgs == '"' && strlen(sArgs) > 1 && sArgs[strlen(sArgs) - 1] == '"')
+    sArgs[strlen(sArgs) - 1] = 0, sArgs++;
+  if (strncmp(sArgs, "\\??\\", 4) == 0)
+    sArgs += 4;
+  fd = open(sArgs, O_RDONLY | O_CLOEXEC);
+  if (fd < 0 || fstat(fd, &xStat) || !S_ISREG(xStat.st_mode)) {
+    reply("? Backup failed for %s: %s\n", sArgs, strerror(fd < 0 ? errno : EINVAL));
+    if (fd >= 0)
+      close(fd);
+    return;
+  }
+  pFile = find_file(sArgs);
+  for (i = 0; pFile && i < giCount; i++) {
+    if (gaClients[i].pFile == pFile && &gaClients[i] != gpClient) {
+      reply("? Backup failed for %s: STATUS_ALREADY_COMMITTED\n", sArgs);
+      close(fd);
+      return;
+    }
+  }
+  if (pFile)
+    take_writes(pFile, 1);
+  else if (!(pFile = track(sArgs, giFiles, 0))) {
+    reply("? Backup failed for %s: no repository (RepositoryDirectory)\n", sArgs);
+    close(fd);
+    return;
+  }
+  fstat(fd, &xStat);
+  gpClient->pFile = pFile;
+  gpClient->bNotify = 0;
+  giPassFd = fd;
+  reply("+ Backup %s\n@fd %s 0 0\n", sArgs, time_text(ms1601(&xStat.st_mtim)));
+}
+
+/* WriteRecords: brings the WriteRecords of the connection's file (or of every file) up to date. */
+static void cmd_writerecords(char *sArgs)
+{
+  int i, n = 0;
+
+  for (i = 0; i < giFiles; i++) {
+    if (gpClient->pFile && gpClient->pFile != &gaFiles[i])
+      continue;
+    n += take_writes(&gaFiles[i], 1) > 0;
+    append_records(&gaFiles[i], NULL, 0, 0);
+  }
+  reply("+ WriteRecords done\n%d of %d files had new writes\n", n, gpClient->pFile ? 1 : giFiles);
+}
+
+/* Truncate yyyy-MM-dd HH:mm:ss.fff (UTC): drops the records up to that time from the WriteRecords of
+ * the connection's file, which then starts with a timestamp record of it. */
+static void cmd_truncate(char *sArgs)
+{
+  struct ofp_file *pFile = open_file();
+  struct tm xTm;
+  int iMs = 0, fdIn, fdOut;
+  int64_t iWhen;
+  unsigned char aRecord[16];
+  char sTemp[PATH_MAX];
+  unsigned iKept = 0;
+
+  if (!pFile)
+    return;
+  memset(&xTm, 0, sizeof xTm);
+  if (sscanf(sArgs, "%d-%d-%d %d:%d:%d.%d", &xTm.tm_year, &xTm.tm_mon, &xTm.tm_mday, &xTm.tm_hour,
+             &xTm.tm_min, &xTm.tm_sec, &iMs) < 6) {
+    reply("? Truncate: bad time %s\n", sArgs);
+    return;
+  }
+  xTm.tm_year -= 1900, xTm.tm_mon -= 1;
+  iWhen = (int64_t)timegm(&xTm) * 1000 + iMs + EPOCH_1601_MS;
+  snprintf(sTemp, sizeof sTemp, "%s.new", pFile->sRecords);
+  append_records(pFile, NULL, 0, iWhen);
+  fdIn = open(pFile->sRecords, O_RDONLY);
+  fdOut = open(sTemp, O_WRONLY | O_CREAT | O_TRUNC, 0644);
+  put_record(aRecord, iWhen, 0, 0);
+  if (fdIn < 0 || fdOut < 0 || write_all(fdOut, aRecord, 16)) {
+    reply("? Truncate failed for %s: %s\n", pFile->sRecords, strerror(errno));
+  } else {
+    while (read_all(fdIn, aRecord, 16) == 0) {
+      int32_t iLength;
+      memcpy(&iLength, aRecord + 12, 4);
+      if (iLength != 0 && record_time(aRecord) > iWhen && ++iKept && write_all(fdOut, aRecord, 16))
+        break;
+    }
+    if (rename(sTemp, pFile->sRecords) == 0)
+      reply("+ Truncate done\n%u records kept after %s\n", iKept, sArgs);
+    else
+      reply("? Truncate failed for %s: %s\n", pFile->sRecords, strerror(errno));
+  }
+  if (fdIn >= 0)
+    close(fdIn);
+  if (fdOut >= 0)
+    close(fdOut);
+}
+
+/* OFP Baseline: the baseline of the connection's file is made; its records go on from there. */
+static void cmd_baseline(char *sArgs)
+{
+  if (open_file())
+    reply("+ OFP Baseline %s\n", gpClient->pFile->sPath);
+}
+
+/* OFP Notify Enable / Disable: the writes of the connection's file are sent to it as messages, or not. */
+static void cmd_notify_enable(char *sArgs)
+{
+  if (open_file()) {
+    gpClient->bNotify = 1;
+    reply("+ OFP Notify Enable\n");
+  }
+}
+
+static void cmd_notify_disable(char *sArgs)
+{
+  gpClient->bNotify = 0;
+  reply("+ OFP Notify Disable\n");
 }
 
 static const struct {
@@ -56,6 +547,12 @@ static const struct {
 } gaCommands[] = {
   { "Help", "Help - lists the commands", cmd_help },
   { "Reload", "Reload - reads the settings again", cmd_reload },
+  { "Backup", "Backup \"<file>\" - opens the file for backup, keeping its write records", cmd_backup },
+  { "WriteRecords", "WriteRecords - brings the WriteRecords files up to date", cmd_writerecords },
+  { "Truncate", "Truncate <yyyy-MM-dd HH:mm:ss.fff> - drops the write records up to that time", cmd_truncate },
+  { "OFP Baseline", "OFP Baseline - the baseline of the open file is made", cmd_baseline },
+  { "OFP Notify Enable", "OFP Notify Enable - sends the writes of the open file as messages", cmd_notify_enable },
+  { "OFP Notify Disable", "OFP Notify Disable - stops the messages", cmd_notify_disable },
 };
 
 #define COMMAND_COUNT (sizeof gaCommands / sizeof gaCommands[0])
@@ -95,20 +592,57 @@ static void dispatch(char *sCmd)
   gaCommands[iBest].fn(sCmd);
 }
 
-/* One framed UTF-16 command in, one framed UTF-16 reply out. Returns -1 when the client is gone. */
-static int serve(int fd)
+/* Sends a frame's length with the descriptor the reply passes (SCM_RIGHTS), then its bytes. */
+static int send_reply(int fd, const void *p, uint32_t n)
+{
+  char aControl[CMSG_SPACE(sizeof(int))];
+  struct iovec xIo = { &n, 4 };
+  struct msghdr xMsg;
+  struct cmsghdr *pCmsg;
+  ssize_t iSent;
+
+  if (giPassFd < 0)
+    return write_all(fd, &n, 4) || write_all(fd, p, n);
+  memset(&xMsg, 0, sizeof xMsg);
+  memset(aControl, 0, sizeof aControl);
+  xMsg.msg_iov = &xIo;
+  xMsg.msg_iovlen = 1;
+  xMsg.msg_control = aControl;
+  xMsg.msg_controllen = sizeof aControl;
+  pCmsg = CMSG_FIRSTHDR(&xMsg);
+  pCmsg->cmsg_level = SOL_SOCKET;
+  pCmsg->cmsg_type = SCM_RIGHTS;
+  pCmsg->cmsg_len = CMSG_LEN(sizeof(int));
+  memcpy(CMSG_DATA(pCmsg), &giPassFd, sizeof(int));
+  iSent = sendmsg(fd, &xMsg, MSG_NOSIGNAL);
+  close(giPassFd);
+  giPassFd = -1;
+  return iSent != 4 || write_all(fd, p, n);
+}
+
+/* One frame in: a framed UTF-16 command, answered by one framed UTF-16 reply; on a message connection
+ * the reply to a message (dropped); or a FRAME_* operation. Returns -1 when the client is gone. */
+static int serve(struct client *pClient)
 {
   uint32_t n, i, iOut;
   unsigned char *buf;
   char *sCmd;
   static unsigned char out[2 * REPLY_MAX];
 
-  if (read_all(fd, &n, 4))
+  if (read_all(pClient->fd, &n, 4))
     return -1;
+  if (n == FRAME_ID)
+    return write_all(pClient->fd, "\4\0\0\0", 4) || write_all(pClient->fd, &pClient->iId, 4);
+  if (n == FRAME_ATTACH)
+    return read_all(pClient->fd, &pClient->iOwner, 4);
   buf = malloc(n + 2);
-  if (!buf || read_all(fd, buf, n)) {
+  if (!buf || read_all(pClient->fd, buf, n)) {
     free(buf);
     return -1;
+  }
+  if (pClient->iOwner) {
+    free(buf);
+    return 0;
   }
   sCmd = malloc(n / 2 + 1);
   for (i = 0; i < n / 2; i++)
@@ -118,6 +652,7 @@ static int serve(int fd)
 
   giReply = 0;
   gsReply[0] = 0;
+  gpClient = pClient;
   dispatch(sCmd);
   free(sCmd);
 
@@ -127,9 +662,7 @@ static int serve(int fd)
     out[iOut++] = (unsigned char)gsReply[i];
     out[iOut++] = 0;
   }
-  if (write_all(fd, &iOut, 4) || write_all(fd, out, iOut))
-    return -1;
-  return 0;
+  return send_reply(pClient->fd, out, iOut) ? -1 : 0;
 }
 
 static int listen_on(const char *sDir, const char *sPort)
@@ -148,41 +681,79 @@ static int listen_on(const char *sDir, const char *sPort)
   return fd;
 }
 
+/* Drops a connection; a command connection takes its message connections with it. */
+static void drop(int i)
+{
+  uint32_t iId = gaClients[i].iOwner ? 0 : gaClients[i].iId;
+  int k;
+
+  close(gaClients[i].fd);
+  giCount--;
+  gaClients[i] = gaClients[giCount];
+  gaPoll[i] = gaPoll[giCount];
+  for (k = giCount - 1; iId && k >= 2; k--)
+    if (gaClients[k].iOwner == iId)
+      drop(k);
+}
+
+/* Takes the writes of the files inotify reports changed. */
+static void take_notified(void)
+{
+  char aEvents[16384] __attribute__((aligned(8)));
+  ssize_t n = read(giNotify, aEvents, sizeof aEvents), i;
+  int k;
+
+  for (i = 0; i + (ssize_t)sizeof(struct inotify_event) <= n; i += sizeof(struct inotify_event) + ((struct inotify_event *)(aEvents + i))->len)
+    for (k = 0; k < giFiles; k++)
+      if (gaFiles[k].iWatch == ((struct inotify_event *)(aEvents + i))->wd)
+        take_writes(&gaFiles[k], 1);
+}
+
 int main(void)
 {
-  struct pollfd aPoll[MAX_CLIENTS + 1];
-  int iCount = 1, i;
-  const char *sDir = getenv("FK_DRIVER_DIR");
+  uint32_t iNextId = 1;
+  int i;
 
-  if (!sDir || !*sDir)
-    sDir = "/tmp";
+  gsDir = getenv("FK_DRIVER_DIR");
+  if (!gsDir || !*gsDir)
+    gsDir = "/tmp";
   signal(SIGPIPE, SIG_IGN);
-  aPoll[0].fd = listen_on(sDir, "FKDriverPort");
-  aPoll[0].events = POLLIN;
-  printf("fkdriver: listening in %s\n", sDir);
+  read_settings();
+  giNotify = inotify_init1(IN_CLOEXEC);
+  track_known();
+  gaPoll[0].fd = listen_on(gsDir, "FKDriverPort");
+  gaPoll[0].events = POLLIN;
+  gaPoll[1].fd = giNotify;
+  gaPoll[1].events = POLLIN;
+  giCount = 2;
+  printf("fkdriver: listening in %s\n", gsDir);
   fflush(stdout);
 
   for (;;) {
-    if (poll(aPoll, (nfds_t)iCount, -1) < 0) {
+    if (poll(gaPoll, (nfds_t)giCount, -1) < 0) {
       if (errno == EINTR)
         continue;
       return 1;
     }
-    if ((aPoll[0].revents & POLLIN) && iCount <= MAX_CLIENTS) {
-      int fd = accept(aPoll[0].fd, NULL, NULL);
+    if ((gaPoll[0].revents & POLLIN) && giCount < MAX_CLIENTS + 2) {
+      int fd = accept4(gaPoll[0].fd, NULL, NULL, SOCK_CLOEXEC);
       if (fd >= 0) {
-        aPoll[iCount].fd = fd;
-        aPoll[iCount].events = POLLIN;
-        aPoll[iCount].revents = 0;
-        iCount++;
+        memset(&gaClients[giCount], 0, sizeof gaClients[giCount]);
+        gaClients[giCount].fd = fd;
+        gaClients[giCount].iId = iNextId++;
+        gaPoll[giCount].fd = fd;
+        gaPoll[giCount].events = POLLIN;
+        gaPoll[giCount].revents = 0;
+        giCount++;
       }
     }
-    for (i = iCount - 1; i >= 1; i--) {
-      if (aPoll[i].revents & (POLLIN | POLLHUP | POLLERR)) {
-        if (serve(aPoll[i].fd) != 0) {
-          close(aPoll[i].fd);
-          aPoll[i] = aPoll[--iCount];
-        }
+    if (gaPoll[1].revents & POLLIN)
+      take_notified();
+    for (i = giCount - 1; i >= 2; i--) {
+      if (i < giCount && (gaPoll[i].revents & (POLLIN | POLLHUP | POLLERR))) {
+        gaPoll[i].revents = 0;
+        if (serve(&gaClients[i]) != 0)
+          drop(i);
       }
     }
   }
