@@ -1080,7 +1080,7 @@ namespace EvviRix
 						// granularity, so the cursor is moved forward by the remainder. Example:
 						// with a granularity of 0x10000 and a position of 0x12345, the view starts
 						// at 0x10000 and the cursor sits 0x2345 bytes into it.
-						pCursor = new IntPtr(hWrite.ToInt32() + (int)(giPosition & giGranularity));
+						pCursor = new IntPtr(hWrite.ToInt64() + (int)(giPosition & giGranularity));
 
 						// Copy the data of the write operation out of the mapped view.  Writes that the
 						// driver reports while we are copying are merged in below, so that data that
@@ -1877,8 +1877,8 @@ namespace EvviRix
             {
 				string sOFP = Path.GetFullPath(sOFPFile);
 				// Driver commands take NT paths. A drive path gets the \??\ prefix, and UNC or
-				// device paths are passed unchanged.
-				if (!sOFP.StartsWith("\\"))
+				// device paths (and Linux paths) are passed unchanged.
+				if (!sOFP.StartsWith("\\") && !sOFP.StartsWith("/"))
 				{
 				    if (sOFP.Length < 3 || sOFP[1] != ':')
 				    {
@@ -2700,8 +2700,9 @@ namespace EvviRix
                         throw new Exception("MD5 checksum failed for " + sPatch);
                     }
 
-                    // We converted a byte array to a string within C#
-                    string sData = new String((sbyte*)(p), 0, iPatchLength);
+                    // We converted a byte array to a string within C#, one char per byte (Latin-1), so that
+                    // the string's indexes are the data's offsets
+                    string sData = new String((sbyte*)(p), 0, iPatchLength, System.Text.Encoding.GetEncoding(28591));
 
                     long lEOFPatch;
                     if (1 == xPatch.ChunkNumber)
@@ -3029,7 +3030,7 @@ namespace EvviRix
                     }
                     // This uses the same granularity rounding as in GenPatch: the view starts at
                     // the rounded offset and the cursor moves forward by the remainder.
-                    IntPtr pCursor = new IntPtr(hView.ToInt32() + (xRec.iOffset & giGranularity));
+                    IntPtr pCursor = new IntPtr(hView.ToInt64() + (xRec.iOffset & giGranularity));
                     Marshal.Copy(pCursor, xRec.bData, 0, (int)xRec.iLength);
                     UnmapViewOfFile(hView);
 

@@ -123,7 +123,7 @@ namespace FKOFP
 								// shows one message unless -NoError was given.
 								if ((!file.InitOFPFile(sChunkSource, out sPathChunkErr) || !file.CopyChunked(sChunkTarget, out sChunkFolders, out sPathChunkErr, null, 0, ref iRet)) && !gbNoError)
 								{
-									MessageBox.Show("Failed to chunk " + sChunkSource + " to " + sChunkTarget + "\n" + sPathChunkErr);
+									Console.WriteLine("Failed to chunk " + sChunkSource + " to " + sChunkTarget + "\n" + sPathChunkErr);
 								}
 								break;
 							case "dir":
@@ -287,7 +287,7 @@ namespace FKOFP
 									{
 										break;
 									}
-									MessageBox.Show("No chunks found: " + args[i]);
+									Console.WriteLine("No chunks found: " + args[i]);
 									break;
 								}
 								if (CopyOFPFile.UnChunk((ChunkInfo)lstChunksUnChunk[0], args[++i], null, out sMessage, null))
@@ -295,13 +295,13 @@ namespace FKOFP
 									if (giVerbose > 0)
 									{
 										TimeSpan spanUnChunk = DateTime.Now - dtUnChunkStart;
-										MessageBox.Show("Time to unchunk: " + spanUnChunk.ToString());
+										Console.WriteLine("Time to unchunk: " + spanUnChunk.ToString());
 									}
 									break;
 								}
 								if (!gbNoError)
 								{
-									MessageBox.Show("Failed to unchunk: " + sMessage);
+									Console.WriteLine("Failed to unchunk: " + sMessage);
 								}
 								break;
 							case "v":                                
@@ -339,7 +339,7 @@ namespace FKOFP
 								} catch
 								{
 								}
-								MessageBox.Show(sVer, "FKOFP Version ", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+								Console.WriteLine(sVer);
 								break;
 							default:
 								if (!gbNoError)
@@ -356,7 +356,7 @@ namespace FKOFP
 				// is shown only without -NoError.
 				if (!gbNoError)
 				{
-					MessageBox.Show("Unexpected exception: " + exception1.ToString());
+					Console.WriteLine("Unexpected exception: " + exception1.ToString());
 				}
 				iRet = 1;
 			}
@@ -410,7 +410,7 @@ namespace FKOFP
 				{
 					if (!gbNoError)
 					{
-						MessageBox.Show("Files are not the same length: " + sFile1 + ", " + sFile2);
+						Console.WriteLine("Files are not the same length: " + sFile1 + ", " + sFile2);
 					}
 					return 1;
 				}
@@ -450,7 +450,7 @@ namespace FKOFP
 			{
 				if (!gbNoError)
 				{
-					MessageBox.Show("Error comparing " + sFile1 + " to " + sFile2 + ": " + e.Message);
+					Console.WriteLine("Error comparing " + sFile1 + " to " + sFile2 + ": " + e.Message);
 				}
 				return 1;
 			}
@@ -632,7 +632,7 @@ namespace FKOFP
                     "  -V = display version and exit\n", gsProgramName
                     );
 
-			MessageBox.Show(sMsg, "FKOFP Usage");
+			Console.WriteLine(sMsg);
 		}
 
 		/// <summary>
