@@ -161,6 +161,12 @@ namespace EvviRix
       int iResults;
       REMOTE_NAME_INFO xRNI;
 
+      // A Linux path ("/...") is local.
+      if (sPath.StartsWith("/"))
+      {
+        return true;
+      }
+
       // Only a drive-letter form ("C:...") or a UNC form ("\\...") is accepted. Anything shorter
       // than two characters is rejected here, before sPath[1] is read.
       if ((sPath.Length < 2) || ((sPath[1] != ':') && (!sPath.StartsWith(@"\\"))))

@@ -126,7 +126,7 @@ namespace EvviRix
             {
                 DateTime dStart = DateTime.Now;
                 // Formatted once so every retry stores the same LogTime.
-                string sLogTime = FKSQLite.DateTimeString(dStart, FKSQLite.ADATECONVERSION.ForFileKeeper);
+                string sLogTime = FKSQLite.DateTimeString(dStart, 3);    // milliseconds
                 using (SQLiteCommand dbCommand = dbLite.CreateCommand())
                 {
                     while (true)
@@ -150,7 +150,7 @@ namespace EvviRix
                         }
                         catch(SQLiteException se)
                         {
-                            if (se.ErrorCode == SQLiteErrorCode.Busy)
+                            if (se.ResultCode == SQLiteErrorCode.Busy)
                             {
                                 // Budget runs from dStart. With 50 ms sleeps this allows about 20
                                 // attempts before giving up.

@@ -196,6 +196,10 @@ namespace EvviRix {
                     // Only the drive letter and colon are removed, so "D:\TEMP" leaves "\TEMP"
                     // with its leading backslash.
                     sPattern = sPattern.Length > 2 ? sPattern.Substring(2) : "";
+                } else if (sPattern[0] == '/') {
+                    // Linux path: the root stands for the drive, with '\\' separators as in the patterns
+                    Drive = '/';
+                    sPattern = sPattern.Replace('/', '\\');
                 } else if (sPattern.StartsWith(@"\\")) {
                     // network path, e.g. \\SERVER\SHARE\TEMP
                     sPattern = sPattern.TrimStart('\\');

@@ -226,6 +226,13 @@ public class FKPurge
     // Deal with long filenames
     if (sDiskPath.StartsWith(@"\??\")) sDiskPath = sDiskPath.Substring(4);
 
+    // Linux path: no drive letter, so it goes under "@", its directory hashed as on Windows ("srv\data")
+    if (sDiskPath.StartsWith("/"))
+    {
+      String sLinuxHash = FKFilename.FKNameHash(Path.GetDirectoryName(sDiskPath).Substring(1).Replace('/', '\\')).ToString("X8");
+      return Path.Combine(GetFKRepository(), "@", sLinuxHash.Substring(0, 2), sLinuxHash.Substring(2), Path.GetFileName(sDiskPath));
+    }
+
     // Break path up into directory and filename
     String sFilename = Path.GetFileName(sDiskPath);
     String sDirname;
@@ -446,6 +453,19 @@ public class FKPurge
   // Converts repository pathname into disk pathname
   public static String FKPathToDiskPath(String sFKPath, String sHashedDir)
   {
+    // Linux: <repository>/@/XX/XXXXXX/... is "/" + the directory named in desktop.ini (or sHashedDir)
+    int iLinux = sFKPath.IndexOf("/" + Branding.DirectoryName + "/@/");
+    if (iLinux >= 0)
+    {
+      String sLinuxDir = sFKPath.Substring(0, iLinux + Branding.DirectoryName.Length + 3);
+      String[] aLinuxSubpath = sFKPath.Substring(sLinuxDir.Length).Trim('/').Split('/');
+      if (aLinuxSubpath.Length < 2) throw new ArgumentException("Internal error 1 in FKPathToDiskPath: " + sFKPath);
+      if (sHashedDir == null || sHashedDir.Length == 0)
+        sHashedDir = FKPurge.HashedDirFromDesktop(Path.Combine(sLinuxDir, aLinuxSubpath[0], aLinuxSubpath[1], "desktop.ini"));
+      if (sHashedDir.Length == 0) throw new Exception("Failed to read desktop.ini file for " + sFKPath + ": desktop.ini does not exist or is invalid");
+      return "/" + (sHashedDir.Replace('\\', '/').Trim('/') + "/" + String.Join("/", aLinuxSubpath, 2, aLinuxSubpath.Length - 2)).Trim('/');
+    }
+
     // Determine repository path and truncate repository
     String sPath = @"\" + Branding.DirectoryName;
     String sRoot = "";       // \\server\share\<repository>\ or C:\<repository>\
@@ -637,11 +657,13 @@ public class FKPurge
           if (sPath.Length == 2) sPath += '\\';
         }
       }
+      // Linux: no disk, the directory is an absolute path
+      else if (sRepoDisk.Length == 0 && sRepoDir.StartsWith("/")) sPath = sRepoDir;
     }
     catch { }
     finally { if (reg != null) reg.Close(); }
     if (sPath.Length == 0)
-      sPath = Path.GetPathRoot(Environment.SystemDirectory);  // Default for bare installs
+      sPath = Environment.SystemDirectory.Length > 0 ? Path.GetPathRoot(Environment.SystemDirectory) : "/";  // Default for bare installs (Linux: the root)
 
     // Append backupfk repository data to repository root directory path
     sPath = Path.Combine(sPath, Branding.DirectoryName);

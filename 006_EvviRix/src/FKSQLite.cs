@@ -30,6 +30,8 @@ namespace EvviRix
                 {
                     // Place  Database in same location as our other config data which is a folder like C:\ProgramData\Company\ProductName
                     _DBDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                    // Linux: Mono gives the read-only /usr/share; the start script names the run's folder
+                    _DBDir = Environment.GetEnvironmentVariable("FK_DATA_DIR") ?? _DBDir;
                     _DBDir = Path.Combine(_DBDir, Branding.ShortCompanyName);
                     _DBDir = Path.Combine(_DBDir, Branding.ShortProductName);
                     _DBDir = Path.Combine(_DBDir, "FKDB");
@@ -284,7 +286,7 @@ namespace EvviRix
                 }
                 catch (SQLiteException ex)
                 {
-                    if (ex.ErrorCode != SQLiteErrorCode.Busy)
+                    if (ex.ResultCode != SQLiteErrorCode.Busy)
                     {
                         throw;
                     }
@@ -315,7 +317,7 @@ namespace EvviRix
                 }
                 catch (SQLiteException ex)
                 {
-                    if (ex.ErrorCode != SQLiteErrorCode.Busy)
+                    if (ex.ResultCode != SQLiteErrorCode.Busy)
                     {
                         throw;
                     }
@@ -405,7 +407,7 @@ namespace EvviRix
                             // Busy or Locked on any one database throws away the whole connection
                             // and starts over from the first database, so a partly attached
                             // connection is never returned.
-                            if (ex1.ErrorCode == SQLiteErrorCode.Busy || ex1.ErrorCode == SQLiteErrorCode.Locked)
+                            if (ex1.ResultCode == SQLiteErrorCode.Busy || ex1.ResultCode == SQLiteErrorCode.Locked)
                             {
                                 // See my comments under FKExecuteNonQuery
                                 Thread.Sleep(nDelay);

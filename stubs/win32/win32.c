@@ -6,6 +6,12 @@
  */
 #include <stdint.h>
 #include <stdlib.h>
+#include <stdio.h>
+#include <string.h>
+#include <pwd.h>
+#include <grp.h>
+#include <sys/stat.h>
+#include <sys/statvfs.h>
 
 /* kernel32 FormatMessage: Linux has no system message table, so no text is found (0 characters);
  * the callers then fall back to their own texts. */
@@ -22,4 +28,159 @@ void *LocalFree(void *hMem)
 {
   free(hMem);
   return NULL;
+}
+
+/* ---- The data layer (FKTargets, FKPurge, FKTokens, FKShortcut). ---- */
+
+#define ERROR_FILE_NOT_FOUND 2
+#define ERROR_PATH_NOT_FOUND 3
+#define ERROR_INVALID_PARAMETER 87
+#define ERROR_INSUFFICIENT_BUFFER 122
+#define ERROR_NO_MORE_ITEMS 259
+#define ERROR_NO_NETWORK 1222
+#define ERROR_NONE_MAPPED 1332
+#define ERROR_NOT_CONNECTED 2250
+
+static uint32_t last_error;
+
+/* kernel32 GetLastError: the last error one of these functions set. */
+uint32_t GetLastError(void)
+{
+  return last_error;
+}
+
+/* UTF-16 (Windows wide string) to UTF-8, for the Linux calls; a short buffer is enough for paths here. */
+static void to_utf8(const uint16_t *w, char *s, size_t n)
+{
+  size_t i = 0;
+  for (; w && *w && i + 4 < n; w++) {
+    uint32_t c = *w;
+    if (c < 0x80) s[i++] = c;
+    else if (c < 0x800) { s[i++] = 0xC0 | c >> 6; s[i++] = 0x80 | (c & 0x3F); }
+    else { s[i++] = 0xE0 | c >> 12; s[i++] = 0x80 | (c >> 6 & 0x3F); s[i++] = 0x80 | (c & 0x3F); }
+  }
+  s[i] = 0;
+}
+
+/* ASCII text into a UTF-16 buffer of n characters; 0 when it does not fit. */
+static int to_utf16(const char *s, uint16_t *w, uint32_t n)
+{
+  size_t len = strlen(s);
+  if (!w || len + 1 > n) return 0;
+  for (size_t i = 0; i <= len; i++) w[i] = (unsigned char)s[i];
+  return 1;
+}
+
+/* mpr: Linux has no Windows network connections, so none can be made, found or cancelled. */
+uint32_t WNetAddConnection2(void *res, const uint16_t *pw, const uint16_t *user, uint32_t flags) { return ERROR_NO_NETWORK; }
+uint32_t WNetAddConnection3(void *hwnd, void *res, const uint16_t *pw, const uint16_t *user, uint32_t flags) { return ERROR_NO_NETWORK; }
+uint32_t WNetCancelConnection2(const uint16_t *name, uint32_t flags, int force) { return ERROR_NOT_CONNECTED; }
+uint32_t WNetGetLastErrorW(int32_t *err, void *text, int32_t n, void *provider, int32_t np) { return ERROR_NO_NETWORK; }
+uint32_t WNetGetUser(const uint16_t *name, uint16_t *user, int32_t *len) { return ERROR_NOT_CONNECTED; }
+uint32_t WNetOpenEnum(uint32_t scope, uint32_t type, uint32_t usage, void *res, void **h) { return ERROR_NO_NETWORK; }
+uint32_t WNetEnumResource(void *h, int32_t *count, void *buf, int32_t *size) { return ERROR_NO_MORE_ITEMS; }
+uint32_t WNetCloseEnum(void *h) { return 0; }
+
+/* kernel32 GetVolumeInformation: from statvfs; the serial number is the file system id, ACLs are
+ * kept (Unix permissions), read-only as mounted. No volume or file system name is given. */
+int GetVolumeInformation(const uint16_t *root, uint16_t *name, int32_t nname, uint32_t *serial,
+                         uint32_t *maxlen, uint32_t *flags, uint16_t *fsname, int32_t nfsname)
+{
+  char path[4096];
+  struct statvfs st;
+  to_utf8(root, path, sizeof path);
+  if (statvfs(path, &st) != 0) { last_error = ERROR_PATH_NOT_FOUND; return 0; }
+  if (serial) *serial = (uint32_t)st.f_fsid;
+  if (maxlen) *maxlen = st.f_namemax;
+  if (flags) *flags = 0x8 | ((st.f_flag & ST_RDONLY) ? 0x80000 : 0);
+  if (name && nname > 0) name[0] = 0;
+  if (fsname && nfsname > 0) fsname[0] = 0;
+  return 1;
+}
+
+/* kernel32 GetSystemWindowsDirectory: there is no Windows folder (0 = failed). */
+uint32_t GetSystemWindowsDirectory(uint16_t *buf, uint32_t size)
+{
+  last_error = ERROR_PATH_NOT_FOUND;
+  return 0;
+}
+
+/* kernel32 GetCompressedFileSize: the space the file takes on disk. */
+uint32_t GetCompressedFileSize(const char *path, uint32_t *high)
+{
+  struct stat st;
+  if (stat(path, &st) != 0) { last_error = ERROR_FILE_NOT_FOUND; return 0xFFFFFFFF; }
+  uint64_t size = (uint64_t)st.st_blocks * 512;
+  if (high) *high = size >> 32;
+  return (uint32_t)size;
+}
+
+/* advapi32 ConvertStringSidToSid: "S-1-<authority>-<sub>..." to a binary SID, freed by LocalFree. */
+int ConvertStringSidToSid(const uint16_t *text, void **sid)
+{
+  char s[256], *p;
+  uint32_t sub[15];
+  unsigned long long auth;
+  int n = 0;
+  to_utf8(text, s, sizeof s);
+  if (strncmp(s, "S-1-", 4) != 0) { last_error = ERROR_INVALID_PARAMETER; return 0; }
+  auth = strtoull(s + 4, &p, 10);
+  while (*p == '-' && n < 15) sub[n++] = strtoul(p + 1, &p, 10);
+  if (*p) { last_error = ERROR_INVALID_PARAMETER; return 0; }
+  unsigned char *b = malloc(8 + 4 * n);
+  b[0] = 1; b[1] = n;
+  for (int i = 0; i < 6; i++) b[2 + i] = auth >> (8 * (5 - i));
+  memcpy(b + 8, sub, 4 * n);
+  *sid = b;
+  return 1;
+}
+
+/* advapi32 LookupAccountSid: the Unix users and groups Samba names S-1-22-1-<uid> and S-1-22-2-<gid>;
+ * no other SID has an account here. */
+int LookupAccountSid(const uint16_t *system, const unsigned char *sid, uint16_t *name, uint32_t *nname,
+                     uint16_t *domain, uint32_t *ndomain, int32_t *use)
+{
+  const char *found = NULL, *dom;
+  uint32_t id;
+  if (sid[1] != 2 || sid[7] != 22) { last_error = ERROR_NONE_MAPPED; return 0; }
+  memcpy(&id, sid + 12, 4);
+  if (sid[8] == 1) {
+    struct passwd *pw = getpwuid(id);
+    found = pw ? pw->pw_name : NULL; dom = "Unix User"; *use = 1;
+  } else {
+    struct group *gr = getgrgid(id);
+    found = gr ? gr->gr_name : NULL; dom = "Unix Group"; *use = 4;
+  }
+  if (!found) { last_error = ERROR_NONE_MAPPED; return 0; }
+  if (!to_utf16(found, name, *nname) || !to_utf16(dom, domain, *ndomain)) {
+    *nname = strlen(found) + 1; *ndomain = strlen(dom) + 1;
+    last_error = ERROR_INSUFFICIENT_BUFFER;
+    return 0;
+  }
+  *nname = strlen(found); *ndomain = strlen(dom);
+  return 1;
+}
+
+/* advapi32 RegLoadKey / RegUnLoadKey: there are no Windows user hives to load. */
+uint32_t RegLoadKey(uint32_t key, const char *sub, const char *file) { return ERROR_FILE_NOT_FOUND; }
+uint32_t RegUnLoadKey(uint32_t key, const char *sub) { return ERROR_FILE_NOT_FOUND; }
+
+/* shell32 SHGetFolderPath: the Linux folders that match the Windows ones (XDG locations);
+ * E_FAIL for a folder Linux does not have. */
+int32_t SHGetFolderPath(void *hwnd, int32_t csidl, void *token, uint32_t flags, char *path)
+{
+  const char *home = getenv("HOME") ? getenv("HOME") : "/root";
+  const char *config = getenv("XDG_CONFIG_HOME"), *data = getenv("XDG_DATA_HOME");
+  switch (csidl & 0xFF) {
+    case 0x00: case 0x10: snprintf(path, 260, "%s/Desktop", home); break;
+    case 0x05: snprintf(path, 260, "%s/Documents", home); break;
+    case 0x07: config ? snprintf(path, 260, "%s/autostart", config) : snprintf(path, 260, "%s/.config/autostart", home); break;
+    case 0x18: snprintf(path, 260, "/etc/xdg/autostart"); break;
+    case 0x1a: config ? snprintf(path, 260, "%s", config) : snprintf(path, 260, "%s/.config", home); break;
+    case 0x1c: data ? snprintf(path, 260, "%s", data) : snprintf(path, 260, "%s/.local/share", home); break;
+    case 0x23: snprintf(path, 260, "/usr/share"); break;
+    case 0x28: snprintf(path, 260, "%s", home); break;
+    default: path[0] = 0; return (int32_t)0x80004005;
+  }
+  return 0;
 }

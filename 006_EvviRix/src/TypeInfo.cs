@@ -1,0 +1,16 @@
+using EvviRix;
+
+namespace FortKnoxSTD
+{
+    /// <summary>
+    /// A file type (extension) and the file policy it is assigned to.
+    /// </summary>
+    public class TypeInfo
+    {
+        public string Ext = "";
+        public string Description = "";
+        public bool Assigned;
+        public FilePolicy Policy;
+
+    }
+}

@@ -1,0 +1,27 @@
+#!/usr/bin/env bash
+# The install step (what the Windows installer did), for one run folder: creates the databases from
+# the schema in 006_EvviRix/sql and writes the registry values the code reads (install folder,
+# repository location) into Mono's registry folder. ./fk calls it when the run folder is not
+# installed yet.   ./install.sh RUN_FOLDER
+set -e
+top="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
+run="$1"
+# FKSQLite.LiteDir: <data folder>/<ShortCompanyName>/<ShortProductName>/FKDB
+db="$run/data/EvviRix/FK/FKDB"
+mkdir -p "$db" "$run/repository"
+for sql in "$top"/006_EvviRix/sql/FKDB*.sql; do
+  file="$db/$(basename "$sql" .sql).fkdb"
+  rm -f "$file"
+  sqlite3 "$file" <"$sql"
+done
+# HKLM\SOFTWARE\<Branding RegistryPath>\Parameters, as Mono keeps it under MONO_REGISTRY_PATH.
+key="$run/registry/LocalMachine/software/evvirix/fk/parameters"
+mkdir -p "$key"
+cat >"$key/values.xml" <<XML
+<values>
+<value name="InstallDir" type="string">$top/bin</value>
+<value name="RepositoryDisk" type="string"></value>
+<value name="RepositoryDirectory" type="string">$run/repository</value>
+</values>
+XML
+touch "$run/installed"
