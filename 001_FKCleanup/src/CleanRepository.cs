@@ -163,7 +163,7 @@ namespace FKCleanup
 
 				FKLogging.FKLog( "REBASE age " + FKSQLite.DateTimeString( xCleanupSettings.dAgeUtc, 3 )
 					+ " UTC -- " + aVers.Count + " entries, new base = " + i
-					+ " = " + ((FKFilename)aVers[i]).FullPath, FKLogging.SEVERITY.INFO, FKLogging.CATEGORY.ARG );
+					+ " = " + ((FKFilename)aVers[i]).FullPath, FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Initialization );
 
 				// A dry run only tallies the files past the new base.
 				if( !xCleanupSettings.bDelete )
@@ -251,7 +251,7 @@ namespace FKCleanup
 					return true;
 
 				FKLogging.FKLog( "REBASE keep " + xCleanupSettings.iKeep + " -- " + aVers.Count + " entries, new base = " + i
-					+ " = " + ((FKFilename)aVers[i]).FullPath, FKLogging.SEVERITY.INFO, FKLogging.CATEGORY.ARG );
+					+ " = " + ((FKFilename)aVers[i]).FullPath, FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Initialization );
 
 				// A dry run only tallies the files past the new base.
 				if( !xCleanupSettings.bDelete )
@@ -592,7 +592,7 @@ namespace FKCleanup
 			catch( Exception e )
 			{
 				xCleanupSettings.sErrorMessage = e.ToString();
-				FKLogging.FKLog( "REBASE -- Exception " + e.ToString(), FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.ARG );
+				FKLogging.FKLog( "REBASE -- Exception " + e.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
 			}
 			finally
 			{
@@ -687,7 +687,7 @@ namespace FKCleanup
 					catch( Exception e )
 					{
 						DeleteVersion( new FileInfo( f.FullPath ), null );
-						FKLogging.FKLog( "REPAIR -- Deleting " + f.FullPath + " " + e.ToString(), FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.ARG ); 
+						FKLogging.FKLog( "REPAIR -- Deleting " + f.FullPath + " " + e.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization ); 
 					}
 				}
 			}
@@ -710,7 +710,7 @@ namespace FKCleanup
 					catch( Exception e )
 					{
 						DeleteVersion( new FileInfo( f.FullPath ), null );
-						FKLogging.FKLog( "REPAIR -- Deleting " + f.FullPath + " " + e.ToString(), FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.ARG );
+						FKLogging.FKLog( "REPAIR -- Deleting " + f.FullPath + " " + e.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
 					}
 				}
 			}

@@ -398,7 +398,7 @@ public class FKECleanup
                 //
                 if (totalModified > 0)
                 {
-                    FKLogging.FKLog(frmFKCleanup.gsCurrentDir, FKLogging.SEVERITY.Info, FKLogging.CATEGORY.ETI_MISC);
+                    FKLogging.FKLog(frmFKCleanup.gsCurrentDir, FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Miscellaneous);
                 }
             }
         }
@@ -413,7 +413,7 @@ public class FKECleanup
                 frmFKCleanup.gsCurrentDir += "SQL command was: " + command.CommandText;
             }
 
-            FKLogging.FKLog(frmFKCleanup.gsCurrentDir, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.ETI_MISC);
+            FKLogging.FKLog(frmFKCleanup.gsCurrentDir, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Miscellaneous);
         }
         finally
         {
@@ -459,13 +459,13 @@ public class FKECleanup
 
                 frmFKCleanup.gsCurrentDir += "\n    Directory objects updated.";
                 frmFKCleanup.gsCurrentDir += "\n    Time: " + tsTimeSpan.ToString().Substring(0, 8);
-                FKLogging.FKLog(frmFKCleanup.gsCurrentDir, FKLogging.SEVERITY.Info, FKLogging.CATEGORY.ETI_MISC);
+                FKLogging.FKLog(frmFKCleanup.gsCurrentDir, FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Miscellaneous);
             }
         }
         catch (System.Exception ex)
         {
             frmFKCleanup.gsCurrentDir += "\n" + "Refresh of directory objects failed: " + ex.Message + "\n\n";
-            FKLogging.FKLog(frmFKCleanup.gsCurrentDir, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.ETI_MISC);
+            FKLogging.FKLog(frmFKCleanup.gsCurrentDir, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Miscellaneous);
         }
     }
 }

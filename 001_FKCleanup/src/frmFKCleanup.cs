@@ -113,7 +113,7 @@ namespace FKCleanup {
                     // give it 15 minutes...
                     if (FKSync.SystemBootTime.AddMinutes(15) > DateTime.Now) {
                         wait = (FKSync.SystemBootTime.AddMinutes(15) - DateTime.Now);
-                        FKLogging.FKLog(Strings.FKCleanup_25 + wait, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                        FKLogging.FKLog(Strings.FKCleanup_25 + wait, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                         Thread.Sleep(wait);
                     }
                 }
@@ -344,7 +344,7 @@ namespace FKCleanup {
             Mutex mutex = null;
             int iExit = 0;
 
-            FKLogging.FKLog("Starting cleanup with arguments " + String.Join(" ", aArgs) + " " + FKLogging.FKApplicationAndVersion(), FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+            FKLogging.FKLog("Starting cleanup with arguments " + String.Join(" ", aArgs) + " " + FKLogging.FKApplicationAndVersion(), FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
             try {
                 string sKeyHash = "1234567890";
                 // generate and throw away a bogus key to warm up the code for later...
@@ -379,7 +379,7 @@ namespace FKCleanup {
                 }
             } catch (Exception ex) {
                 if (ex.Message.Length > 0)
-                    FKLogging.FKLog(Strings.FKCleanup_29 + ex.Message, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog(Strings.FKCleanup_29 + ex.Message, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                 iExit = 1;
                 return iExit;
             }
@@ -390,7 +390,7 @@ namespace FKCleanup {
                 // mutex stays owned until the end of Main, including the wait after boot.
                 mutex = new Mutex(true, "FKCleanupMutex" + gxMode.ToString(), out bool createdNew);
                 if (!createdNew) {
-                    FKLogging.FKLog(string.Format(Strings.FKCleanup_31, gxMode.ToString()), FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog(string.Format(Strings.FKCleanup_31, gxMode.ToString()), FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                     iExit = 1;
                     return iExit;
                 }
@@ -433,12 +433,12 @@ namespace FKCleanup {
                 }
 
                 if (form != null && !form.gbInteractive) {
-                    SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Defaults);
+                    SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Policies);
                     // pull FAB up for remote agents...
                     if (form.gbClient) {
                         FKTargets.GetTargets(out FKTarget[] axTargets, dbLite);
                         foreach (FKTarget updateTarget in axTargets) {
-                            FKLogging.FKLog("FKCleanup", "GetFileListFile: " + updateTarget.Name, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent, dbLite);
+                            FKLogging.FKLog("FKCleanup", "GetFileListFile: " + updateTarget.Name, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup, dbLite);
                             FKTargets.GetFileListFile(updateTarget);
                         }
                     }
@@ -452,7 +452,7 @@ namespace FKCleanup {
                     var dbCmd = new SQLiteCommand(sUpdate, dbLite);
                     try { FKSQLite.FKExecuteNonQuery(dbCmd); }
                     finally { if (dbCmd != null) dbCmd.Dispose(); }
-                    FKLogging.FKLog("FKCleanup", "Done: " + sUpdate, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent, dbLite);
+                    FKLogging.FKLog("FKCleanup", "Done: " + sUpdate, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup, dbLite);
                     dbLite.Close();
                 }
 
@@ -525,18 +525,18 @@ namespace FKCleanup {
 
                     switch (x) {
                         case FKEnterprise.AgentUpdateCodes.Restart:
-                            FKLogging.FKLog(Strings.FKCleanup_UpdateStarted, FKLogging.SEVERITY.Informational, FKLogging.CATEGORY.Agent);
+                            FKLogging.FKLog(Strings.FKCleanup_UpdateStarted, FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Cleanup);
                             return true;
                         case FKEnterprise.AgentUpdateCodes.UnsupportedOS:
                         case FKEnterprise.AgentUpdateCodes.Failed:
-                            FKLogging.FKLog(sError, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                            FKLogging.FKLog(sError, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                             break;
                         case FKEnterprise.AgentUpdateCodes.UpToDate:
                         case FKEnterprise.AgentUpdateCodes.UpdateThrottled:
                             string sMsgVer = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\" + FKSync.REGISTRY_PARAMETERS_KEY, "UpdateVersion", "");
                             if (null != sMsgVer) {
                                 string sFmt = (x == FKEnterprise.AgentUpdateCodes.UpToDate) ? Strings.FKCleanup_UpdateDetected : Strings.FKCleanup_UpdateThrottled;
-                                FKLogging.FKLog(string.Format(sFmt, sMsgVer), FKLogging.SEVERITY.Informational, FKLogging.CATEGORY.Agent);
+                                FKLogging.FKLog(string.Format(sFmt, sMsgVer), FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Cleanup);
                             }
                             break;
                     }
@@ -803,7 +803,7 @@ namespace FKCleanup {
                 File.Move(sTempBz2, sCatalogBz2);
             } catch (System.Exception ex) {
                 string sLog = string.Format("Building file list for \"{0}\" Error {1}", sRepository, ex.Message);
-                FKLogging.FKLog(sLog, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                FKLogging.FKLog(sLog, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
             }
             // Cleared even after an error, so entries never carry over to the next store.
             gaCurrentFiles = new List<CurrentFile>();
@@ -935,7 +935,7 @@ namespace FKCleanup {
                 if (gbInteractive)
                     MessageBox.Show(Strings.FKCleanup_61 + sDir);
                 else
-                    FKLogging.FKLog(Strings.FKCleanup_61 + sDir, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog(Strings.FKCleanup_61 + sDir, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                 // Unnamed directories in the local store are removed once they are over 60 minutes
                 // old. This gives a directory still being created time to get its desktop.ini.
                 if (null == xTarget) {
@@ -956,7 +956,7 @@ namespace FKCleanup {
                 ProcessFKDir(sDir, sHashedDir, xTarget);
                 ComputeFileSpace(sDir);
             } catch (Exception ex) {
-                FKLogging.FKLog("Error while cleaning " + sDir + " (continuing): " + ex.ToString(), FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                FKLogging.FKLog("Error while cleaning " + sDir + " (continuing): " + ex.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                 // continue with next...
             }
         }
@@ -982,7 +982,7 @@ namespace FKCleanup {
                         gbTestOnly ? Strings.FKCleanup_65 : Strings.FKCleanup_66, // things found or deleted
                         lBytesFreed.ToString("N0"), // kB found or freed
                         iFilesFreed.ToString("N0"), FKLogging.FKApplicationAndVersion());
-            FKLogging.FKLog(sLog, FKLogging.SEVERITY.Informational, FKLogging.CATEGORY.Agent);
+            FKLogging.FKLog(sLog, FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Cleanup);
         }
         void CleanupClientDatabase() {
             DateTime timeStart = DateTime.Now;
@@ -1002,7 +1002,7 @@ namespace FKCleanup {
                 bool bRedoVacuum = false;
                 int iDays = 30;
 
-                dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Parameters);
+                dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.All);
                 gsCurrentDir = Strings.FKCleanup_67 + FKLogging.FKApplicationAndVersion();
                 if (gbInteractive)
                     Application.DoEvents();
@@ -1066,7 +1066,7 @@ namespace FKCleanup {
                         sSQL = "";
                         // Visits the FKDB values as powers of two from DataVault up to, but not
                         // including, Parameters. Numbers not defined in the enum are skipped.
-                        for (int zz = (int)FKSQLite.FKDB.DataVault; zz < (int)FKSQLite.FKDB.Parameters; zz *= 2) {
+                        for (int zz = (int)FKSQLite.FKDB.Log; zz < (int)FKSQLite.FKDB.All; zz *= 2) {
                             if (Enum.IsDefined(typeof(FKSQLite.FKDB), (FKSQLite.FKDB)zz)) {
                                 var fkdb = (FKSQLite.FKDB)zz;
                                 var fi = new FileInfo(FKSQLite.LiteFile(fkdb));
@@ -1091,7 +1091,7 @@ namespace FKCleanup {
                         
                         // The old LastVacuum row is deleted only if one was found. The new row
                         // then records the time and the sizes before and after.
-                        dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Addresses);
+                        dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Policies);
                         if (bRedoVacuum)
                             sSQL += "DELETE FROM Parameters WHERE Keyword='LastVacuum';";
                         if (iVacEnd != iVacBegin) {
@@ -1118,7 +1118,7 @@ namespace FKCleanup {
                 // Only changes to transactions, logs or database size are logged. Deletions from
                 // BackupOperations and OFPChunks alone do not cause an entry.
                 if (iTransOK > 0 || iTransAbort > 0 || iLogsDeleted > 0 || (iVacEnd != iVacBegin)) {
-                    FKLogging.FKLog(gsCurrentDir, FKLogging.SEVERITY.Informational, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog(gsCurrentDir, FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Cleanup);
                 }
 
                 if (gbInteractive) {
@@ -1131,7 +1131,7 @@ namespace FKCleanup {
             } catch (Exception ex) {
                 // sSQL is appended so that a failure in the LastVacuum update shows the statement.
                 gsCurrentDir += Strings.FKCleanup_91 + ex.Message + "\n\n" + sSQL;
-                FKLogging.FKLog(gsCurrentDir, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                FKLogging.FKLog(gsCurrentDir, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
             } finally {
                 if (null != dbLite) {
                     dbLite.Close();
@@ -1195,7 +1195,7 @@ namespace FKCleanup {
                         gbTestOnly ? Strings.FKCleanup_65 : Strings.FKCleanup_66, // things found or deleted
                         lBytesFreed.ToString("N0"), // kB found or freed
                         iFilesFreed.ToString("N0"), FKLogging.FKApplicationAndVersion());
-                    FKLogging.FKLog(sLog, FKLogging.SEVERITY.Informational, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog(sLog, FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Cleanup);
                 }
             }
             // Rows after item 0 are backup locations. Unattended runs clean the rows that
@@ -1219,7 +1219,7 @@ namespace FKCleanup {
             if (gxBLStatus.BackupLocations.Count > 0) {
                 // All locations collected by SaveBLStatus during the run are sent in one call.
                 if (!FKEnterprise.SendBLStatusToFKEA(gxBLStatus, out string sReply, out _, false))
-                    FKLogging.FKLog(sReply, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog(sReply, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
             }
         }
 
@@ -1276,7 +1276,7 @@ namespace FKCleanup {
                     FileInfo fi = new FileInfo(sChunk);
                     if (xChunk.afkChunks.Length > 1 || fi.Length > (128 * 1024)) {
                         if (fi.CreationTimeUtc < new DateTime(2007, 11, 1, 0, 0, 0)) {
-                            FKLogging.FKLog("CleanupOFP", "Possible corrupt chunk series deleted: " + sChunk, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Database);
+                            FKLogging.FKLog("CleanupOFP", "Possible corrupt chunk series deleted: " + sChunk, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Miscellaneous);
                             bDelete = true;
                         }
                     }
@@ -1451,7 +1451,7 @@ namespace FKCleanup {
             SQLiteConnection dbOFP = null;
             try {
                 if (chunkInfo.Count > 0) {
-                    dbOFP = FKSQLite.FKOpen(FKSQLite.FKDB.OFP_DataChunks);
+                    dbOFP = FKSQLite.FKOpen(FKSQLite.FKDB.OFP);
                 }
                 for (int i = 0; i < chunkInfo.Count; ++i) {
                     var thisChunk = (ChunkInfo)chunkInfo[i];
@@ -1483,7 +1483,7 @@ namespace FKCleanup {
                     }
                 }
             } catch (System.Exception e) {
-                FKLogging.FKLog(Strings.FKCleanup_104 + e.ToString(), FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                FKLogging.FKLog(Strings.FKCleanup_104 + e.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
             } finally {
                 if (dbOFP != null) {
                     dbOFP.Close();
@@ -1507,7 +1507,7 @@ namespace FKCleanup {
                     if (thisChunk.iPendingTransactions > 0) {
                         dbOFP = null;
                         try {
-                            dbOFP = FKSQLite.FKOpen(FKSQLite.FKDB.OFP_DataChunks);
+                            dbOFP = FKSQLite.FKOpen(FKSQLite.FKDB.OFP);
                             string sDelPending = "DELETE FROM OFPChunks WHERE IsComplete=0 AND SourceChunk LIKE '" +
                                 thisChunk.sPrefix.Replace("'", "''") + "%'";
                             SQLiteCommand dbCmd = new SQLiteCommand(sDelPending, dbOFP);
@@ -1515,7 +1515,7 @@ namespace FKCleanup {
                                 FKSQLite.FKExecuteNonQuery(dbCmd);
                             } finally { if (dbCmd != null) dbCmd.Dispose(); }
                         } catch (System.Exception e) {
-                            FKLogging.FKLog(Strings.FKCleanup_104 + e.ToString(), FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                            FKLogging.FKLog(Strings.FKCleanup_104 + e.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                         } finally {
                             if (dbOFP != null) {
                                 dbOFP.Close();
@@ -1563,7 +1563,7 @@ namespace FKCleanup {
             if (fiWrites.Exists && fiWrites.LastWriteTimeUtc < timeStartupUtc) {
                 ArrayList asWrites = CopyOFPFile.BuildWriteRecs(sWrites, true, out _, out _, out _);
                 if (0 == asWrites.Count) {
-                    FKLogging.FKLog("Deleting empty WriteRecords file: " + sWrites, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog("Deleting empty WriteRecords file: " + sWrites, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                     CleanRepository.DeleteVersion(fiWrites, xCleanupSettings);
                     fiWrites.Refresh();
                 }
@@ -1600,7 +1600,7 @@ namespace FKCleanup {
             // STATUS_ALREADY_COMMITTED counts as success.
             if (!CopyOFPFile.CheckFile(sFile, FKLogging.DebugMessages() ? 1 : 0, fileOFP.LastWriteTimeUtc, sFullDirVersion, out string sError)) {
                 CopyOFPFile copyOFPFile = new CopyOFPFile();
-                FKLogging.FKLog("...continuity failed: " + sError, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                FKLogging.FKLog("...continuity failed: " + sError, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                 try {
                     if (!copyOFPFile.BaselineFile(sFile, out asFiles, out sError)) {
                         throw new Exception(sError);
@@ -1608,15 +1608,15 @@ namespace FKCleanup {
                     CopyOFPFile.CreateTransactions(true, sFile, "", asFiles);
                     FKLogging.FKLog(@"Created " + asFiles.Length + " OFP baseline chunks " +
                         Path.GetFileName(asFiles[0]).Substring(0, 23) + " for " + sFile,
-                        FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                        FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                 } catch (System.Exception e) {
                     // A too-busy failure is only logged at debug level, and the method still
                     // returns true.
                     if (copyOFPFile.gbTooBusy) {
-                        FKLogging.FKLog("Failed to create baseline (too busy): " + e.Message, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                        FKLogging.FKLog("Failed to create baseline (too busy): " + e.Message, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                     } else {
                         if (!e.Message.Contains("STATUS_ALREADY_COMMITTED")) {
-                            FKLogging.FKLog("Failed to create baseline: " + e.ToString(), FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                            FKLogging.FKLog("Failed to create baseline: " + e.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                             return false;
                         }
                         // else it is fine -- just baselined...
@@ -1639,23 +1639,23 @@ namespace FKCleanup {
                     if (!copyOFPFile.InitOFPFile(sFile, out sError)) {
                         throw new Exception(sError);
                     }
-                    FKLogging.FKLog("InitOFPFile " + sFile + " LastWriteTime " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, FKSQLite.DateTimeStringResolution.millisec) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog("InitOFPFile " + sFile + " LastWriteTime " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, FKSQLite.DateTimeStringResolution.millisec) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                     if (!copyOFPFile.GenPatch(sWrites, "", out asFiles, out sError)) {
                         throw new Exception(sError);
                     }
-                    FKLogging.FKLog("GenPatch " + sFile + ", " + sError + " LastWriteTime " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, FKSQLite.DateTimeStringResolution.millisec) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog("GenPatch " + sFile + ", " + sError + " LastWriteTime " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, FKSQLite.DateTimeStringResolution.millisec) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                     if (!copyOFPFile.Truncate(copyOFPFile.LastWriteTimeAtOpenUtc, out sError)) {
                         throw new Exception(sError);
                     }
-                    FKLogging.FKLog("Truncate " + sFile + ", " + sError + " LastWriteTime " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, FKSQLite.DateTimeStringResolution.millisec) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog("Truncate " + sFile + ", " + sError + " LastWriteTime " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, FKSQLite.DateTimeStringResolution.millisec) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                     CopyOFPFile.CreateTransactions(false, sFile, "", asFiles);
-                    FKLogging.FKLog(@"Created " + asFiles.Length + " OFP patches " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, FKSQLite.DateTimeStringResolution.millisec) + " UTC for " + sFile, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog(@"Created " + asFiles.Length + " OFP patches " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, FKSQLite.DateTimeStringResolution.millisec) + " UTC for " + sFile, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                 } catch (System.Exception e) {
                     if (copyOFPFile.gbTooBusy) {
-                        FKLogging.FKLog("Failed to create patches (too busy): " + e.Message, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                        FKLogging.FKLog("Failed to create patches (too busy): " + e.Message, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                     } else {
                         if (!e.Message.Contains("STATUS_ALREADY_COMMITTED")) {
-                            FKLogging.FKLog("Failed to create patches: " + e.ToString(), FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                            FKLogging.FKLog("Failed to create patches: " + e.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                         }
                         // else it is fine -- did a baseline already...
                     }
@@ -1932,7 +1932,7 @@ namespace FKCleanup {
             } catch (System.Exception ex) {
                 xCleanupSettings.sErrorMessage = ex.ToString();
                 if (giVerbose > 0)
-                    FKLogging.FKLog("Rebase failed: " + xCleanupSettings.sErrorMessage, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Database);
+                    FKLogging.FKLog("Rebase failed: " + xCleanupSettings.sErrorMessage, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Miscellaneous);
                 bResult = false;
             }
             return bResult;
@@ -2024,7 +2024,7 @@ namespace FKCleanup {
                 if (gbInteractive)
                     MessageBox.Show(Strings.FKCleanup_145 + ((object)xTarget).ToString() + "\n" + e.ToString());
                 else
-                    FKLogging.FKLog(Strings.FKCleanup_145 + ((object)xTarget).ToString() + "\n" + e.ToString(), FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog(Strings.FKCleanup_145 + ((object)xTarget).ToString() + "\n" + e.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                 return;
             }
             try {
@@ -2052,7 +2052,7 @@ namespace FKCleanup {
                     if (gbInteractive)
                         MessageBox.Show(Strings.FKCleanup_146 + ((object)xTarget).ToString() + "\n" + e.ToString());
                     else
-                        FKLogging.FKLog(Strings.FKCleanup_146 + ((object)xTarget).ToString() + "\n" + e.ToString(), FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                        FKLogging.FKLog(Strings.FKCleanup_146 + ((object)xTarget).ToString() + "\n" + e.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                 }
             } finally {
                 xTarget.DisconnectUNC();
@@ -2115,7 +2115,7 @@ namespace FKCleanup {
                 if (gbInteractive)
                     MessageBox.Show(sError, Strings.FKCleanup_186);
                 else
-                    FKLogging.FKLog(sError, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog(sError, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                 return;
             }
 
@@ -2148,7 +2148,7 @@ namespace FKCleanup {
                             }
                         } finally { if (dbCmd != null) dbCmd.Dispose(); }
                     } catch (System.Exception ex) {
-                        FKLogging.FKLog(Strings.FKCleanup_186 + ": " + ex.Message, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                        FKLogging.FKLog(Strings.FKCleanup_186 + ": " + ex.Message, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                         // A target whose last report cannot be read is left out.
                         continue;
                     } finally {
@@ -2180,7 +2180,7 @@ namespace FKCleanup {
                                 xActivity.OFPVersionsCopied,
                                 FKFilename.FormatSize(xActivity.OFPVersionBytes), xActivity.OFPFilesQueued,
                                 xActivity.ErrorCount);
-                            FKLogging.FKLog(FKLogging.FKApplication(), sReport, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent, dbLite);
+                            FKLogging.FKLog(FKLogging.FKApplication(), sReport, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup, dbLite);
                         }
                     }
                 }
@@ -2191,7 +2191,7 @@ namespace FKCleanup {
                     dr = null;
                 }
                 string sLog = "INTERNAL ERROR in GetBackupActivity: " + e.Message;
-                FKLogging.FKLog(sLog, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                FKLogging.FKLog(sLog, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                 if (gbInteractive)
                     MessageBox.Show(sLog);
             } finally {
@@ -2243,7 +2243,7 @@ namespace FKCleanup {
                         }
                     } else {
                         FKLogging.FKLog("INTERNAL ERROR in GetFilesCopiedSince: BackupOperation file type indeterminate: " + eFlags.ToString()
-                            + " at " + dr.GetString(3) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                            + " at " + dr.GetString(3) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                         bBadFlags = true;
                         continue;
                     }
@@ -2523,7 +2523,7 @@ namespace FKCleanup {
                         }
                     } catch (System.Exception e) {
                         string sLog = "Failed to get patch information: " + flast.FullPath + " - " + e.ToString();
-                        FKLogging.FKLog(sLog, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                        FKLogging.FKLog(sLog, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                         return;
                     }
                 } else {
@@ -2572,7 +2572,7 @@ namespace FKCleanup {
             } catch (System.Exception e) {
                 if (null != xTarget) {
                     string sLog = "Collecting file list for \"" + xTarget.Name + "\" Error " + e.Message;
-                    FKLogging.FKLog(sLog, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog(sLog, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                 }
             }
         }
@@ -2797,7 +2797,7 @@ namespace FKCleanup {
                 // Failures containing "No baseline found" are not logged.
                 if (!bResult && xCleanupSettings.sErrorMessage.IndexOf("No baseline found") < 0) {
                     string sLog = "Purge failed: " + sFullDir + "\n" + xCleanupSettings.sErrorMessage;
-                    FKLogging.FKLog(sLog, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog(sLog, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                 }
                 // refresh after moving files up...
                 string[] asEntries;
@@ -2922,7 +2922,7 @@ namespace FKCleanup {
                 } catch { };
             } catch (System.Exception e) {
                 string sLog = (gbTestOnly ? "Examine \"" : "Cleanup \"") + sMachine + "\" Error " + e.ToString();
-                FKLogging.FKLog(sLog, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                FKLogging.FKLog(sLog, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
             }
         }
 
@@ -2942,14 +2942,14 @@ namespace FKCleanup {
             }
             gxClientHealth.VersionStore.xStats = xStats;
             if (!FKEnterprise.SendHealthToFKEA(gxClientHealth, out string sReply, out _)) {
-                FKLogging.FKLog(sReply, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                FKLogging.FKLog(sReply, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                 return;
             }
 
             SQLiteConnection dbLite = null;
             string sql = "";
             try {
-                dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Activity);
+                dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Backup);
                 foreach (FKEnterprise.BackupLocationActivity xTarget in gxClientHealth.BackupActivity) {
                     sql = "INSERT INTO BackupActivity ( TargetID, WhenReportedUtc, " +
                         "cfpfilesqueued, ofpfilesqueued, cfpbaselinescopied, cfpbaselinebytes, " +
@@ -2979,7 +2979,7 @@ namespace FKCleanup {
                 if (gbInteractive)
                     MessageBox.Show(Strings.FKCleanup_186 + ": " + ex.Message, Strings.FKCleanup_186);
                 else
-                    FKLogging.FKLog(Strings.FKCleanup_186 + ": " + ex.Message, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog(Strings.FKCleanup_186 + ": " + ex.Message, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
             } finally {
                 if (dbLite != null) {
                     dbLite.Close();
@@ -3040,7 +3040,7 @@ namespace FKCleanup {
                     actIdentity.IsInRole(WindowsBuiltInRole.Administrator)) {
                     try {
                         if (!FKEnterprise.GetPoliciesFromFKEA(out string sPReply)) {
-                            FKLogging.FKLog(Strings.FKCleanup_194 + sPReply, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent); // this can happen when the agent is being updated...
+                            FKLogging.FKLog(Strings.FKCleanup_194 + sPReply, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup); // this can happen when the agent is being updated...
                         }
                     } catch { }
                 }
@@ -3052,18 +3052,18 @@ namespace FKCleanup {
                 var abLocalRunDays = new bool[7];
                 DateTime dtNow = DateTime.Now;
                 string sConfigure = "";
-                dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Cleanup);
+                dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Policies);
                 FKEnterprise.GetRemoteCleanupSchedule(dbLite, ref abLocalRunDays, ref tsCleanupTime);
                 // abLocalRunDays is indexed by DayOfWeek, with Sunday = 0.
                 if (!abLocalRunDays[(int)dtNow.DayOfWeek]) {
-                    FKLogging.FKLog("Don't run -- not scheduled for today.", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog("Don't run -- not scheduled for today.", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                     return 0;
                 }
                 // Seconds since local midnight: 14:30:00 gives 52,200 s, which is compared with
                 // the configured start time.
                 var tsSinceMidnight = new TimeSpan(dtNow.Hour, dtNow.Minute, dtNow.Second);
                 if (tsSinceMidnight < tsCleanupTime) {
-                    FKLogging.FKLog("Don't run -- not time yet today.", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                    FKLogging.FKLog("Don't run -- not time yet today.", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                     return 0;
                 }
 
@@ -3074,7 +3074,7 @@ namespace FKCleanup {
                     dtRemoteStart = FKSQLite.DateTimeParse((string)FKSQLite.FKExecuteScalar(dbCmd));
                     // RemoteStartUtc is converted to local time before it is compared with today.
                     if (dtRemoteStart.ToLocalTime().DayOfYear == DateTime.Now.DayOfYear) {
-                        FKLogging.FKLog("Don't run -- already run today.", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                        FKLogging.FKLog("Don't run -- already run today.", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                         return 0;
                     }
 
@@ -3102,10 +3102,10 @@ namespace FKCleanup {
                 try { FKSQLite.FKExecuteNonQuery(dbCmd); } finally { if (dbCmd != null) dbCmd.Dispose(); }
 
                 bRun = true;
-                FKLogging.FKLog("Run with arguments " + sConfigure, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Agent);
+                FKLogging.FKLog("Run with arguments " + sConfigure, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                 return 0;
             } catch (System.Exception e) {
-                FKLogging.FKLog(Strings.FKCleanup_202 + e.Message, FKLogging.SEVERITY.Severe, FKLogging.CATEGORY.Agent);
+                FKLogging.FKLog(Strings.FKCleanup_202 + e.Message, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup);
                 return 1;
             } finally {
                 if (dbLite != null) dbLite.Close();

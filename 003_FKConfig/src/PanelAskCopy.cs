@@ -63,7 +63,7 @@ namespace FKConfig {
             UserInfo UserSIDs = new UserInfo(sUserSIDs);
             SQLiteConnection mySQLconnection = null;
             try {
-                mySQLconnection = FKSQLite.FKOpen(FKSQLite.FKDB.EventLog);
+                mySQLconnection = FKSQLite.FKOpen(FKSQLite.FKDB.Policies);
             } catch (Exception ex) {
                 MessageBox.Show("Failed to connect to the database: " + ex.Message, "Database failed");
                 return;

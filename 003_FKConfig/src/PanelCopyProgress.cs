@@ -209,13 +209,13 @@ namespace FKConfig
 
         try
           {
-          myConnection = FKSQLite.FKOpen(FKSQLite.FKDB.FK);
+          myConnection = FKSQLite.FKOpen(FKSQLite.FKDB.All);
 
           FKSync.WriteSyncListToDB(xFKBuildFileListParameters.gaFiles, myConnection, ref iError, ref sMessage);
           }
         catch (Exception exc)
           {
-          EvviRix.FKLogging.FKLog("Failed to WriteSyncListToDB: Error " + iError + " " + sMessage + " " + exc.ToString(), FKLogging.SEVERITY.ERR, FKLogging.CATEGORY.FKSYNC);
+          EvviRix.FKLogging.FKLog("Failed to WriteSyncListToDB: Error " + iError + " " + sMessage + " " + exc.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy);
           }
         finally
           {
@@ -244,7 +244,7 @@ namespace FKConfig
 
       try
         {
-        myConnection = FKSQLite.FKOpen(FKSQLite.FKDB.FK);
+        myConnection = FKSQLite.FKOpen(FKSQLite.FKDB.All);
         }
       catch (Exception exc)
         {
@@ -390,7 +390,7 @@ namespace FKConfig
         }
       catch (Exception exc)
         {
-        EvviRix.FKLogging.FKLog("PanelCopyProgress Timer - " + exc.ToString(), FKLogging.SEVERITY.FATAL, FKLogging.CATEGORY.FKSYNC);
+        EvviRix.FKLogging.FKLog("PanelCopyProgress Timer - " + exc.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy);
         timer1.Enabled = false;
         gbAborted = true;
         try

@@ -61,7 +61,7 @@ namespace FKConfig {
             // Resets the other page's choice to its no-destination option before continuing.
             frmMain.PanelAskDV.radNoDV.Checked = true;
 
-            SQLiteConnection conn = FKSQLite.FKOpen(FKSQLite.FKDB.FKCONFIG);
+            SQLiteConnection conn = FKSQLite.FKOpen(FKSQLite.FKDB.Policies);
             string sSQL = "SELECT TargetID FROM Targets WHERE Name=@name;";
             using (SQLiteCommand cmd = new SQLiteCommand(sSQL, conn)) {
                 cmd.Parameters.AddWithValue("@name", frmMain.gxTarget.Name);

@@ -425,7 +425,7 @@ namespace FKConfig
       catch (Exception exc)
         {
         System.Windows.Forms.MessageBox.Show(this, string.Format( Strings.LicenseRegError, exc.Message), Strings.LicenseFailed);
-        EvviRix.FKLogging.FKLog(string.Format(Strings.LicenseRegError, exc.Message), EvviRix.FKLogging.SEVERITY.ERR, EvviRix.FKLogging.CATEGORY.GENERAL);
+        EvviRix.FKLogging.FKLog(string.Format(Strings.LicenseRegError, exc.Message), EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Miscellaneous);
         }
 
 
@@ -480,7 +480,7 @@ namespace FKConfig
       catch (Exception exc)
         {
         System.Windows.Forms.MessageBox.Show(this, string.Format(Strings.LicenseRestartFailed, exc.Message), Strings.LicenseRestartFailed2, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-        EvviRix.FKLogging.FKLog(string.Format(Strings.LicenseRestartFailed, exc.Message), EvviRix.FKLogging.SEVERITY.ERR, EvviRix.FKLogging.CATEGORY.GENERAL);
+        EvviRix.FKLogging.FKLog(string.Format(Strings.LicenseRestartFailed, exc.Message), EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Miscellaneous);
         }
       finally
         {
@@ -596,7 +596,7 @@ namespace FKConfig
             }
           }
 
-        EvviRix.FKLogging.FKLog(sErrorLog, EvviRix.FKLogging.SEVERITY.ERR, EvviRix.FKLogging.CATEGORY.GENERAL);
+        EvviRix.FKLogging.FKLog(sErrorLog, EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Miscellaneous);
         sError = string.Format(Strings.LicenseActivate_Failed, sError);
 
         System.Windows.Forms.MessageBox.Show(this, sError, Strings.LicenseActivate_Failed2, MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -605,7 +605,7 @@ namespace FKConfig
       catch (Exception exc)
         {
         string s = string.Format(Strings.LicenseActivate_GenericFailure, xCentral.Url, exc.Message);
-        EvviRix.FKLogging.FKLog(s, EvviRix.FKLogging.SEVERITY.ERR, EvviRix.FKLogging.CATEGORY.GENERAL);
+        EvviRix.FKLogging.FKLog(s, EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Miscellaneous);
 
         System.Windows.Forms.MessageBox.Show(this, s, Strings.LicenseActivate_Failed2, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         return;

@@ -251,7 +251,7 @@ namespace FKConfig
                                 {
                                     switch (iResult)
                                     {
-                                        case FKLogging.SEVERITY.Success:
+                                        case FKLogging.SEVERITY.Information:
                                             MessageBox.Show(response, Strings.WaitForTest_161_173, MessageBoxButtons.OK, MessageBoxIcon.Information);
                                             CloseWithResult(DialogResult.OK);
                                             return;
@@ -290,12 +290,12 @@ namespace FKConfig
                                             CloseWithResult(DialogResult.Abort);
                                             return;
 
-                                        case FKLogging.SEVERITY.Critical:
+                                        case FKLogging.SEVERITY.Warning:
                                             MessageBox.Show(response, Strings.WaitForTest_173_175, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                             CloseWithResult(DialogResult.Cancel);
                                             return;
 
-                                        case FKLogging.SEVERITY.ACLWarning:
+                                        case FKLogging.SEVERITY.Notice:
                                             MessageBox.Show(Strings.NoACLSupport + "\n\n" + response, Strings.NoACLSupport2, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                             CloseWithResult(DialogResult.Ignore);
                                             return;

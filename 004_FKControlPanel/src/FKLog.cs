@@ -312,7 +312,7 @@ namespace FKControlPanel {
 
             try  //To open the Log database.
             {
-                conn = FKSQLite.FKOpen(FKSQLite.FKDB.LOG);
+                conn = FKSQLite.FKOpen(FKSQLite.FKDB.Log);
             }
             catch (Exception ex) {
                 MessageBox.Show(this, Strings.PanelHealth_540 + ex.Message, Strings.PanelHealth_512);

@@ -175,7 +175,7 @@ namespace FKControlPanel
 			// gsSQLiteVersion. In that case DisplayVersions omits the SQLite Server row.
 			try
 			{
-				SQLiteConnection cnDB = FKSQLite.FKOpen(FKSQLite.FKDB.eAuth);
+				SQLiteConnection cnDB = FKSQLite.FKOpen(FKSQLite.FKDB.Policies);
 				string cp = FKSQLite.FKPrimaryUser(cnDB);
 				// This is saved for DisplayVersions, which must therefore run after ShowAbout to
 				// list it.

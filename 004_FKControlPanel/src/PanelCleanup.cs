@@ -124,7 +124,7 @@ namespace FKControlPanel
             try
             {
                 // retrieve the single configuration record
-                db = FKSQLite.FKOpen(FKSQLite.FKDB.CONFIG);
+                db = FKSQLite.FKOpen(FKSQLite.FKDB.Policies);
                 CleanupStatus compact = new CleanupStatus(db);
 
                 // check which days of week remote is scheduled to compact

@@ -425,7 +425,7 @@ namespace FKControlPanel
                             sException = sMsg;
                         }
                     }
-                    EvviRix.FKLogging.FKLog(sException, EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.DEFAULT);
+                    EvviRix.FKLogging.FKLog(sException, EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Miscellaneous);
                     sMsg = string.Format(Strings.Activate_Failed, sMsg); //"Couldn't connect to FortKnox Anywhere to activate a license key:\n\n" + sMsg);
                     System.Windows.Forms.MessageBox.Show(this,
                         sMsg,
@@ -438,7 +438,7 @@ namespace FKControlPanel
                     // Oh, did i mention ALL exceptions MUST be trapped before FortKnox tries to use this!
                     string sMsg = string.Format(Strings.Activate_GenericFailure, // "Couldn't connect to FortKnox Anywhere to activate a license key ({0}):\n\n{1}",
                                                 webService.Url, ex.Message);
-                    EvviRix.FKLogging.FKLog(sMsg, EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.DEFAULT);
+                    EvviRix.FKLogging.FKLog(sMsg, EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Miscellaneous);
                     System.Windows.Forms.MessageBox.Show(this,
                         sMsg,
                         Strings.Activate_Failed2, //"Could not activate FortKnox",
@@ -621,7 +621,7 @@ namespace FKControlPanel
                 MessageBox.Show(this,
                     Strings.PanelLicenses_610 + ex.Message, //"Error saving license key\n",
                     Strings.PanelLicenses_611); //"License Key Error");
-                EvviRix.FKLogging.FKLog(Strings.PanelLicenses_625 + ex.Message, EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.DEFAULT);
+                EvviRix.FKLogging.FKLog(Strings.PanelLicenses_625 + ex.Message, EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Miscellaneous);
             }
 
             try
@@ -656,7 +656,7 @@ namespace FKControlPanel
                         Strings.PanelLicenses_Restart2, // "Unable to restart FKService", 
                         MessageBoxButtons.OK, 
                         MessageBoxIcon.Warning);
-                    EvviRix.FKLogging.FKLog(Strings.PanelLicenses_625 + ex.Message, EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.DEFAULT);
+                    EvviRix.FKLogging.FKLog(Strings.PanelLicenses_625 + ex.Message, EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Miscellaneous);
                 }
             } finally
             {

@@ -166,8 +166,8 @@ namespace FKControlPanel
 				RegistryKey xhkPolicy = xhkFK.CreateSubKey(xOFP.PolicyName);
 
 				FKLogging.FKLog("Installing OFP Group " + xOFP.PolicyName + " in " + xsKey,
-					FKLogging.SEVERITY.TRACEWARN,
-					FKLogging.CATEGORY.CONTROLPANEL);
+					FKLogging.SEVERITY.Warning,
+					FKLogging.CATEGORY.Miscellaneous);
 
 				xhkPolicy.SetValue("Quiescent", xOFP.QuiescentSeconds.ToString());
 				xhkPolicy.SetValue("SequenceNumber", xOFP.SequenceNumber.ToString());

@@ -475,7 +475,7 @@ namespace FKControlPanel
 
 			try
 			{
-				xSQLiteConn = FKSQLite.FKOpen(FKSQLite.FKDB.Default);
+				xSQLiteConn = FKSQLite.FKOpen(FKSQLite.FKDB.Policies);
 				FKTargets.GetTargets(out gxTargets, xSQLiteConn, false, ref dTargetsCached);
 
 				if (gxTargets != null && gxTargets.Length > 0)

@@ -124,7 +124,7 @@ namespace FKControlPanel
 			// Returns false without rereading when the Transactions database has not been written
 			// since the last redraw. The old axCFP stays in place and its count label is left
 			// unchanged.
-			if (gdLastListUpdate >= FKSQLite.LastWriteTime(FKSQLite.FKDB.Transactions))
+			if (gdLastListUpdate >= FKSQLite.LastWriteTime(FKSQLite.FKDB.Requests))
 				return false;
 
 			try
@@ -243,7 +243,7 @@ namespace FKControlPanel
 		//-------------------------------------------------
 		bool BuildInitialCopyList(SQLiteConnection dbLite)
 		{
-			if (gdLastListUpdate >= FKSQLite.LastWriteTime(FKSQLite.FKDB.Sync))
+			if (gdLastListUpdate >= FKSQLite.LastWriteTime(FKSQLite.FKDB.Copy))
 				return false;
 
 			SQLiteDataReader drChunk = null;

@@ -244,7 +244,7 @@ namespace FKControlPanel
             // list stays empty and the local rescan still works.
             try
             {
-                xConn = FKSQLite.FKOpen(FKSQLite.FKDB.Main);
+                xConn = FKSQLite.FKOpen(FKSQLite.FKDB.Policies);
                 // The value returned in dLower is not used here.
                 FKTargets.GetTargets(out axTargets, xConn, false, ref dLower);
                 UpdateDVFileLists();

@@ -497,7 +497,7 @@ namespace FKControlPanel
             SQLiteCommand cmd = null;
             SQLiteDataReader reader = null;
             this.Cursor = Cursors.WaitCursor;
-            conn = FKSQLite.FKOpen(FKSQLite.FKDB.Targets | FKSQLite.FKDB.Requests);
+            conn = FKSQLite.FKOpen(FKSQLite.FKDB.Policies | FKSQLite.FKDB.Requests);
             var LVComparer = (ListViewItemComparer)this.listRequests.ListViewItemSorter;
             // The sorter is detached while filling so each Add does not re-sort. It is put back,
             // with one sort, in the finally unless the form is closing.
@@ -705,7 +705,7 @@ namespace FKControlPanel
             Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;
             try
             {
-                conn = FKSQLite.FKOpen(FKSQLite.FKDB.Targets);
+                conn = FKSQLite.FKOpen(FKSQLite.FKDB.Requests);
                 // All batches share one transaction. If a batch throws, COMMIT never runs and the
                 // open transaction is discarded when the connection closes.
                 string sql = "BEGIN TRANSACTION;";

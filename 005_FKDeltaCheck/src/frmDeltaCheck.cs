@@ -1027,7 +1027,7 @@ namespace FKDeltaCheck
 					{
 						DeleteFile(sFile);
 						if ( gbNoLog == false )
-							FKLogging.FKLog("DELTACHECK "+sMsgIntro+" "+sFile, FKLogging.CATEGORY.CLEANUP);
+							FKLogging.FKLog("DELTACHECK "+sMsgIntro+" "+sFile, FKLogging.CATEGORY.Cleanup);
 						return true;
 					}
 					catch ( Exception e )

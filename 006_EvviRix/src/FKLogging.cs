@@ -17,7 +17,8 @@ namespace EvviRix
             Warning = 2,
             Error = 3,
             Debug = 4,
-            Security = 5
+            Security = 5,
+            Notice = 6          // a service reply that is neither success nor failure (a vault without ACLs)
         }
         public enum CATEGORY
         {

@@ -63,7 +63,7 @@ namespace FKMonitor
                     sLocalNoticePath = Path.Combine(sNoticesDir, sNoticePage);
                     if (File.Exists(sLocalNoticePath) == false)
                     {
-                        FKLogging.FKLog("Could not find notification page " + sLocalNoticePath, FKLogging.SEVERITY.TRACE, FKLogging.CATEGORY.LICENSING);
+                        FKLogging.FKLog("Could not find notification page " + sLocalNoticePath, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Miscellaneous);
                         return; 
                     }
                 }
@@ -81,7 +81,7 @@ namespace FKMonitor
 			catch (Exception e)
 			{
 				bOK = false;
-				FKLogging.FKLog("Failed to initialize notification page: " + e.Message, FKLogging.SEVERITY.TRACE, FKLogging.CATEGORY.LICENSING);
+				FKLogging.FKLog("Failed to initialize notification page: " + e.Message, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Miscellaneous);
 				return;
 			}
 

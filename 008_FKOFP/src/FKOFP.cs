@@ -374,7 +374,7 @@ namespace FKOFP
 			// the exit code 1.
 			if (FKLogging.DebugMessages())
             {
-				FKLogging.FKLog(sResult, FKLogging.SEVERITY.DIAGNOSTICS, FKLogging.CATEGORY.DATABASE);
+				FKLogging.FKLog(sResult, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Miscellaneous);
 			}
 			return 1;
 		}
@@ -528,7 +528,7 @@ namespace FKOFP
 					throw new Exception(sPatchErr);
 				}
 				// The source's last write time at open is the cutoff for the Truncate call below.
-				FKLogging.FKLog(gsPID + "LastWriteTime for " + sSource + ": " + patch.LastWriteTimeAtOpenUtc.ToString("yyyy-MM-dd HH.mm.ss.fff"), FKLogging.SEVERITY.DIAGNOSTICS, FKLogging.CATEGORY.DATABASE);
+				FKLogging.FKLog(gsPID + "LastWriteTime for " + sSource + ": " + patch.LastWriteTimeAtOpenUtc.ToString("yyyy-MM-dd HH.mm.ss.fff"), FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Miscellaneous);
 				string[] sChunks;
 				if (!patch.GenPatch(sWriteRecs, "", out sChunks, out sPatchErr))
 				{
@@ -542,7 +542,7 @@ namespace FKOFP
                 }
             } catch (Exception e)
 			{
-				FKLogging.FKLog(gsPID + "Error writing " + sPathError + ": " + e.ToString(), FKLogging.SEVERITY.ERRORS, FKLogging.CATEGORY.DATABASE);
+				FKLogging.FKLog(gsPID + "Error writing " + sPathError + ": " + e.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Miscellaneous);
 				return 1;
 			}
 			return 0;

@@ -36,24 +36,24 @@ namespace FKService {
 		String CopyAbort(Thread thisThread, CopyState enumCopyState) {
 			switch (enumCopyState) {
 				case CopyState.Idle:
-					return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_1;
+					return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_1;
 				case CopyState.Initializing:
 				case CopyState.WaitingForToken:
 				case CopyState.Active:
 				case CopyState.CancelPending:
 					if ((thisThread == null) || !thisThread.IsAlive) {
-						return EvviRix.FKLogging.SEVERITY.ERROR + "|INTERNAL ERROR - Copy State " + enumCopyState + " but the thread was not active.";
+						return EvviRix.FKLogging.SEVERITY.Error + "|INTERNAL ERROR - Copy State " + enumCopyState + " but the thread was not active.";
 					}
 					thisThread.Abort();
 					thisThread.Join(30000);
 					return thisThread.IsAlive ?
-						EvviRix.FKLogging.SEVERITY.WARNING + "|" + Strings.FKCopy_2 :
-						EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_3;
+						EvviRix.FKLogging.SEVERITY.Warning + "|" + Strings.FKCopy_2 :
+						EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_3;
 				case CopyState.Reporting:
 					enumCopyState = CopyState.Idle;
-					return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_6;
+					return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_6;
 			}
-			return EvviRix.FKLogging.SEVERITY.ERROR + "|INTERNAL ERROR - Copy State " + (int)enumCopyState;
+			return EvviRix.FKLogging.SEVERITY.Error + "|INTERNAL ERROR - Copy State " + (int)enumCopyState;
 		}
 		public String CopyAbort() {
 			return this.CopyAbort(this.threadCopy, this.gCopyState);
@@ -68,18 +68,18 @@ namespace FKService {
 		String CopyCancel(Thread thisThread, ref CopyState enumCopyState) {
 			switch (enumCopyState) {
 				case CopyState.Idle:
-					return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_1;
+					return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_1;
 				case CopyState.Initializing:
 				case CopyState.WaitingForToken:
 				case CopyState.Active:
 					enumCopyState = CopyState.CancelPending;
-					return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_9;
+					return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_9;
 				case CopyState.CancelPending:
-					return EvviRix.FKLogging.SEVERITY.ERROR + "|" + Strings.FKCopy_10;
+					return EvviRix.FKLogging.SEVERITY.Error + "|" + Strings.FKCopy_10;
 				case CopyState.Reporting:
-					return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_6;
+					return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_6;
 			}
-			return EvviRix.FKLogging.SEVERITY.ERROR + "|INTERNAL ERROR - Copy State " + (int)enumCopyState;
+			return EvviRix.FKLogging.SEVERITY.Error + "|INTERNAL ERROR - Copy State " + (int)enumCopyState;
 		}
 		public String CopyCancel() {
 			return this.CopyCancel(this.threadCopy, ref this.gCopyState);
@@ -108,7 +108,7 @@ namespace FKService {
 			#region Compute needstype
 			EvviRix.FKTarget[] xTargets;
 			if (!EvviRix.FKTargets.GetTargets(out xTargets)) {
-				return EvviRix.FKLogging.SEVERITY.ERROR + "|" + Strings.FKCopy_13 + EvviRix.FKTargets.gsErrorMessage;
+				return EvviRix.FKLogging.SEVERITY.Error + "|" + Strings.FKCopy_13 + EvviRix.FKTargets.gsErrorMessage;
 			}
 			EvviRix.TypeOfUpdate iSchedule = 0;
 			foreach (EvviRix.FKTarget xTarget in xTargets) {
@@ -146,7 +146,7 @@ namespace FKService {
 			if (iSchedule != 0) {
 				return this.CopyStart(iSchedule);
 			}
-			return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_14;
+			return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_14;
 			#endregion Compute needstype
 		}
 		/// <summary>
@@ -185,7 +185,7 @@ namespace FKService {
 				try {
 					if (!EvviRix.FKTargets.GetTargets(out axTargets, dbLite, true)) {
 						EvviRix.FKLogging.FKLog("CopyOFP", sThread + Strings.FKCopy_16 + EvviRix.FKTargets.gsErrorMessage,
-							EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.OFP);
+							EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.OFP);
 						break; // It failed, don't attempt to do more.
 					}
 					if (axTargets.Length == 0) {
@@ -223,7 +223,7 @@ namespace FKService {
 							xReader.Close();
 						}
 						EvviRix.FKLogging.FKLog("CopyOFP", sThread + xE.ToString(),
-							EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.OFP, dbLite);
+							EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.OFP, dbLite);
 						break;
 					}
 				}
@@ -263,7 +263,7 @@ namespace FKService {
 									xTransaction.IsComplete = true;
 									FKWorker.FKRealError(xE, "SELECT " + sThing, ref xTransaction);
 									EvviRix.FKLogging.FKLog("CopyOFP", sThread + xTransaction.ErrorMessage,
-										EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.OFP);
+										EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.OFP);
 									break;
 								}
 								xTransaction.UserInfo = new EvviRix.UserInfo((String)xReader["SID"]);
@@ -324,7 +324,7 @@ namespace FKService {
 						xTransaction.IsComplete = true;
 						FKWorker.FKRealError(xE, "process transaction", ref xTransaction);
 						EvviRix.FKLogging.FKLog("CopyOFP", sThread + xTransaction.ErrorMessage,
-							EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.OFP, dbLite);
+							EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.OFP, dbLite);
 					}
 					finally {
 						if (xReader != null && !xReader.IsClosed) {
@@ -349,7 +349,7 @@ namespace FKService {
 									try {
 										xClientRequest.FinishedCopy(System.Environment.MachineName, EvviRix.FKEnterprise.gsClientVersion, sName, sClientProcess);
 										EvviRix.FKLogging.FKLog("CopyOFP", "Token for " + sName + " on " + sClientProcess + " was released.",
-											EvviRix.FKLogging.SEVERITY.INFO, EvviRix.FKLogging.CATEGORY.SYNC);
+											EvviRix.FKLogging.SEVERITY.Information, EvviRix.FKLogging.CATEGORY.Copy);
 									}
 									catch {
 									}
@@ -378,7 +378,7 @@ namespace FKService {
 													+ EvviRix.FKFilename.PrettyTimestamp(DateTime.Now.AddSeconds(iSecsValid)) + ")";
 											EvviRix.FKLogging.FKLog("CopyOFP",
 												"Token from FKEA for " + sName + " on " + xTransaction.Target.Name + ": " + iRetry + " = " + sRetry,
-												EvviRix.FKLogging.SEVERITY.INFO, EvviRix.FKLogging.CATEGORY.SYNC);
+												EvviRix.FKLogging.SEVERITY.Information, EvviRix.FKLogging.CATEGORY.Copy);
 										}
 										if (iRetry == 0) {
 											xTimeExpires = DateTime.Now.AddSeconds(iSecsValid);
@@ -388,7 +388,7 @@ namespace FKService {
 								catch (Exception E) {
 									EvviRix.FKLogging.FKLog("CopyOFP",
 										"Token for " + sName + " on " + xTransaction.Target.Name + " could not be obtained: " + E.ToString(),
-										EvviRix.FKLogging.SEVERITY.INFO, EvviRix.FKLogging.CATEGORY.SYNC);
+										EvviRix.FKLogging.SEVERITY.Information, EvviRix.FKLogging.CATEGORY.Copy);
 								}
 								// A token counts as held only while xTimeExpires is in the future.
 								// On denial, error, a missing FKCentral client or a target without
@@ -398,7 +398,7 @@ namespace FKService {
 								if (xTimeExpires < DateTime.Now) {
 									EvviRix.FKLogging.FKLog("CopyOFP",
 										"Token for " + sName + " on " + sClientProcess + " was denied or has expired - quit.",
-										EvviRix.FKLogging.SEVERITY.INFO, EvviRix.FKLogging.CATEGORY.SYNC);
+										EvviRix.FKLogging.SEVERITY.Information, EvviRix.FKLogging.CATEGORY.Copy);
 									// Lacking token, send this and all lined-up request for the
 									// target back.
 									for (ix = pos + 1; ix < xRows.Count; ix++) {
@@ -412,7 +412,7 @@ namespace FKService {
 										try {
 											xClientRequest.FinishedCopy(System.Environment.MachineName, EvviRix.FKEnterprise.gsClientVersion, sName, sClientProcess);
 											EvviRix.FKLogging.FKLog("CopyOFP", "Token for " + sName + " on " + sClientProcess + " was released.",
-												EvviRix.FKLogging.SEVERITY.INFO, EvviRix.FKLogging.CATEGORY.SYNC);
+												EvviRix.FKLogging.SEVERITY.Information, EvviRix.FKLogging.CATEGORY.Copy);
 											iLastTargetUsed = 0;
 										}
 										catch {
@@ -427,7 +427,7 @@ namespace FKService {
 
 							EvviRix.FKLogging.FKLog("CopyOFP", sThread + "Starting OFP transaction ID " + xTransaction.TransactionID
 								+ " on chunk " + xTransaction.fkFile.ChunkNumber + " of " + xTransaction.fkFile.Chunks,
-								EvviRix.FKLogging.SEVERITY.INFO, EvviRix.FKLogging.CATEGORY.OFP);
+								EvviRix.FKLogging.SEVERITY.Information, EvviRix.FKLogging.CATEGORY.OFP);
 							// Do work.
 							Int64 iCompressedSizePrevThread = xTransaction.CompressedSize;
 							// FKSaveToTarget may change CompressedSize. The value read from
@@ -453,7 +453,7 @@ namespace FKService {
 						sResult = xTransaction.ErrorMessage.Replace("\r", "").Trim().Replace("\n", "; ");
 						if (sResult.Length > 0) {
 							EvviRix.FKLogging.FKLog("CopyOFP", sResult,
-								xTransaction.IsSuccessful ? EvviRix.FKLogging.SEVERITY.SUCCESS : EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.OFP);
+								xTransaction.IsSuccessful ? EvviRix.FKLogging.SEVERITY.Information : EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.OFP);
 						}
 						String sCompleted = EvviRix.FKSQLite.DateTimeString(DateTime.Now, 3);
 
@@ -521,7 +521,7 @@ namespace FKService {
 					catch (Exception xE) {
 						FKWorker.FKRealError(xE, "update transaction", ref xTransaction);
 						EvviRix.FKLogging.FKLog("CopyOFP", sThread + xTransaction.ErrorMessage,
-							EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.OFP, dbLite);
+							EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.OFP, dbLite);
 					}
 					#endregion Mark it complete or update the server.
 
@@ -543,7 +543,7 @@ namespace FKService {
 					try {
 						xClientRequest.FinishedCopy(System.Environment.MachineName, EvviRix.FKEnterprise.gsClientVersion, sName, sClientProcess);
 						EvviRix.FKLogging.FKLog("CopyOFP", "Token for " + sName + " on " + sClientProcess + " was released.",
-							EvviRix.FKLogging.SEVERITY.INFO, EvviRix.FKLogging.CATEGORY.SYNC);
+							EvviRix.FKLogging.SEVERITY.Information, EvviRix.FKLogging.CATEGORY.Copy);
 					}
 					catch {
 					}
@@ -567,11 +567,11 @@ namespace FKService {
 
 			#region Copy sync table to server
 			if (EvviRix.FKSync.SyncReport(out iReportCount, out sMessage)) {
-				return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + String.Format(Strings.FKCopy_94, iReportCount.ToString());
+				return EvviRix.FKLogging.SEVERITY.Information + "|" + String.Format(Strings.FKCopy_94, iReportCount.ToString());
 			}
 			#endregion Copy sync table to server
 
-			return EvviRix.FKLogging.SEVERITY.ERROR + "|" + Strings.FKCopy_96 + sMessage;
+			return EvviRix.FKLogging.SEVERITY.Error + "|" + Strings.FKCopy_96 + sMessage;
 		}
 		/// <summary>
 		/// Any running copy is aborted first. The thread is started only if the state check below
@@ -580,7 +580,7 @@ namespace FKService {
 		public String CopyStart(EvviRix.TypeOfUpdate iSchedule) {
 			this.CopyAbort();
 			if ((this.gCopyState != CopyState.Idle) && (this.threadCopy != null) && this.threadCopy.IsAlive) {
-				return EvviRix.FKLogging.SEVERITY.ERROR + "|" + Strings.FKCopy_97;
+				return EvviRix.FKLogging.SEVERITY.Error + "|" + Strings.FKCopy_97;
 			}
 			// The state is set before the thread starts. StartCopy only proceeds if it still finds
 			// Initializing.
@@ -597,14 +597,14 @@ namespace FKService {
 				this.threadCopy.Start();
 			}
 			catch (Exception E) {
-				return EvviRix.FKLogging.SEVERITY.WARNING + "|" + Strings.FKCopy_98 + E.Message;
+				return EvviRix.FKLogging.SEVERITY.Warning + "|" + Strings.FKCopy_98 + E.Message;
 			}
 
-			return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_99;
+			return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_99;
 		}
 		public String CopyStartOFP() {
 			if ((this.gOFPState != CopyState.Idle) && (this.threadOFP != null) && this.threadOFP.IsAlive) {
-				return EvviRix.FKLogging.SEVERITY.ERROR + "|" + Strings.FKCopy_100;
+				return EvviRix.FKLogging.SEVERITY.Error + "|" + Strings.FKCopy_100;
 			}
 			this.gOFPState = CopyState.Initializing;
 
@@ -617,20 +617,20 @@ namespace FKService {
 				this.threadOFP.Start();
 			}
 			catch (Exception E) {
-				return EvviRix.FKLogging.SEVERITY.WARNING + "|" + Strings.FKCopy_101 + E.Message;
+				return EvviRix.FKLogging.SEVERITY.Warning + "|" + Strings.FKCopy_101 + E.Message;
 			}
 
-			return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_102;
+			return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_102;
 		}
 		String CopyStatus(CopyState enumCopyState) {
 			String sMessage;
 			switch (enumCopyState) {
 				case CopyState.Idle:
-					return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_1;
+					return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_1;
 				case CopyState.Initializing:
-					return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_104;
+					return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_104;
 				case CopyState.WaitingForToken:
-					return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_105;
+					return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_105;
 				case CopyState.Active:
 					// Detailed counters come from gxCopyProgress, which belongs to the scheduled
 					// copy. The OFP status therefore gets a plain message instead. The counters
@@ -641,15 +641,15 @@ namespace FKService {
 							((UInt32)this.gxCopyProgress.iFilesDone).ToString("N0"),
 							((UInt32)this.gxCopyProgress.iUncompressedBytes).ToString("N0"),
 							((UInt32)this.gxCopyProgress.iBytesSent).ToString("N0"));
-						return EvviRix.FKLogging.SEVERITY.SUCCESS + sMessage;
+						return EvviRix.FKLogging.SEVERITY.Information + sMessage;
 					}
-					return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_100;
+					return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_100;
 				case CopyState.CancelPending:
-					return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_108;
+					return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_108;
 				case CopyState.Reporting:
-					return EvviRix.FKLogging.SEVERITY.SUCCESS + "|" + Strings.FKCopy_6;
+					return EvviRix.FKLogging.SEVERITY.Information + "|" + Strings.FKCopy_6;
 			}
-			return EvviRix.FKLogging.SEVERITY.ERROR + "|INTERNAL ERROR - Copy State " + (int)enumCopyState;
+			return EvviRix.FKLogging.SEVERITY.Error + "|INTERNAL ERROR - Copy State " + (int)enumCopyState;
 		}
 		public String CopyStatus() {
 			return this.CopyStatus(this.gCopyState);
@@ -686,7 +686,7 @@ namespace FKService {
 			if (this.gCopyState != CopyState.Initializing) {
 				// This is a fluke - almost certainly the thread started, finished immediately, and so caused the state to be idle before this code fetched the state.
 				EvviRix.FKLogging.FKLog("CopyThread", sThreadInfo + Strings.FKCopy_118 + (int)this.gCopyState,
-					EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.SYNC);
+					EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Copy);
 				return;
 			}
 			try {
@@ -697,14 +697,14 @@ namespace FKService {
 					null, null, this.gxCopyProgress.Schedule, false, out sSyncResult);
 				if (!bSuccess) {
 					EvviRix.FKLogging.FKLog("CopyThread", sThreadInfo + Strings.FKCopy_120 + sSyncResult,
-						EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.SYNC);
+						EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Copy);
 				}
 				EvviRix.FKLogging.FKLog("CopyThread", sThreadInfo + Strings.FKCopy_122,
-					EvviRix.FKLogging.SEVERITY.INFO, EvviRix.FKLogging.CATEGORY.SYNC);
+					EvviRix.FKLogging.SEVERITY.Information, EvviRix.FKLogging.CATEGORY.Copy);
 			}
 			catch (System.Threading.ThreadAbortException) {
 				EvviRix.FKLogging.FKLog("CopyThread", sThreadInfo + Strings.FKCopy_124,
-					EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.SYNC);
+					EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Copy);
 			}
 			catch {
 			}
@@ -717,21 +717,21 @@ namespace FKService {
 				int iReportCount;
 				if (!EvviRix.FKSync.SyncReport(out iReportCount, out sMessage)) {
 					EvviRix.FKLogging.FKLog("CopyThread", sThreadInfo + Strings.FKCopy_126 + sMessage,
-						EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.SYNC);
+						EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Copy);
 				}
 				EvviRix.FKLogging.FKLog("CopyThread", sThreadInfo + "The Copy Report successfully reported " + iReportCount + " operations.",
-					EvviRix.FKLogging.SEVERITY.INFO, EvviRix.FKLogging.CATEGORY.SYNC);
+					EvviRix.FKLogging.SEVERITY.Information, EvviRix.FKLogging.CATEGORY.Copy);
 			}
 			catch (System.Threading.ThreadAbortException) {
 				EvviRix.FKLogging.FKLog("CopyThread", sThreadInfo + Strings.FKCopy_131,
-					EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.SYNC);
+					EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Copy);
 			}
 			catch {
 			}
 			finally {
 				this.gCopyState = CopyState.Idle;
 				EvviRix.FKLogging.FKLog("CopyThread", sThreadInfo + Strings.FKCopy_133,
-					EvviRix.FKLogging.SEVERITY.INFO, EvviRix.FKLogging.CATEGORY.SYNC);
+					EvviRix.FKLogging.SEVERITY.Information, EvviRix.FKLogging.CATEGORY.Copy);
 			}
 			#endregion Copy sync table to server
 		}
@@ -744,7 +744,7 @@ namespace FKService {
 				// This is a fluke - almost certainly the thread started, finished immediately, and
 				// so caused the state to be idle before this code fetched the state.
 				EvviRix.FKLogging.FKLog("CopyOFP", sThreadInfo + Strings.FKCopy_135 + (int)this.gOFPState,
-					EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.SYNC);
+					EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Copy);
 				return;
 			}
 
@@ -761,11 +761,11 @@ namespace FKService {
 				dbLite = EvviRix.FKSQLite.FKOpen();
 				this.CopyOFPThread(dbLite, sThreadInfo);
 				EvviRix.FKLogging.FKLog("CopyOFP", sThreadInfo + Strings.FKCopy_138,
-					EvviRix.FKLogging.SEVERITY.INFO, EvviRix.FKLogging.CATEGORY.SYNC, dbLite);
+					EvviRix.FKLogging.SEVERITY.Information, EvviRix.FKLogging.CATEGORY.Copy, dbLite);
 			}
 			catch (System.Threading.ThreadAbortException) {
 				EvviRix.FKLogging.FKLog("CopyOFP", sThreadInfo + Strings.FKCopy_140,
-					EvviRix.FKLogging.SEVERITY.ERROR, EvviRix.FKLogging.CATEGORY.SYNC);
+					EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Copy);
 			}
 			catch {
 			}

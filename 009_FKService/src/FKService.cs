@@ -68,7 +68,7 @@ namespace FKService
       int iT, iR;
       FKSQLite.FKCleanTransactions ( dbRequests, out iT, out iR );
       FKLogging.FKLog ( "FKService", "The database was successfully initialized in FKService - deleted " +
-          iT.ToString () + " transactions, " + iR.ToString () + " requests", FKLogging.SEVERITY.CRITICAL, FKLogging.CATEGORY.PERMANENT );
+          iT.ToString () + " transactions, " + iR.ToString () + " requests", FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
     } // FKInitDatabase
 
     private static string sLastDevice = "";
@@ -87,7 +87,7 @@ namespace FKService
         if ((iError = FKDriver.FilterGetDosName ( sDevice, sbDevice, sbDevice.Capacity )) != 0)
         {
           FKLogging.FKLog ( "FKService", "FilterGetDosName failed " + iError + " - Path " + sPath + ", Device " + sDevice,
-              FKLogging.SEVERITY.CRITICAL, FKLogging.CATEGORY.PERMANENT );
+              FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
           throw Marshal.GetExceptionForHR ( iError );
         }
 
@@ -147,13 +147,13 @@ namespace FKService
     {
       try
       {
-        EvviRix.FKLogging.FKEventLog ( "FKService", "FKService being constructed...", FKLogging.SEVERITY.CRITICAL, FKLogging.CATEGORY.FKSERVICELIFE );
+        EvviRix.FKLogging.FKEventLog ( "FKService", "FKService being constructed...", FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
         System.ServiceProcess.ServiceBase.Run ( new FKService () );
       }
       catch (Exception ex)
       {
-        FKLogging.FKEventLog ( "FKService", "Exception starting Service - " + ex.ToString (), FKLogging.SEVERITY.CRITICAL, FKLogging.CATEGORY.PERMANENT );
-        FKLogging.FKLog ( "FKService", "Exception starting Service - " + ex.ToString (), FKLogging.SEVERITY.CRITICAL, FKLogging.CATEGORY.PERMANENT );
+        FKLogging.FKEventLog ( "FKService", "Exception starting Service - " + ex.ToString (), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
+        FKLogging.FKLog ( "FKService", "Exception starting Service - " + ex.ToString (), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
       }
     } // Main
 
@@ -204,7 +204,7 @@ namespace FKService
           return true;
 
         default:
-          EvviRix.FKLogging.FKLog ( this.ServiceName, "Power event: " + powerStatus.ToString (), FKLogging.SEVERITY.CRITICAL, FKLogging.CATEGORY.TRACE );
+          EvviRix.FKLogging.FKLog ( this.ServiceName, "Power event: " + powerStatus.ToString (), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Miscellaneous );
           if (powerStatus == PowerBroadcastStatus.Suspend)
             gxPowerMode = PowerBroadcastStatus.Suspend;
           else
@@ -224,7 +224,7 @@ namespace FKService
       DateTime dtStart = DateTime.Now;
       this.RequestAdditionalTime ( 60000 );
       if (FKLogging.DebugMessages ())
-        FKLogging.FKEventLog ( "FKService", this.ServiceName + " is starting...", FKLogging.SEVERITY.CRITICAL, FKLogging.CATEGORY.FKSERVICELIFE );
+        FKLogging.FKEventLog ( "FKService", this.ServiceName + " is starting...", FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
 
       // Ask for lots of time to start the service.  The OS will kill services that are too slow.
       // This is vital because we must make the kernel call before the worker threads are too busy.
@@ -238,7 +238,7 @@ namespace FKService
       {
         ghHandle = IntPtr.Zero;
         string sError = Strings.FKService_230 + FKIoControl.WinErrorMessage ( (uint) iError );
-        FKLogging.FKLog ( "FKService", sError, FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.PERMANENT );
+        FKLogging.FKLog ( "FKService", sError, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Initialization );
         throw new Exception ( sError );
       }
 
@@ -256,7 +256,7 @@ namespace FKService
       TimeSpan ts = DateTime.Now - dtStart;
       double sec = ts.TotalMilliseconds / 1000;
       if (FKLogging.DebugMessages ())
-        FKLogging.FKEventLog ( "FKService", "Time to start threads: " + sec.ToString ( "N3" ) + " sec", FKLogging.SEVERITY.CRITICAL, FKLogging.CATEGORY.FKSERVICELIFE );
+        FKLogging.FKEventLog ( "FKService", "Time to start threads: " + sec.ToString ( "N3" ) + " sec", FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
     } // OnStart
 
     protected override void OnStop ()
@@ -271,7 +271,7 @@ namespace FKService
       DateTime dtStart = dtShutdown;
 
       gbRunning = false;                  // Start FKService/FKService shutdown
-      FKLogging.FKLog ( "FKService", "Initiating Graceful shutdown...", FKLogging.SEVERITY.CRITICAL, FKLogging.CATEGORY.PERMANENT );
+      FKLogging.FKLog ( "FKService", "Initiating Graceful shutdown...", FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
 
       gWorkerEvent.Set (); // wake up the worker thread in case it is sleeping
       try
@@ -321,13 +321,13 @@ namespace FKService
       }
       catch (Exception ex)
       {
-        FKLogging.FKLog ( "FKService", "Exception while stopping: " + ex.ToString (), FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.TRACE );
+        FKLogging.FKLog ( "FKService", "Exception while stopping: " + ex.ToString (), FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Miscellaneous );
       }
 
       TimeSpan ts = DateTime.Now - dtStart;
       FKLogging.FKLog ( "FKService", "Time to shut down: " + ts.ToString () + ", " +
           "Worker " + ts_Worker + ", Test " + ts_Test + ", IPC " + ts_Ipc + ", EFS " + ts_EFS + ", Requests " + ts_Requests + ", Driver " + ts_Driver,
-          FKLogging.SEVERITY.CRITICAL, FKLogging.CATEGORY.TRACE );
+          FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Miscellaneous );
     } // OnStop
 
   } // class FKService
@@ -361,7 +361,7 @@ namespace FKService
         string sName = sbName.ToString ();
         propBag[ "authorizedGroup" ] = sName;
         FKLogging.FKLog ( "FKIpcThread",
-            sThread + "IPC Thread added to authorizedGroup: " + sName, FKLogging.SEVERITY.CRITICAL, FKLogging.CATEGORY.PERMANENT );
+            sThread + "IPC Thread added to authorizedGroup: " + sName, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
       } // LookupAccountSid
 
       BinaryServerFormatterSinkProvider provider = new BinaryServerFormatterSinkProvider ();
@@ -373,7 +373,7 @@ namespace FKService
 
       FKLogging.FKLog ( "FKIpcThread", sThread + "IPC Server Thread starting at priority " +
           Thread.CurrentThread.Priority + " on " + ipcServer.GetChannelUri () + " Name " + ipcServer.ChannelName,
-          FKLogging.SEVERITY.CRITICAL, FKLogging.CATEGORY.PERMANENT );
+          FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
     } // FKIpcThread
 
   } // FKIpcServer

@@ -38,7 +38,7 @@ namespace FKService
             // Start up
             // ------------------------------------------------------------
             FKLogging.FKLog(nameof(FKTestThread), $"{sThread}Connection Test Thread starting...",
-                FKLogging.SEVERITY.debug, FKLogging.CATEGORY.device_health);
+                FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Monitoring);
 
             // ------------------------------------------------------------
             // Set the service's privileges: SeBackupPrivilege and SeRestorePrivilege
@@ -77,7 +77,7 @@ namespace FKService
             {
                 // Create a Log entry
                 FKLogging.FKLog(nameof(FKTestThread), $"{sThread}{EvviRix.Branding.SimpleProductName} {Strings.FKTestConnection_249}{e.Message}",
-                    FKLogging.SEVERITY.error, FKLogging.CATEGORY.device_health);
+                    FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Monitoring);
 
                 try
                 {
@@ -94,7 +94,7 @@ namespace FKService
 
             if (sFields.Length == 0)
             {
-                return FKLogging.SEVERITY.error + "|" + Strings.FKTestConnection_250;
+                return FKLogging.SEVERITY.Error + "|" + Strings.FKTestConnection_250;
             }
 
             switch (sFields[0].ToLower())
@@ -124,7 +124,7 @@ namespace FKService
                     return UpdateRegistry(sFields);
 
                 default:
-                    return FKLogging.SEVERITY.error + "|Invalid request string: " + sRequest;
+                    return FKLogging.SEVERITY.Error + "|Invalid request string: " + sRequest;
             }
         }
 
@@ -132,32 +132,32 @@ namespace FKService
         {
             if (asFields.Length != 2)
             {
-                return FKLogging.SEVERITY.error + "|Invalid request string: " + String.Join(" ", asFields);
+                return FKLogging.SEVERITY.Error + "|Invalid request string: " + String.Join(" ", asFields);
             }
 
             if (FKEnterprise.GetLicenseKeyFromFKEA(asFields[1], out var LicenseKey))
             {
-                return FKLogging.SEVERITY.informational + "|" + Strings.FKTestConnection_260;
+                return FKLogging.SEVERITY.Information + "|" + Strings.FKTestConnection_260;
             }
 
-            return FKLogging.SEVERITY.error + "|" + LicenseKey;
+            return FKLogging.SEVERITY.Error + "|" + LicenseKey;
         }
 
         private static string HealthCheck(string[] asFields)
         {
             if (!FKService.WorkerThread.IsAlive)
             {
-                return FKLogging.SEVERITY.error + "|" + EvviRix.Branding.SimpleProductName + " " + Strings.FKTestConnection_261;
+                return FKLogging.SEVERITY.Error + "|" + EvviRix.Branding.SimpleProductName + " " + Strings.FKTestConnection_261;
             }
 
-            return FKLogging.SEVERITY.informational + "|" + Strings.FKTestConnection_262;
+            return FKLogging.SEVERITY.Information + "|" + Strings.FKTestConnection_262;
         }
 
         private static string InitiateCopy(string[] asFields)
         {
             if (asFields.Length != 2)
             {
-                return FKLogging.SEVERITY.error + "|Invalid request string: " + String.Join(" ", asFields);
+                return FKLogging.SEVERITY.Error + "|Invalid request string: " + String.Join(" ", asFields);
             }
 
             switch (asFields[1].ToLower())
@@ -193,7 +193,7 @@ namespace FKService
                     return FKService.fkCopy.CopyStatusOFP();
 
                 default:
-                    return FKLogging.SEVERITY.error + "|Invalid request string: " + String.Join(" ", asFields);
+                    return FKLogging.SEVERITY.Error + "|Invalid request string: " + String.Join(" ", asFields);
             }
         }
 
@@ -201,9 +201,9 @@ namespace FKService
         {
             if (EvviRix.FKEnterprise.InstallAgent(out var sMessage))
             {
-                return FKLogging.SEVERITY.informational + "|" + Strings.FKTestConnection_262;
+                return FKLogging.SEVERITY.Information + "|" + Strings.FKTestConnection_262;
             }
-            return FKLogging.SEVERITY.error + "|" + sMessage;
+            return FKLogging.SEVERITY.Error + "|" + sMessage;
         }
 
         private static string TestConnection(string[] asFields)
@@ -219,7 +219,7 @@ namespace FKService
             // ... check for TEST, path, user, password fields
             if (asFields.Length != 4 || asFields[0] != "TEST")
             {
-                return FKLogging.SEVERITY.error + "|Invalid request string: " + sFields;
+                return FKLogging.SEVERITY.Error + "|Invalid request string: " + sFields;
             }
 
             // Create a new target object
@@ -236,13 +236,13 @@ namespace FKService
 
                 if (gxTarget.UriString != asFields[1])
                 {
-                    return FKLogging.SEVERITY.error + "|Internal error (bad path): " + sFields;
+                    return FKLogging.SEVERITY.Error + "|Internal error (bad path): " + sFields;
                 }
             }
             catch
             {
                 // Bad path
-                return FKLogging.SEVERITY.error + "|Invalid request string (bad path): " + sFields;
+                return FKLogging.SEVERITY.Error + "|Invalid request string (bad path): " + sFields;
             }
 
             // Split the password into a byte array and eventually an sql binary object
@@ -253,7 +253,7 @@ namespace FKService
                 // Make sure there are an even number of elements, since password is byte encoded
                 if ((sPassword.Length % 2) != 0)
                 {
-                    return FKLogging.SEVERITY.error + "|Invalid request string (odd byte count): " + sFields;
+                    return FKLogging.SEVERITY.Error + "|Invalid request string (odd byte count): " + sFields;
                 }
 
                 // Create byte array to hold the encryption key
@@ -269,7 +269,7 @@ namespace FKService
                 }
                 catch
                 {
-                    return FKLogging.SEVERITY.error + "|Invalid request string (bad password string): " + sFields;
+                    return FKLogging.SEVERITY.Error + "|Invalid request string (bad password string): " + sFields;
                 }
 
                 gxTarget.EncPassword = new SqlBinary(bytPassword);
@@ -291,7 +291,7 @@ namespace FKService
 
                 GetRealError(e, ref sErrorMessage, out i);
 
-                sReturn = FKLogging.SEVERITY.error + "|An exception occurred during the test: " + sErrorMessage + "#" + i;
+                sReturn = FKLogging.SEVERITY.Error + "|An exception occurred during the test: " + sErrorMessage + "#" + i;
             }
             finally
             {
@@ -305,7 +305,7 @@ namespace FKService
             }
 
             if (FKLogging.DebugMessages())
-                FKLogging.FKLog(nameof(FKTestThread), $"{sThread}Results: {sReturn}", FKLogging.SEVERITY.debug, FKLogging.CATEGORY.device_health);
+                FKLogging.FKLog(nameof(FKTestThread), $"{sThread}Results: {sReturn}", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Monitoring);
 
             return sReturn;
         }
@@ -387,7 +387,7 @@ namespace FKService
 
             if (asFields.Length != 2)
             {
-                return FKLogging.SEVERITY.error + "|Invalid request string: " + String.Join(" ", asFields);
+                return FKLogging.SEVERITY.Error + "|Invalid request string: " + String.Join(" ", asFields);
             }
 
             sType = asFields[1].ToUpper();
@@ -408,7 +408,7 @@ namespace FKService
                         break;
 
                     default:
-                        return FKLogging.SEVERITY.error + "|Invalid request string: " + String.Join(" ", asFields);
+                        return FKLogging.SEVERITY.Error + "|Invalid request string: " + String.Join(" ", asFields);
 
                 }
                 
@@ -431,13 +431,13 @@ namespace FKService
                 sReturn = "Started " + sType + " cleanup with switches " + sSwitches + ", PID " + hProcess.Id;
 
                 // Create a log entry
-                FKLogging.FKLog(sReturn, FKLogging.SEVERITY.debug, FKLogging.CATEGORY.configuration);
+                FKLogging.FKLog(sReturn, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Initialization);
 
-                sReturn = FKLogging.SEVERITY.informational + "|" + sReturn;
+                sReturn = FKLogging.SEVERITY.Information + "|" + sReturn;
             }
             catch (Exception ex)
             {
-                sReturn = FKLogging.SEVERITY.error + "|Failed to start cleanup: " + ex.Message;
+                sReturn = FKLogging.SEVERITY.Error + "|Failed to start cleanup: " + ex.Message;
             }
 
             return sReturn;
@@ -589,14 +589,14 @@ namespace FKService
 
                     sReturn += Strings.FKTestConnection_303;
 
-                    return FKLogging.SEVERITY.warning + "|" + sReturn;
+                    return FKLogging.SEVERITY.Warning + "|" + sReturn;
                 }
             }
             catch (Exception e)
             {
                 GetRealError(e, ref sErrorMessage, out ErrorCode);
                 
-                return FKLogging.SEVERITY.error + "|" + sErrorMessage + "#" + ErrorCode;
+                return FKLogging.SEVERITY.Error + "|" + sErrorMessage + "#" + ErrorCode;
             }
 
             // ------------------------------------------------------------
@@ -618,7 +618,7 @@ namespace FKService
 
                 GetRealError(e, ref sErrorMessage, out ErrorCode);
                 
-                return FKLogging.SEVERITY.error + "|" + sErrorMessage + "#" + ErrorCode;
+                return FKLogging.SEVERITY.Error + "|" + sErrorMessage + "#" + ErrorCode;
             }
 
             // ------------------------------------------------------------
@@ -642,7 +642,7 @@ namespace FKService
 
                 sInformation += Strings.FKTestConnection_NoACLs;
 
-                return FKLogging.SEVERITY.notice + "|" + sInformation;
+                return FKLogging.SEVERITY.Notice + "|" + sInformation;
             }
             finally
             {
@@ -653,7 +653,7 @@ namespace FKService
             // No errors, target opened (and created if needed) successfully.
             sInformation += Strings.FKTestConnection_305 + "\n" + gxTarget.UriString;
 
-            return FKLogging.SEVERITY.informational + "|" + sInformation;
+            return FKLogging.SEVERITY.Information + "|" + sInformation;
         }
 
 
@@ -667,7 +667,7 @@ namespace FKService
 
             if (asFields.Length != 2 || (asFields[1].ToLower() != "true" && asFields[1].ToLower() != "false"))
             {
-                return FKLogging.SEVERITY.error + "|Invalid request string: " + String.Join(" ", asFields);
+                return FKLogging.SEVERITY.Error + "|Invalid request string: " + String.Join(" ", asFields);
             }
 
             bEnforceLicense = asFields[1].ToLower() == "true";
@@ -678,7 +678,7 @@ namespace FKService
             // ------------------------------------------------------------
             if (!FKEnterprise.InitFKEA(bEnforceLicense))
             {
-                return FKLogging.SEVERITY.warning + "|" + Strings.FKTestConnection_310;
+                return FKLogging.SEVERITY.Warning + "|" + Strings.FKTestConnection_310;
             }
 
 
@@ -701,11 +701,11 @@ namespace FKService
 
             if (bPoliciesSucceeded || sMessage.Length == 0)
             {
-                return FKLogging.SEVERITY.informational + "|" + FKFilename.PrettyTimestamp(FKEnterprise.gdatePolicyTimestampUtc.ToLocalTime());
+                return FKLogging.SEVERITY.Information + "|" + FKFilename.PrettyTimestamp(FKEnterprise.gdatePolicyTimestampUtc.ToLocalTime());
             }
             else
             {
-                return FKLogging.SEVERITY.warning + "|" + sMessage;
+                return FKLogging.SEVERITY.Warning + "|" + sMessage;
             }
         }
 
@@ -737,11 +737,11 @@ namespace FKService
             // Send the result back to FKUI
             if (sMessage.Length == 0)
             {
-                return FKLogging.SEVERITY.informational + "|" + FKFilename.PrettyTimestamp(FKEnterprise.gdatePolicyTimestampUtc.ToLocalTime());
+                return FKLogging.SEVERITY.Information + "|" + FKFilename.PrettyTimestamp(FKEnterprise.gdatePolicyTimestampUtc.ToLocalTime());
             }
             else
             {
-                return FKLogging.SEVERITY.warning + "|" + sMessage;
+                return FKLogging.SEVERITY.Warning + "|" + sMessage;
             }
         }
     }

@@ -190,7 +190,7 @@ namespace FKService
                 xTrans.IsComplete = true;
                 xTrans.IsSuccessful = false;
 
-                FKLogging.FKLog( "CopyOFP", xTrans.ErrorMessage, FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.OFP );
+                FKLogging.FKLog( "CopyOFP", xTrans.ErrorMessage, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.OFP );
 
                 // Removes the rejected patch and all later local patches, because each depends on
                 // the one before. The deletion stops at the first non-patch file in sorted order.
@@ -222,7 +222,7 @@ namespace FKService
             }
             catch ( Exception e )
             {
-                FKLogging.FKLog( "CopyOFP", "Failed to check target continuity: " + e.Message, FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.OFP );
+                FKLogging.FKLog( "CopyOFP", "Failed to check target continuity: " + e.Message, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.OFP );
             }
 
             return false;
@@ -290,7 +290,7 @@ namespace FKService
                 catch ( Exception ex )
                 {
                     FKLogging.FKLog( "FKWorkerThread",
-                            sThread + ex.ToString(), FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.WORKER_THREAD );
+                            sThread + ex.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy );
                     if ( ( null != xSqlReader ) && ( !xSqlReader.IsClosed ) )
                         xSqlReader.Close();
                     return bDontWait;
@@ -314,7 +314,7 @@ namespace FKService
                     {
                         FKLogging.FKLog( "SvcRequest", 
                                 sThread + "Failed to update Requests: " + ex.Message + " - " + sCmd,
-                                FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.WORKER_THREAD, dbLite );
+                                FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy, dbLite );
                     }
                 }
                 else if ( !axXWRs.Contains( xData.sFilename ) )
@@ -375,7 +375,7 @@ namespace FKService
                 catch ( Exception ex )
                 {
                     FKLogging.FKLog( "FKWorkerThread",
-                            sThread + ex.ToString(), FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.WORKER_THREAD );
+                            sThread + ex.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy );
                     if ( ( null != xSqlReader ) && ( !xSqlReader.IsClosed ) )
                         xSqlReader.Close();
                     return bDontWait;
@@ -397,7 +397,7 @@ namespace FKService
                 {
                     bDontWait = false; // do it again soon
                     FKLogging.FKLog( "FKWorkerThread",
-                            sThread + "Exit to do housekeeping", FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD, dbLite );
+                            sThread + "Exit to do housekeeping", FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy, dbLite );
 
                     break;
                 }
@@ -409,7 +409,7 @@ namespace FKService
                 {
                     FKLogging.FKLog( "FKWorkerThread", 
                         sThread + "Worker thread Graceful shutdown while processing...",
-                        FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                        FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                     return bDontWait;
                 }
                 // An ID of 0 marks an entry cancelled earlier in this pass, either by PREDEL
@@ -441,7 +441,7 @@ namespace FKService
                             {
                                 xTrans.IsComplete = true;
                                 FKWorker.FKRealError( ex, "update start time " + sCmd, ref xTrans );
-                                FKLogging.FKLog( "FKWorkerThread", sThread + xTrans.ErrorMessage, FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.WORKER_THREAD );
+                                FKLogging.FKLog( "FKWorkerThread", sThread + xTrans.ErrorMessage, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy );
                                 bSaveOnly = true;
                             }
                         }
@@ -464,7 +464,7 @@ namespace FKService
                             {
                                 xTrans.IsComplete = true;
                                 FKWorker.FKRealError( ex, "SELECT " + sCmd, ref xTrans );
-                                FKLogging.FKLog( "FKWorkerThread", sThread + xTrans.ErrorMessage, FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.WORKER_THREAD );
+                                FKLogging.FKLog( "FKWorkerThread", sThread + xTrans.ErrorMessage, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy );
 
                                 if ( ( null != xSqlReader ) && ( !xSqlReader.IsClosed ) )
                                 {
@@ -499,7 +499,7 @@ namespace FKService
                                     String sNext = dt1.ToString( "T" );
                                     FKLogging.FKLog( "FKWorkerThread", 
                                         sThread + "Deferring NEW record until " + sNext + " for " + xTrans.sFilename,
-                                        FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD, dbLite );
+                                        FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy, dbLite );
                                 }
                                 xSqlReader.Close();
                                 xSqlReader = null;
@@ -540,7 +540,7 @@ namespace FKService
                                         try
                                         {
                                             FKLogging.FKLog( "FKWorkerThread",
-                                                    sThread + "Cleaning up PREDEL files for " + xTrans.sFilename, FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD, dbLite );
+                                                    sThread + "Cleaning up PREDEL files for " + xTrans.sFilename, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy, dbLite );
                                             File.Delete( xTrans2.sFilename );
                                             File.Delete( xTrans.sFilename );
                                             try { Directory.Delete( Path.GetDirectoryName( xTrans2.sFilename ) ); }
@@ -586,7 +586,7 @@ namespace FKService
                                         {
                                             FKLogging.FKLog( "FKWorkerThread",
                                                     sThread + "Internal error - failed to clean up PREDEL files for " + xTrans.sFilename + " - " + ex.Message,
-                                                    FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.WORKER_THREAD, dbLite );                            
+                                                    FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy, dbLite );                            
                                         }
                                     }
                                 }
@@ -612,7 +612,7 @@ namespace FKService
                                     FKSQLite.FKExecuteNonQuery( xCmdUpdate );
                                     FKLogging.FKLog( "FKWorkerThread",
                                         sThread + "Resetting NEW record for " + xTrans2.sFilename + " due to " + xTrans.enumRequestType + " record for " + xTrans.sFilename,
-                                        FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD, dbLite );
+                                        FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy, dbLite );
                                     continue;
                                 }
                             }
@@ -773,7 +773,7 @@ namespace FKService
                 {
                     xTrans.IsComplete = true;
                     FKWorker.FKRealError( ex, "process transaction", ref xTrans );
-                    FKLogging.FKLog( "FKWorkerThread", sThread + xTrans.ErrorMessage, FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.WORKER_THREAD );
+                    FKLogging.FKLog( "FKWorkerThread", sThread + xTrans.ErrorMessage, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy );
                     if ( ( null != xSqlReader ) && ( !xSqlReader.IsClosed ) )
                     {
                         xSqlReader.Close();
@@ -788,7 +788,7 @@ namespace FKService
                     try // keep thread alive
                     {
                         FKLogging.FKLog( "FKWorkerThread",
-                                    sThread + "Starting transaction ID " + xTrans.TransactionID, FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                                    sThread + "Starting transaction ID " + xTrans.TransactionID, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
 
                         xTrans.TransactionState = TRANSACTION_STATE.Disconnected;
                         switch ( xTrans.enumRequestType )
@@ -837,7 +837,7 @@ namespace FKService
                         FKWorker.FKRealError( ex, "process request", ref xTrans );
                         if ( !xTrans.IsComplete ) // Retryable error
                         {
-                            FKLogging.FKLog( "FKWorkerThread", sThread + xTrans.ErrorMessage, FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.WORKER_THREAD, dbLite );
+                            FKLogging.FKLog( "FKWorkerThread", sThread + xTrans.ErrorMessage, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy, dbLite );
                             break;
                         }
                     }
@@ -854,7 +854,7 @@ namespace FKService
                     {
                         sErrorMessage = sErrorMessage.Replace( "\r", "" ).Trim().Replace( "\n", "; " );
                         FKLogging.FKLog( "FKWorkerThread",
-                            sErrorMessage, xTrans.IsSuccessful ? FKLogging.SEVERITY.INFORMATION : FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.WORKER_THREAD );
+                            sErrorMessage, xTrans.IsSuccessful ? FKLogging.SEVERITY.Information : FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy );
                     }
                     if ( xTrans.IsComplete ) // if transaction completed, we need to disconnect
                     {
@@ -940,13 +940,13 @@ namespace FKService
                 catch ( Exception ex )
                 {
                     FKWorker.FKRealError( ex, "update transaction", ref xTrans );
-                    FKLogging.FKLog( "FKWorkerThread", sThread + xTrans.ErrorMessage, FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.WORKER_THREAD, dbLite );
+                    FKLogging.FKLog( "FKWorkerThread", sThread + xTrans.ErrorMessage, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy, dbLite );
                 }
 
                 if ( xTrans.IsComplete )
                 {
                     FKLogging.FKLog( "FKWorkerThread",
-                        sThread + "Committed transaction " + xTrans.TransactionID, FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD, dbLite );
+                        sThread + "Committed transaction " + xTrans.TransactionID, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy, dbLite );
                 }
 
                 if ( ( null != xSqlReader )
@@ -973,7 +973,7 @@ namespace FKService
                 if ( false == xTarget.Exists )
                 {
                     FKLogging.FKLog( sThread + "Unwritten (XWR) file: " + xData.sTargetName + " has been deleted",
-                        FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                        FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                     return;
                 }
                 String sOldTime =  FKSQLite.DateTimeString( xTarget.LastWriteTimeUtc, FKSQLite.DATETIME_PRECISION.FK_SECONDS );
@@ -983,7 +983,7 @@ namespace FKService
                 if ( sOldTime != sNewTime )
                 {
                     FKLogging.FKLog( sThread + "Unwritten (XWR) file: " + xData.sTargetName + " has been modified, version kept",
-                        FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                        FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                     return;
                 }
                 String[] asVersions = Directory.GetFiles( xFile.ParentDir );
@@ -993,23 +993,23 @@ namespace FKService
                     {
                         File.Delete( xData.sFilename );
                         FKLogging.FKLog( sThread + "Unwritten (XWR) file " + xData.sTargetName + " (program " + xData.sProcessName + ") version deleted: " + xFile.Name,
-                            FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                            FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                     }
                     catch ( Exception ex )
                     {
                         FKLogging.FKLog( sThread + "Unwritten (XWR) file " + xData.sTargetName + " (program " + xData.sProcessName + ") version not deleted - " + ex.Message,
-                            FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                            FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                     }
                     return;
                 }
 
                 FKLogging.FKLog( sThread + "Unwritten (XWR) file " + xData.sTargetName + " (program " + xData.sProcessName + ") version not deleted - " + asVersions.Length + " versions",
-                    FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                    FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
             }
             catch ( Exception ex )
             {
                 FKLogging.FKLog( sThread + "Failed to process unwritten (XWR) file " + xData.sFilename + " -- " + ex.Message,
-                    FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                    FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
             }
         }
 
@@ -1120,7 +1120,7 @@ namespace FKService
             sourceDir = Path.Combine( sourceDir, FKFilename.FKNameHash( Path.GetDirectoryName( xTrans.sFilename ) ).ToString( "X8" ).Insert( 2, "\\" ) ) + "\\" + Path.GetFileName( xTrans.sFilename );
             String destinationPath = Path.Combine( requestDestination, FKFilename.FKNameHash( destinationDir ).ToString( "X8" ).Insert( 2, "\\" ) ) + "\\" + Path.GetFileName( xTrans.sRenameFilename );
             FKLogging.FKLog( "FKWorkerThread",
-                sThread + "RENAME " + sourceDir + " to " + destinationPath, FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.OPERATIONS, dbLite );
+                sThread + "RENAME " + sourceDir + " to " + destinationPath, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy, dbLite );
             try
             {
                 xTrans.IsComplete = true;
@@ -1176,7 +1176,7 @@ namespace FKService
             if ( !FKSync.SyncFileCreateRepositoryDirectories( sTo, sFromVolume, bIgnoreSecurityFailures, xDirSD, out createDirErr, out createDirMessage ) )
             {
                 FKLogging.FKLog( sApp,   
-                        sThread + "Failed to create directory for RENAME: " + sTo + " - " + createDirMessage, FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.OPERATIONS, dbLite );
+                        sThread + "Failed to create directory for RENAME: " + sTo + " - " + createDirMessage, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy, dbLite );
                 return false;
             }
 
@@ -1211,7 +1211,7 @@ namespace FKService
                 {
                     bDeleteOriginal = false;
                     FKLogging.FKLog( sApp, 
-                            sThread + "Failed to copy version for RENAME from " + sFrom2 + " to " + sTo2 + " - "  + e.Message, FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.OPERATIONS, dbLite );
+                            sThread + "Failed to copy version for RENAME from " + sFrom2 + " to " + sTo2 + " - "  + e.Message, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy, dbLite );
                 }
             }
 
@@ -1251,7 +1251,7 @@ namespace FKService
                 catch ( Exception ex )
                 {
                     FKLogging.FKLog( "FKWorkerThread", sThread + "Database failure in FKRunCleanup: " + ex.Message,
-                        FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.MAINTENANCE, dbLite );
+                        FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Cleanup, dbLite );
                     return;
                 }
             }
@@ -1331,7 +1331,7 @@ namespace FKService
             Process xCleanup = Process.Start( startInfo );
             FKLogging.FKLog( "FKWorkerThread",
                         sThread + "Started " + sLocalOrRemote + " cleanup with switches " + sSwitches + ", PID " + xCleanup.Id,
-                            FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.MAINTENANCE, dbLite );
+                            FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Cleanup, dbLite );
 
             String sCmd = "UPDATE Cleanup SET " + sLocalOrRemote + "StartUtc='" + FKSQLite.DateTimeString( System.DateTime.UtcNow, FKSQLite.DATETIME_PRECISION.FK_SECONDS ) + "';";
             FKSQLite.CleanupExecuteNonQuery( dbLite, sCmd );
@@ -1365,7 +1365,7 @@ namespace FKService
             if ( 0 == String.Compare( xTrans.sFullTargetname, sSourceFile, true ) )
             {
                 FKLogging.FKLog( "FKWorkerThread",
-                        "Not copying file to itself: \"" + sSourceFile + "\"", FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                        "Not copying file to itself: \"" + sSourceFile + "\"", FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                 xTrans.IsComplete = true;
                 xTrans.IsSuccessful = true;
                 return;
@@ -1447,7 +1447,7 @@ namespace FKService
                         fkTarget = new FKFilename( sTargetPath, xTarget );
                         FKLogging.FKLog( "FKWorkerThread",
                             "Changed EFS name from " + sOldName + "." + fkTarget.Extension + " to " + Path.GetFileName( sTargetPath ),
-                            FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                            FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                     }
 
                     if ( FKRequests.FKREQUEST_TYPE.OFPPATCH == xTrans.enumRequestType && !CheckTargetContinuity( ref xTrans ) )
@@ -1485,7 +1485,7 @@ namespace FKService
                             if ( !Directory.Exists( sRemoteDir ) )
                             {
                                 FKLogging.FKLog( "FKWorkerThread",
-                                    "Creating " + sRemoteDir + " as " + path + " for " + sSourceFile, FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                                    "Creating " + sRemoteDir + " as " + path + " for " + sSourceFile, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                             }
                         }
                         Int32 createDirErr;
@@ -1526,7 +1526,7 @@ namespace FKService
                         xTrans.IsSuccessful = true;
                         xTrans.ErrorCode = 0;
                         FKLogging.FKLog( "FKWorkerThread",
-                                        "File already exists (don't copy): " + sTargetPath, FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                                        "File already exists (don't copy): " + sTargetPath, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
 
                         return ;
                     }
@@ -1654,7 +1654,7 @@ namespace FKService
                             FKLogging.FKLog( "FKWorkerThread", 
                                 "Checking OFP quota (current used = " + FKFilename.FormatSize(usedQuota) + ", new file = " + FKFilename.FormatSize(xSourceFile.Length)
                                 + ", quota = " + FKFilename.FormatSize(quotaSize) + ") " + xTrans.sFilename,
-                                FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                                FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                             if ( usedQuota + xSourceFile.Length > quotaSize )
                             {
                                 xStats.lRequiredQuota = usedQuota + xSourceFile.Length - quotaSize;
@@ -1834,7 +1834,7 @@ namespace FKService
             if ( FKLogging.DebugMessages() )
             {
                 FKLogging.FKLog( "FKWorkerThread",
-                    "Copied \"" + sSourceFile + "\" to \"" + sTargetPath + "\"", FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                    "Copied \"" + sSourceFile + "\" to \"" + sTargetPath + "\"", FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
             }
 
             return ;
@@ -1952,7 +1952,7 @@ namespace FKService
                     if ( delaytime.TotalMilliseconds > 0 )
                     {
                         FKLogging.FKLog( "FKWorkerThread", sThread + "WorkerThread waiting " + delaytime.TotalMilliseconds + " ms...",
-                            FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                            FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                         Thread.Sleep( (Int32)delaytime.TotalMilliseconds );
                     }
                 }
@@ -1960,7 +1960,7 @@ namespace FKService
             catch { }
 
             FKLogging.FKLog( "FKWorkerThread",
-                sThread + "WorkerThread starting...", FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                sThread + "WorkerThread starting...", FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
 
             Boolean bSet;
             EvviRix.Privilege.FKEnableProcessPrivilege( "SeBackupPrivilege", out bSet );
@@ -1992,7 +1992,7 @@ namespace FKService
                 bContinue = true;
                 try
                 {
-                    dbWorker = FKSQLite.FKOpen( FKSQLite.FKDB.Target );
+                    dbWorker = FKSQLite.FKOpen( FKSQLite.FKDB.All );
                     if ( dbWorker.State != ConnectionState.Open )
                         throw new Exception( "FKOpen returned in state " + dbWorker.State );
                     if ( !bDBSetup )
@@ -2016,7 +2016,7 @@ namespace FKService
                                 String sMsg = String.Format( Strings.ProRevertedToLite , EvviRix.Branding.ProfessionalProductName, EvviRix.Branding.LiteProductName );
                                 FKLogging.FKLog( "FKService",
                                         sMsg,
-                                        FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.OPERATIONS );
+                                        FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy );
                                 dLiteRevert = DateTime.MaxValue;
                                 EvviRix.FKDriver xDriver = new EvviRix.FKDriver();
                                 xDriver.ExecuteCommand( "Reload" );
@@ -2033,7 +2033,7 @@ namespace FKService
                             gbDatabaseNotOpenMsg = true;
                         }
                         FKLogging.FKLog( "FKWorkerThread",
-                                sThread + Strings.FKCopy_16 + FKTargets.gsErrorMessage, FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                                sThread + Strings.FKCopy_16 + FKTargets.gsErrorMessage, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                     }
                     else
                     {
@@ -2043,7 +2043,7 @@ namespace FKService
                         if ( !FKService.gbRunning )
                         {
                             FKLogging.FKLog( "FKWorkerThread",
-                                    sThread + "Worker thread Graceful shutdown...", FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                                    sThread + "Worker thread Graceful shutdown...", FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                             break; // Out of main loop; exit loop
                         }
 
@@ -2056,13 +2056,13 @@ namespace FKService
                 catch ( ThreadAbortException )
                 {
                     FKLogging.FKLog( "FKWorkerThread",
-                            sThread + "Received Abort while processing records - bye.", FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                            sThread + "Received Abort while processing records - bye.", FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                     break; // Out of main loop; return
                 }
                 catch ( Exception ex )
                 {
                     FKLogging.FKLog( "FKWorkerThread",
-                            sThread + "WORKER Exception: " + ex.ToString(), FKLogging.SEVERITY.ERROR, FKLogging.CATEGORY.WORKER_THREAD );
+                            sThread + "WORKER Exception: " + ex.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Copy );
                     // Keep the thread going
                 }
 
@@ -2082,7 +2082,7 @@ namespace FKService
                     if ( !FKService.gbRunning )
                     {
                         FKLogging.FKLog( "FKWorkerThread",
-                                sThread + "Worker thread Graceful shutdown while waiting...", FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                                sThread + "Worker thread Graceful shutdown while waiting...", FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                         break; // Out of main loop; exit thread
                     }
                     //Ensure we are not disable for ever in the case something fails
@@ -2092,13 +2092,13 @@ namespace FKService
                 catch ( ThreadAbortException )
                 {
                     FKLogging.FKLog( "FKWorkerThread",
-                            sThread + "Worker thread received Abort while sleeping - bye.", FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                            sThread + "Worker thread received Abort while sleeping - bye.", FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                     break; // Out of main loop; return
                 }
                 catch ( Exception ex )
                 {
                     FKLogging.FKLog( "FKWorkerThread",
-                            sThread + "WORKER Exception: " + ex.ToString(), FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                            sThread + "WORKER Exception: " + ex.ToString(), FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                     break;
                 }
             }
@@ -2176,7 +2176,7 @@ namespace FKService
                         if ( FKLogging.DebugMessages() )
                         {
                             FKLogging.FKLog( "FKWorkerThread",
-                                "Uploading base file " + xAdjuncts.VerName + " for " + xTrans.sFilename, FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD, dbLite );
+                                "Uploading base file " + xAdjuncts.VerName + " for " + xTrans.sFilename, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy, dbLite );
                         }
                         // The base upload runs as its own transaction data, so its failure does
                         // not mark the version failed. Only completed uploads are recorded in the
@@ -2202,7 +2202,7 @@ namespace FKService
                             catch ( Exception ex )
                             {
                                 FKLogging.FKLog( "FKWorkerThread",
-                                    "Error uploading base file " + ex.ToString() + " - " + sCmd, FKLogging.SEVERITY.WARNING, FKLogging.CATEGORY.WORKER_THREAD );
+                                    "Error uploading base file " + ex.ToString() + " - " + sCmd, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy );
                             }
                         }
                     }

@@ -31,7 +31,7 @@ namespace FKService
 
             try
             {
-                if (FKLogging.DebugMessages()) FKLogging.FKLog("FKTestThread",Header + "Starting pipe " + PipeConnection.NativeHandle.ToString(), FKLogging.SEVERITY.Informational, FKLogging.CATEGORY.Diagnostic);
+                if (FKLogging.DebugMessages()) FKLogging.FKLog("FKTestThread",Header + "Starting pipe " + PipeConnection.NativeHandle.ToString(), FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Miscellaneous);
                 Connect();
                 while (Listen)
                 {
@@ -42,11 +42,11 @@ namespace FKService
                         Res = PipeConnection.Read();
                         // Health checks are left out of the debug log; every other request is
                         // logged with its text.
-                        if (Res != "Health" && FKLogging.DebugMessages()) FKLogging.FKLog("FKTestThread",Header + "Request to pipe " + PipeConnection.NativeHandle.ToString() + ": " + Res, FKLogging.SEVERITY.Informational, FKLogging.CATEGORY.Diagnostic);
+                        if (Res != "Health" && FKLogging.DebugMessages()) FKLogging.FKLog("FKTestThread",Header + "Request to pipe " + PipeConnection.NativeHandle.ToString() + ": " + Res, FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Miscellaneous);
                     }
                     catch (Exception ex)
                     {
-                        FKLogging.FKLog("FKTestThread","ServerNamedPipe TestPipeListener exception: " + ex.Message, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.None);
+                        FKLogging.FKLog("FKTestThread","ServerNamedPipe TestPipeListener exception: " + ex.Message, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Miscellaneous);
                         OkToWrite = false;
                     }
                     // A failed read still reaches Disconnect below, so one bad client does not
@@ -59,7 +59,7 @@ namespace FKService
                         }
                         catch (Exception ex)
                         {
-                            FKLogging.FKLog("FKTestThread","ServerNamedPipe TestPipeListener exception: " + ex.Message, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.None);
+                            FKLogging.FKLog("FKTestThread","ServerNamedPipe TestPipeListener exception: " + ex.Message, FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Miscellaneous);
 
                             OkToWrite = false;
                         }
@@ -95,7 +95,7 @@ namespace FKService
                         "FKTestThread",
                         LogText, 
                         FKLogging.SEVERITY.Error,
-                        FKLogging.CATEGORY.Diagnostic);
+                        FKLogging.CATEGORY.Miscellaneous);
 
                 // do manually because we want service connection to stay up.
                 Close();
@@ -139,7 +139,7 @@ namespace FKService
             // once the current request fails and so the abort during Dispose stays out of the
             // error log.
             Listen = false; // will exit thread before reading next pipe location on close
-            if (FKLogging.DebugMessages()) FKLogging.FKLog("Closing pipe " + this.PipeConnection.NativeHandle.ToString(), FKLogging.SEVERITY.Informational, FKLogging.CATEGORY.Diagnostic);
+            if (FKLogging.DebugMessages()) FKLogging.FKLog("Closing pipe " + this.PipeConnection.NativeHandle.ToString(), FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Miscellaneous);
             PipeConnection.Close();
             try
             {
