@@ -25,13 +25,12 @@ namespace FKCleanup
             out IntPtr ptrSid);
 
         /// <summary>
-        /// Decrypt a Triple DES encrypted encoded string. A native C++ function.
+        /// Decrypt a Triple DES encrypted encoded string (FKTargets.DecryptString).
         /// </summary>
         /// <param name="szEncryptPwd">Unicode encrypted string.</param>
         /// <param name="szPassword">Decrypted password. The caller must allocate enough space for this string before calling.</param>
         /// <returns>An error message, or an empty string if successful.</returns>
-        [DllImport("rsynclib.dll", CharSet = CharSet.Auto)]
-        public static extern string DecryptString([In] string szEncryptPwd, [In, Out] string szPassword);
+        public static string DecryptString([In] string szEncryptPwd, [In, Out] ref string szPassword) { return FKTargets.DecryptString(szEncryptPwd, ref szPassword); }
 
         /// <summary>
         /// Return a DirectoryEntry object that can be used to search the enterprise directory. The database must be 
@@ -155,7 +154,7 @@ namespace FKCleanup
             // allocate enough room for password we decrypt
             decryptedPassword = new string('0', encryptedPassword.Length);
             // decrypt it
-            err = Utility.DecryptString(encryptedPassword, decryptedPassword);
+            err = Utility.DecryptString(encryptedPassword, ref decryptedPassword);
             // A non-empty return string is the error text; an empty one means success.
             if (err.Length > 0)
             {

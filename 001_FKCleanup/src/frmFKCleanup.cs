@@ -348,7 +348,7 @@ namespace FKCleanup {
             try {
                 string sKeyHash = "1234567890";
                 // generate and throw away a bogus key to warm up the code for later...
-                FKTargets.DecryptString("ABCDEFGH", sKeyHash);
+                FKTargets.DecryptString("ABCDEFGH", ref sKeyHash);
 
                 // Sets the mode from the arguments before any other switch is read.
                 gxMode = FKPurge.ParseCleanupMode(ref aArgs);

@@ -992,7 +992,7 @@ namespace EvviRix
           // Starts as a run of '0' the length of the encrypted text and is passed to
           // DecryptString, whose result the method returns.
           sPassword = "".PadRight( sProp.Length, '0' );
-          string sError = EvviRix.FKTargets.DecryptString( sProp, sPassword );
+          string sError = EvviRix.FKTargets.DecryptString( sProp, ref sPassword );
           if ( sError != null && sError.Length > 0 )
           {
             throw new Exception( "Failed to decrypt password for target " + Name + ": " + sError );

@@ -243,7 +243,7 @@ namespace FKService
       }
 
       string sString = "1234ABCDkjhgkjhgkjhg";
-      sString = EvviRix.FKTargets.DecryptString ( "", sString );
+      sString = EvviRix.FKTargets.DecryptString ( "", ref sString );
 
       gbRunning = true;
 
