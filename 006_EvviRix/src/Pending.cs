@@ -106,9 +106,4 @@ namespace EvviRix
     {
         public static bool FKEnableProcessPrivilege(string sPrivilege) { return true; }
     }
-
-    public static partial class FKTargets
-    {
-        public static string DecryptString(string sEncrypted, string sPassword) { throw new NotImplementedException("FKTargets.DecryptString"); }
-    }
 }
