@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Data.SqlTypes;
 using System.IO;
 using System.Text;
 using EvviRix;
@@ -25,7 +27,7 @@ namespace FK.Tests
 
     static void SetSecret(string sName, string sValue)
     {
-      Registry.LocalMachine.CreateSubKey("SOFTWARE\\" + Branding.RegistryPath + "\\Parameters").SetValue(sName, sValue);
+      Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PARAMETERS_KEY).SetValue(sName, sValue);
     }
 
     string Path(string sName)
@@ -40,24 +42,40 @@ namespace FK.Tests
     }
 
     [Fact]
-    public void AnEncryptedCompressedDeltaExpandsToTheNewVersion()
+    public void AStoredEncryptedDeltaIsRetrievedAsTheNewVersion()
     {
-      File.WriteAllBytes(Path("2024-01-01_10.00.00.000.txt"), abBase);
-      File.WriteAllBytes(Path("2024-01-02_10.00.00.000.txt"), abNew);
-      StringBuilder sDelta = new StringBuilder(300);
-      Assert.Equal(0, FKTargets.rs_fkdelta(Path("2024-01-01_10.00.00.000.txt"), Path("2024-01-02_10.00.00.000.txt"), sDelta, sDelta.Capacity));
-      Assert.Equal(Path("2024-01-02_10.00.00.000_d.txt"), sDelta.ToString());
-      Assert.True(new FileInfo(sDelta.ToString()).Length < 200);
-      Assert.Equal(0, FKTargets.rs_compress_encrypt_file(sDelta.ToString(), Path("stored"), "CodecSecret"));
-      Assert.Equal(0, FKTargets.rs_decrypt_uncompress_file(Path("stored"), Path("delta"), "CodecSecret"));
+      // As the cleanup stores them: the base and the delta against it, compressed and encrypted
+      // under their vault names in the original file's folder.
+      FKTarget xTarget = new FKTarget();
+      SetSecret(xTarget.SecretName, "correct horse");
+      try
+      {
+        string sVault = Path("report.txt");
+        Directory.CreateDirectory(sVault);
+        File.WriteAllBytes(Path("2024-01-01_10.00.00.000.txt"), abBase);
+        File.WriteAllBytes(Path("2024-01-02_10.00.00.000.txt"), abNew);
+        FKFilename xBase = new FKFilename(System.IO.Path.Combine(sVault, "2024-01-01_10.00.00.000.txt"), xTarget);
+        Assert.Equal(0, FKTargets.rs_compress_encrypt_file(Path("2024-01-01_10.00.00.000.txt"),
+          System.IO.Path.Combine(sVault, xBase.BuildCompressedName(abBase.Length)), xTarget.SecretName));
+        StringBuilder sDelta = new StringBuilder(300);
+        Assert.Equal(0, FKTargets.rs_fkdelta(Path("2024-01-01_10.00.00.000.txt"), Path("2024-01-02_10.00.00.000.txt"), sDelta, sDelta.Capacity));
+        Assert.True(new FileInfo(sDelta.ToString()).Length < 200);
+        string sStored = System.IO.Path.Combine(sVault, new FKFilename(sDelta.ToString(), xTarget).BuildCompressedName(abNew.Length));
+        Assert.Equal(0, FKTargets.rs_compress_encrypt_file(sDelta.ToString(), sStored, xTarget.SecretName));
 
-      long lSize = 0;
-      StringBuilder sBase = new StringBuilder(300);
-      Assert.Equal(0, FKTargets.rs_fkdeltainfo(Path("delta"), ref lSize, sBase, sBase.Capacity));
-      Assert.Equal(abNew.Length, lSize);
-      Assert.Equal(Path("2024-01-01_10.00.00.000.txt"), sBase.ToString());
-      Assert.Equal(0, FKTargets.rs_fkexpand(Path("delta"), Path("expanded"), null, 0));
-      Assert.Equal(abNew, File.ReadAllBytes(Path("expanded")));
+        FKFilename xStored = new FKFilename(sStored, xTarget);
+        Assert.True(xStored.IsDelta && xStored.IsEncrypted && xStored.IsCompressed);
+        Assert.Equal("2024-01-01_10.00.00.000.txt", xStored.BaseName());
+        File.Delete(System.IO.Path.Combine(System.IO.Path.GetTempPath(), xStored.BaseName()));
+        ArrayList aTempFiles = new ArrayList();
+        Assert.Equal(abNew, File.ReadAllBytes(xStored.Retrieve(ref aTempFiles)));
+        foreach (string sTemp in aTempFiles)
+          File.Delete(sTemp);
+      }
+      finally
+      {
+        Registry.LocalMachine.OpenSubKey(FKSync.REGISTRY_PARAMETERS_KEY, true).DeleteValue(xTarget.SecretName);
+      }
     }
 
     [Fact]
@@ -104,15 +122,14 @@ namespace FK.Tests
     }
 
     [Fact]
-    public unsafe void AStoredPasswordDecryptsToItsText()
+    public void AStoredPasswordDecryptsToItsText()
     {
       byte[] abPlain = Encoding.Unicode.GetBytes("p4ss w\u00f6rd"), abEncrypted = new byte[abPlain.Length];
       Assert.Equal("", FKTargets.EncryptBuffer(abPlain, abPlain.Length, abEncrypted));
       Assert.NotEqual(abPlain, abEncrypted);
-      string sPassword = "0000000000";
-      fixed (byte* pEncrypted = abEncrypted)
-        Assert.Equal("", FKTargets.DecryptString(new string((char*)pEncrypted, 0, abEncrypted.Length / 2), ref sPassword));
-      Assert.Equal("p4ss w\u00f6rd", sPassword);
+      FKTarget xTarget = new FKTarget();
+      xTarget.EncPassword = new SqlBinary(abEncrypted);
+      Assert.Equal("p4ss w\u00f6rd", xTarget.DecryptPassword());
     }
   }
 }

@@ -201,7 +201,7 @@ namespace EvviRix
     {
       if (sSecretName == null || sSecretName.Length == 0)
         return null;
-      string sSecret = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\" + Branding.RegistryPath + "\\Parameters", sSecretName, null) as string;
+      string sSecret = Registry.GetValue("HKEY_LOCAL_MACHINE\\" + FKSync.REGISTRY_PARAMETERS_KEY, sSecretName, null) as string;
       if (sSecret == null || sSecret.Trim().Length == 0 || sSecret == "pmRv50sOeftaO5Ha0Lqleg==")
         return null;
       return sSecret;

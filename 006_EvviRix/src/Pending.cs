@@ -1,5 +1,5 @@
-// Members of classes that other issues bring into the build (FKSync, FKEnterprise, FKFilename, the
-// pipe classes, Privilege, the codec half of FKTargets), given here only as far as the data layer
+// Members of classes that other issues bring into the build (FKSync, FKEnterprise, the
+// pipe classes, Privilege), given here only as far as the data layer
 // calls them so that it builds and runs meanwhile. Each part goes when the file that defines its
 // class comes into the build (the compiler then reports the second definition).
 using System;
@@ -58,33 +58,6 @@ namespace EvviRix
         public static string GetInstallDir()
         {
             return (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_PARAMETERS_KEY, "InstallDir", "");
-        }
-    }
-
-    public class FKFilename
-    {
-        public bool IsVersionName;
-        public DateTime TimestampLocal;
-
-        public FKFilename(string sPath)
-        {
-            throw new NotImplementedException("FKFilename");
-        }
-
-        public static uint FKNameHash(string s)
-        {
-            if (s == null) return 0xffffffff;
-            uint iSum = 0;
-            foreach (char c in s)
-                iSum = iSum * 131 + Convert.ToUInt32(c >= 'a' && c <= 'z' ? Char.ToUpper(c) : c);
-            return iSum;
-        }
-
-        public static bool IsNumeric(string s)
-        {
-            foreach (char c in s)
-                if (!Char.IsDigit(c)) return false;
-            return true;
         }
     }
 
