@@ -63,7 +63,9 @@ namespace FK.Tests
         string sStored = System.IO.Path.Combine(sVault, new FKFilename(sDelta.ToString(), xTarget).BuildCompressedName(abNew.Length));
         Assert.Equal(0, FKTargets.rs_compress_encrypt_file(sDelta.ToString(), sStored, xTarget.SecretName));
 
+        Assert.Equal("2024-01-02_10.00.00.000_d.B2024-01-01_10.00.00.000.S200010_K" + xTarget.EncSecretHash + ".txt", System.IO.Path.GetFileName(sStored));
         FKFilename xStored = new FKFilename(sStored, xTarget);
+        Assert.Equal("2024-01-02_10.00.00.000_d.B2024-01-01_10.00.00.000.S200010.txt", xStored.DecryptedFilename());
         Assert.True(xStored.IsDelta && xStored.IsEncrypted && xStored.IsCompressed);
         Assert.Equal("2024-01-01_10.00.00.000.txt", xStored.BaseName());
         File.Delete(System.IO.Path.Combine(System.IO.Path.GetTempPath(), xStored.BaseName()));
