@@ -317,37 +317,55 @@ static void registry_value(const char *sName, char *sOut, size_t nOut)
   sOut[n] = 0;
 }
 
-/* The repository root, read as FKPurge.GetFKRepository reads it: RepositoryDisk and RepositoryDirectory. */
+/* The repository, as FKPurge.GetFKRepository finds it: RepositoryDisk and RepositoryDirectory (on Linux
+ * no disk and an absolute directory, else the root), then the folder Branding.DirectoryName. */
 static void read_settings(void)
 {
-  char sDisk[PATH_MAX], sDirectory[PATH_MAX];
+  char sDisk[PATH_MAX], sDirectory[PATH_MAX], sName[256];
 
   registry_value("RepositoryDisk", sDisk, sizeof sDisk);
   registry_value("RepositoryDirectory", sDirectory, sizeof sDirectory);
-  snprintf(gsRepository, sizeof gsRepository, "%s%s", sDisk, sDirectory);
+  registry_value("DirectoryName", sName, sizeof sName);
+  if (*sDisk || *sDirectory != '/')
+    snprintf(sDirectory, sizeof sDirectory, "/");
+  snprintf(gsRepository, sizeof gsRepository, "%s/%s", strcmp(sDirectory, "/") ? sDirectory : "", *sName ? sName : "{FK}");
 }
 
-/* FKFilename.FKNameHash: sum * 131 + character, ASCII lower case folded to upper */
+/* FKFilename.FKNameHash of UTF-8 text: sum * 131 + each UTF-16 code unit, ASCII lower case folded */
 static uint32_t name_hash(const char *s)
 {
-  uint32_t iSum = 0;
+  const unsigned char *p = (const unsigned char *)s;
+  uint32_t iSum = 0, c;
+  int n;
 
-  for (; *s; s++)
-    iSum = iSum * 131 + (uint32_t)toupper((unsigned char)*s);
+  while (*p) {
+    n = *p < 0x80 ? 0 : *p < 0xE0 ? 1 : *p < 0xF0 ? 2 : 3;
+    c = n == 0 ? *p : *p & (0x3F >> n);
+    for (p++; n > 0 && (*p & 0xC0) == 0x80; n--, p++)
+      c = c << 6 | (*p & 0x3F);
+    if (c >= 'a' && c <= 'z')
+      c -= 'a' - 'A';
+    if (c > 0xFFFF)
+      iSum = iSum * 131 + 0xD800 + ((c - 0x10000) >> 10), c = 0xDC00 + ((c - 0x10000) & 0x3FF);
+    iSum = iSum * 131 + c;
+  }
   return iSum;
 }
 
-/* The repository folder of a file, as FKPurge.DiskPathToFKPath names it: <repository>/@/<hash of the
- * folder's path, split 2/6>/<file name>. */
+/* The repository folder of a file, as FKPurge.DiskPathToFKPath names it for a Linux path:
+ * <repository>/@/XX/XXXXXX/<file name>, XXXXXXXX the hash of its folder's path ("srv\data"). */
 static int repository_folder(const char *sPath, char *sOut, size_t nOut)
 {
   const char *pName = strrchr(sPath, '/');
-  char sDir[PATH_MAX], sHash[16];
+  char sDir[PATH_MAX], sHash[16], *p;
 
-  if (!pName || !*gsRepository)
+  if (*sPath != '/')
     return -1;
-  snprintf(sDir, sizeof sDir, "%.*s", (int)(pName - sPath), sPath);
-  snprintf(sHash, sizeof sHash, "%08X", name_hash(sDir + (*sDir == '/')));
+  snprintf(sDir, sizeof sDir, "%.*s", pName > sPath ? (int)(pName - sPath - 1) : 0, sPath + 1);
+  for (p = sDir; *p; p++)
+    if (*p == '/')
+      *p = '\\';
+  snprintf(sHash, sizeof sHash, "%08X", name_hash(sDir));
   snprintf(sOut, nOut, "%s/@/%.2s/%s/%s", gsRepository, sHash, sHash + 2, pName + 1);
   return 0;
 }
@@ -446,7 +464,7 @@ static void cmd_backup(char *sArgs)
   if (pFile)
     take_writes(pFile, 1);
   else if (!(pFile = track(sArgs, giFiles, 0))) {
-    reply("? Backup failed for %s: no repository (RepositoryDirectory)\n", sArgs);
+    reply("? Backup failed for %s: its write records cannot be kept\n", sArgs);
     close(fd);
     return;
   }
