@@ -71,6 +71,12 @@ namespace EvviRix
 
     public enum TARGET_HEALTH { Unknown, Disabled, Removed, Healthy, Full, OverQuota, Unavailable }
 
+    /// <summary>
+    /// Progress of a chunked copy (CopyOFPFile): the chunks in all, the chunks done so far and whether
+    /// it is done. A non-zero return cancels the copy.
+    /// </summary>
+    public delegate int CopyProgressCallback(int iChunks, int iValue, bool bDone);
+
     public static string gsErrorMessage = "";
 
     private const string TARGET_COLUMNS = "TargetID, Name, Options, URI, Username, EncPassword, CleanupMachine, RecurringVerification, " +

@@ -104,7 +104,7 @@ namespace FKOFP
 								// Two values must follow the option, which are the source and the
 								// chunk folder. A value starting with "-" is taken as a misplaced
 								// option and the usage text is shown instead.
-								if (args.Length < i + 2)
+								if (args.Length < i + 3)
 								{
 									Usage();
 									return 1;
@@ -271,7 +271,7 @@ namespace FKOFP
                                 iRet = Truncate(sTruncWriteRecFile, sTruncDate, sTruncTime);
 								break;
 							case "unchunk":
-								if (args.Length < i + 2)
+								if (args.Length < i + 3)
 								{
 									Usage();
 									return 1;

@@ -91,19 +91,6 @@ static void reply(const char *fmt, ...)
     giReply += (size_t)n < sizeof gsReply - giReply ? (size_t)n : sizeof gsReply - giReply - 1;
 }
 
-typedef void (*handler)(char *sArgs);
-
-static void cmd_help(char *sArgs);
-
-static void read_settings(void);
-
-static void cmd_reload(char *sArgs)
-{
-  read_settings();
-  giReloads++;
-  reply("+ Reload done\nSettings reloaded (%u)\n", giReloads);
-}
-
 /* Milliseconds since 1601 UTC */
 static int64_t ms1601(const struct timespec *pTime)
 {
@@ -143,6 +130,108 @@ static int64_t record_time(const unsigned char *p)
   return (int64_t)i32 | (int64_t)i16 << 32;
 }
 
+/* A string value of the product's Parameters key in the registry, as Mono keeps it (values.xml under
+ * $MONO_REGISTRY_PATH); "" when there is none. */
+static void registry_value(const char *sName, char *sOut, size_t nOut)
+{
+  char sFile[PATH_MAX], sText[65536], sKey[256], *p, *pEnd;
+  const char *sRoot = getenv("MONO_REGISTRY_PATH");
+  const char *aEntities[][2] = { { "&amp;", "&" }, { "&lt;", "<" }, { "&gt;", ">" }, { "&quot;", "\"" }, { "&apos;", "'" } };
+  size_t n = 0, k;
+  FILE *f;
+
+  *sOut = 0;
+  snprintf(sFile, sizeof sFile, "%s/LocalMachine/software/evvirix/fk/parameters/values.xml", sRoot ? sRoot : "");
+  if (!sRoot || !(f = fopen(sFile, "r")))
+    return;
+  sText[fread(sText, 1, sizeof sText - 1, f)] = 0;
+  fclose(f);
+  snprintf(sKey, sizeof sKey, "<value name=\"%s\"", sName);
+  if (!(p = strstr(sText, sKey)) || !(p = strchr(p, '>')) || p[-1] == '/' || !(pEnd = strstr(p, "</value>")))
+    return;
+  for (p++; p < pEnd && n + 1 < nOut; n++) {
+    for (k = 0; k < 5 && strncmp(p, aEntities[k][0], strlen(aEntities[k][0])); k++)
+      ;
+    sOut[n] = k < 5 ? aEntities[k][1][0] : *p;
+    p += k < 5 ? strlen(aEntities[k][0]) : 1;
+  }
+  sOut[n] = 0;
+}
+
+/* The repository, as FKPurge.GetFKRepository finds it: RepositoryDisk and RepositoryDirectory (on Linux
+ * no disk and an absolute directory, else the root), then the folder Branding.DirectoryName. */
+static void read_settings(void)
+{
+  char sDisk[PATH_MAX], sDirectory[PATH_MAX], sName[256];
+
+  registry_value("RepositoryDisk", sDisk, sizeof sDisk);
+  registry_value("RepositoryDirectory", sDirectory, sizeof sDirectory);
+  registry_value("DirectoryName", sName, sizeof sName);
+  if (*sDisk || *sDirectory != '/')
+    snprintf(sDirectory, sizeof sDirectory, "/");
+  snprintf(gsRepository, sizeof gsRepository, "%s/%s", strcmp(sDirectory, "/") ? sDirectory : "", *sName ? sName : "{FK}");
+}
+
+/* UTF-8 to UTF-16 code units (at most n); their count */
+static size_t to_utf16(const char *s, uint16_t *w, size_t n)
+{
+  const unsigned char *p = (const unsigned char *)s;
+  size_t i = 0;
+  uint32_t c;
+  int k;
+
+  while (*p && i + 2 <= n) {
+    k = *p < 0x80 ? 0 : *p < 0xE0 ? 1 : *p < 0xF0 ? 2 : 3;
+    c = k == 0 ? *p : *p & (0x3F >> k);
+    for (p++; k > 0 && (*p & 0xC0) == 0x80; k--, p++)
+      c = c << 6 | (*p & 0x3F);
+    if (c > 0xFFFF)
+      w[i++] = (uint16_t)(0xD800 + ((c - 0x10000) >> 10)), c = 0xDC00 + ((c - 0x10000) & 0x3FF);
+    w[i++] = (uint16_t)c;
+  }
+  return i;
+}
+
+/* FKFilename.FKNameHash: sum * 131 + each UTF-16 code unit, ASCII lower case folded to upper */
+static uint32_t name_hash(const char *s)
+{
+  static uint16_t w[PATH_MAX];
+  size_t i, n = to_utf16(s, w, PATH_MAX);
+  uint32_t iSum = 0;
+
+  for (i = 0; i < n; i++)
+    iSum = iSum * 131 + (w[i] >= 'a' && w[i] <= 'z' ? w[i] - ('a' - 'A') : w[i]);
+  return iSum;
+}
+
+/* The directory of a Linux path as the repository names it: no leading '/', '\' between names */
+static void hashed_dir(const char *sPath, char *sOut, size_t nOut)
+{
+  const char *pName = strrchr(sPath, '/');
+  char *p;
+
+  snprintf(sOut, nOut, "%.*s", pName > sPath ? (int)(pName - sPath - 1) : 0, sPath + 1);
+  for (p = sOut; *p; p++)
+    if (*p == '/')
+      *p = '\\';
+}
+
+/* The repository folder of a file, as FKPurge.DiskPathToFKPath names it for a Linux path:
+ * <repository>/@/XX/XXXXXX/<file name>, XXXXXXXX the hash of its folder's path ("srv\data"). The
+ * repository's own files are not protected. */
+static int repository_folder(const char *sPath, char *sOut, size_t nOut)
+{
+  const char *pName = strrchr(sPath, '/');
+  char sDir[PATH_MAX], sHash[16];
+
+  if (*sPath != '/' || strncmp(sPath, gsRepository, strlen(gsRepository)) == 0)
+    return -1;
+  hashed_dir(sPath, sDir, sizeof sDir);
+  snprintf(sHash, sizeof sHash, "%08X", name_hash(sDir));
+  snprintf(sOut, nOut, "%s/@/%.2s/%s/%s", gsRepository, sHash, sHash + 2, pName + 1);
+  return 0;
+}
+
 /* Creates the folders of a path that are missing. */
 static void make_dirs(const char *sPath)
 {
@@ -155,18 +244,41 @@ static void make_dirs(const char *sPath)
   mkdir(s, 0755);
 }
 
+/* Makes the repository folder of the file, and the desktop.ini of its hashed folder, which names the
+ * folder it stands for (HashedDir=..., UTF-16), as FKPurge.FKPathToDiskPath reads it. */
+static void make_folder(struct ofp_file *pFile)
+{
+  static uint16_t w[PATH_MAX + 16];
+  char sDir[PATH_MAX], sText[PATH_MAX + 16];
+  size_t n;
+  int fd;
+
+  snprintf(sDir, sizeof sDir, "%s", pFile->sRecords);
+  *strrchr(sDir, '/') = 0;
+  make_dirs(sDir);
+  *strrchr(sDir, '/') = 0;
+  strcat(sDir, "/desktop.ini");
+  if ((fd = open(sDir, O_WRONLY | O_CREAT | O_EXCL, 0644)) < 0)
+    return;
+  strcpy(sText, "HashedDir=");
+  hashed_dir(pFile->sPath, sText + 10, sizeof sText - 12);
+  strcat(sText, "\r\n");
+  w[0] = 0xFEFF;
+  n = 1 + to_utf16(sText, w + 1, PATH_MAX + 15);
+  if (write_all(fd, w, 2 * n))
+    fprintf(stderr, "fkdriver: %s: %s\n", sDir, strerror(errno));
+  close(fd);
+}
+
 /* Appends records to the file's WriteRecords; a new WriteRecords starts with a timestamp record of
  * iFrom, the time the copy was last up to date. */
 static void append_records(struct ofp_file *pFile, const unsigned char *p, size_t n, int64_t iFrom)
 {
   unsigned char aStamp[16];
-  char sDir[PATH_MAX];
   int fd = open(pFile->sRecords, O_WRONLY | O_APPEND);
 
   if (fd < 0) {
-    snprintf(sDir, sizeof sDir, "%s", pFile->sRecords);
-    *strrchr(sDir, '/') = 0;
-    make_dirs(sDir);
+    make_folder(pFile);
     fd = open(pFile->sRecords, O_WRONLY | O_APPEND | O_CREAT, 0644);
     put_record(aStamp, iFrom, 0, 0);
     if (fd >= 0 && write_all(fd, aStamp, 16))
@@ -289,87 +401,6 @@ static int take_writes(struct ofp_file *pFile, int bRecord)
   return xWrites.iCount;
 }
 
-/* A string value of the product's Parameters key in the registry, as Mono keeps it (values.xml under
- * $MONO_REGISTRY_PATH); "" when there is none. */
-static void registry_value(const char *sName, char *sOut, size_t nOut)
-{
-  char sFile[PATH_MAX], sText[65536], sKey[256], *p, *pEnd;
-  const char *sRoot = getenv("MONO_REGISTRY_PATH");
-  const char *aEntities[][2] = { { "&amp;", "&" }, { "&lt;", "<" }, { "&gt;", ">" }, { "&quot;", "\"" }, { "&apos;", "'" } };
-  size_t n = 0, k;
-  FILE *f;
-
-  *sOut = 0;
-  snprintf(sFile, sizeof sFile, "%s/LocalMachine/software/evvirix/fk/parameters/values.xml", sRoot ? sRoot : "");
-  if (!sRoot || !(f = fopen(sFile, "r")))
-    return;
-  sText[fread(sText, 1, sizeof sText - 1, f)] = 0;
-  fclose(f);
-  snprintf(sKey, sizeof sKey, "<value name=\"%s\"", sName);
-  if (!(p = strstr(sText, sKey)) || !(p = strchr(p, '>')) || p[-1] == '/' || !(pEnd = strstr(p, "</value>")))
-    return;
-  for (p++; p < pEnd && n + 1 < nOut; n++) {
-    for (k = 0; k < 5 && strncmp(p, aEntities[k][0], strlen(aEntities[k][0])); k++)
-      ;
-    sOut[n] = k < 5 ? aEntities[k][1][0] : *p;
-    p += k < 5 ? strlen(aEntities[k][0]) : 1;
-  }
-  sOut[n] = 0;
-}
-
-/* The repository, as FKPurge.GetFKRepository finds it: RepositoryDisk and RepositoryDirectory (on Linux
- * no disk and an absolute directory, else the root), then the folder Branding.DirectoryName. */
-static void read_settings(void)
-{
-  char sDisk[PATH_MAX], sDirectory[PATH_MAX], sName[256];
-
-  registry_value("RepositoryDisk", sDisk, sizeof sDisk);
-  registry_value("RepositoryDirectory", sDirectory, sizeof sDirectory);
-  registry_value("DirectoryName", sName, sizeof sName);
-  if (*sDisk || *sDirectory != '/')
-    snprintf(sDirectory, sizeof sDirectory, "/");
-  snprintf(gsRepository, sizeof gsRepository, "%s/%s", strcmp(sDirectory, "/") ? sDirectory : "", *sName ? sName : "{FK}");
-}
-
-/* FKFilename.FKNameHash of UTF-8 text: sum * 131 + each UTF-16 code unit, ASCII lower case folded */
-static uint32_t name_hash(const char *s)
-{
-  const unsigned char *p = (const unsigned char *)s;
-  uint32_t iSum = 0, c;
-  int n;
-
-  while (*p) {
-    n = *p < 0x80 ? 0 : *p < 0xE0 ? 1 : *p < 0xF0 ? 2 : 3;
-    c = n == 0 ? *p : *p & (0x3F >> n);
-    for (p++; n > 0 && (*p & 0xC0) == 0x80; n--, p++)
-      c = c << 6 | (*p & 0x3F);
-    if (c >= 'a' && c <= 'z')
-      c -= 'a' - 'A';
-    if (c > 0xFFFF)
-      iSum = iSum * 131 + 0xD800 + ((c - 0x10000) >> 10), c = 0xDC00 + ((c - 0x10000) & 0x3FF);
-    iSum = iSum * 131 + c;
-  }
-  return iSum;
-}
-
-/* The repository folder of a file, as FKPurge.DiskPathToFKPath names it for a Linux path:
- * <repository>/@/XX/XXXXXX/<file name>, XXXXXXXX the hash of its folder's path ("srv\data"). */
-static int repository_folder(const char *sPath, char *sOut, size_t nOut)
-{
-  const char *pName = strrchr(sPath, '/');
-  char sDir[PATH_MAX], sHash[16], *p;
-
-  if (*sPath != '/')
-    return -1;
-  snprintf(sDir, sizeof sDir, "%.*s", pName > sPath ? (int)(pName - sPath - 1) : 0, sPath + 1);
-  for (p = sDir; *p; p++)
-    if (*p == '/')
-      *p = '\\';
-  snprintf(sHash, sizeof sHash, "%08X", name_hash(sDir));
-  snprintf(sOut, nOut, "%s/@/%.2s/%s/%s", gsRepository, sHash, sHash + 2, pName + 1);
-  return 0;
-}
-
 /* The protected file of a path, NULL when it is not tracked */
 static struct ofp_file *find_file(const char *sPath)
 {
@@ -421,6 +452,17 @@ static void track_known(void)
     fclose(f);
     track(sPath, i, 1);
   }
+}
+
+typedef void (*handler)(char *sArgs);
+
+static void cmd_help(char *sArgs);
+
+static void cmd_reload(char *sArgs)
+{
+  read_settings();
+  giReloads++;
+  reply("+ Reload done\nSettings reloaded (%u)\n", giReloads);
 }
 
 /* The file the connection's Backup opened, with its writes taken; NULL and an error reply without one */
