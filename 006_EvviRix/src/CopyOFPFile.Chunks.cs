@@ -19,7 +19,7 @@ namespace EvviRix
         /// <param name="sOutDir">Directory of the chunks</param>
         /// <param name="asChunks">Full pathnames of the chunks</param>
         /// <param name="sErrMessage">Human-readable error message</param>
-        /// <param name="xCopyProgress">Called after each chunk with iProgressValue raised by one; non-zero cancels</param>
+        /// <param name="xCopyProgress">If given, called after each chunk with iProgressValue raised by one; non-zero cancels</param>
         /// <returns>true if the chunks were made</returns>
         public unsafe bool CopyChunked(string sOutDir, out string[] asChunks, out string sErrMessage,
             FKTargets.CopyProgressCallback xCopyProgress, int iProgressChunks, ref int iProgressValue)
@@ -106,8 +106,7 @@ namespace EvviRix
                     }
 
                     FKSync.IdleCheck(50, DEFAULT_BUSYTHRESHOLDMSEC);	// give other applications some breathing space
-                    iProgressValue++;
-                    if (xCopyProgress != null && xCopyProgress(iProgressChunks, iProgressValue, false) != 0)
+                    if (xCopyProgress != null && xCopyProgress(iProgressChunks, ++iProgressValue, false) != 0)
                     {
                         throw new Exception("Operation cancelled by the user.");
                     }

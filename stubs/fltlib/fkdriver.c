@@ -360,6 +360,8 @@ static int take_writes(struct ofp_file *pFile, int bRecord)
       close(fdCopy);
     return -1;
   }
+  /* watched again, in case a new file has taken the name */
+  pFile->iWatch = inotify_add_watch(giNotify, pFile->sPath, IN_MODIFY | IN_CLOSE_WRITE);
   xWrites.pFile = pFile;
   xWrites.iTime = ms1601(&xNew.st_mtim);
   xWrites.iFrom = ms1601(&xOld.st_mtim);
