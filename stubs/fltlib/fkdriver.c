@@ -72,7 +72,7 @@ struct client {
 };
 
 static struct ofp_file gaFiles[MAX_FILES];
-static int giFiles;
+static int giFiles, giNextFile; /* giNextFile: the number of the next file's copy */
 static struct client gaClients[MAX_CLIENTS + 2];
 static struct pollfd gaPoll[MAX_CLIENTS + 2];
 static int giCount;
@@ -433,6 +433,7 @@ static struct ofp_file *track(const char *sPath, int iFile, int bKnown)
     snprintf(sName, sizeof sName, "%s/ofp/%d.path", gsDir, iFile);
     if (!(f = fopen(sName, "w")) || fputs(sPath, f) < 0 || fclose(f) || take_writes(pFile, 0) < 0)
       return NULL;
+    giNextFile++;
   }
   pFile->iWatch = inotify_add_watch(giNotify, sPath, IN_MODIFY | IN_CLOSE_WRITE);
   giFiles++;
@@ -454,6 +455,7 @@ static void track_known(void)
     fclose(f);
     track(sPath, i, 1);
   }
+  giNextFile = i;
 }
 
 typedef void (*handler)(char *sArgs);
@@ -507,7 +509,7 @@ static void cmd_backup(char *sArgs)
   }
   if (pFile)
     take_writes(pFile, 1);
-  else if (!(pFile = track(sArgs, giFiles, 0))) {
+  else if (!(pFile = track(sArgs, giNextFile, 0))) {
     reply("? Backup failed for %s: its write records cannot be kept\n", sArgs);
     close(fd);
     return;
