@@ -92,3 +92,24 @@ int AdjustTokenPrivileges(void *hToken, int bDisableAll, const token_privileges 
   errno = 0;
   return 1;
 }
+
+/* shlwapi PathMatchSpec: fnmatch does the same wildcard match ('*', '?', no case, '\' a plain character);
+ * the spec may hold several patterns separated by ';'. Strings arrive as UTF-8. */
+#define _GNU_SOURCE
+#include <fnmatch.h>
+#include <string.h>
+
+int PathMatchSpecA(const char *pszFile, const char *pszSpec)
+{
+  char spec[4096];
+  strncpy(spec, pszSpec, sizeof spec - 1);
+  spec[sizeof spec - 1] = 0;
+  for (char *save, *one = strtok_r(spec, ";", &save); one; one = strtok_r(NULL, ";", &save))
+  {
+    while (*one == ' ')
+      one++;
+    if (fnmatch(one, pszFile, FNM_NOESCAPE | FNM_CASEFOLD) == 0)
+      return 1;
+  }
+  return 0;
+}
