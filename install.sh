@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # The install step (what the Windows installer did), for one run folder: creates the databases from
 # the schema in 006_EvviRix/sql and writes the registry values the code reads (install folder,
-# repository location) into Mono's registry folder. ./fk calls it when the run folder is not
+# repository location, the policy server stand-in's URL) into Mono's registry folder. ./fk calls it when the run folder is not
 # installed yet.   ./install.sh RUN_FOLDER
 set -e
 top="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
@@ -22,6 +22,8 @@ cat >"$key/values.xml" <<XML
 <value name="InstallDir" type="string">$top/bin</value>
 <value name="RepositoryDisk" type="string"></value>
 <value name="RepositoryDirectory" type="string">$run/repository</value>
+<value name="WebServiceURL" type="string">http://localhost:${FK_CENTRAL_PORT:-8731}/FKCentral/FKCentral.asmx</value>
+<value name="LicenseURL" type="string">http://localhost:${FK_CENTRAL_PORT:-8731}/FKCentral/FKCentral.asmx</value>
 </values>
 XML
 touch "$run/installed"

@@ -215,6 +215,10 @@ namespace EvviRix
         {
             FKLog(FKApplication(), sMessage, iSeverity, iCategory);
         }
+        public static void FKLog(string sMessage, SEVERITY iSeverity)
+        {
+            FKLog(FKApplication(), sMessage, iSeverity, CATEGORY.Miscellaneous);
+        }
 
         public static void FKLog(string sMessage, SQLiteConnection dbLite)
         {

@@ -10,25 +10,6 @@ using Microsoft.Win32;
 
 namespace EvviRix
 {
-    public class FKEnterprise
-    {
-        public class FKEA_OpenFilePolicy
-        {
-            public string PolicyName = "", VerType = "", ResType = "";
-            public int VerValue, ResValue;
-        }
-
-        public static string GetDomainAndComputer()
-        {
-            return Environment.MachineName.ToUpper();
-        }
-
-        public static string GetInstallDir()
-        {
-            return (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_PARAMETERS_KEY, "InstallDir", "");
-        }
-    }
-
     public class FKFilename
     {
         public bool IsVersionName;
@@ -46,6 +27,12 @@ namespace EvviRix
             foreach (char c in s)
                 iSum = iSum * 131 + Convert.ToUInt32(c >= 'a' && c <= 'z' ? Char.ToUpper(c) : c);
             return iSum;
+        }
+
+        public static string PrettyTimestamp(DateTime dTimestamp)
+        {
+            string sFormat = System.Globalization.DateTimeFormatInfo.CurrentInfo.FullDateTimePattern;
+            return dTimestamp.ToString(sFormat.Replace("dddd", "ddd").Replace("MMMM", "MMM"));
         }
 
         public static bool IsNumeric(string s)
