@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # The install step (what the Windows installer did), for one run folder: creates the databases from
 # the schema in 006_EvviRix/sql and writes the registry values the code reads (install folder,
-# repository location, the policy server stand-in's URL) into Mono's registry folder. ./fk calls it when the run folder is not
-# installed yet.   ./install.sh RUN_FOLDER
+# repository location, the policy server stand-in's URL) into Mono's registry folder. ./fk calls it
+# when the run folder is not installed yet.   ./install.sh RUN_FOLDER
 set -e
 top="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 run="$1"

@@ -773,7 +773,9 @@ namespace EvviRix
 				if (rkPath == null)
 					return false;
 
-				var regSecurity = rkPath.GetAccessControl(AccessControlSections.Access);
+				RegistrySecurity regSecurity;
+				try { regSecurity = rkPath.GetAccessControl(AccessControlSections.Access); }
+				catch (PlatformNotSupportedException) { regSecurity = new RegistrySecurity(); }	// Mono keeps no registry security
 				var rule = new RegistryAccessRule(usersSid,
 					RegistryRights.FullControl,
 					InheritanceFlags.ContainerInherit,
