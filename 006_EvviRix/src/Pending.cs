@@ -29,6 +29,13 @@ namespace EvviRix
             return iSum;
         }
 
+        public const string TIMESTAMP_FORMAT = @"yyyy\-MM\-dd\_HH\.mm\.ss\.fff";
+
+        public static string FilenameTimestamp(DateTime dTimestamp)
+        {
+            return dTimestamp.ToString(FKFilename.TIMESTAMP_FORMAT);
+        }
+
         public static string PrettyTimestamp(DateTime dTimestamp)
         {
             string sFormat = System.Globalization.DateTimeFormatInfo.CurrentInfo.FullDateTimePattern;
