@@ -47,6 +47,21 @@ namespace FK.Tests
       return xDriver;
     }
 
+    /// <summary>
+    /// Starts bin/fkcentral.exe serving sDir on the port of the policy server URL the install step
+    /// wrote; the caller kills it.
+    /// </summary>
+    public static Process StartCentral(string sDir)
+    {
+      ProcessStartInfo xInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(sBin, "fkcentral.exe") + "\" "
+        + new Uri(EvviRix.Branding.LicenseURL).Port + " \"" + sDir + "\"");
+      xInfo.UseShellExecute = false;
+      xInfo.RedirectStandardOutput = true;
+      Process xCentral = Process.Start(xInfo);
+      xCentral.StandardOutput.ReadLine();
+      return xCentral;
+    }
+
     public static object CallStatic(Type xType, string sMethod, params object[] aArgs)
     {
       try

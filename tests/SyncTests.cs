@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using System.Text;
+using System.Threading;
+using EvviRix;
+using Microsoft.Win32;
+using Xunit;
+
+namespace FK.Tests
+{
+  /// <summary>
+  /// Full syncs of a protected folder to folder targets, and the file list they copy, in the tests' run
+  /// folder: a file type of the test's own is protected, and only /tmp is walked.
+  /// </summary>
+  public class SyncTests : IDisposable
+  {
+    readonly string sDir = Programs.NewDir();
+    readonly string sExt = "fk" + Guid.NewGuid().ToString("N").Substring(0, 4);
+    readonly string sFileA, sFileB;
+
+    public SyncTests()
+    {
+      // Closed keys reach the registry folder, where the other process reads them.
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_POLICY_KEY + @"\Custom"))
+        xKey.SetValue("Sync Test", "Keep,5,Days,30");
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_FILETYPES_KEY + @"\Custom"))
+        xKey.SetValue(sExt, "Sync Test");
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom"))
+        foreach (string sTop in Directory.GetDirectories("/"))
+          if (sTop != "/tmp")
+            xKey.SetValue(sTop.ToUpper().Replace('/', '\\') + @"\", "32 = StartsWith");
+      Directory.CreateDirectory(Path.Combine(sDir, "protected/sub"));
+      sFileA = Path.Combine(sDir, "protected/a." + sExt);
+      sFileB = Path.Combine(sDir, "protected/sub/b." + sExt);
+      File.WriteAllText(sFileA, "first file");
+      File.WriteAllText(sFileB, "second file");
+      File.WriteAllText(Path.Combine(sDir, "protected/c.txt"), "not protected");
+    }
+
+    public void Dispose()
+    {
+      foreach (string sKey in new string[] { FKSync.REGISTRY_POLICY_KEY, FKSync.REGISTRY_FILETYPES_KEY, FKSync.REGISTRY_EXCLUSIONS_KEY })
+        Registry.LocalMachine.DeleteSubKeyTree(sKey + @"\Custom", false);
+      Directory.Delete(sDir, true);
+    }
+
+    FKTarget NewTarget(string sName, FKTargets.TARGET_OPTIONS iOptions)
+    {
+      FKTarget xTarget = new FKTarget();
+      xTarget.Name = sName + sExt;
+      xTarget.UriString = Path.Combine(sDir, sName);
+      xTarget.Uri = new Uri(xTarget.UriString);
+      xTarget.Options = iOptions;
+      Assert.True(FKTargets.SaveTarget(xTarget, true), FKTargets.gsErrorMessage);
+      return xTarget;
+    }
+
+    // The versions in a target's vault, by name.
+    string[] Versions(FKTarget xTarget)
+    {
+      List<string> asVersions = new List<string>(Directory.GetFiles(xTarget.UriString, "????-??-??_??.??.??.???*",
+        SearchOption.AllDirectories));
+      asVersions.Sort();
+      return asVersions.ToArray();
+    }
+
+    [Fact]
+    public void SyncAllCopiesTheProtectedFilesAsEachTargetSaysThenOnlyWhatChanged()
+    {
+      FKTarget xCompressed = NewTarget("compressed", FKTargets.TARGET_OPTIONS.CURRENT);
+      FKTarget xPlain = NewTarget("plain", 0);
+      FKTarget[] axTargets = { xCompressed, xPlain };
+      string sResult;
+      Assert.True(FKSync.SyncAll(null, null, null, axTargets, TypeOfUpdate.Initial, true, out sResult), sResult);
+
+      string[] asCompressed = Versions(xCompressed);
+      Assert.Equal(2, asCompressed.Length);
+      Assert.EndsWith("a." + sExt, Path.GetDirectoryName(asCompressed[0]));
+      Assert.EndsWith(".S10." + sExt, asCompressed[0]);
+      string sExpanded = Path.Combine(sDir, "expanded");
+      Assert.Equal(0, FKTargets.rs_decrypt_uncompress_file(asCompressed[0], sExpanded, xCompressed.SecretName));
+      Assert.Equal("first file", File.ReadAllText(sExpanded));
+      string[] asPlain = Versions(xPlain);
+      Assert.Equal(new string[] { "first file", "second file" }, Array.ConvertAll(asPlain, File.ReadAllText));
+
+      File.WriteAllText(sFileA, "first file, changed");
+      File.SetLastWriteTimeUtc(sFileA, DateTime.UtcNow.AddMinutes(1));
+      Assert.True(FKSync.SyncAll(null, null, null, axTargets, TypeOfUpdate.Recurring, false, out sResult), sResult);
+      Assert.Equal(3, Versions(xCompressed).Length);
+      Assert.Equal(3, Versions(xPlain).Length);
+      Assert.Contains("first file, changed", Array.ConvertAll(Versions(xPlain), File.ReadAllText));
+    }
+
+    [Fact]
+    public void AStoppedSyncGoesOnNextTimeWhereItStopped()
+    {
+      FKTarget[] axTargets = { NewTarget("vault", 0) };
+      string sResult;
+      Assert.False(FKSync.SyncAll(null, xProgress => xProgress.iFilesDone == 1, null, axTargets, TypeOfUpdate.Initial, true,
+        out sResult));
+      Assert.Single(Versions(axTargets[0]));
+
+      List<string> asSeen = new List<string>();
+      Assert.True(FKSync.SyncAll(null, xProgress => { asSeen.Add(xProgress.gsCurrentFile); return false; }, null, axTargets,
+        TypeOfUpdate.Initial, false, out sResult), sResult);
+      Assert.Equal(new string[] { sFileB }, asSeen.ToArray());
+      Assert.Equal(2, Versions(axTargets[0]).Length);
+    }
+
+    static bool gbClientChannel;
+
+    [Fact]
+    public void TheFileListBuiltInAnotherProcessIsPolledOverIpcRemoting()
+    {
+      // The host registers the builder as the service does (FKService.FKIpcThread).
+      string sPort = "FKTest" + Process.GetCurrentProcess().Id;
+      File.WriteAllText(Path.Combine(sDir, "host.csx"), "using System.Runtime.Remoting; using System.Runtime.Remoting.Channels;\n" +
+        "var xProperties = new System.Collections.Hashtable(); xProperties[\"portName\"] = \"" + sPort + "\";\n" +
+        "var xProvider = new BinaryServerFormatterSinkProvider();\n" +
+        "xProvider.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;\n" +
+        "ChannelServices.RegisterChannel(new System.Runtime.Remoting.Channels.Ipc.IpcServerChannel(xProperties, xProvider), false);\n" +
+        "RemotingConfiguration.RegisterWellKnownServiceType(typeof(EvviRix.FKBuildFileList), \"FKBuildFileList\", WellKnownObjectMode.SingleCall);\n" +
+        "System.Console.WriteLine(\"ready\"); System.Console.ReadLine();\n");
+      ProcessStartInfo xInfo = new ProcessStartInfo("csharp", "-r:EvviRix.dll -r:System.Runtime.Remoting " + Path.Combine(sDir, "host.csx"));
+      xInfo.UseShellExecute = false;
+      xInfo.RedirectStandardInput = true;
+      xInfo.RedirectStandardOutput = true;
+      xInfo.EnvironmentVariables["MONO_PATH"] = Programs.sBin;
+      using (Process xHost = Process.Start(xInfo))
+      {
+        Assert.Equal("ready", xHost.StandardOutput.ReadLine());
+        if (!gbClientChannel)
+          ChannelServices.RegisterChannel(new IpcClientChannel(), false);
+        gbClientChannel = true;
+        FKBuildFileList xBuilder = (FKBuildFileList)Activator.GetObject(typeof(FKBuildFileList), "ipc://" + sPort + "/FKBuildFileList");
+
+        FKBuildFileListParameters xList = xBuilder.Start(false, true);
+        Stopwatch xWatch = Stopwatch.StartNew();
+        while (!xList.gbListComplete && xWatch.ElapsedMilliseconds < 60000)
+          Thread.Sleep(100);
+        Assert.True(xList.gbListComplete);
+        Assert.Equal(new string[] { "C|" + sFileA, "C|" + sFileB }, xList.gaFiles.ToArray());
+        Assert.Contains("/", xList.gaDrives);
+        Assert.StartsWith("/tmp/", xList.gsCurrentFile);
+        xList.gbAbort = true;
+        Assert.True(xList.gbAbort);
+        xHost.StandardInput.Close();
+        xHost.WaitForExit(10000);
+      }
+    }
+
+    [Fact]
+    public void ACopyOperationIsAskedOfTheServiceOnItsTestPipe()
+    {
+      string sMessage;
+      Assert.False(FKSync.CopyOperation("Check", out sMessage));
+
+      using (NamedPipeServerStream xPipe = new NamedPipeServerStream(FKIoControl.FILEKEEPER_TESTPIPENAME))
+      {
+        string sRequest = null;
+        Thread xService = new Thread(() =>
+        {
+          xPipe.WaitForConnection();
+          byte[] abLength = new byte[4];
+          xPipe.Read(abLength, 0, 4);
+          byte[] abRequest = new byte[BitConverter.ToInt32(abLength, 0)];
+          xPipe.Read(abRequest, 0, abRequest.Length);
+          sRequest = Encoding.UTF8.GetString(abRequest);
+          byte[] abReply = Encoding.UTF8.GetBytes("Information|Copy started");
+          xPipe.Write(BitConverter.GetBytes(abReply.Length), 0, 4);
+          xPipe.Write(abReply, 0, abReply.Length);
+        });
+        xService.Start();
+        Assert.True(FKSync.CopyOperation("StartOFP", out sMessage), sMessage);
+        xService.Join();
+        Assert.Equal("COPY|StartOFP", sRequest);
+        Assert.Equal("Copy started", sMessage);
+      }
+    }
+
+    [Fact]
+    public void TheRetryableErrorCodesAreSortedForTheServicesBinarySearch()
+    {
+      uint[] aiSorted = (uint[])FKSync.gaRetryableErrorCodes.Clone();
+      Array.Sort(aiSorted);
+      Assert.Equal(aiSorted, FKSync.gaRetryableErrorCodes);
+      Assert.True(Array.BinarySearch(FKSync.gaRetryableErrorCodes, 32u) >= 0);   // ERROR_SHARING_VIOLATION
+    }
+  }
+}
