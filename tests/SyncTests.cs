@@ -60,13 +60,13 @@ namespace FK.Tests
       return xTarget;
     }
 
-    // The versions in a target's vault, by name.
+    // The versions in a target's vault, by file name, then by time.
     string[] Versions(FKTarget xTarget)
     {
-      List<string> asVersions = new List<string>(Directory.GetFiles(xTarget.UriString, "????-??-??_??.??.??.???*",
-        SearchOption.AllDirectories));
-      asVersions.Sort();
-      return asVersions.ToArray();
+      string[] asVersions = Directory.GetFiles(xTarget.UriString, "????-??-??_??.??.??.???*", SearchOption.AllDirectories);
+      Array.Sort(Array.ConvertAll(asVersions, sPath => Path.GetFileName(Path.GetDirectoryName(sPath)) + "/" + Path.GetFileName(sPath)),
+        asVersions, StringComparer.Ordinal);
+      return asVersions;
     }
 
     [Fact]
@@ -110,6 +110,24 @@ namespace FK.Tests
         TypeOfUpdate.Initial, false, out sResult), sResult);
       Assert.Equal(new string[] { sFileB }, asSeen.ToArray());
       Assert.Equal(2, Versions(axTargets[0]).Length);
+    }
+
+    [Fact]
+    public void ARescanListsTheFoldersFilesAndVersionsOfAVaultForRecovery()
+    {
+      FKTarget xTarget = NewTarget("vault", FKTargets.TARGET_OPTIONS.CURRENT);
+      string sResult;
+      Assert.True(FKSync.SyncAll(null, null, null, new FKTarget[] { xTarget }, TypeOfUpdate.Initial, true, out sResult), sResult);
+      bool bAbort = false;
+      string sVault = Path.Combine(xTarget.PathToComputer, Branding.DirectoryName);
+      string sList = FKTargets.FilenameForDataVault("FileList.txt", xTarget.Name);
+      Assert.True(FKSync.RescanVault(sVault, xTarget, null, sList, true, ref bAbort));
+
+      string[] asLines = File.ReadAllLines(Path.Combine(FKPurge.GetFKRepository(), sList), Encoding.Unicode);
+      int iDir = Array.FindIndex(asLines, sLine => sLine.StartsWith(Path.Combine(sDir, "protected") + "\\\t"));
+      Assert.Equal(new string[] { "a." + sExt, "10" }, new string[] { asLines[iDir + 1].Split('\t')[0], asLines[iDir + 1].Split('\t')[2] });
+      Assert.Equal(Path.GetFileName(Versions(xTarget)[0]), asLines[iDir + 2].Split('\t')[1]);
+      Assert.True(File.Exists(Path.Combine(sVault, "FileList.txt.bz2")));
     }
 
     static bool gbClientChannel;
