@@ -4,22 +4,8 @@ using Xunit;
 
 namespace FK.Tests
 {
-  public class FkcmdTests : IDisposable
+  public class FkcmdTests : WithDriver
   {
-    readonly string sDir = Programs.NewDir();
-    readonly Process xDriver;
-
-    public FkcmdTests()
-    {
-      xDriver = Programs.StartDriver(sDir);
-    }
-
-    public void Dispose()
-    {
-      xDriver.Kill();
-      xDriver.WaitForExit();
-    }
-
     [Fact]
     public void HelpPrintsTheDriverReplyWithoutItsStatusLine()
     {

@@ -84,4 +84,24 @@ namespace FK.Tests
       return xType.GetField(sName, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(xObject);
     }
   }
+
+  /// <summary>
+  /// A test class with a driver stand-in of its own, serving its ports in sDir.
+  /// </summary>
+  public abstract class WithDriver : IDisposable
+  {
+    protected readonly string sDir = Programs.NewDir();
+    readonly Process xDriver;
+
+    protected WithDriver()
+    {
+      xDriver = Programs.StartDriver(sDir);
+    }
+
+    public void Dispose()
+    {
+      xDriver.Kill();
+      xDriver.WaitForExit();
+    }
+  }
 }

@@ -1,0 +1,129 @@
+using System;
+using System.Collections;
+using System.IO;
+using EvviRix;
+using Xunit;
+
+namespace FK.Tests
+{
+  /// <summary>
+  /// Open-file protection through FKOFP.exe and the driver stand-in, on files in a folder of their own.
+  /// </summary>
+  public class OfpTests : WithDriver
+  {
+    string FKOFP(int iExpected, string sArgs)
+    {
+      string sOut;
+      Assert.True(iExpected == Programs.Run("FKOFP.exe", sArgs, sDir, out sOut), "FKOFP " + sArgs + ": " + sOut);
+      return sOut;
+    }
+
+    static void Write(string sFile, long lOffset, byte[] abData)
+    {
+      using (FileStream xFile = new FileStream(sFile, FileMode.Open, FileAccess.Write))
+      {
+        xFile.Seek(lOffset, SeekOrigin.Begin);
+        xFile.Write(abData, 0, abData.Length);
+      }
+    }
+
+    /// <summary>A 1.1 MB file (two chunks) in a folder of its own, its baseline made; returns its repository folder.</summary>
+    string Baseline(out string sFile, out byte[] abOriginal)
+    {
+      string sData = Path.Combine(sDir, "data" + Guid.NewGuid().ToString("N").Substring(0, 6));
+      Directory.CreateDirectory(sData);
+      sFile = Path.Combine(sData, "db.dat");
+      abOriginal = new byte[1100000];
+      new Random(6).NextBytes(abOriginal);
+      File.WriteAllBytes(sFile, abOriginal);
+      FKOFP(0, "-baseline " + sFile);
+      return FKPurge.DiskPathToFKPath(sFile);
+    }
+
+    [Fact]
+    public void TheBaselineAndThePatchOfTheWritesRebuildTheChangedFile()
+    {
+      string sFile;
+      byte[] abOriginal;
+      string sRepository = Baseline(out sFile, out abOriginal);
+      Assert.Equal(2, Directory.GetFiles(sRepository, "*_B*").Length);
+
+      Write(sFile, 1048570, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12 });
+      Write(sFile, 1100000, new byte[5000]);
+      FKOFP(0, "-genpatch " + Path.Combine(sRepository, "WriteRecords") + " " + sFile);
+      string[] asPatch = Directory.GetFiles(sRepository, "*_C*");
+      Assert.Single(asPatch);
+
+      string sOut = Path.Combine(sDir, "patched.dat");
+      FKOFP(0, "-patch " + asPatch[0] + " " + sOut);
+      Assert.Equal(File.ReadAllBytes(sFile), File.ReadAllBytes(sOut));
+      FKOFP(0, "-unchunk " + Path.Combine(sRepository, "*_B*") + " " + sOut);
+      Assert.Equal(abOriginal, File.ReadAllBytes(sOut));
+    }
+
+    [Fact]
+    public void CheckFollowsTheSeriesAndAGapStopsCheckAndPatch()
+    {
+      string sFile;
+      byte[] abOriginal;
+      string sRepository = Baseline(out sFile, out abOriginal);
+      string sRecords = Path.Combine(sRepository, "WriteRecords");
+      Write(sFile, 10, new byte[] { 1 });
+      FKOFP(0, "-check " + sFile);
+      FKOFP(0, "-genpatch " + sRecords + " " + sFile);
+      string sFirst = Directory.GetFiles(sRepository, "*_C*")[0];
+      Write(sFile, 20, new byte[] { 2 });
+      FKOFP(0, "-genpatch " + sRecords + " " + sFile);
+      FKOFP(0, "-check " + sFile);
+
+      File.Delete(sFirst);
+      FKOFP(1, "-check " + sFile);
+      string sOut = FKOFP(1, "-patch " + Directory.GetFiles(sRepository, "*_C*")[0] + " " + Path.Combine(sDir, "x.dat"));
+      Assert.Contains("Continuity check failed", sOut);
+    }
+
+    [Fact]
+    public void AMissingArgumentPrintsTheUsage()
+    {
+      Assert.Contains("-Patch <patch> <outfile> = apply a patch", FKOFP(1, "-patch onlyone"));
+      Assert.Contains("Open File Protection Utility", FKOFP(1, "-baseline"));
+    }
+
+    static byte[] Record(long lTime, long lOffset, int iLength)
+    {
+      byte[] ab = new byte[16];
+      BitConverter.GetBytes((uint)lTime).CopyTo(ab, 0);
+      BitConverter.GetBytes((ushort)(lTime >> 32)).CopyTo(ab, 4);
+      BitConverter.GetBytes((uint)lOffset).CopyTo(ab, 6);
+      BitConverter.GetBytes((ushort)(lOffset >> 32)).CopyTo(ab, 10);
+      BitConverter.GetBytes(iLength).CopyTo(ab, 12);
+      return ab;
+    }
+
+    [Fact]
+    public void OverlappingAndRepeatedWriteRecordsMergeAndTheTimesSpanThem()
+    {
+      long lStart = new DateTime(2024, 5, 6, 7, 8, 9, 10, DateTimeKind.Utc).ToFileTimeUtc() / 10000;
+      long lBig = 5L << 32;
+      string sRecords = Path.Combine(sDir, "WriteRecords");
+      using (FileStream xFile = File.Create(sRecords))
+      {
+        foreach (byte[] ab in new byte[][] { Record(lStart, 0, 0), Record(lStart + 5, 100, 50), Record(lStart + 6, 120, 80),
+          Record(lStart + 7, 100, 10), Record(lStart + 9, lBig, 5), Record(lStart + 9, lBig, 5), Record(lStart + 8, lBig + 5, 3) })
+        {
+          xFile.Write(ab, 0, 16);
+        }
+      }
+
+      DateTime dFirst, dLast;
+      string sErr;
+      ArrayList axRecs = CopyOFPFile.BuildWriteRecs(sRecords, out dFirst, out dLast, out sErr);
+      Assert.Equal("", sErr);
+      Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9, 10), dFirst);
+      Assert.Equal(dFirst.AddMilliseconds(9), dLast);
+      Assert.Equal(2, axRecs.Count);
+      Assert.Equal(new long[] { 100, 100 }, new long[] { ((WriteRec)axRecs[0]).iOffset, ((WriteRec)axRecs[0]).iLength });
+      Assert.Equal(new long[] { lBig, 8 }, new long[] { ((WriteRec)axRecs[1]).iOffset, ((WriteRec)axRecs[1]).iLength });
+    }
+  }
+}
