@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using EvviRix;
 using Xunit;
@@ -83,10 +84,13 @@ namespace FK.Tests
     }
 
     [Fact]
-    public void AMissingArgumentPrintsTheUsage()
+    public void AMissingArgumentShowsTheUsage()
     {
-      Assert.Contains("-Patch <patch> <outfile> = apply a patch", FKOFP(1, "-patch onlyone"));
-      Assert.Contains("Open File Protection Utility", FKOFP(1, "-baseline"));
+      Type xFKOFP = Type.GetType("FKOFP.FKOFP, FKOFP", true);
+      List<string> asCaptions = new List<string>();
+      Assert.Equal(1, Programs.Main(xFKOFP, new string[] { "-patch", "onlyone" }, asCaptions));
+      Assert.Equal(1, Programs.Main(xFKOFP, new string[] { "-baseline" }, asCaptions));
+      Assert.Equal(new string[] { "FKOFP Usage", "FKOFP Usage" }, asCaptions);
     }
 
     static byte[] Record(long lTime, long lOffset, int iLength)

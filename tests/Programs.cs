@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Collections.Generic;
+using System.Windows.Forms;
 
 namespace FK.Tests
 {
@@ -71,6 +73,25 @@ namespace FK.Tests
       catch (TargetInvocationException x)
       {
         throw x.InnerException;
+      }
+    }
+
+    /// <summary>
+    /// Calls a program's Main in this process; each message box it opens is closed as a user clicking
+    /// OK would, and its caption added to asCaptions.
+    /// </summary>
+    public static int Main(Type xProgram, string[] asArgs, List<string> asCaptions)
+    {
+      using (System.Threading.Timer xTimer = new System.Threading.Timer(_ => {
+        foreach (Form xOpen in Application.OpenForms)
+        {
+          lock (asCaptions)
+            asCaptions.Add(xOpen.Text);
+          xOpen.BeginInvoke(new MethodInvoker(xOpen.Close));
+        }
+      }, null, 1000, 500))
+      {
+        return (int)CallStatic(xProgram, "Main", (object)asArgs);
       }
     }
 

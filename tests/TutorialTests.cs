@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using System.Windows.Forms;
@@ -43,19 +44,9 @@ namespace FK.Tests
     [Fact]
     public void BadOptionShowsTheErrorBoxAndReturnsOne()
     {
-      string sCaption = null;
-      // The box is modal: close it from a timer once it is open, as a user clicking OK would.
-      using (System.Threading.Timer xTimer = new System.Threading.Timer(_ => {
-        foreach (Form xOpen in Application.OpenForms)
-        {
-          sCaption = xOpen.Text;
-          xOpen.BeginInvoke(new MethodInvoker(xOpen.Close));
-        }
-      }, null, 1000, 500))
-      {
-        Assert.Equal(1, Programs.CallStatic(typeof(Program), "Main", (object)new string[] { "-bogus" }));
-      }
-      Assert.Equal("Program_3", sCaption);
+      List<string> asCaptions = new List<string>();
+      Assert.Equal(1, Programs.Main(typeof(Program), new string[] { "-bogus" }, asCaptions));
+      Assert.Equal(new string[] { "Program_3" }, asCaptions);
     }
 
     [Fact]

@@ -123,7 +123,7 @@ namespace FKOFP
 								// shows one message unless -NoError was given.
 								if ((!file.InitOFPFile(sChunkSource, out sPathChunkErr) || !file.CopyChunked(sChunkTarget, out sChunkFolders, out sPathChunkErr, null, 0, ref iRet)) && !gbNoError)
 								{
-									Console.WriteLine("Failed to chunk " + sChunkSource + " to " + sChunkTarget + "\n" + sPathChunkErr);
+									MessageBox.Show("Failed to chunk " + sChunkSource + " to " + sChunkTarget + "\n" + sPathChunkErr);
 								}
 								break;
 							case "dir":
@@ -287,7 +287,7 @@ namespace FKOFP
 									{
 										break;
 									}
-									Console.WriteLine("No chunks found: " + args[i]);
+									MessageBox.Show("No chunks found: " + args[i]);
 									break;
 								}
 								if (CopyOFPFile.UnChunk((ChunkInfo)lstChunksUnChunk[0], args[++i], null, out sMessage, null))
@@ -295,13 +295,13 @@ namespace FKOFP
 									if (giVerbose > 0)
 									{
 										TimeSpan spanUnChunk = DateTime.Now - dtUnChunkStart;
-										Console.WriteLine("Time to unchunk: " + spanUnChunk.ToString());
+										MessageBox.Show("Time to unchunk: " + spanUnChunk.ToString());
 									}
 									break;
 								}
 								if (!gbNoError)
 								{
-									Console.WriteLine("Failed to unchunk: " + sMessage);
+									MessageBox.Show("Failed to unchunk: " + sMessage);
 								}
 								break;
 							case "v":                                
@@ -339,7 +339,7 @@ namespace FKOFP
 								} catch
 								{
 								}
-								Console.WriteLine(sVer);
+								MessageBox.Show(sVer, "FKOFP Version ", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 								break;
 							default:
 								if (!gbNoError)
@@ -356,7 +356,7 @@ namespace FKOFP
 				// is shown only without -NoError.
 				if (!gbNoError)
 				{
-					Console.WriteLine("Unexpected exception: " + exception1.ToString());
+					MessageBox.Show("Unexpected exception: " + exception1.ToString());
 				}
 				iRet = 1;
 			}
@@ -410,7 +410,7 @@ namespace FKOFP
 				{
 					if (!gbNoError)
 					{
-						Console.WriteLine("Files are not the same length: " + sFile1 + ", " + sFile2);
+						MessageBox.Show("Files are not the same length: " + sFile1 + ", " + sFile2);
 					}
 					return 1;
 				}
@@ -450,7 +450,7 @@ namespace FKOFP
 			{
 				if (!gbNoError)
 				{
-					Console.WriteLine("Error comparing " + sFile1 + " to " + sFile2 + ": " + e.Message);
+					MessageBox.Show("Error comparing " + sFile1 + " to " + sFile2 + ": " + e.Message);
 				}
 				return 1;
 			}
@@ -632,7 +632,7 @@ namespace FKOFP
                     "  -V = display version and exit\n", gsProgramName
                     );
 
-			Console.WriteLine(sMsg);
+			MessageBox.Show(sMsg, "FKOFP Usage");
 		}
 
 		/// <summary>
