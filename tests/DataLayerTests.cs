@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Text;
@@ -170,7 +171,13 @@ namespace FK.Tests
     }
 
     [Fact]
-    public void TokensFromTheProfilesMatchEveryUsersFolder()
+    public void AContainsAndEndsWithPatternShowsBothParts()
+    {
+      Assert.Equal(@"Contains ('\TEMP\') and ends with('.TMP')", new FKPattern(@"*\temp\*.tmp", FKSOURCE.Custom).ToString());
+    }
+
+    // The tokens rebuilt from a profile whose documents are C:\Users\Bob\Documents.
+    static FKTokens ProfileTokens()
     {
       RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PROFILES_KEY + @"\Default");
       xKey.SetValue("Username", "bob");
@@ -178,6 +185,13 @@ namespace FK.Tests
       xKey.Close();
       FKTokens xTokens = new FKTokens();
       xTokens.ReBuild();
+      return xTokens;
+    }
+
+    [Fact]
+    public void TokensFromTheProfilesMatchEveryUsersFolder()
+    {
+      FKTokens xTokens = ProfileTokens();
       FKToken xPersonal = xTokens.Tokens["personal"];
       Assert.True(xPersonal.Match(@"C:\Users\Alice\Documents"));
       Assert.False(xPersonal.Match(@"C:\Users\Alice\Music"));
@@ -186,6 +200,41 @@ namespace FK.Tests
       Assert.True(FKTokens.FKTokenSubstitution(@"%Personal%\Work", xTokens, ref asExpanded));
       Assert.Equal(new string[] { @"C:\USERS\*\DOCUMENTS\Work" }, asExpanded);
       Assert.False(FKTokens.FKTokenSubstitution(@"%NoSuchToken%\Work", xTokens, ref asExpanded));
+    }
+
+    [Fact]
+    public void TokensSavedInTheRegistryMatchTheirFoldersWhenReadBack()
+    {
+      FKTokens.TokensLoad(ProfileTokens());
+      try
+      {
+        Assert.True(new FKTokens().Tokens["Personal"].Match(@"C:\Users\Alice\Documents"));
+      }
+      finally
+      {
+        Registry.LocalMachine.DeleteSubKeyTree(FKSync.REGISTRY_TOKENS_KEY);
+      }
+    }
+
+    [Fact]
+    public void WithSavedTokensAndNoSystemDriveTheExclusionsExpandThem()
+    {
+      FKTokens.TokensLoad(ProfileTokens());
+      RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom");
+      xKey.SetValue(@"%Personal%\*.tmp", "");
+      try
+      {
+        // The file list's call.
+        List<FKPattern> axPatterns;
+        FKSync.BuildExclusions(out axPatterns, new FKTokens());
+        Assert.Contains(axPatterns, x => x.MatchPattern(new FKPattern(@"C:\Users\Alice\Documents\a.tmp", FKSOURCE.None)));
+      }
+      finally
+      {
+        xKey.DeleteValue(@"%Personal%\*.tmp");
+        xKey.Close();
+        Registry.LocalMachine.DeleteSubKeyTree(FKSync.REGISTRY_TOKENS_KEY);
+      }
     }
 
     [Fact]

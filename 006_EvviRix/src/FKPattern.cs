@@ -364,7 +364,7 @@ namespace EvviRix {
                     return string.Format(Strings.Wildcards, NetDir, Pattern);
                 case FKPATTERNTYPE.ContainsAndEndsWith:
                     return NetDir.Length == 0
-                                   ? string.Format(Strings.ContainsAndEndsWith, NetDir, Pattern1, Pattern2)
+                                   ? string.Format(Strings.ContainsAndEndsWith, Pattern1, Pattern2)
                                    : string.Format(Strings.OnAndContainsAndEndsWith, NetDir, Pattern1, Pattern2);
                 case FKPATTERNTYPE.StartsWithAndContains:
                     return string.Format(Strings.StartsWithAndContains, NetDir, Pattern1, Pattern2);

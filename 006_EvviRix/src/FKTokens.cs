@@ -116,11 +116,9 @@ namespace EvviRix
                     // Patterns are stored joined by '|', the same form TokensLoad writes; empty
                     // entries are dropped, so "A||B" gives two patterns.
                     string[] sArray = sValue.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-                    FKTokenPattern xTokenPattern;
                     foreach (string sString in sArray)
                     {
-                        xTokenPattern = new FKTokenPattern(sString);
-                        Tokens[sName].Patterns.Add(xTokenPattern);
+                        Tokens[sName].Add(sString);
                     }
                 }
             }
@@ -129,8 +127,8 @@ namespace EvviRix
                 if (xTokenKey != null) xTokenKey.Close();
             }
 
-            // also include %SystemDrive%; note the uppercase
-            string sSystemDrive = Environment.GetEnvironmentVariable("SystemDrive").ToUpper();
+            // also include %SystemDrive%; note the uppercase (Linux has none: left out below)
+            string sSystemDrive = (Environment.GetEnvironmentVariable("SystemDrive") ?? "").ToUpper();
             // For example "c:\" becomes "C:\" after ToUpper and then "C:" here; anything that is
             // not a letter and a colon leaves SystemDrive out of the table.
             string sDrive = sSystemDrive.TrimEnd(new char[] { '\\' });
