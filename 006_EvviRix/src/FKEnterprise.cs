@@ -1181,6 +1181,9 @@ namespace EvviRix
 				regkey.SetValue("FKLicKey", sLicKey);
 				regkey.SetValue("FKEAKey", sFKEAKey);
 
+				// Create a registry key for the customer activation key
+				regkey.SetValue("FKAcKey", sActKey);
+
 				// If it all works, save the MacKey for a new Lite install
 				// If it doesn't and the user didn't like the errors, it'll still be there
 				// and remember it.
@@ -1192,9 +1195,6 @@ namespace EvviRix
 					regkey.SetValue("OldMacKey", fklic.keyMacKey.gsMacKey);
 					regkey.SetValue("MacKey", sMacKey);
 				}
-
-				// Create a registry key for the customer activation key
-				regkey.SetValue("FKAcKey", sActKey);
 			}
 
 			catch (Exception e)

@@ -930,8 +930,8 @@ namespace EvviRix
             int iProvider = sProvider.IndexOf( '\0' );
             if ( iError > 0 && iProvider > 0 )
             {
-              throw new Exception( "Failed to connect to " + ShareName + " (extended error " + extendedError + ") - " + sError.Substring( 0, iError - 1 ) 
-                + " from " + sProvider.Substring( 0, iProvider - 1 ), se );
+              throw new Exception( "Failed to connect to " + ShareName + " (extended error " + extendedError + ") - " + sError.Substring( 0, iError ) 
+                + " from " + sProvider.Substring( 0, iProvider ), se );
             }
           }
           throw new Exception( "Failed to connect to " + ShareName + " (extended error)", se );
