@@ -63,6 +63,44 @@ namespace FK.Tests
     }
 
     [Fact]
+    public void PatchesFollowAFileRebasedAtTwoWholeChunksThatGrowsAndShrinks()
+    {
+      string sFile;
+      byte[] abOriginal;
+      string sRepository = Baseline(out sFile, out abOriginal);
+      string sRecords = Path.Combine(sRepository, "WriteRecords");
+      Write(sFile, 1100000, new byte[2 * CopyOFPFile.CHUNK_SIZE - 1100000]);
+      FKOFP(0, "-genpatch " + sRecords + " " + sFile);
+
+      // the baseline and its patch become one baseline, as the cleanup rebases them
+      FKTarget xTarget = new FKTarget();
+      xTarget.OptionSet(FKTargets.TARGET_OPTIONS.IGNORE_SECURITY_FAILURES);
+      string sErr;
+      ChunkInfo xBaseline = (ChunkInfo)CopyOFPFile.GetChunks(Path.Combine(sRepository, "*_B*"))[0];
+      ChunkInfo xPatch = (ChunkInfo)CopyOFPFile.GetChunks(Path.Combine(sRepository, "*_C*"))[0];
+      Assert.True(CopyOFPFile.PatchChunks(new ChunkInfo[] { xPatch }, xBaseline, xTarget, ref sRepository, true, out sErr), sErr);
+
+      // one byte more; then a write to the first chunk, and the file cut back within the second
+      foreach (long lOffset in new long[] { 2 * CopyOFPFile.CHUNK_SIZE, 10 })
+      {
+        Write(sFile, lOffset, new byte[] { 7 });
+        if (lOffset == 10)
+        {
+          using (FileStream xFile = new FileStream(sFile, FileMode.Open))
+          {
+            xFile.SetLength(1060000);
+          }
+        }
+        FKOFP(0, "-genpatch " + sRecords + " " + sFile);
+        string[] asPatches = Directory.GetFiles(sRepository, "*_C*");
+        Array.Sort(asPatches);
+        string sOut = Path.Combine(sDir, "patched.dat");
+        FKOFP(0, "-patch " + asPatches[asPatches.Length - 1] + " " + sOut);
+        Assert.Equal(File.ReadAllBytes(sFile), File.ReadAllBytes(sOut));
+      }
+    }
+
+    [Fact]
     public void CheckFollowsTheSeriesAndAGapStopsCheckAndPatch()
     {
       string sFile;

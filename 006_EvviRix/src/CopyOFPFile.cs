@@ -2470,8 +2470,9 @@ namespace EvviRix
                     ParsePatchInfo(xBaselineChunk, sData, out lEOF, out lTotalBytes);
                 }
 
-                // make the chunks
-                int iChunks = (int)((lEOF / (CHUNK_SIZE))) + 1;
+                // make the chunks: an EOF that is a multiple of CHUNK_SIZE ends in a full chunk, and an
+                // empty file is one empty chunk
+                int iChunks = (int)(((lEOF - 1) / (CHUNK_SIZE))) + 1;
                 string sFillFormat = "".PadLeft(iChunks.ToString().Length, '0');
                 sChunkFilename = xBaselineChunk.Name.Substring(0, 23) + "_{0:" + sFillFormat + "}_" + iChunks + "_B{1}_S" + lEOF;
 
@@ -2518,13 +2519,25 @@ namespace EvviRix
                     int iLength = CHUNK_SIZE;
                     if (iChunksCreated == iChunks)
                     {
-                        // When the EOF is an exact multiple of CHUNK_SIZE, the last chunk has
-                        // length 0.
-                        iLength = (int)(lEOF % CHUNK_SIZE);
+                        // the last chunk holds the rest of the EOF
+                        iLength = (int)(lEOF - (long)(iChunks - 1) * CHUNK_SIZE);
                     }
                     FileStream fDest = new FileStream(sDest, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                     fDest.Write(bBaseline, 0, iLength);
                     fDest.Close();
+                }
+
+                // A file that shrank ends within a baseline chunk: its last chunk is cut from that one,
+                // whether a patch touches it or not.
+                if (lEOF < xBaseline.afkChunks[0].UncompressedSize)
+                {
+                    FKFilename fkLastChunk = xBaseline.afkChunks[iChunks - 1];
+                    int iRet = FKTargets.rs_decrypt_uncompress_file(fkLastChunk.FullPath, Path.Combine(sDestDir, String.Format(sChunkFilename, iChunks, MD5_TEMPORARY)),
+                        fkLastChunk.IsEncrypted ? xTarget.SecretName : null);
+                    if (iRet != 0)
+                    {
+                        throw new Exception("Failed to uncompress/decrypt (6) " + fkLastChunk.FullPath + " - " + new String(FKTargets.rs_strerror(iRet)));
+                    }
                 }
 
                 // Go through each patch reading the patch and writing the baseline to make the new chunks
@@ -2545,15 +2558,15 @@ namespace EvviRix
                     string sDest;
 
                     FileInfo fiSource = new FileInfo(sSource);
-                    // A temp chunk exists only if a patch touched it. Untouched chunks reuse the
-                    // baseline file and its MD5 as they are.
+                    // A temp chunk exists only if it was made above or a patch touched it. Untouched
+                    // chunks reuse the baseline file and its MD5 as they are.
                     if (fiSource.Exists)
                     {
                         // read the chunks back in for the checksum
                         int iLength = CHUNK_SIZE;
                         if (iChunksCreated == iChunks)
                         {
-                            iLength = (int)(lEOF % CHUNK_SIZE);
+                            iLength = (int)(lEOF - (long)(iChunks - 1) * CHUNK_SIZE);
                         }
                         FileStream fDest = fiSource.OpenRead();
                         fDest.Read(bData, 0, iLength);
