@@ -12,7 +12,7 @@ using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 
 using EvviRix;
-using EvviRix.FKEnterprise;
+using static EvviRix.FKEnterprise;
 using System.Runtime.InteropServices;
 
 #endregion
@@ -853,8 +853,8 @@ namespace FKDeltaCheck
 
 		private void CleanFKDir3(string sDir, string sTargetName)
 		{
-			// The last two levels are 2 + 6 hex characters.
-			if ( sDir.Length < 12 || Regex.IsMatch(sDir.Substring(sDir.Length-9), @"[0-9A-F]{2}[\\][0-9A-F]{6}") == false )
+			// The last two levels are 2 + 6 hex characters, after a \ (Windows) or / (Linux).
+			if ( sDir.Length < 12 || Regex.IsMatch(sDir.Substring(sDir.Length-9), @"[0-9A-F]{2}[\\/][0-9A-F]{6}") == false )
 			{
 				MessageBox.Show("Directory name is not 2+6 or is invalid: "+sDir);
 				return;
@@ -1197,7 +1197,7 @@ namespace FKDeltaCheck
 				{
 					// Create a glob of the original filename for a match attempt.
 					gsRealFilename = Path.Combine(gsRealDir, Path.GetFileName(sFKDir));
-					pattern = new FKPattern(gsRealFilename, FKSOURCE.FILE);
+					pattern = new FKPattern(gsRealFilename, FKSOURCE.Unknown);
 
 					// Which platform is this file from?
 					foreach ( FKEA_OpenFilePolicy policy in gaOFPPolicies )

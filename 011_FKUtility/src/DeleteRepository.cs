@@ -69,9 +69,9 @@ namespace FKUtility
 			labRepository.Text = sRepository;
 			this.labOperation.Text = Form1.rmStrings.GetString("ComputingSize");
 
-			// Only a drive-letter path works here, since its first three characters are the root
+			// Only a drive-letter path (or on Linux an absolute path) works here, since its root is
 			// passed to GetDiskFreeSpace.
-			if (sRepository.Length < 3 || sRepository[1] != ':' || sRepository[2] != '\\')
+			if ((sRepository.Length < 3 || sRepository[1] != ':' || sRepository[2] != '\\') && !sRepository.StartsWith("/"))
 			{
 				MessageBox.Show("Internal error on repository: " + sRepository);
 				return;
@@ -82,7 +82,7 @@ namespace FKUtility
 			uint iFreeClusters;
 			uint iTotalClusters;
 
-			if (!GetDiskFreeSpace(sRepository.Substring(0, 3), out iSectorsPerCluster, out iBytesPerSector,
+			if (!GetDiskFreeSpace(Path.GetPathRoot(sRepository), out iSectorsPerCluster, out iBytesPerSector,
 				out iFreeClusters, out iTotalClusters))
 			{
 				MessageBox.Show("GetDiskFreeSpace failed: " + sRepository);

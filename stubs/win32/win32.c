@@ -103,6 +103,19 @@ int GetVolumeInformation(const uint16_t *root, uint16_t *name, int32_t nname, ui
   return 1;
 }
 
+/* kernel32 GetDiskFreeSpace (ANSI): from statvfs, a cluster being a block of the file system, in
+ * 512-byte sectors; counts past 32 bits are cut to the largest. */
+int GetDiskFreeSpace(const char *root, uint32_t *sectors, uint32_t *bytes, uint32_t *freeclusters, uint32_t *clusters)
+{
+  struct statvfs st;
+  if (statvfs(root, &st) != 0) { last_error = ERROR_PATH_NOT_FOUND; return 0; }
+  *bytes = 512;
+  *sectors = st.f_frsize / 512 ? st.f_frsize / 512 : 1;
+  *freeclusters = st.f_bavail > 0xFFFFFFFFu ? 0xFFFFFFFFu : (uint32_t)st.f_bavail;
+  *clusters = st.f_blocks > 0xFFFFFFFFu ? 0xFFFFFFFFu : (uint32_t)st.f_blocks;
+  return 1;
+}
+
 /* kernel32 GetSystemWindowsDirectory: there is no Windows folder (0 = failed). */
 uint32_t GetSystemWindowsDirectory(uint16_t *buf, uint32_t size)
 {
