@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Text;
+using System.Windows.Forms;
+using EvviRix;
+using FKDeltaCheck;
+using Xunit;
+
+namespace FK.Tests
+{
+  /// <summary>
+  /// The delta check of a backup location's machine folder: a target whose vault holds PC1's
+  /// {FK}/@/AB/CDEF01/report.txt versions, compressed as a vault keeps them.
+  /// </summary>
+  public class DeltaCheckTests : IDisposable
+  {
+    readonly string sDir = Programs.NewDir();
+    readonly FKTarget xTarget = new FKTarget();
+    readonly string sHashed, sVersions;
+    readonly byte[] abBase = new byte[100000], abNew;
+
+    public DeltaCheckTests()
+    {
+      xTarget.Name = "dc" + Path.GetFileName(sDir);
+      xTarget.UriString = Path.Combine(sDir, "vault");
+      xTarget.Uri = new Uri(xTarget.UriString);
+      Assert.True(FKTargets.SaveTarget(xTarget, true), FKTargets.gsErrorMessage);
+      sHashed = Path.Combine(xTarget.UriString, "PC1", Branding.DirectoryName, "@", "AB", "CDEF01");
+      sVersions = Path.Combine(sHashed, "report.txt");
+      Directory.CreateDirectory(sVersions);
+      File.WriteAllText(Path.Combine(sHashed, "desktop.ini"), "HashedDir=/srv/data\r\n", Encoding.Unicode);
+      new Random(3).NextBytes(abBase);
+      abNew = (byte[])abBase.Clone();
+      abNew[5000] ^= 0xFF;
+      frmDeltaCheck.gbNoLog = false;
+    }
+
+    public void Dispose()
+    {
+      FKTargets.DeleteTarget(xTarget);
+      Directory.Delete(sDir, true);
+    }
+
+    /// <summary>Stores abData as the compressed version sVersion (a delta when sBase is given).</summary>
+    string Store(string sVersion, byte[] abData, string sBase = null)
+    {
+      string sPlain = Path.Combine(sDir, sVersion);
+      File.WriteAllBytes(sPlain, abData);
+      if (sBase != null)
+      {
+        StringBuilder sDelta = new StringBuilder(300);
+        Assert.Equal(0, FKTargets.rs_fkdelta(Path.Combine(sDir, sBase), sPlain, sDelta, sDelta.Capacity));
+        sPlain = sDelta.ToString();
+      }
+      string sStored = Path.Combine(sVersions, new FKFilename(sPlain).BuildCompressedName(abData.Length));
+      Assert.Equal(0, FKTargets.rs_compress(sPlain, sStored));
+      return sStored;
+    }
+
+    static T Control<T>(Form xForm, string sName)
+    {
+      return (T)Programs.Field(typeof(frmDeltaCheck), xForm, sName);
+    }
+
+    /// <summary>
+    /// Runs xAction while each box it opens is answered by its button sButton, as a user would;
+    /// returns the boxes' captions.
+    /// </summary>
+    static List<string> Answer(string sButton, Action xAction)
+    {
+      List<string> asCaptions = new List<string>();
+      HashSet<Form> axAnswered = new HashSet<Form>();
+      using (new System.Threading.Timer(_ => {
+        try
+        {
+          foreach (Form xOpen in Application.OpenForms)
+            if (!(xOpen is frmDeltaCheck) && axAnswered.Add(xOpen))
+            {
+              asCaptions.Add(xOpen.Text);
+              xOpen.BeginInvoke(new MethodInvoker(() => {
+                foreach (System.Windows.Forms.Control xButton in xOpen.Controls)
+                  if (xButton is Button && xButton.Text.Replace("&", "") == sButton)
+                    ((Button)xButton).PerformClick();
+                if (sButton == "")
+                  xOpen.Close();
+              }));
+            }
+        }
+        catch (InvalidOperationException)
+        {
+        }
+      }, null, 500, 300))
+        xAction();
+      return asCaptions;
+    }
+
+    /// <summary>The log's messages about sFile (a vault's path is written with some \ for /).</summary>
+    static List<string> Logged(string sFile)
+    {
+      List<string> asMessages = new List<string>();
+      using (SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Log))
+      using (SQLiteCommand dbCommand = new SQLiteCommand("SELECT Message FROM Log WHERE Message LIKE @m", dbLite))
+      {
+        dbCommand.Parameters.AddWithValue("@m", "%" + Path.GetFileName(sFile));
+        using (SQLiteDataReader rd = dbCommand.ExecuteReader())
+          while (rd.Read())
+            asMessages.Add(((string)rd["Message"]).Replace('\\', '/'));
+      }
+      return asMessages;
+    }
+
+    /// <summary>Checks the machine folder of the vault as listed, or the one folder sFolder.</summary>
+    List<string> Check(string sButton, string sFolder = null)
+    {
+      frmDeltaCheck xForm = new frmDeltaCheck();
+      try
+      {
+        xForm.Show();
+        CheckedListBox xList = Control<CheckedListBox>(xForm, "listDrives");
+        Assert.Equal(FKPurge.GetFKRepository(), xList.Items[0]);
+        xList.SetItemChecked(0, false);
+        xList.SetItemChecked(xList.Items.IndexOf(xTarget.Name + " - PC1"), true);
+        if (sFolder != null)
+        {
+          Control<RadioButton>(xForm, "radDirectory").Checked = true;
+          Control<TextBox>(xForm, "txtDirectory").Text = sFolder;
+        }
+        return Answer(sButton, Control<Button>(xForm, "btnStart").PerformClick);
+      }
+      finally
+      {
+        xForm.Dispose();
+      }
+    }
+
+    [Fact]
+    public void StartChecksTheListedMachineFolderAndYesDeletesABadVersionAndLogsIt()
+    {
+      string sBase = Store("2024-01-01_10.00.00.000.txt", abBase);
+      string sDelta = Store("2024-01-02_10.00.00.000.txt", abNew, "2024-01-01_10.00.00.000.txt");
+      string sBad = Path.Combine(sVersions, new FKFilename(Path.Combine(sDir, "2024-01-03_10.00.00.000.txt")).BuildCompressedName(5));
+      File.WriteAllText(sBad, "plain");
+
+      Assert.Equal(new string[] { "Compressed file doesn't start with magic value." }, Check("Yes"));
+      Assert.False(File.Exists(sBad));
+      Assert.True(File.Exists(sBase) && File.Exists(sDelta));
+      Assert.Equal(new string[] { "DELTACHECK Compressed file doesn't start with magic value. " + sBad }, Logged(sBad));
+    }
+
+    [Fact]
+    public void AFolderCheckFindsADeltaWhoseBaseIsGoneAndNoLogKeepsItOutOfTheLog()
+    {
+      File.Delete(Store("2024-01-01_10.00.00.000.txt", abBase));
+      string sDelta = Store("2024-01-02_10.00.00.000.txt", abNew, "2024-01-01_10.00.00.000.txt");
+      frmDeltaCheck.gbNoLog = true;
+
+      Assert.Equal(new string[] { "Base file 2024-01-01_10.00.00.000_?.S*.txt does not exist for:" }, Check("Yes", sHashed));
+      Assert.False(File.Exists(sDelta));
+      Assert.Empty(Logged(sDelta));
+    }
+
+    [Fact]
+    public void CancelInABoxStopsTheCheck()
+    {
+      for (int i = 1; i <= 2; i++)
+        File.WriteAllText(Path.Combine(sVersions, new FKFilename(Path.Combine(sDir, "2024-01-0" + i + "_10.00.00.000.txt")).BuildCompressedName(5)), "plain");
+
+      Assert.Single(Check("Cancel"));
+      Assert.Equal(2, Directory.GetFiles(sVersions).Length);
+    }
+
+    [Fact]
+    public void AnUnknownOptionShowsTheUsage()
+    {
+      List<string> asCaptions = Answer("OK", () => Programs.CallStatic(typeof(frmDeltaCheck), "Main", (object)new string[] { "-nowarn", "-bogus" }));
+      Assert.Equal(new string[] { FKLogging.FKApplication() + " Usage" }, asCaptions);
+    }
+  }
+}
