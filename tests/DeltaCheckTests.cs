@@ -6,6 +6,7 @@ using System.Text;
 using System.Windows.Forms;
 using EvviRix;
 using FKDeltaCheck;
+using Microsoft.Win32;
 using Xunit;
 
 namespace FK.Tests
@@ -111,28 +112,41 @@ namespace FK.Tests
       return asMessages;
     }
 
-    /// <summary>Checks the machine folder of the vault as listed, or the one folder sFolder.</summary>
-    List<string> Check(string sButton, string sFolder = null)
+    /// <summary>Starts a check with the options xSetup sets, each box answered by sButton.</summary>
+    static List<string> Check(string sButton, Action<frmDeltaCheck> xSetup)
     {
       frmDeltaCheck xForm = new frmDeltaCheck();
       try
       {
         xForm.Show();
-        CheckedListBox xList = Control<CheckedListBox>(xForm, "listDrives");
-        Assert.Equal(FKPurge.GetFKRepository(), xList.Items[0]);
-        xList.SetItemChecked(0, false);
-        xList.SetItemChecked(xList.Items.IndexOf(xTarget.Name + " - PC1"), true);
-        if (sFolder != null)
-        {
-          Control<RadioButton>(xForm, "radDirectory").Checked = true;
-          Control<TextBox>(xForm, "txtDirectory").Text = sFolder;
-        }
+        xSetup(xForm);
         return Answer(sButton, Control<Button>(xForm, "btnStart").PerformClick);
       }
       finally
       {
         xForm.Dispose();
       }
+    }
+
+    /// <summary>Checks the vault's machine folder as the list shows it.</summary>
+    List<string> CheckVault(string sButton)
+    {
+      return Check(sButton, xForm => {
+        CheckedListBox xList = Control<CheckedListBox>(xForm, "listDrives");
+        Assert.Equal(FKPurge.GetFKRepository(), xList.Items[0]);
+        xList.SetItemChecked(0, false);
+        xList.SetItemChecked(xList.Items.IndexOf(xTarget.Name + " - PC1"), true);
+      });
+    }
+
+    /// <summary>Checks the one folder sFolder, OFP chunks by their MD5 too.</summary>
+    internal static List<string> CheckFolder(string sButton, string sFolder)
+    {
+      return Check(sButton, xForm => {
+        Control<RadioButton>(xForm, "radDirectory").Checked = true;
+        Control<TextBox>(xForm, "txtDirectory").Text = sFolder;
+        Control<CheckBox>(xForm, "chkValidateMD5").Checked = true;
+      });
     }
 
     [Fact]
@@ -143,7 +157,7 @@ namespace FK.Tests
       string sBad = Path.Combine(sVersions, new FKFilename(Path.Combine(sDir, "2024-01-03_10.00.00.000.txt")).BuildCompressedName(5));
       File.WriteAllText(sBad, "plain");
 
-      Assert.Equal(new string[] { "Compressed file doesn't start with magic value." }, Check("Yes"));
+      Assert.Equal(new string[] { "Compressed file doesn't start with magic value." }, CheckVault("Yes"));
       Assert.False(File.Exists(sBad));
       Assert.True(File.Exists(sBase) && File.Exists(sDelta));
       Assert.Equal(new string[] { "DELTACHECK Compressed file doesn't start with magic value. " + sBad }, Logged(sBad));
@@ -156,7 +170,7 @@ namespace FK.Tests
       string sDelta = Store("2024-01-02_10.00.00.000.txt", abNew, "2024-01-01_10.00.00.000.txt");
       frmDeltaCheck.gbNoLog = true;
 
-      Assert.Equal(new string[] { "Base file 2024-01-01_10.00.00.000_?.S*.txt does not exist for:" }, Check("Yes", sHashed));
+      Assert.Equal(new string[] { "Base file 2024-01-01_10.00.00.000_?.S*.txt does not exist for:" }, CheckFolder("Yes", sHashed));
       Assert.False(File.Exists(sDelta));
       Assert.Empty(Logged(sDelta));
     }
@@ -167,7 +181,7 @@ namespace FK.Tests
       for (int i = 1; i <= 2; i++)
         File.WriteAllText(Path.Combine(sVersions, new FKFilename(Path.Combine(sDir, "2024-01-0" + i + "_10.00.00.000.txt")).BuildCompressedName(5)), "plain");
 
-      Assert.Single(Check("Cancel"));
+      Assert.Single(CheckVault("Cancel"));
       Assert.Equal(2, Directory.GetFiles(sVersions).Length);
     }
 
@@ -176,6 +190,38 @@ namespace FK.Tests
     {
       List<string> asCaptions = Answer("OK", () => Programs.CallStatic(typeof(frmDeltaCheck), "Main", (object)new string[] { "-nowarn", "-bogus" }));
       Assert.Equal(new string[] { FKLogging.FKApplication() + " Usage" }, asCaptions);
+    }
+  }
+
+  /// <summary>The delta check of an OFP baseline that the driver stand-in took, in the repository.</summary>
+  public class DeltaCheckOfpTests : WithDriver
+  {
+    [Fact]
+    public void TheChunksOfAFileAnOFPPolicyProtectsAreCheckedByTheirMD5()
+    {
+      string sName = "dc" + Path.GetFileName(sDir) + ".dat", sOut;
+      string sFile = Path.Combine(sDir, sName), sPolicy = FKSync.REGISTRY_OFP_KEY + @"\" + sName;
+      byte[] abFile = new byte[1100000];
+      new Random(5).NextBytes(abFile);
+      File.WriteAllBytes(sFile, abFile);
+      Assert.Equal(0, Programs.Run("FKOFP.exe", "-baseline " + sFile, sDir, out sOut));
+      string sVersions = FKPurge.DiskPathToFKPath(sFile);
+      string[] asChunks = Directory.GetFiles(sVersions, "*_B*");
+      Array.Sort(asChunks);
+      byte[] abChunk = File.ReadAllBytes(asChunks[1]);
+      abChunk[abChunk.Length / 2] ^= 0xFF;
+      File.WriteAllBytes(asChunks[1], abChunk);
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(sPolicy + @"\Filespecs"))
+        xKey.SetValue(sName, "33 = EndsWith");
+      try
+      {
+        Assert.Equal(new string[] { "OFP chunk " + asChunks[1] + " fails the MD5 checksum:" },
+          DeltaCheckTests.CheckFolder("No", Path.GetDirectoryName(sVersions)));
+      }
+      finally
+      {
+        Registry.LocalMachine.DeleteSubKeyTree(sPolicy);
+      }
     }
   }
 }

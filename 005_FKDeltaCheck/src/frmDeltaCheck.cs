@@ -866,8 +866,9 @@ namespace FKDeltaCheck
 			{
                 // gsRealDir is static and shared with ProcessFKDir. It must be set here before the
                 // version directories below are processed, because it decides whether OFP policy
-                // matching happens.
-                gsRealDir = FKPurge.HashedDirFromDesktop(sDesktopIni);
+                // matching happens. It is the folder on disk, with its drive (or /), which the
+                // policies' patterns need to match.
+                gsRealDir = FKPurge.FKPathToDiskPath(sDir, FKPurge.HashedDirFromDesktop(sDesktopIni));
 			}
 			else
 			{
@@ -986,7 +987,7 @@ namespace FKDeltaCheck
 			{
 				// The store root is UriString\machine\DirectoryName. The connection stays open for
 				// the whole scan and is always released in finally.
-				string s = xTarget.UriString+"\\"+sMachine+"\\"+Branding.DirectoryName;
+				string s = Path.Combine(xTarget.UriString, sMachine, Branding.DirectoryName);
 				CleanFKDir1(s, xTarget.Name);
 			}
 			catch
@@ -1115,10 +1116,10 @@ namespace FKDeltaCheck
 				string[] xDriveDirectories = Directory.GetDirectories(sRawPath);
 				// The share itself counts when it directly holds DirectoryName, as does each
 				// immediate subfolder that holds it. Any listing error yields an empty list.
-				if ( Array.IndexOf(xDriveDirectories, sRawPath+"\\"+Branding.DirectoryName) >= 0 )
+				if ( Array.IndexOf(xDriveDirectories, Path.Combine(sRawPath, Branding.DirectoryName)) >= 0 )
 				    axReturn.Add(sRawPath);
 				foreach ( string xPossibility in xDriveDirectories )
-				    if ( Directory.Exists(xPossibility+"\\"+Branding.DirectoryName) )
+				    if ( Directory.Exists(Path.Combine(xPossibility, Branding.DirectoryName)) )
 					   axReturn.Add(xPossibility);
 			}
 			catch {}

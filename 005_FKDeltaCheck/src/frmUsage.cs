@@ -39,6 +39,7 @@ namespace FKDeltaCheck
 			Controls.Add(txtUsage);
 			Controls.Add(btnOK);
 			AcceptButton = CancelButton = btnOK;
+			ActiveControl = btnOK;
 		}
 	}
 }
