@@ -326,7 +326,7 @@ namespace FKConfig
             }
 
           FKIoControl.DRIVETYPE type = FKIoControl.GetDriveType(adrive);
-          if (type == FKIoControl.DRIVETYPE.FIXED)
+          if (type == FKIoControl.DRIVETYPE.DRIVE_FIXED)
             {
             gaDrives.Add(adrive);
             }

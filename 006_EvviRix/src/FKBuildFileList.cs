@@ -161,5 +161,56 @@ namespace EvviRix
   /// </summary>
   public class FKSyncIpc : MarshalByRefObject
   {
+    /// <summary>
+    /// Copies the files of asFiles (entries of a file list) to the targets aiTargetIDs as a manual full
+    /// copy does, in the background; the caller polls what it gets back and can set gbAbort.
+    /// </summary>
+    public FKSyncIpcProgress Start(List<string> asFiles, int[] aiTargetIDs)
+    {
+      FKSyncIpcProgress xProgress = new FKSyncIpcProgress();
+      Thread xThread = new Thread(() => Copy(xProgress, asFiles, aiTargetIDs));
+      xThread.IsBackground = true;
+      xThread.Start();
+      return xProgress;
+    }
+
+    static void Copy(FKSyncIpcProgress xProgress, List<string> asFiles, int[] aiTargetIDs)
+    {
+      string sResult;
+      FKTarget[] axTargets;
+      if (!FKTargets.GetTargets(out axTargets))
+        sResult = FKTargets.gsErrorMessage;
+      else
+        xProgress.gbResult = FKSync.SyncAll(null, xCopy => xProgress.Update(xCopy),
+          (xCopy, sError) => { xProgress.gsErrors += sError + "\n"; return xProgress.gbAbort; },
+          Array.FindAll(axTargets, xTarget => Array.IndexOf(aiTargetIDs, xTarget.TargetID) >= 0),
+          TypeOfUpdate.START_BUAW, false, out sResult, asFiles);
+      xProgress.gsResult = sResult;
+      xProgress.gbComplete = true;
+    }
+  }
+
+  /// <summary>
+  /// A copy of FKSyncIpc under way: files done of all, the file being copied, the errors so far and,
+  /// once gbComplete, how it ended.
+  /// </summary>
+  public class FKSyncIpcProgress : MarshalByRefObject
+  {
+    public long iTotalFiles;
+    public long iFilesDone;
+    public string gsCurrentFile = "";
+    public string gsErrors = "";
+    public string gsResult = "";
+    public bool gbAbort;
+    public bool gbComplete;
+    public bool gbResult;
+
+    internal bool Update(FKSync.CopyProgress xCopy)
+    {
+      iTotalFiles = xCopy.iTotalFiles;
+      iFilesDone = xCopy.iFilesDone;
+      gsCurrentFile = xCopy.gsCurrentFile;
+      return gbAbort;
+    }
   }
 }
