@@ -320,7 +320,7 @@ namespace FKConfig
         gaDrives = new List<string>();
         foreach (string adrive in adrives)
           {
-          if (adrive[0] < 'C') //Not required - should always be going fwds from C: - but just being safe
+          if (adrive[0] < 'C' && adrive != "/") //Not required - should always be going fwds from C: - but just being safe
             {
             continue;
             }

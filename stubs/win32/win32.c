@@ -103,6 +103,25 @@ int GetVolumeInformation(const uint16_t *root, uint16_t *name, int32_t nname, ui
   return 1;
 }
 
+/* kernel32 GetDriveType: a folder where a file system is mounted (the root "/" among them) is a fixed
+ * drive; any other path is no drive root (DRIVE_NO_ROOT_DIR), as on Windows. */
+uint32_t GetDriveType(const char *root)
+{
+  struct stat st, up;
+  char parent[4096];
+  if (!root || stat(root, &st) != 0 || !S_ISDIR(st.st_mode)) return 1;
+  snprintf(parent, sizeof parent, "%s/..", root);
+  if (strcmp(root, "/") == 0 || stat(parent, &up) != 0 || up.st_dev != st.st_dev) return 3;
+  return 1;
+}
+
+/* user32 SetForegroundWindow: there is no window manager to ask, so the window is not brought forward
+ * (FALSE). */
+int SetForegroundWindow(void *hWnd)
+{
+  return 0;
+}
+
 /* kernel32 GetSystemWindowsDirectory: there is no Windows folder (0 = failed). */
 uint32_t GetSystemWindowsDirectory(uint16_t *buf, uint32_t size)
 {
