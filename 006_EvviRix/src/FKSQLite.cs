@@ -751,6 +751,12 @@ namespace EvviRix
         {
             return DateTimeString(dDateTime, 0);
         }
+        /// <summary>The precisions the service names, as the fraction digits DateTimeString takes.</summary>
+        public enum DATETIME_PRECISION { FK_SECONDS = 0 }
+        public static string DateTimeString(DateTime dDateTime, DATETIME_PRECISION ePrecision)
+        {
+            return DateTimeString(dDateTime, (Int32)ePrecision);
+        }
         /// <summary>
         /// Only 0, 3 or 7 fraction digits are accepted; the escapes keep the separators literal
         /// whatever the current culture.

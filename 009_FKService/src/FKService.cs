@@ -222,7 +222,7 @@ namespace FKService
     protected override unsafe void OnStart ( string[] args )
     {
       DateTime dtStart = DateTime.Now;
-      this.RequestAdditionalTime ( 60000 );
+      try { this.RequestAdditionalTime ( 60000 ); } catch (NotImplementedException) { } // Mono's mono-service has no service control manager to ask
       if (FKLogging.DebugMessages ())
         FKLogging.FKEventLog ( "FKService", this.ServiceName + " is starting...", FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
 

@@ -746,7 +746,7 @@ namespace FKService
         }
     }
 
-    public class FKCopyEFS
+    public partial class FKCopyEFS
     {
         public static IntPtr ghEFSHandle = IntPtr.Zero;
     }

@@ -1609,7 +1609,7 @@ namespace FKService
                             {
                                 xStats.iCFPFiles++;
                                 xStats.lCFPFileSpace += xTempFile.Length;
-                                xFB.Flags = FKEnterprise.BackupOperationFlags.OperationNewFile;
+                                xFB.Flags = FKEnterprise.BackupOperationFlags.CFPBaseline;
                             }
                             else
                             {
@@ -1621,13 +1621,13 @@ namespace FKService
                                 {
                                     xStats.iCFPFiles++;
                                     xStats.lCFPFileSpace += xTempFile.Length;
-                                    xFB.Flags = FKEnterprise.BackupOperationFlags.OperationNewFile;
+                                    xFB.Flags = FKEnterprise.BackupOperationFlags.CFPBaseline;
                                 }
                                 else if ( asVersions.Length > 1 )
                                 {
                                     xStats.iCFPVersions++;
                                     xStats.lCFPVersionSpace += xTempFile.Length;
-                                    xFB.Flags = FKEnterprise.BackupOperationFlags.OperationNewChunk;
+                                    xFB.Flags = FKEnterprise.BackupOperationFlags.CFPVersion;
                                     if ( asVersions.Length == 2 )
                                     {
                                         xStats.iCFPFilesWithVersions++;
@@ -1698,7 +1698,7 @@ namespace FKService
                                     }
                                     xStats.iOFPBaselineChunks++;
                                     xStats.lOFPBaselineSpace = xStats.lOFPBaselineSpace + xDest.Length;
-                                    xFB.Flags = FKEnterprise.BackupOperationFlags.OperationNewBaseline;
+                                    xFB.Flags = FKEnterprise.BackupOperationFlags.OFPBaseline;
                                 }
                                 else // OFPPATCH
                                 {
@@ -1708,7 +1708,7 @@ namespace FKService
                                     }
                                     xStats.iOFPPatchChunks++;
                                     xStats.lOFPPatchSpace = xStats.lOFPPatchSpace + xDest.Length;
-                                    xFB.Flags = FKEnterprise.BackupOperationFlags.OperationNewPatch;
+                                    xFB.Flags = FKEnterprise.BackupOperationFlags.OFPVersion;
                                 }
                                 xStats.iNumFiles++;
                                 xStats.lOFPQuotaUsed += xDest.Length;

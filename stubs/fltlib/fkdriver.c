@@ -15,6 +15,8 @@
  * 1601 UTC. With "OFP Notify Enable" each write is also sent as a message to the connection, which
  * reads them with FilterGetMessage on a second connection (FRAME_ATTACH). The stand-in has no OFP
  * policies: no writer is known (context flags 0) and no quiescent time (0 seconds).
+ *
+ * It also listens on the service port \FKDriverServicePort, which the service connects to when it starts.
  */
 #define _GNU_SOURCE
 #include <ctype.h>
@@ -38,6 +40,7 @@
 #include "io.h"
 
 #define MAX_CLIENTS 64
+#define FIRST_CLIENT 3 /* gaPoll: command port, inotify, service port, then the connections */
 #define MAX_FILES   256
 #define REPLY_MAX   65534
 
@@ -73,8 +76,8 @@ struct client {
 
 static struct ofp_file gaFiles[MAX_FILES];
 static int giFiles, giNextFile; /* giNextFile: the number of the next file's copy */
-static struct client gaClients[MAX_CLIENTS + 2];
-static struct pollfd gaPoll[MAX_CLIENTS + 2];
+static struct client gaClients[MAX_CLIENTS + FIRST_CLIENT];
+static struct pollfd gaPoll[MAX_CLIENTS + FIRST_CLIENT];
 static int giCount;
 static struct client *gpClient; /* the connection whose command is being answered */
 static int giPassFd = -1;       /* a descriptor the reply passes */
@@ -755,7 +758,7 @@ static void drop(int i)
   giCount--;
   gaClients[i] = gaClients[giCount];
   gaPoll[i] = gaPoll[giCount];
-  for (k = giCount - 1; iId && k >= 2; k--)
+  for (k = giCount - 1; iId && k >= FIRST_CLIENT; k--)
     if (gaClients[k].iOwner == iId)
       drop(k);
 }
@@ -789,7 +792,9 @@ int main(void)
   gaPoll[0].events = POLLIN;
   gaPoll[1].fd = giNotify;
   gaPoll[1].events = POLLIN;
-  giCount = 2;
+  gaPoll[2].fd = listen_on(gsDir, "FKDriverServicePort");
+  gaPoll[2].events = POLLIN;
+  giCount = FIRST_CLIENT;
   printf("fkdriver: listening in %s\n", gsDir);
   fflush(stdout);
 
@@ -799,8 +804,8 @@ int main(void)
         continue;
       return 1;
     }
-    if ((gaPoll[0].revents & POLLIN) && giCount < MAX_CLIENTS + 2) {
-      int fd = accept4(gaPoll[0].fd, NULL, NULL, SOCK_CLOEXEC);
+    for (i = 0; i < FIRST_CLIENT; i += 2) {
+      int fd = (gaPoll[i].revents & POLLIN) && giCount < MAX_CLIENTS + FIRST_CLIENT ? accept4(gaPoll[i].fd, NULL, NULL, SOCK_CLOEXEC) : -1;
       if (fd >= 0) {
         memset(&gaClients[giCount], 0, sizeof gaClients[giCount]);
         gaClients[giCount].fd = fd;
@@ -813,7 +818,7 @@ int main(void)
     }
     if (gaPoll[1].revents & POLLIN)
       take_notified();
-    for (i = giCount - 1; i >= 2; i--) {
+    for (i = giCount - 1; i >= FIRST_CLIENT; i--) {
       if (i < giCount && (gaPoll[i].revents & (POLLIN | POLLHUP | POLLERR))) {
         gaPoll[i].revents = 0;
         if (serve(&gaClients[i]) != 0)
