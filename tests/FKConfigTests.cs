@@ -276,6 +276,41 @@ namespace FK.Tests
     }
 
     [Fact]
+    public void ConfigRunsTheTutorialThenTheWizardWhoseLicencePageNeedsTheMachineKey()
+    {
+      // The tutorial is closed, as a user closes it, once it runs.
+      string sParent = Process.GetCurrentProcess().Id.ToString();
+      bool bTutorial = false;
+      Thread xUser = new Thread(() =>
+      {
+        for (int i = 0; i < 300 && !bTutorial; i++, Thread.Sleep(100))
+          foreach (string sProc in Directory.GetDirectories("/proc"))
+            try
+            {
+              if (File.ReadAllText(sProc + "/cmdline").Contains("FKTutorial.exe") && File.ReadAllText(sProc + "/stat").Split(' ')[3] == sParent)
+              {
+                Process.GetProcessById(int.Parse(Path.GetFileName(sProc))).Kill();
+                bTutorial = true;
+              }
+            }
+            catch (Exception)
+            {
+            }
+      });
+      xUser.Start();
+      using (frmFKConfig xForm = Wizard("-config"))
+      {
+        xUser.Join();
+        Assert.True(bTutorial);
+        Assert.Same(xForm.FullIntro, xForm.CurrentPanel);
+        Assert.False(xForm.btnBack.Enabled);
+        xForm.btnNext_Click(null, null);
+        Assert.True(xForm.IsDisposed);
+      }
+      Assert.Equal(new string[] { "" }, asCaptions.ToArray());   // LicenseBadMacKey: no machine key here
+    }
+
+    [Fact]
     public void AnUnknownOptionShowsTheUsage()
     {
       using (frmFKConfig xForm = Wizard("-bogus"))

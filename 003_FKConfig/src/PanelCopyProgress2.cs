@@ -87,6 +87,7 @@ namespace FKConfig
 					return;
 				}
 				timer1.Enabled = false;
+				progressBar1.Value = progressBar1.Maximum;
 				labProgress.Text = xCopy.gsResult;
 				if (!xCopy.gbResult || xCopy.gsErrors.Length > 0)
 				{
