@@ -364,6 +364,26 @@ namespace FK.Tests
     }
 
     [Fact]
+    public void UntickingALocationOfTheSortedListClearsThatLocation()
+    {
+      using (frmFKConfig xForm = Wizard("-new"))
+      {
+        FKTarget[] axTargets = { new FKTarget(), new FKTarget() };
+        axTargets[0].Name = "b";
+        axTargets[1].Name = "a";
+        foreach (FKTarget xTarget in axTargets)
+          xTarget.OptionSet(FKTargets.TARGET_OPTIONS.SELECTED);
+        xForm.axTargets = axTargets;
+        xForm.PanelCopySelectDVs.PanelEnter();
+        ListView xList = Control<ListView>(xForm.PanelCopySelectDVs, "ListView1");
+        Assert.Equal("a", xList.Items[0].Text);
+        xList.Items[0].Checked = false;
+        Assert.True(axTargets[0].IsOptionSet(FKTargets.TARGET_OPTIONS.SELECTED));
+        Assert.False(axTargets[1].IsOptionSet(FKTargets.TARGET_OPTIONS.SELECTED));
+      }
+    }
+
+    [Fact]
     public void TheCopyListKeepsCheckedFilesWithTheirMarkAndRefusesUnmarkedEntries()
     {
       CopyToTargetsFile[] aFiles = new CopyToTargetsFile[3];

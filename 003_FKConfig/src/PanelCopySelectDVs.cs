@@ -132,11 +132,11 @@ namespace FKConfig {
     #endregion
 
         /// <summary>
-        /// e.Index is taken as an index into axTargets. The sorted list can order items differently
-        /// from that array, so the item's Tag holds its real index.
+        /// The sorted list can order items differently from axTargets, so the item's Tag holds its
+        /// index there.
         /// </summary>
         private void ListView1_ItemCheck(object sender, ItemCheckEventArgs e) {
-            FKTarget targ = frmMain.axTargets[e.Index];
+            FKTarget targ = frmMain.axTargets[(int)ListView1.Items[e.Index].Tag];
 
             // Disabled or removed destinations cannot be ticked; the check is undone by restoring
             // the current value before the message appears.
