@@ -46,6 +46,7 @@ namespace FK.Tests
     public void Dispose()
     {
       xCloser.Dispose();
+      Unregister();
       // The test's locations go out of use with its folder.
       Sql("UPDATE Targets SET Options=Options | 1 WHERE Uri LIKE @Value", sDir + "%");
       foreach (string sKey in new string[] { FKSync.REGISTRY_POLICY_KEY, FKSync.REGISTRY_FILETYPES_KEY, FKSync.REGISTRY_EXCLUSIONS_KEY })
@@ -53,14 +54,20 @@ namespace FK.Tests
       Directory.Delete(sDir, true);
     }
 
-    // The wizard as its command line starts it. Its client channel and types are registered once a
-    // process, so an earlier wizard's registrations go first.
-    static frmFKConfig Wizard(params string[] asArgs)
+    // The wizard's client channel and types can be registered once a process: an earlier
+    // registration goes before a wizard starts, and the wizard's after the test.
+    static void Unregister()
     {
       foreach (IChannel xChannel in ChannelServices.RegisteredChannels)
         if (xChannel is IpcClientChannel)
           ChannelServices.UnregisterChannel(xChannel);
       ((Hashtable)Programs.Field(typeof(RemotingConfiguration), null, "wellKnownClientEntries")).Clear();
+    }
+
+    // The wizard as its command line starts it.
+    static frmFKConfig Wizard(params string[] asArgs)
+    {
+      Unregister();
       frmFKConfig xForm = new frmFKConfig(asArgs);
       xForm.Show();
       return xForm;
@@ -319,7 +326,7 @@ namespace FK.Tests
     }
 
     [Fact]
-    public void ThePathPageRefusesShortNonFileAndDeeperShareNames()
+    public void ThePathPageRefusesShortNonFileAndDeeperShareNamesAndKeepsTheSharesHost()
     {
       using (frmFKConfig xForm = Wizard("-new"))
       {
@@ -333,6 +340,7 @@ namespace FK.Tests
         }
         txtPath.Text = @"\\host\share";
         Assert.Same(xForm.PanelDVUsername, xForm.PanelDVSelect.PanelNext());
+        Assert.Equal(@"\\host\share", xForm.gxTarget.UriString);
       }
       Thread.Sleep(1000);
       Assert.Equal(new string[] { "PanelDVSelect_138_83", "PanelDVSelect_164_85", "MustBeRoot2", "PanelDVSelect_164_85" }, asCaptions.ToArray());
@@ -347,6 +355,7 @@ namespace FK.Tests
       Thread xService = TestPipe(asRequests, asReplies);
       FKTarget xTarget = new FKTarget();
       xTarget.Uri = new Uri(sDir);
+      xTarget.UriString = sDir;
       for (int i = 0; i < asReplies.Length; i++)
         using (frmWaitForTest xTest = new frmWaitForTest(xTarget))
         {

@@ -258,6 +258,11 @@ namespace FKConfig
 
 			frmMain.gxTarget.Uri = uri;
 			frmMain.gxTarget.UriString = uri.LocalPath;
+			// Mono's LocalPath of \\host\share is /share; the share keeps its host.
+			if (uri.IsUnc && !uri.LocalPath.StartsWith(@"\\"))
+			{
+				frmMain.gxTarget.UriString = @"\\" + uri.Host + uri.LocalPath.Replace('/', '\\');
+			}
 			return true;
 		}
 

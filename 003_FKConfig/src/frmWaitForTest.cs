@@ -105,7 +105,7 @@ namespace FKConfig
         /// </summary>
         private void frmWaitForTest_Load(object sender, System.EventArgs e)
         {
-            string path = this.xTarget.Uri.LocalPath;
+            string path = this.xTarget.UriString;
             this.Visible = true;
             this.TopMost = true;
             Application.DoEvents();
