@@ -25,7 +25,7 @@ namespace FKConfig
             this.InitializeComponent();
             this.Icon = Branding.Logo;
             this.xTarget = xTargetIn;
-            this.labTesting.Text = xTarget.Uri.LocalPath;
+            this.labTesting.Text = xTarget.UriString;
         }
 
         /// <summary>
