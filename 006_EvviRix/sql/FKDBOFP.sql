@@ -1,6 +1,6 @@
 -- FKDBOFP.fkdb: open-file chunks waiting to be copied to each target.
 CREATE TABLE OFPChunks (
-  TransactionID INTEGER NOT NULL DEFAULT 0,
+  TransactionID INTEGER PRIMARY KEY,
   TargetID INTEGER NOT NULL,
   SID TEXT NOT NULL DEFAULT '',
   SourceChunk TEXT NOT NULL,

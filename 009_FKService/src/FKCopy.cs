@@ -293,7 +293,7 @@ namespace FKService {
 								}
 								// Set the security per the existing file (which is also the source file) ACL.
 								if (xTransaction.Target.IsOptionClear(EvviRix.FKTargets.TARGET_OPTIONS.INHERIT_ACL_FROM_GOOD)) {
-									EvviRix.FKSync.FKBuildDirectorySD(thisFile.GetAccessControl(AccessControlSections.All), out xTransaction.xDirectorySD);
+									try { EvviRix.FKSync.FKBuildDirectorySD(thisFile.GetAccessControl(AccessControlSections.All), out xTransaction.xDirectorySD); } catch (PlatformNotSupportedException) { } // Mono keeps no file security
 								}
 							}
 							xTransaction.fkFile = new EvviRix.FKFilename(xTransaction.sFilename);

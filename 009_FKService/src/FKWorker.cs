@@ -1352,8 +1352,8 @@ namespace FKService
 
             xTrans.Disposition = DISPOSITION.Fatal_Error;
 
-            // Except for NEW and deletes, the source must be a drive-letter path such as "C:\".
-            if ( !bDelete && xTrans.enumRequestType != FKRequests.FKREQUEST_TYPE.NEW &&
+            // Except for NEW and deletes, the source must be a drive-letter path such as "C:\" (or a Linux absolute path).
+            if ( !bDelete && xTrans.enumRequestType != FKRequests.FKREQUEST_TYPE.NEW && !sSourceFile.StartsWith( "/" ) &&
                 ( sSourceFile.Length < 3 || !Char.IsLetter( sSourceFile[0] ) || sSourceFile[1] != ':' || sSourceFile[2] != '\\' ) )
             {
                 StackTrace xSt = new StackTrace( new StackFrame( true ) ); // grab the current stack information
@@ -2286,6 +2286,10 @@ namespace FKService
                 {
                     sRemoteFile = xTrans.Target.UriToComputer.LocalPath + "\\" + String.Join( "\\", sDir, 2, sDir.Length - 2 );
                 }
+            }
+            else if ( sNewFilename.StartsWith( FKPurge.GetFKRepository() + "/" ) ) // Linux: the repository folder stands for a drive's repository
+            {
+                sRemoteFile = xTrans.Target.UriToComputer.LocalPath + "/" + Branding.DirectoryName + sNewFilename.Substring( FKPurge.GetFKRepository().Length );
             }
             else
             {
