@@ -6,7 +6,8 @@ namespace FKConfig
 {
 	/// <summary>
 	/// Base of the wizard's pages. A page sits in the form's own Controls over groupMain; entering it
-	/// hides every other page, and Back returns to the page it was entered from with Next.
+	/// hides every other page, and Back returns to the page it was entered from with Next (a page
+	/// entered otherwise has no Back).
 	/// </summary>
 	public class ConfigPanel : System.Windows.Forms.UserControl
 	{
@@ -45,7 +46,7 @@ namespace FKConfig
 			this.Visible = true;
 			this.BringToFront();
 			frmMain.btnNext.Enabled = true;
-			frmMain.btnBack.Enabled = true;
+			frmMain.btnBack.Enabled = this.BackPanel != null;
 		}
 
 		/// <summary>
