@@ -4,7 +4,8 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 
 using EvviRix;
-using EvviRix.FKEnterprise;
+using static EvviRix.FKEnterprise;
+using FortKnoxSTD;
 
 
 namespace FKCleanup
@@ -86,7 +87,7 @@ namespace FKCleanup
             {
                 // Extensions that are not known get a new 30/15-day default policy on each call.
                 // It is never added to the cache.
-                return new CleanupPolicy("Dummy", FKSOURCE.FK_DEFAULT, "Days,30,Days,15", false);
+                return new CleanupPolicy("Dummy", FKSOURCE.Default, "Days,30,Days,15", false);
             }
 
             TypeInfo tiFileExt = null;

@@ -64,13 +64,13 @@ namespace FKCleanup {
         public static ResourceManager rmStrings = new ResourceManager(@"FKCleanup.Strings", typeof(frmFKCleanup).Assembly);
         public static string gsMyComputer = Branding.Repository;
 
-        public static FKPurge.enumCleanupMode gxMode = FKPurge.enumCleanupMode.undefined;
-        public bool gbClient { get { return FKPurge.enumCleanupMode.client == gxMode; } }
-        public bool gbEnterprise { get { return FKPurge.enumCleanupMode.enterprise == gxMode || FKPurge.enumCleanupMode.enterProud == gxMode; } }
-        public bool gbInteractive { get { return FKPurge.enumCleanupMode.interactive == gxMode; } }
-        public bool gbServer { get { return gbServerMode || (FKPurge.enumCleanupMode.server == gxMode); } }
-        public bool gbUndefined { get { return FKPurge.enumCleanupMode.undefined == gxMode; } }
-        public bool gbUserDefined { get { return FKPurge.enumCleanupMode.userProud == gxMode || FKPurge.enumCleanupMode.enterProud == gxMode; } }
+        public static FKPurge.enumCleanupMode gxMode = FKPurge.enumCleanupMode.UNDEFINED;
+        public bool gbClient { get { return FKPurge.enumCleanupMode.CLIENT == gxMode; } }
+        public bool gbEnterprise { get { return FKPurge.enumCleanupMode.ENTERPRISE == gxMode || FKPurge.enumCleanupMode.ALL_BLS == gxMode; } }
+        public bool gbInteractive { get { return FKPurge.enumCleanupMode.INTERACTIVE == gxMode; } }
+        public bool gbServer { get { return gbServerMode || (FKPurge.enumCleanupMode.SERVER == gxMode); } }
+        public bool gbUndefined { get { return FKPurge.enumCleanupMode.UNDEFINED == gxMode; } }
+        public bool gbUserDefined { get { return FKPurge.enumCleanupMode.USERDEFINED == gxMode || FKPurge.enumCleanupMode.ALL_BLS == gxMode; } }
 
         FKEnterprise.BackupLocationStatus gxBLStatus = new FKEnterprise.BackupLocationStatus();
         FKEnterprise.ClientHealth gxClientHealth = new FKEnterprise.ClientHealth();
@@ -352,7 +352,7 @@ namespace FKCleanup {
 
                 // Sets the mode from the arguments before any other switch is read.
                 gxMode = FKPurge.ParseCleanupMode(ref aArgs);
-                gbServerMode = (FKPurge.enumCleanupMode.server == gxMode);
+                gbServerMode = (FKPurge.enumCleanupMode.SERVER == gxMode);
 
                 // Server mode reads its schedule and extra switches from the Cleanup table. When a
                 // run is not due, the process ends with that exit code without cleaning.
@@ -384,7 +384,7 @@ namespace FKCleanup {
                 return iExit;
             }
 
-            if (FKPurge.enumCleanupMode.interactive != gxMode) {
+            if (FKPurge.enumCleanupMode.INTERACTIVE != gxMode) {
                 // One unattended run per mode. The mutex name includes the mode, so runs of
                 // different modes can overlap, but a second run of the same mode exits with 1. The
                 // mutex stays owned until the end of Main, including the wait after boot.
@@ -447,7 +447,7 @@ namespace FKCleanup {
                     // gets the values.
                     String sPrefix = (form.gbEnterprise ? "Remote" : "Local");
                     string sUpdate = "UPDATE Cleanup SET " + sPrefix + "DoneUtc='" +
-                        FKSQLite.DateTimeString(DateTime.UtcNow, FKSQLite.DateTimeStringResolution.millisec) +
+                        FKSQLite.DateTimeString(DateTime.UtcNow, 3) +
                         "', " + sPrefix + "Status=" + iExit;
                     var dbCmd = new SQLiteCommand(sUpdate, dbLite);
                     try { FKSQLite.FKExecuteNonQuery(dbCmd); }
@@ -467,7 +467,7 @@ namespace FKCleanup {
         /// in client mode outside test runs.
         /// </summary>
         private static bool CheckForAgentUpdates() {
-            if (gbTestOnly || FKPurge.enumCleanupMode.client != gxMode)
+            if (gbTestOnly || FKPurge.enumCleanupMode.CLIENT != gxMode)
                 return false;
 
             string sValid = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\" + FKSync.REGISTRY_PARAMETERS_KEY, "UpdateCleanupValid", "");
@@ -494,10 +494,10 @@ namespace FKCleanup {
                     if (!lic.keyLicKey.gbFKLite && !lic.keyLicKey.gbFKPro)
                         return false;
 
-                    FKEnterprise.AgentUpdateCodes x = FKEnterprise.AgentUpdateCodes.Self;
+                    FKEnterprise.AgentUpdateCodes x = FKEnterprise.AgentUpdateCodes.Undefined;
                     string sError = "";
                     // With A, the install call is made only for SYSTEM or an administrator;
-                    // otherwise x stays Self.
+                    // otherwise x stays Undefined.
                     if (cStart == 'A') {
                         var actIdentity = new WindowsPrincipal(WindowsIdentity.GetCurrent());
                         if (WindowsIdentity.GetCurrent().IsSystem ||
@@ -518,21 +518,21 @@ namespace FKCleanup {
                         rkLocal.SetValue("UpdateCleanupResult", x.ToString());
                         // A throttled result does not mark today as done, so the next run on the
                         // same day checks again.
-                        if (x != FKEnterprise.AgentUpdateCodes.UpdateThrottled)
+                        if (x != FKEnterprise.AgentUpdateCodes.Throttled)
                             rkLocal.SetValue("UpdateCleanupValid", now); // if we're at work today, that's enough...
                     } catch { } 
                     finally { if (rkLocal != null) rkLocal.Close(); }
 
                     switch (x) {
-                        case FKEnterprise.AgentUpdateCodes.Restart:
+                        case FKEnterprise.AgentUpdateCodes.InitiatedUpdate:
                             FKLogging.FKLog(Strings.FKCleanup_UpdateStarted, FKLogging.SEVERITY.Information, FKLogging.CATEGORY.Cleanup);
                             return true;
                         case FKEnterprise.AgentUpdateCodes.UnsupportedOS:
-                        case FKEnterprise.AgentUpdateCodes.Failed:
+                        case FKEnterprise.AgentUpdateCodes.Failure:
                             FKLogging.FKLog(sError, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                             break;
                         case FKEnterprise.AgentUpdateCodes.UpToDate:
-                        case FKEnterprise.AgentUpdateCodes.UpdateThrottled:
+                        case FKEnterprise.AgentUpdateCodes.Throttled:
                             string sMsgVer = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\" + FKSync.REGISTRY_PARAMETERS_KEY, "UpdateVersion", "");
                             if (null != sMsgVer) {
                                 string sFmt = (x == FKEnterprise.AgentUpdateCodes.UpToDate) ? Strings.FKCleanup_UpdateDetected : Strings.FKCleanup_UpdateThrottled;
@@ -779,7 +779,7 @@ namespace FKCleanup {
                     // File line: name, millisecond UTC timestamp and uncompressed size. A fourth
                     // column holds D (deleted) and/or O (OFP) when set. The version lines follow
                     // it.
-                    string w = x.sFilename + "\t" + FKSQLite.DateTimeString(x.dtTimestampUtc, FKSQLite.DateTimeStringResolution.millisec) + "\t" + x.iUncompressedSize.ToString();
+                    string w = x.sFilename + "\t" + FKSQLite.DateTimeString(x.dtTimestampUtc, 3) + "\t" + x.iUncompressedSize.ToString();
                     if (x.bIsDeleted || x.bIsOFP) {
                         w += "\t";
                         if (x.bIsDeleted)
@@ -1639,17 +1639,17 @@ namespace FKCleanup {
                     if (!copyOFPFile.InitOFPFile(sFile, out sError)) {
                         throw new Exception(sError);
                     }
-                    FKLogging.FKLog("InitOFPFile " + sFile + " LastWriteTime " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, FKSQLite.DateTimeStringResolution.millisec) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
+                    FKLogging.FKLog("InitOFPFile " + sFile + " LastWriteTime " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, 3) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                     if (!copyOFPFile.GenPatch(sWrites, "", out asFiles, out sError)) {
                         throw new Exception(sError);
                     }
-                    FKLogging.FKLog("GenPatch " + sFile + ", " + sError + " LastWriteTime " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, FKSQLite.DateTimeStringResolution.millisec) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
+                    FKLogging.FKLog("GenPatch " + sFile + ", " + sError + " LastWriteTime " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, 3) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                     if (!copyOFPFile.Truncate(copyOFPFile.LastWriteTimeAtOpenUtc, out sError)) {
                         throw new Exception(sError);
                     }
-                    FKLogging.FKLog("Truncate " + sFile + ", " + sError + " LastWriteTime " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, FKSQLite.DateTimeStringResolution.millisec) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
+                    FKLogging.FKLog("Truncate " + sFile + ", " + sError + " LastWriteTime " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, 3) + " UTC", FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                     CopyOFPFile.CreateTransactions(false, sFile, "", asFiles);
-                    FKLogging.FKLog(@"Created " + asFiles.Length + " OFP patches " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, FKSQLite.DateTimeStringResolution.millisec) + " UTC for " + sFile, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
+                    FKLogging.FKLog(@"Created " + asFiles.Length + " OFP patches " + FKSQLite.DateTimeString(copyOFPFile.LastWriteTimeAtOpenUtc, 3) + " UTC for " + sFile, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                 } catch (System.Exception e) {
                     if (copyOFPFile.gbTooBusy) {
                         FKLogging.FKLog("Failed to create patches (too busy): " + e.Message, FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
@@ -2226,7 +2226,7 @@ namespace FKCleanup {
                     if ((0 != (eFlags & FKEnterprise.BackupOperationFlags.CFPBaseline))) {
                         ++xActivity.CFPBaselinesCopied;
                         xActivity.CFPBaselineBytes += iSize;
-                    } else if ((0 != (eFlags & FKEnterprise.BackupOperationFlags.CFPPatch))) {
+                    } else if ((0 != (eFlags & FKEnterprise.BackupOperationFlags.CFPVersion))) {
                         ++xActivity.CFPVersionsCopied;
                         xActivity.CFPVersionBytes += iSize;
                     } else if ((0 != (eFlags & FKEnterprise.BackupOperationFlags.OFPBaseline))) {
@@ -2236,7 +2236,7 @@ namespace FKCleanup {
                         if ((0 != (eFlags & FKEnterprise.BackupOperationFlags.OFPKeySeries))) {
                             ++xActivity.OFPBaselinesCopied;
                         }
-                    } else if ((0 != (eFlags & FKEnterprise.BackupOperationFlags.OFPPatch))) {
+                    } else if ((0 != (eFlags & FKEnterprise.BackupOperationFlags.OFPVersion))) {
                         xActivity.OFPVersionBytes += iSize;
                         if ((0 != (eFlags & FKEnterprise.BackupOperationFlags.OFPKeySeries))) {
                             ++xActivity.OFPVersionsCopied;
@@ -2548,7 +2548,7 @@ namespace FKCleanup {
                         var f = new FKFilename(sVersion);
                         if (f.IsVersionName && !f.IsDeleted && !f.IsChunked && !(f.TimestampLocal == flast.TimestampLocal)) {
                             var iSize = f.UncompressedSize;
-                            xItem.asVersions.Add(FKSQLite.DateTimeString(f.TimestampUtc, FKSQLite.DateTimeStringResolution.millisec) + "\t" + iSize);
+                            xItem.asVersions.Add(FKSQLite.DateTimeString(f.TimestampUtc, 3) + "\t" + iSize);
                         }
                     }
                 } else {
@@ -2562,7 +2562,7 @@ namespace FKCleanup {
                                     if (ci.bIsOFPBaseline)
                                         iSize = ci.afkChunks[0].UncompressedSize;
 
-                                    xItem.asVersions.Add(FKSQLite.DateTimeString(ci.afkChunks[0].TimestampUtc, FKSQLite.DateTimeStringResolution.millisec) + "\t" + iSize);
+                                    xItem.asVersions.Add(FKSQLite.DateTimeString(ci.afkChunks[0].TimestampUtc, 3) + "\t" + iSize);
                                 }
                             }
                         }
@@ -2692,7 +2692,7 @@ namespace FKCleanup {
                 xCleanupSettings.xTarget = xTarget;
 
                 // read in OFP policies (with ExtensionArray)...
-                FKPattern patMatch = new FKPattern(sPrefixDir, EvviRix.FKSOURCE.LOCALFILE);
+                FKPattern patMatch = new FKPattern(sPrefixDir, EvviRix.FKSOURCE.Unknown);
                 // OFP policies are checked first. A match that is not excluded makes the file OFP
                 // under that policy. If the policy is CFP, its settings are used for the normal
                 // purge instead.
@@ -2728,7 +2728,7 @@ namespace FKCleanup {
                     // Don't use user policies if KillAll or Enterprise, though...
                     if (gbKillAll) {
                         // Kill-all keeps nothing, not even the current version.
-                        xSetting = new EvviRix.CleanupPolicy("Dummy", EvviRix.FKSOURCE.BUILTIN, "Keep,0,Keep,0", false);
+                        xSetting = new EvviRix.CleanupPolicy("Dummy", EvviRix.FKSOURCE.HardCoded, "Keep,0,Keep,0", false);
                         xCleanupSettings.bKeepCurrent = false;
                     } else if (null == xSetting) {
                         // fallback to extension only with wildcards...
@@ -2765,7 +2765,7 @@ namespace FKCleanup {
                         xCleanupSettings.bExists = DateTime.MinValue == xCleanupSettings.dDeleted;
                     if (xCleanupSettings.bExists) {
                         // KEEP_CURRENT overrides any "Resource" settings...
-                        if (EvviRix.FKTYPE.TYPE_P == xSetting.VerType) {
+                        if (EvviRix.FKTYPE.All == xSetting.VerType) {
                             bResult = true;
                         } else if (xSetting.VerIsAge) {
                             // Age-based purges keep the current version only for backup locations.
@@ -2778,7 +2778,7 @@ namespace FKCleanup {
                         }
                     } else {
                         // For deleted files, TYPE_P leaves the directory untouched and returns.
-                        if (EvviRix.FKTYPE.TYPE_P == xSetting.ResType) {
+                        if (EvviRix.FKTYPE.All == xSetting.ResType) {
                             return;
                         } else if (xSetting.ResIsAge) {
                             xCleanupSettings.bKeepCurrent = false;
@@ -2964,7 +2964,7 @@ namespace FKCleanup {
                         xTarget.OFPBaselinesCopied + "," + xTarget.OFPBaselineBytes + "," +
                         xTarget.OFPVersionsCopied + "," + xTarget.OFPVersionBytes + "," +
                         xTarget.ErrorCount + "," + xTarget.LastErrorCode + ",'" +
-                        FKSQLite.DateTimeString(xTarget.LastErrorTime, FKSQLite.DateTimeStringResolution.whole) +
+                        FKSQLite.DateTimeString(xTarget.LastErrorTime, 0) +
                         "','" + xTarget.LastErrorMessage.Replace("'", "''") + "');";
                     // Rows older than PeriodStart, the previous newest report, are pruned, so that
                     // report and the new one remain.
@@ -3097,7 +3097,7 @@ namespace FKCleanup {
 
                 // The start is recorded before the run, so a failed run is not retried on the same
                 // day.
-                string sCmdSQL = "UPDATE Cleanup SET RemoteStartUtc='" + FKSQLite.DateTimeString(DateTime.UtcNow, FKSQLite.DateTimeStringResolution.millisec) + "';";
+                string sCmdSQL = "UPDATE Cleanup SET RemoteStartUtc='" + FKSQLite.DateTimeString(DateTime.UtcNow, 3) + "';";
                 dbCmd = new SQLiteCommand(sCmdSQL, dbLite);
                 try { FKSQLite.FKExecuteNonQuery(dbCmd); } finally { if (dbCmd != null) dbCmd.Dispose(); }
 

@@ -14,6 +14,10 @@ namespace EvviRix
         public DateTime dCreatedUtc;
         public DateTime dWrittenUtc;
         public string sPrefix;
+        // Set by the cleanup: the set goes as a whole, its open transactions, the baseline a patch set rests on.
+        public bool bDeleteSeries;
+        public int iPendingTransactions;
+        public ChunkInfo xBaselineChunk;
 
         public bool bIsOFPBaseline
         {

@@ -389,6 +389,7 @@ namespace EvviRix
 					URLTestFailed,
 					UserCancelled,
 					Throttled,
+					UnsupportedOS,
 				};
 
         public enum CleanupType : int
@@ -409,6 +410,7 @@ namespace EvviRix
 			InitialCopy = 0x20, 		// Initial Copy
 			FullValidation = 0x40, 		// Backup due to full validation
 			OFPFileComplete = 0x80,		// Backup after OFP file closed
+			OFPKeySeries = 0x200,		// OFP operation that counts its series as one file or version copied
 			FileTooBig = 0x100			// Too big for OFP
 		};
 
