@@ -26,4 +26,6 @@ cat >"$key/values.xml" <<XML
 <value name="LicenseURL" type="string">http://localhost:${FK_CENTRAL_PORT:-8731}/FKCentral/FKCentral.asmx</value>
 </values>
 XML
+# HKLM\SOFTWARE\<RegistryPath>\Profiles: the users' profiles (none yet), whose temp folders the cleanup sweeps.
+mkdir -p "$run/registry/LocalMachine/software/evvirix/fk/profiles"
 touch "$run/installed"

@@ -305,9 +305,10 @@ namespace FKCleanup
 				if( !bIsTargetStore )
 				{
 					// New files get the directory's security descriptor; for a store target this
-					// is skipped.
-					accessControl = Directory.GetAccessControl( sDirectory, AccessControlSections.All );
+					// is skipped. FKFileSDForDir reads the directory's security itself, and gives
+					// none where the system keeps none (Mono): then none is set either.
 					fileSecurity = FKSync.FKFileSDForDir( sDirectory, accessControl );
+					bIsTargetStore = null == fileSecurity;
 				}
 
 				// If the new base is compressed, it must be expanded to a temporary file

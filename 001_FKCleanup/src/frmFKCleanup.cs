@@ -666,11 +666,11 @@ namespace FKCleanup {
         void BuildDirIndex(string sRepository) {
             // Only keys with at least three parts below the store are indexed, grouped by the
             // first part, the hashed TU.
-            sRepository += @"\";
+            sRepository += Path.DirectorySeparatorChar;
             Hashtable hashIndex = new Hashtable();
             foreach (string sPath in hashDirIndex.Keys) {
                 if (sPath.StartsWith(sRepository)) {
-                    string[] asElements = sPath.Substring(sRepository.Length).Split('\\');
+                    string[] asElements = sPath.Substring(sRepository.Length).Split('\\', '/');
                     if (asElements.Length >= 3) {
                         // sUnder drops the TU part. Keys are unique, so Add never meets a
                         // duplicate within a TU.
@@ -697,6 +697,8 @@ namespace FKCleanup {
                     string sRepoPath;
                     if (sHashedTU.Length == 2 && sHashedTU[1] == '@') {
                         sRepoPath = Char.ToUpper(sHashedTU[0]) + @":\";
+                    } else if (sHashedTU == "@") { // Linux: the folders under the root
+                        sRepoPath = "/";
                     } else {
                         sRepoPath = @"\\" + sHashedTU + @"\";
                     }
@@ -749,10 +751,10 @@ namespace FKCleanup {
                 StreamWriter sw = new StreamWriter(sTempTxt, false, System.Text.Encoding.Unicode);
                 foreach (CurrentFile x in gaCurrentFiles) {
                     if (x.sHashedDir != sHashedTU) {
-                        if (!x.sHashedDir.StartsWith(sRepository + "\\"))
+                        if (!x.sHashedDir.StartsWith(sRepository + Path.DirectorySeparatorChar))
                             continue;
-                        string sOurStart = x.sHashedDir.Substring((sRepository + "\\").Length);
-                        int iSep = sOurStart.IndexOf("\\");
+                        string sOurStart = x.sHashedDir.Substring((sRepository + Path.DirectorySeparatorChar).Length);
+                        int iSep = sOurStart.IndexOfAny(new char[] { '\\', '/' });
                         if (iSep < 0)
                             continue;
                         string sOur = sOurStart.Substring(0, iSep);
@@ -761,6 +763,8 @@ namespace FKCleanup {
                         // Any other name is a host: srv gives \\srv\.
                         if (sOur.Length == 2 && sOur[1] == '@') {
                             sHostTU = Char.ToUpper(sOur[0]) + @":\";
+                        } else if (sOur == "@") { // Linux: the folders under the root
+                            sHostTU = "/";
                         } else {
                             sHostTU = @"\\" + sOur + @"\";
                         }
@@ -833,6 +837,8 @@ namespace FKCleanup {
             // be a remote share.
             if (@":\" == sDir.Substring(1, 2))
                 sRoot = sDir.Substring(0, 3);
+            else if ('/' == sDir[0]) // Linux: the file system that holds the store
+                sRoot = sDir;
             else if (null != xTarget) {
                 if (xTarget.IsRemoteShare)
                     sRoot = xTarget.ShareName;
@@ -950,6 +956,7 @@ namespace FKCleanup {
             }
             if (!hashDirIndex.ContainsKey(sDir))
                 hashDirIndex.Add(sDir, sHashedDir);
+            ++giDirsChecked;
 
             // A failure in one directory is logged, and the walk goes on with the next.
             try {
@@ -2078,12 +2085,12 @@ namespace FKCleanup {
                 comp2 = "\\" + FKEnterprise.GetDomainAndComputer().ToUpper() + "\\";
             }
 
-            if (Array.IndexOf(asDir, sRawPath + "\\" + Branding.DirectoryName) >= 0) {
+            if (Array.IndexOf(asDir, Path.Combine(sRawPath, Branding.DirectoryName)) >= 0) {
                 asClean.Add(sRawPath);
             }
             foreach (string s in asDir) {
                 if (comp2.Length > 0) {
-                    string comp1 = s.ToUpper() + "\\";
+                    string comp1 = s.ToUpper().Replace('/', '\\') + "\\";
                     if (!comp1.Contains(comp2)) {
                         continue;
                     }
@@ -2391,6 +2398,11 @@ namespace FKCleanup {
                     gsCurrentDir = asTargetDirs[i];
                     if (gbInteractive)
                         Application.DoEvents();
+                    // Pause holds the walk here until Resume or Stop is clicked.
+                    while (gbPause && gbRun) {
+                        Application.DoEvents();
+                        Thread.Sleep(100);
+                    }
                     if (!gbFast) {
                         FKSync.IdleCheck();
                     }
@@ -2443,7 +2455,7 @@ namespace FKCleanup {
         /// asVersions must be sorted oldest first.
         /// </summary>
         private unsafe void RememberCurrentFile(string sBaseDir, string sFKDir, string[] asVersions, string sSubDir, FKTarget xTarget) {
-            if (gbTestOnly) // no new backups anyway...
+            if (gbTestOnly && !gbCatalog) // no new backups anyway...
                 return;
             try {
                 string sFullDir = sSubDir.TrimEnd(new char[] { '/', '\\' });
@@ -2737,11 +2749,12 @@ namespace FKCleanup {
 
                     xCleanupSettings.dDeleted = FKPurge.FKDeletedFileMarker(sFullDir);
                     xCleanupSettings.bExists = false;
-                    // For a drive-letter path like C:\dir\file.txt, outside kill-all and
+                    // For a drive-letter path like C:\dir\file.txt (on Linux, a local store's
+                    // /dir/file.txt), outside kill-all and
                     // enterprise modes, the original file is checked. A missing file without a
                     // deletion marker is treated as deleted at the time of its newest version. A
                     // directory with no versions is removed if empty.
-                    if (!gbKillAll && !gbEnterprise && sPrefixDir.Length > 3 && (':' == sPrefixDir[1] && '\\' == sPrefixDir[2])) {
+                    if (!gbKillAll && !gbEnterprise && sPrefixDir.Length > 3 && ((':' == sPrefixDir[1] && '\\' == sPrefixDir[2]) || (bClean && '/' == sPrefixDir[0]))) {
                         xCleanupSettings.bExists = File.Exists(sPrefixDir);
                         if (!xCleanupSettings.bExists && DateTime.MinValue == xCleanupSettings.dDeleted) {
                             if (0 == asVersions.Length) {

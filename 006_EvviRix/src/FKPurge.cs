@@ -361,12 +361,12 @@ public class FKPurge
 
     // The path must lie inside a repository directory; it is trimmed back to that directory so the
     // stats file is found at its root.
-    if (!sDir.Contains(@"\" + Branding.DirectoryName))
+    if (!sDir.Contains(Path.DirectorySeparatorChar + Branding.DirectoryName))
     {
       FKLogging.FKLog("Invalid path to read repository statistics file: " + sDir, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Miscellaneous);
       return false;
     }
-    while (!sDir.EndsWith(@"\" + Branding.DirectoryName))
+    while (!sDir.EndsWith(Path.DirectorySeparatorChar + Branding.DirectoryName))
     {
       sDir = Path.GetDirectoryName(sDir);
     }
@@ -554,12 +554,12 @@ public class FKPurge
     // to the file they came from.
     if (xStats.sFilename.Length == 0 && sDir.Length > 0)
     {
-      if (!sDir.Contains(@"\" + Branding.DirectoryName))
+      if (!sDir.Contains(Path.DirectorySeparatorChar + Branding.DirectoryName))
       {
         FKLogging.FKLog("Invalid path to write quota file: " + sDir, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Miscellaneous);
         return false;
       }
-      while (!sDir.EndsWith(@"\" + Branding.DirectoryName))
+      while (!sDir.EndsWith(Path.DirectorySeparatorChar + Branding.DirectoryName))
       {
         sDir = Path.GetDirectoryName(sDir);
       }

@@ -410,9 +410,10 @@ namespace EvviRix
       return sName;
     }
 
+    /// <summary>The cleanup's copy of a vault's file list: a vault not reached or with no list yet is skipped.</summary>
     public static void GetFileListFile(FKTarget xTarget)
     {
-      GetFileListFile(xTarget, "FileList.txt.bz2", "");
+      try { GetFileListFile(xTarget, "FileList.txt.bz2", ""); } catch (Exception) { }
     }
 
     /// <summary>

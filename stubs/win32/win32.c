@@ -120,6 +120,20 @@ uint32_t GetCompressedFileSize(const char *path, uint32_t *high)
   return (uint32_t)size;
 }
 
+/* kernel32 GetDiskFreeSpace (ANSI: the callers' CharSet.Auto is UTF-8 under Mono): from statvfs of the
+ * path, a cluster being the file system's fragment size in 512-byte sectors; the cluster counts are
+ * capped at 2^31 - 1, as the callers read them into 32-bit integers. */
+int GetDiskFreeSpace(const char *root, uint32_t *spc, uint32_t *bps, uint32_t *freec, uint32_t *totalc)
+{
+  struct statvfs st;
+  if (!root || statvfs(root, &st) != 0) { last_error = ERROR_PATH_NOT_FOUND; return 0; }
+  *bps = 512;
+  *spc = st.f_frsize >= 512 ? st.f_frsize / 512 : 1;
+  *freec = st.f_bavail > 0x7FFFFFFF ? 0x7FFFFFFF : st.f_bavail;
+  *totalc = st.f_blocks > 0x7FFFFFFF ? 0x7FFFFFFF : st.f_blocks;
+  return 1;
+}
+
 /* advapi32 ConvertStringSidToSid: "S-1-<authority>-<sub>..." to a binary SID, freed by LocalFree. */
 int ConvertStringSidToSid(const uint16_t *text, void **sid)
 {
