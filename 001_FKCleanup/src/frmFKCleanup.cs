@@ -3155,6 +3155,11 @@ namespace FKCleanup {
                         e.NewValue = CheckState.Unchecked;
                     }
                 }
+                // Mono checks the row whatever NewValue says: a refused check is undone after the click.
+                if (CheckState.Unchecked == e.NewValue) {
+                    int iIndex = e.Index;
+                    BeginInvoke(new MethodInvoker(delegate { listView1.Items[iIndex].Checked = false; }));
+                }
             }
         }
 
