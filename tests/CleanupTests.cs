@@ -73,14 +73,14 @@ namespace FK.Tests
 
     // A folder backup location (compressed) whose machine folder holds compressed versions 60, 45 and 5
     // days old of one file.
-    FKTarget Location(string sName, FKTargets.TARGET_OPTIONS iOptions, out string sFolder)
+    FKTarget Location(string sName, FKTargets.TARGET_OPTIONS iOptions, out string sFolder, string sMachine = null)
     {
       FKTarget xTarget = new FKTarget();
       xTarget.Name = sName + sExt;
       xTarget.UriString = Path.Combine(sDir, sName);
       xTarget.Uri = new Uri(xTarget.UriString);
       xTarget.Options = iOptions | FKTargets.TARGET_OPTIONS.CURRENT;
-      xTarget.CleanupMachine = Environment.MachineName;
+      xTarget.CleanupMachine = sMachine ?? Environment.MachineName;
       Assert.True(FKTargets.SaveTarget(xTarget, true), FKTargets.gsErrorMessage);
       axTargets.Add(xTarget);
       sFolder = Path.Combine(xTarget.UriString, FKEnterprise.GetDomainAndComputer(), Branding.DirectoryName, "@", "AB", "CDEF01", "a." + sExt);
@@ -302,11 +302,12 @@ namespace FK.Tests
     }
 
     [Fact]
-    public void WindowStartCleansTheCheckedLocationsPauseHoldsItKillAllEmptiesTheStore()
+    public void TheWindowAsksBeforeAnotherMachinesLocationCleansTheCheckedOnesPausesAndKillsAll()
     {
       string sFolder = StoreVersions("a." + sExt);
-      string sUserFolder;
+      string sUserFolder, sOtherFolder;
       Location("user", 0, out sUserFolder);
+      Location("other", FKTargets.TARGET_OPTIONS.IsUNC, out sOtherFolder, "elsewhere");
       typeof(frmFKCleanup).GetField("gxMode").SetValue(null, FKPurge.enumCleanupMode.INTERACTIVE);
       bool bDisplay;
       frmFKCleanup xForm = new frmFKCleanup(out bDisplay);
@@ -321,6 +322,25 @@ namespace FK.Tests
             xItem.Checked = false;
         Application.DoEvents();
         Assert.Equal(2, xForm.listView1.CheckedItems.Count);
+
+        // Checking another machine's location asks first; anything but Yes leaves it unchecked.
+        ListViewItem xOther = xForm.listView1.Items.Cast<ListViewItem>().Single(x => x.Text == "other" + sExt);
+        List<string> asAsked = new List<string>();
+        Timer xAnswer = new Timer();
+        xAnswer.Interval = 300;
+        xAnswer.Tick += delegate {
+          foreach (Form xOpen in Application.OpenForms.Cast<Form>().Where(x => x != xForm).ToArray())
+          {
+            asAsked.Add(xOpen.Text);
+            xOpen.Close();
+          }
+        };
+        xAnswer.Start();
+        xOther.Checked = true;
+        xAnswer.Stop();
+        Application.DoEvents();
+        Assert.NotEmpty(asAsked);
+        Assert.False(xOther.Checked);
 
         // Pause is clicked once the walk is in the store; a second later the store is as it was, then Resume.
         Button xPause = (Button)Programs.Field(typeof(frmFKCleanup), xForm, "btnPause");
@@ -361,6 +381,50 @@ namespace FK.Tests
         xForm.Dispose();
         Directory.CreateDirectory(FKPurge.GetFKRepository());
       }
+    }
+  }
+}
+
+namespace FK.Tests
+{
+  /// <summary>The cleanup of an open file's chunk series on a backup location, the series made by FKOFP.exe.</summary>
+  public class CleanupOfpTests : WithDriver
+  {
+    [Fact]
+    public void AChunkSeriesGoesOrStaysWhole()
+    {
+      // Three baselines of a two-chunk file, copied to a location; the middle one loses a chunk.
+      string sFile = Path.Combine(sDir, "db.dat");
+      string sFolder = Path.Combine(sDir, "vault", Branding.DirectoryName, "@", "AB", "CDEF01", "db.dat");
+      Directory.CreateDirectory(sFolder);
+      byte[] abData = new byte[1100000];
+      for (int i = 0; i < 3; i++)
+      {
+        new Random(i).NextBytes(abData);
+        File.WriteAllBytes(sFile, abData);
+        string sOut;
+        Assert.Equal(0, Programs.Run("FKOFP.exe", "-baseline " + sFile, sDir, out sOut));
+      }
+      string[] asChunks = Directory.GetFiles(FKPurge.DiskPathToFKPath(sFile), "*_B*").OrderBy(s => s).ToArray();
+      Assert.Equal(6, asChunks.Length);
+      foreach (string sChunk in asChunks)
+        File.Copy(sChunk, Path.Combine(sFolder, Path.GetFileName(sChunk)));
+      File.Delete(Path.Combine(sFolder, Path.GetFileName(asChunks[3])));
+
+      typeof(frmFKCleanup).GetField("gxMode").SetValue(null, FKPurge.enumCleanupMode.INTERACTIVE);
+      bool bDisplay;
+      using (frmFKCleanup xForm = new frmFKCleanup(out bDisplay))
+      {
+        CleanupSettings xSettings = new CleanupSettings();
+        xSettings.sVerDirectory = sFolder;
+        xSettings.bDelete = true;
+        xSettings.bIsOFP = true;
+        xSettings.xTarget = new FKTarget();
+        xSettings.xTarget.OptionSet(FKTargets.TARGET_OPTIONS.IGNORE_SECURITY_FAILURES);
+        Assert.True((bool)Programs.Call(xForm, "CleanupOFP", sFile, xSettings, Directory.GetFiles(sFolder).OrderBy(s => s).ToArray(),
+          new CleanupPolicy("Keep one", FKSOURCE.Custom, "Keep,1,Keep,1", false)), xSettings.sErrorMessage);
+      }
+      Assert.Equal(asChunks.Skip(4).Select(Path.GetFileName), Directory.GetFiles(sFolder).Select(Path.GetFileName).OrderBy(s => s));
     }
   }
 }
