@@ -2790,7 +2790,7 @@ namespace FKCleanup {
                             bResult = CleanRepository.FKPurgeKeep(xCleanupSettings); // always keep the last version
                         }
                     } else {
-                        // For deleted files, TYPE_P leaves the directory untouched and returns.
+                        // For deleted files, All (keep every version) leaves the directory untouched and returns.
                         if (EvviRix.FKTYPE.All == xSetting.ResType) {
                             return;
                         } else if (xSetting.ResIsAge) {
