@@ -103,19 +103,6 @@ int GetVolumeInformation(const uint16_t *root, uint16_t *name, int32_t nname, ui
   return 1;
 }
 
-/* kernel32 GetDiskFreeSpace (ANSI): from statvfs, a cluster being a block of the file system, in
- * 512-byte sectors; counts past 32 bits are cut to the largest. */
-int GetDiskFreeSpace(const char *root, uint32_t *sectors, uint32_t *bytes, uint32_t *freeclusters, uint32_t *clusters)
-{
-  struct statvfs st;
-  if (statvfs(root, &st) != 0) { last_error = ERROR_PATH_NOT_FOUND; return 0; }
-  *bytes = 512;
-  *sectors = st.f_frsize / 512 ? st.f_frsize / 512 : 1;
-  *freeclusters = st.f_bavail > 0xFFFFFFFFu ? 0xFFFFFFFFu : (uint32_t)st.f_bavail;
-  *clusters = st.f_blocks > 0xFFFFFFFFu ? 0xFFFFFFFFu : (uint32_t)st.f_blocks;
-  return 1;
-}
-
 /* kernel32 GetDriveType: a folder where a file system is mounted (the root "/" among them) is a fixed
  * drive; any other path is no drive root (DRIVE_NO_ROOT_DIR), as on Windows. */
 uint32_t GetDriveType(const char *root)
@@ -150,6 +137,20 @@ uint32_t GetCompressedFileSize(const char *path, uint32_t *high)
   uint64_t size = (uint64_t)st.st_blocks * 512;
   if (high) *high = size >> 32;
   return (uint32_t)size;
+}
+
+/* kernel32 GetDiskFreeSpace (ANSI: the callers' CharSet.Auto is UTF-8 under Mono): from statvfs of the
+ * path, a cluster being the file system's fragment size in 512-byte sectors; the cluster counts are
+ * capped at 2^31 - 1, as the callers read them into 32-bit integers. */
+int GetDiskFreeSpace(const char *root, uint32_t *spc, uint32_t *bps, uint32_t *freec, uint32_t *totalc)
+{
+  struct statvfs st;
+  if (!root || statvfs(root, &st) != 0) { last_error = ERROR_PATH_NOT_FOUND; return 0; }
+  *bps = 512;
+  *spc = st.f_frsize >= 512 ? st.f_frsize / 512 : 1;
+  *freec = st.f_bavail > 0x7FFFFFFF ? 0x7FFFFFFF : st.f_bavail;
+  *totalc = st.f_blocks > 0x7FFFFFFF ? 0x7FFFFFFF : st.f_blocks;
+  return 1;
 }
 
 /* advapi32 ConvertStringSidToSid: "S-1-<authority>-<sub>..." to a binary SID, freed by LocalFree. */
