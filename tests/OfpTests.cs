@@ -122,6 +122,38 @@ namespace FK.Tests
     }
 
     [Fact]
+    public void CheckReachesTheLastWriteOfABurst()
+    {
+      string sData = Path.Combine(sDir, "burst");
+      Directory.CreateDirectory(sData);
+      string sFile = Path.Combine(sData, "big.dat");
+      byte[] ab = new byte[3 << 20];
+      new Random(16).NextBytes(ab);
+      File.WriteAllBytes(sFile, ab);
+      FKOFP(0, "-baseline " + sFile);
+      for (int i = 0; i < 6; i++)
+      {
+        // writes a few milliseconds apart, as one program makes them, the last while the stand-in reads
+        using (FileStream xFile = new FileStream(sFile, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 4096))
+        {
+          xFile.Seek(1000 + i, SeekOrigin.Begin);
+          xFile.Write(ab, 7, 4200);
+          xFile.Flush();
+          xFile.Seek(2500000, SeekOrigin.Begin);
+          xFile.Write(ab, i, 4);
+          xFile.Flush();
+          xFile.Seek(0, SeekOrigin.End);
+          xFile.Write(ab, 0, 50000);
+          xFile.Flush();
+          System.Threading.Thread.Sleep(i);
+          for (int k = 0; k < 50; k++)
+            xFile.Write(ab, k, 1000);
+        }
+        FKOFP(0, "-check " + sFile);
+      }
+    }
+
+    [Fact]
     public void AMissingArgumentShowsTheUsage()
     {
       Type xFKOFP = Type.GetType("FKOFP.FKOFP, FKOFP", true);

@@ -318,30 +318,48 @@ static void notify(struct ofp_file *pFile, int64_t iOffset, int32_t iLength)
   }
 }
 
-/* The write records one take_writes call gathers */
+/* The write records one take_writes call gathers, stamped when they are appended */
 struct writes {
   struct ofp_file *pFile;
-  int64_t iTime, iFrom;
-  unsigned char aRecords[4096];
-  size_t n;
-  int iCount;
+  int fd;                  /* the file, read */
+  int64_t iTime, iFrom;    /* iTime: the file's last write time when the records were last appended */
+  int64_t aOffsets[256];
+  int32_t aLengths[256];
+  int n, iCount;
 };
+
+/* Appends the gathered records, stamped with the file's last write time now: the time of the last write
+ * whose bytes they hold, as the read that found them came before. */
+static void flush_writes(struct writes *pWrites)
+{
+  static unsigned char aRecords[16 * 256];
+  struct stat xStat;
+  int i;
+
+  if (fstat(pWrites->fd, &xStat) == 0)
+    pWrites->iTime = ms1601(&xStat.st_mtim);
+  for (i = 0; i < pWrites->n; i++)
+    put_record(aRecords + 16 * i, pWrites->iTime, pWrites->aOffsets[i], pWrites->aLengths[i]);
+  if (pWrites->n > 0)
+    append_records(pWrites->pFile, aRecords, 16 * (size_t)pWrites->n, pWrites->iFrom);
+  pWrites->n = 0;
+}
 
 static void add_write(struct writes *pWrites, int64_t iOffset, int64_t iLength)
 {
-  put_record(pWrites->aRecords + pWrites->n, pWrites->iTime, iOffset, (int32_t)iLength);
+  pWrites->aOffsets[pWrites->n] = iOffset;
+  pWrites->aLengths[pWrites->n] = (int32_t)iLength;
   notify(pWrites->pFile, iOffset, (int32_t)iLength);
-  pWrites->n += 16;
+  pWrites->n++;
   pWrites->iCount++;
-  if (pWrites->n == sizeof pWrites->aRecords) {
-    append_records(pWrites->pFile, pWrites->aRecords, pWrites->n, pWrites->iFrom);
-    pWrites->n = 0;
-  }
+  if (pWrites->n == 256)
+    flush_writes(pWrites);
 }
 
 /* Takes the writes the file had since its copy was made: each run of changed bytes (and any growth)
- * becomes a write record at the file's last write time (a run is cut at 1 GiB, as iLength has 32
- * bits), and the copy takes the new contents and time. Without bRecord only the copy is made. Returns
+ * becomes a write record at the file's last write time after the read (a run is cut at 1 GiB, as
+ * iLength has 32 bits), and the copy takes the new contents and that time. A file written again with
+ * no byte changed gets a timestamp record of its time. Without bRecord only the copy is made. Returns
  * the number of records, -1 when the file cannot be read. */
 static int take_writes(struct ofp_file *pFile, int bRecord)
 {
@@ -349,6 +367,7 @@ static int take_writes(struct ofp_file *pFile, int bRecord)
   static struct writes xWrites;
   struct stat xNew, xOld;
   struct timespec aTimes[2];
+  unsigned char aStamp[16];
   int64_t iPos = 0, iStart = -1;
   ssize_t n, m, i;
   int fdNew = open(pFile->sPath, O_RDONLY), fdCopy = open(pFile->sCopy, O_RDWR | O_CREAT, 0600);
@@ -363,7 +382,7 @@ static int take_writes(struct ofp_file *pFile, int bRecord)
   /* watched again, in case a new file has taken the name */
   pFile->iWatch = inotify_add_watch(giNotify, pFile->sPath, IN_MODIFY | IN_CLOSE_WRITE);
   xWrites.pFile = pFile;
-  xWrites.iTime = ms1601(&xNew.st_mtim);
+  xWrites.fd = fdNew;
   xWrites.iFrom = ms1601(&xOld.st_mtim);
   xWrites.n = 0;
   xWrites.iCount = 0;
@@ -392,10 +411,13 @@ static int take_writes(struct ofp_file *pFile, int bRecord)
   }
   if (iStart >= 0)
     add_write(&xWrites, iStart, iPos - iStart);
-  if (xWrites.n > 0)
-    append_records(pFile, xWrites.aRecords, xWrites.n, xWrites.iFrom);
+  flush_writes(&xWrites);
+  if (bRecord && xWrites.iCount == 0 && xWrites.iTime != xWrites.iFrom) {
+    put_record(aStamp, xWrites.iTime, 0, 0);
+    append_records(pFile, aStamp, 16, xWrites.iFrom);
+  }
   if (ftruncate(fdCopy, iPos) == 0) {
-    aTimes[0] = aTimes[1] = xNew.st_mtim;
+    aTimes[0] = aTimes[1] = (struct timespec){ (time_t)((xWrites.iTime - EPOCH_1601_MS) / 1000), (long)((xWrites.iTime - EPOCH_1601_MS) % 1000) * 1000000 };
     futimens(fdCopy, aTimes);
   }
   close(fdNew);
