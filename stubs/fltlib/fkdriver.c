@@ -15,9 +15,12 @@
  * 1601 UTC. With "OFP Notify Enable" each write is also sent as a message to the connection, which
  * reads them with FilterGetMessage on a second connection (FRAME_ATTACH). The stand-in has no OFP
  * policies: no writer is known (context flags 0) and no quiescent time (0 seconds).
+ *
+ * It also listens on the service port \FKDriverServicePort, which the service connects to when it starts.
  */
 #define _GNU_SOURCE
 #include <ctype.h>
+#include <dirent.h>
 #include <errno.h>
 #include <fcntl.h>
 #include <limits.h>
@@ -38,6 +41,7 @@
 #include "io.h"
 
 #define MAX_CLIENTS 64
+#define FIRST_CLIENT 3 /* gaPoll: command port, inotify, service port, then the connections */
 #define MAX_FILES   256
 #define REPLY_MAX   65534
 
@@ -68,13 +72,14 @@ struct client {
   uint32_t iId, iOwner;
   struct ofp_file *pFile; /* the file its Backup opened */
   int bNotify;            /* OFP Notify Enable */
+  int bService;           /* a connection of the service port */
   uint64_t iMessageId;
 };
 
 static struct ofp_file gaFiles[MAX_FILES];
 static int giFiles, giNextFile; /* giNextFile: the number of the next file's copy */
-static struct client gaClients[MAX_CLIENTS + 2];
-static struct pollfd gaPoll[MAX_CLIENTS + 2];
+static struct client gaClients[MAX_CLIENTS + FIRST_CLIENT];
+static struct pollfd gaPoll[MAX_CLIENTS + FIRST_CLIENT];
 static int giCount;
 static struct client *gpClient; /* the connection whose command is being answered */
 static int giPassFd = -1;       /* a descriptor the reply passes */
@@ -130,32 +135,74 @@ static int64_t record_time(const unsigned char *p)
   return (int64_t)i32 | (int64_t)i16 << 32;
 }
 
-/* A string value of the product's Parameters key in the registry, as Mono keeps it (values.xml under
- * $MONO_REGISTRY_PATH); "" when there is none. */
-static void registry_value(const char *sName, char *sOut, size_t nOut)
+/* Copies XML text up to pEnd into sOut (at most nOut bytes), its entities decoded. */
+static void xml_text(const char *p, const char *pEnd, char *sOut, size_t nOut)
 {
-  char sFile[PATH_MAX], sText[65536], sKey[256], *p, *pEnd;
-  const char *sRoot = getenv("MONO_REGISTRY_PATH");
   const char *aEntities[][2] = { { "&amp;", "&" }, { "&lt;", "<" }, { "&gt;", ">" }, { "&quot;", "\"" }, { "&apos;", "'" } };
   size_t n = 0, k;
-  FILE *f;
 
-  *sOut = 0;
-  snprintf(sFile, sizeof sFile, "%s/LocalMachine/software/evvirix/fk/parameters/values.xml", sRoot ? sRoot : "");
-  if (!sRoot || !(f = fopen(sFile, "r")))
-    return;
-  sText[fread(sText, 1, sizeof sText - 1, f)] = 0;
-  fclose(f);
-  snprintf(sKey, sizeof sKey, "<value name=\"%s\"", sName);
-  if (!(p = strstr(sText, sKey)) || !(p = strchr(p, '>')) || p[-1] == '/' || !(pEnd = strstr(p, "</value>")))
-    return;
-  for (p++; p < pEnd && n + 1 < nOut; n++) {
+  for (; p < pEnd && n + 1 < nOut; n++) {
     for (k = 0; k < 5 && strncmp(p, aEntities[k][0], strlen(aEntities[k][0])); k++)
       ;
     sOut[n] = k < 5 ? aEntities[k][1][0] : *p;
     p += k < 5 ? strlen(aEntities[k][0]) : 1;
   }
   sOut[n] = 0;
+}
+
+typedef void (*value_handler)(const char *sName, const char *sValue, void *pData);
+
+/* Hands each value of a key under the product's key HKLM\SOFTWARE\EvviRix\FK ("parameters",
+ * "filetypes/policy", ...) to fn, as Mono keeps the registry (values.xml under $MONO_REGISTRY_PATH,
+ * folder names in lower case). */
+static void registry_values(const char *sKey, value_handler fn, void *pData)
+{
+  static char sText[262144];
+  char sFile[PATH_MAX], sName[1024], sValue[PATH_MAX], *p, *pEnd;
+  const char *sRoot = getenv("MONO_REGISTRY_PATH");
+  FILE *f;
+
+  snprintf(sFile, sizeof sFile, "%s/LocalMachine/software/evvirix/fk/%s/values.xml", sRoot ? sRoot : "", sKey);
+  if (!sRoot || !(f = fopen(sFile, "r")))
+    return;
+  sText[fread(sText, 1, sizeof sText - 1, f)] = 0;
+  fclose(f);
+  for (p = sText; (p = strstr(p, "<value name=\"")) != NULL; p = pEnd) {
+    p += 13;
+    if (!(pEnd = strchr(p, '"')))
+      return;
+    xml_text(p, pEnd, sName, sizeof sName);
+    if (!(p = strchr(pEnd, '>')))
+      return;
+    *sValue = 0;
+    if (p[-1] != '/' && (pEnd = strstr(p, "</value>")))
+      xml_text(p + 1, pEnd, sValue, sizeof sValue);
+    pEnd = p;
+    fn(sName, sValue, pData);
+  }
+}
+
+struct named_value {
+  const char *sName;
+  char *sOut;
+  size_t nOut;
+};
+
+static void match_value(const char *sName, const char *sValue, void *pData)
+{
+  struct named_value *pWanted = pData;
+
+  if (strcasecmp(sName, pWanted->sName) == 0)
+    snprintf(pWanted->sOut, pWanted->nOut, "%s", sValue);
+}
+
+/* A string value of the product's Parameters key; "" when there is none. */
+static void registry_value(const char *sName, char *sOut, size_t nOut)
+{
+  struct named_value xWanted = { sName, sOut, nOut };
+
+  *sOut = 0;
+  registry_values("parameters", match_value, &xWanted);
 }
 
 /* The repository, as FKPurge.GetFKRepository finds it: RepositoryDisk and RepositoryDirectory (on Linux
@@ -244,16 +291,17 @@ static void make_dirs(const char *sPath)
   mkdir(s, 0755);
 }
 
-/* Makes the repository folder of the file, and the desktop.ini of its hashed folder, which names the
- * folder it stands for (HashedDir=..., UTF-16), as FKPurge.FKPathToDiskPath reads it. */
-static void make_folder(struct ofp_file *pFile)
+/* Makes the repository folder of the file sPath (sInFolder: a file in it), and the desktop.ini of its
+ * hashed folder, which names the folder it stands for (HashedDir=..., UTF-16), as
+ * FKPurge.FKPathToDiskPath reads it. */
+static void make_folder(const char *sInFolder, const char *sPath)
 {
   static uint16_t w[PATH_MAX + 16];
   char sDir[PATH_MAX], sText[PATH_MAX + 16];
   size_t n;
   int fd;
 
-  snprintf(sDir, sizeof sDir, "%s", pFile->sRecords);
+  snprintf(sDir, sizeof sDir, "%s", sInFolder);
   *strrchr(sDir, '/') = 0;
   make_dirs(sDir);
   *strrchr(sDir, '/') = 0;
@@ -261,7 +309,7 @@ static void make_folder(struct ofp_file *pFile)
   if ((fd = open(sDir, O_WRONLY | O_CREAT | O_EXCL, 0644)) < 0)
     return;
   strcpy(sText, "HashedDir=");
-  hashed_dir(pFile->sPath, sText + 10, sizeof sText - 12);
+  hashed_dir(sPath, sText + 10, sizeof sText - 12);
   strcat(sText, "\r\n");
   w[0] = 0xFEFF;
   n = 1 + to_utf16(sText, w + 1, PATH_MAX + 15);
@@ -278,7 +326,7 @@ static void append_records(struct ofp_file *pFile, const unsigned char *p, size_
   int fd = open(pFile->sRecords, O_WRONLY | O_APPEND);
 
   if (fd < 0) {
-    make_folder(pFile);
+    make_folder(pFile->sRecords, pFile->sPath);
     fd = open(pFile->sRecords, O_WRONLY | O_APPEND | O_CREAT, 0644);
     put_record(aStamp, iFrom, 0, 0);
     if (fd >= 0 && write_all(fd, aStamp, 16))
@@ -480,6 +528,327 @@ static void track_known(void)
   giNextFile = i;
 }
 
+
+/* Continuous file protection: the folders named in $FK_WATCH (separated by ':') and their subfolders are
+ * watched (inotify) for the files whose type the file protection policies protect. The stand-in keeps a
+ * copy of each such file ($FK_DRIVER_DIR/cfp/<path>), its content as last reported, and sends the
+ * service (the connections of \FKDriverServicePort) a request for each change, after doing what the
+ * driver did before: a new file is reported as NEW; a changed one has its version (its content, named
+ * by its last write time) saved in its repository folder, reported as VER; a deleted one has its last
+ * content saved there as its version before the delete (PREDEL) and as its deleted version
+ * (<time>_DELETED), both reported; a renamed one is reported as REN. */
+#define MAX_WATCHES 1024
+#define MAX_TYPES   256
+#define MAX_NEW     64
+
+static struct { int iWatch; char sDir[PATH_MAX]; } gaWatches[MAX_WATCHES];
+static int giWatches;
+static char gasTypes[MAX_TYPES][32]; /* the protected file types (extensions without the dot) */
+static int giTypes;
+static char gasNew[MAX_NEW][PATH_MAX]; /* created files whose first write is not reported yet */
+static int giNew;
+static char gasPolicies[MAX_TYPES][2][256]; /* the enabled policies that keep versions, by name */
+static int giPolicies;
+
+static void add_policy(const char *sName, const char *sValue, void *pData)
+{
+  const char *pEnabled = strrchr(sValue, ',');
+
+  /* "VerType,VerValue,ResType,ResValue,Enabled": a policy of type None keeps no versions */
+  if (giPolicies < MAX_TYPES && strncasecmp(sValue, "None,", 5) != 0 &&
+      !(pEnabled && strcasecmp(pEnabled + 1, "False") == 0)) {
+    snprintf(gasPolicies[giPolicies][0], 256, "%s", sName);
+    giPolicies++;
+  }
+}
+
+static void add_type(const char *sExt, const char *sPolicy, void *pData)
+{
+  int i;
+
+  for (i = 0; i < giPolicies && strcmp(gasPolicies[i][0], sPolicy); i++)
+    ;
+  if (i < giPolicies && giTypes < MAX_TYPES)
+    snprintf(gasTypes[giTypes++], sizeof gasTypes[0], "%s", sExt + (*sExt == '.'));
+}
+
+/* The protected file types, as FKSync.BuildFileTypes reads them: FileTypes\Policy and \Custom, each
+ * type with its policy from Policies\Policy and \Custom. */
+static void read_policies(void)
+{
+  giPolicies = giTypes = 0;
+  registry_values("policies/policy", add_policy, NULL);
+  registry_values("policies/custom", add_policy, NULL);
+  registry_values("filetypes/policy", add_type, NULL);
+  registry_values("filetypes/custom", add_type, NULL);
+}
+
+static int is_protected(const char *sPath)
+{
+  const char *pName = strrchr(sPath, '/'), *pExt = strrchr(sPath, '.');
+  int i;
+
+  if (!pExt || pExt < pName || strncmp(sPath, gsRepository, strlen(gsRepository)) == 0)
+    return 0;
+  for (i = 0; i < giTypes; i++)
+    if (strcasecmp(gasTypes[i], pExt + 1) == 0)
+      return 1;
+  return 0;
+}
+
+/* Copies a file, its last write time kept; 0 when done. */
+static int copy_file(const char *sFrom, const char *sTo)
+{
+  static char aBuffer[65536];
+  struct stat xStat;
+  struct timespec aTimes[2];
+  ssize_t n = 0;
+  int fdIn = open(sFrom, O_RDONLY), fdOut;
+
+  if (fdIn < 0)
+    return -1;
+  fdOut = open(sTo, O_WRONLY | O_CREAT | O_TRUNC, 0600);
+  if (fdOut < 0 && errno == ENOENT) {
+    char sDir[PATH_MAX];
+    snprintf(sDir, sizeof sDir, "%s", sTo);
+    *strrchr(sDir, '/') = 0;
+    make_dirs(sDir);
+    fdOut = open(sTo, O_WRONLY | O_CREAT | O_TRUNC, 0600);
+  }
+  while (fdOut >= 0 && (n = read(fdIn, aBuffer, sizeof aBuffer)) > 0 && write_all(fdOut, aBuffer, (size_t)n) == 0)
+    ;
+  if (fdOut >= 0 && n == 0 && fstat(fdIn, &xStat) == 0) {
+    aTimes[0] = aTimes[1] = xStat.st_mtim;
+    futimens(fdOut, aTimes);
+  }
+  close(fdIn);
+  if (fdOut >= 0)
+    close(fdOut);
+  return fdOut < 0 || n != 0 ? -1 : 0;
+}
+
+static void shadow_path(const char *sPath, char *sOut, size_t nOut)
+{
+  snprintf(sOut, nOut, "%s/cfp%s", gsDir, sPath);
+}
+
+/* The path of a version of the file in its repository folder: its time (FKFilename's
+ * yyyy-MM-dd_HH.mm.ss.fff, UTC), the suffix, and the file's extension. */
+static int version_path(const char *sPath, int64_t iTime, const char *sSuffix, char *sOut, size_t nOut)
+{
+  char sFolder[PATH_MAX], sTime[32];
+  int k;
+
+  if (repository_folder(sPath, sFolder, sizeof sFolder))
+    return -1;
+  snprintf(sTime, sizeof sTime, "%s", time_text(iTime));
+  for (k = 0; sTime[k]; k++)
+    sTime[k] = sTime[k] == ' ' ? '_' : sTime[k] == ':' ? '.' : sTime[k];
+  snprintf(sOut, nOut, "%s/%s%s%s", sFolder, sTime, sSuffix, strrchr(sPath, '.'));
+  return 0;
+}
+
+/* Saves a copy of sFrom in the repository folder of the file sPath as its version of time iTime. */
+static int save_version(const char *sPath, const char *sFrom, int64_t iTime, const char *sSuffix, char *sOut, size_t nOut)
+{
+  if (version_path(sPath, iTime, sSuffix, sOut, nOut))
+    return -1;
+  make_folder(sOut, sPath);
+  return access(sOut, F_OK) == 0 ? 0 : copy_file(sFrom, sOut);
+}
+
+/* Sends a request to the service: the message header the service reads (ReplyLength @0, MessageId @8)
+ * and, from @16, the UTF-16 text TYPE|SIDs|process|file|live file|hashed folder. The SID of a Unix user
+ * is S-1-22-1-<uid>; the writing process is not known. */
+static void request(const char *sType, const char *sFile, const char *sPath, const char *sOwner)
+{
+  static uint16_t w[2048];
+  static uint64_t iMessageId;
+  char sText[3 * PATH_MAX], sHashed[PATH_MAX];
+  struct stat xStat;
+  uint32_t n, iReply = 16;
+  int i, k;
+
+  hashed_dir(sOwner, sHashed, sizeof sHashed);
+  snprintf(sText, sizeof sText, "%s|S-1-22-1-%u||%s|%s|%s", sType, stat(sPath, &xStat) == 0 ? (unsigned)xStat.st_uid : (unsigned)getuid(),
+           sFile, sPath, sHashed);
+  memset(w, 0, 16);
+  n = 16 + 2 * (uint32_t)to_utf16(sText, w + 8, 2040);
+  w[n / 2] = 0;
+  n += 2;
+  memcpy(w, &iReply, 4);
+  iMessageId++;
+  memcpy(w + 4, &iMessageId, 8);
+  printf("fkdriver: %s\n", sText);
+  fflush(stdout);
+  for (i = 0; i < giCount; i++)
+    for (k = 0; gaClients[i].bService && !gaClients[i].iOwner && k < giCount; k++)
+      if (gaClients[k].iOwner == gaClients[i].iId && (write_all(gaClients[k].fd, &n, 4) || write_all(gaClients[k].fd, w, n)))
+        fprintf(stderr, "fkdriver: the service did not take a request: %s\n", strerror(errno));
+}
+
+static int take_new(const char *sPath)
+{
+  int i;
+
+  for (i = 0; i < giNew; i++)
+    if (strcmp(gasNew[i], sPath) == 0) {
+      snprintf(gasNew[i], PATH_MAX, "%s", gasNew[--giNew]);
+      return 1;
+    }
+  return 0;
+}
+
+/* A protected file written: NEW the first time, else its version saved (unless it is unchanged). */
+static void cfp_written(const char *sPath, int bNew)
+{
+  char sShadow[PATH_MAX], sVersion[PATH_MAX];
+  struct stat xFile, xShadow;
+
+  shadow_path(sPath, sShadow, sizeof sShadow);
+  if (stat(sPath, &xFile) || !S_ISREG(xFile.st_mode))
+    return;
+  if (take_new(sPath) || bNew || stat(sShadow, &xShadow)) {
+    if (copy_file(sPath, sShadow) == 0)
+      request("NEW", sPath, sPath, sPath);
+  } else if (xShadow.st_mtim.tv_sec != xFile.st_mtim.tv_sec || xShadow.st_mtim.tv_nsec != xFile.st_mtim.tv_nsec ||
+             xShadow.st_size != xFile.st_size) {
+    if (save_version(sPath, sPath, ms1601(&xFile.st_mtim), "", sVersion, sizeof sVersion) == 0 && copy_file(sPath, sShadow) == 0)
+      request("VER", sVersion, sPath, sPath);
+  }
+}
+
+/* A protected file deleted: its last content saved as its version before the delete and as its
+ * deleted version. */
+static void cfp_deleted(const char *sPath)
+{
+  char sShadow[PATH_MAX], sVersion[PATH_MAX], sDeleted[PATH_MAX];
+  struct stat xShadow;
+  struct timespec xNow;
+
+  shadow_path(sPath, sShadow, sizeof sShadow);
+  take_new(sPath);
+  if (stat(sShadow, &xShadow))
+    return;
+  clock_gettime(CLOCK_REALTIME, &xNow);
+  if (save_version(sPath, sShadow, ms1601(&xShadow.st_mtim), "", sVersion, sizeof sVersion) == 0 &&
+      save_version(sPath, sShadow, ms1601(&xNow), "_DELETED", sDeleted, sizeof sDeleted) == 0) {
+    request("PREDEL", sVersion, sPath, sPath);
+    request("DEL", sDeleted, sPath, sPath);
+  }
+  unlink(sShadow);
+}
+
+static void watch_folder(const char *sDir);
+
+/* A file of a watched folder renamed from sFrom (NULL: it came from elsewhere) to sTo (NULL: it left). */
+static void cfp_renamed(const char *sFrom, const char *sTo)
+{
+  char sOld[PATH_MAX], sNew[PATH_MAX];
+  int bFrom = sFrom && is_protected(sFrom), bTo = sTo && is_protected(sTo);
+
+  if (bFrom && bTo) {
+    shadow_path(sFrom, sOld, sizeof sOld);
+    shadow_path(sTo, sNew, sizeof sNew);
+    make_dirs(sNew);
+    rmdir(sNew);
+    if (rename(sOld, sNew) == 0)
+      request("REN", sFrom, sTo, sFrom);
+    else
+      cfp_written(sTo, 1);
+  } else if (bFrom) {
+    cfp_deleted(sFrom);
+  } else if (bTo) {
+    cfp_written(sTo, 0);
+  }
+}
+
+/* Watches a folder and its subfolders; the protected files in them get their copy if they have none. */
+static void watch_folder(const char *sDir)
+{
+  char sPath[PATH_MAX], sShadow[PATH_MAX];
+  struct dirent *pEntry;
+  struct stat xStat;
+  DIR *pDir;
+  int iWatch, i;
+
+  if (strncmp(sDir, gsRepository, strlen(gsRepository)) == 0 || strncmp(sDir, gsDir, strlen(gsDir)) == 0 ||
+      (iWatch = inotify_add_watch(giNotify, sDir, IN_CREATE | IN_CLOSE_WRITE | IN_DELETE | IN_MOVED_FROM | IN_MOVED_TO | IN_ONLYDIR)) < 0)
+    return;
+  for (i = 0; i < giWatches && gaWatches[i].iWatch != iWatch; i++)
+    ;
+  if (i == giWatches && giWatches < MAX_WATCHES)
+    giWatches++;
+  gaWatches[i].iWatch = iWatch;
+  snprintf(gaWatches[i].sDir, PATH_MAX, "%s", sDir);
+  if (!(pDir = opendir(sDir)))
+    return;
+  while ((pEntry = readdir(pDir)) != NULL) {
+    if (pEntry->d_name[0] == '.' && (!pEntry->d_name[1] || (pEntry->d_name[1] == '.' && !pEntry->d_name[2])))
+      continue;
+    snprintf(sPath, sizeof sPath, "%s/%s", strcmp(sDir, "/") ? sDir : "", pEntry->d_name);
+    shadow_path(sPath, sShadow, sizeof sShadow);
+    if (lstat(sPath, &xStat) == 0 && S_ISDIR(xStat.st_mode))
+      watch_folder(sPath);
+    else if (S_ISREG(xStat.st_mode) && is_protected(sPath) && access(sShadow, F_OK) != 0)
+      copy_file(sPath, sShadow);
+  }
+  closedir(pDir);
+}
+
+/* The folders of $FK_WATCH. */
+static void watch_folders(void)
+{
+  char sList[8192], *sDir, *pSave;
+  const char *sWatch = getenv("FK_WATCH");
+
+  snprintf(sList, sizeof sList, "%s", sWatch ? sWatch : "");
+  for (sDir = strtok_r(sList, ":", &pSave); sDir; sDir = strtok_r(NULL, ":", &pSave))
+    if (*sDir == '/')
+      watch_folder(sDir);
+}
+
+/* One inotify event of a watched folder; pNext: the events after it, of which a rename's second half is
+ * taken too. */
+static void cfp_event(int i, struct inotify_event *pEvent, char *pNext, char *pEnd)
+{
+  char sPath[PATH_MAX], sTo[PATH_MAX];
+  struct inotify_event *pTo;
+  int k;
+
+  snprintf(sPath, sizeof sPath, "%s/%s", gaWatches[i].sDir, pEvent->name);
+  if (pEvent->mask & IN_ISDIR) {
+    if (pEvent->mask & (IN_CREATE | IN_MOVED_TO))
+      watch_folder(sPath);
+    return;
+  }
+  if (pEvent->mask & IN_CREATE) {
+    if (is_protected(sPath) && giNew < MAX_NEW)
+      snprintf(gasNew[giNew++], PATH_MAX, "%s", sPath);
+  } else if (pEvent->mask & IN_CLOSE_WRITE) {
+    if (is_protected(sPath))
+      cfp_written(sPath, 0);
+  } else if (pEvent->mask & IN_DELETE) {
+    if (is_protected(sPath))
+      cfp_deleted(sPath);
+  } else if (pEvent->mask & IN_MOVED_FROM) {
+    for (; pNext + sizeof(struct inotify_event) <= pEnd; pNext += sizeof(struct inotify_event) + pTo->len) {
+      pTo = (struct inotify_event *)pNext;
+      for (k = 0; k < giWatches && gaWatches[k].iWatch != pTo->wd; k++)
+        ;
+      if ((pTo->mask & IN_MOVED_TO) && pTo->cookie == pEvent->cookie && k < giWatches) {
+        snprintf(sTo, sizeof sTo, "%s/%s", gaWatches[k].sDir, pTo->name);
+        pTo->mask = 0;
+        cfp_renamed(sPath, sTo);
+        return;
+      }
+    }
+    cfp_renamed(sPath, NULL);
+  } else if (pEvent->mask & IN_MOVED_TO) {
+    cfp_renamed(NULL, sPath);
+  }
+}
+
 typedef void (*handler)(char *sArgs);
 
 static void cmd_help(char *sArgs);
@@ -487,6 +856,8 @@ static void cmd_help(char *sArgs);
 static void cmd_reload(char *sArgs)
 {
   read_settings();
+  read_policies();
+  watch_folders();
   giReloads++;
   reply("+ Reload done\nSettings reloaded (%u)\n", giReloads);
 }
@@ -777,22 +1148,30 @@ static void drop(int i)
   giCount--;
   gaClients[i] = gaClients[giCount];
   gaPoll[i] = gaPoll[giCount];
-  for (k = giCount - 1; iId && k >= 2; k--)
+  for (k = giCount - 1; iId && k >= FIRST_CLIENT; k--)
     if (gaClients[k].iOwner == iId)
       drop(k);
 }
 
-/* Takes the writes of the files inotify reports changed. */
+/* Takes the writes of the files inotify reports changed, and the changes of the watched folders. */
 static void take_notified(void)
 {
-  char aEvents[16384] __attribute__((aligned(8)));
+  static char aEvents[65536] __attribute__((aligned(8)));
   ssize_t n = read(giNotify, aEvents, sizeof aEvents), i;
+  struct inotify_event *pEvent;
   int k;
 
-  for (i = 0; i + (ssize_t)sizeof(struct inotify_event) <= n; i += sizeof(struct inotify_event) + ((struct inotify_event *)(aEvents + i))->len)
+  for (i = 0; i + (ssize_t)sizeof(struct inotify_event) <= n; i += sizeof(struct inotify_event) + pEvent->len) {
+    pEvent = (struct inotify_event *)(aEvents + i);
     for (k = 0; k < giFiles; k++)
-      if (gaFiles[k].iWatch == ((struct inotify_event *)(aEvents + i))->wd)
+      if (gaFiles[k].iWatch == pEvent->wd)
         take_writes(&gaFiles[k], 1);
+    for (k = 0; pEvent->mask && pEvent->len && k < giWatches; k++)
+      if (gaWatches[k].iWatch == pEvent->wd) {
+        cfp_event(k, pEvent, aEvents + i + sizeof(struct inotify_event) + pEvent->len, aEvents + n);
+        break;
+      }
+  }
 }
 
 int main(void)
@@ -807,11 +1186,15 @@ int main(void)
   read_settings();
   giNotify = inotify_init1(IN_CLOEXEC);
   track_known();
+  read_policies();
+  watch_folders();
   gaPoll[0].fd = listen_on(gsDir, "FKDriverPort");
   gaPoll[0].events = POLLIN;
   gaPoll[1].fd = giNotify;
   gaPoll[1].events = POLLIN;
-  giCount = 2;
+  gaPoll[2].fd = listen_on(gsDir, "FKDriverServicePort");
+  gaPoll[2].events = POLLIN;
+  giCount = FIRST_CLIENT;
   printf("fkdriver: listening in %s\n", gsDir);
   fflush(stdout);
 
@@ -821,12 +1204,13 @@ int main(void)
         continue;
       return 1;
     }
-    if ((gaPoll[0].revents & POLLIN) && giCount < MAX_CLIENTS + 2) {
-      int fd = accept4(gaPoll[0].fd, NULL, NULL, SOCK_CLOEXEC);
+    for (i = 0; i < FIRST_CLIENT; i += 2) {
+      int fd = (gaPoll[i].revents & POLLIN) && giCount < MAX_CLIENTS + FIRST_CLIENT ? accept4(gaPoll[i].fd, NULL, NULL, SOCK_CLOEXEC) : -1;
       if (fd >= 0) {
         memset(&gaClients[giCount], 0, sizeof gaClients[giCount]);
         gaClients[giCount].fd = fd;
         gaClients[giCount].iId = iNextId++;
+        gaClients[giCount].bService = i == 2;
         gaPoll[giCount].fd = fd;
         gaPoll[giCount].events = POLLIN;
         gaPoll[giCount].revents = 0;
@@ -835,7 +1219,7 @@ int main(void)
     }
     if (gaPoll[1].revents & POLLIN)
       take_notified();
-    for (i = giCount - 1; i >= 2; i--) {
+    for (i = giCount - 1; i >= FIRST_CLIENT; i--) {
       if (i < giCount && (gaPoll[i].revents & (POLLIN | POLLHUP | POLLERR))) {
         gaPoll[i].revents = 0;
         if (serve(&gaClients[i]) != 0)
