@@ -358,15 +358,17 @@ public class FKPurge
     Type tThisType = typeof(RepositoryStats);
     String sLastError = "";
     xStats = new RepositoryStats();
+    String sSeparator = sDir.StartsWith("/") ? "/" : @"\"; // Linux: '/' (a '\' the code added too)
+    sDir = sDir.StartsWith("/") ? sDir.Replace('\\', '/') : sDir;
 
     // The path must lie inside a repository directory; it is trimmed back to that directory so the
     // stats file is found at its root.
-    if (!sDir.Contains(@"\" + Branding.DirectoryName))
+    if (!sDir.Contains(sSeparator + Branding.DirectoryName))
     {
       FKLogging.FKLog("Invalid path to read repository statistics file: " + sDir, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Miscellaneous);
       return false;
     }
-    while (!sDir.EndsWith(@"\" + Branding.DirectoryName))
+    while (!sDir.EndsWith(sSeparator + Branding.DirectoryName))
     {
       sDir = Path.GetDirectoryName(sDir);
     }
@@ -554,12 +556,14 @@ public class FKPurge
     // to the file they came from.
     if (xStats.sFilename.Length == 0 && sDir.Length > 0)
     {
-      if (!sDir.Contains(@"\" + Branding.DirectoryName))
+      String sSeparator = sDir.StartsWith("/") ? "/" : @"\"; // Linux: '/' (a '\' the code added too)
+      sDir = sDir.StartsWith("/") ? sDir.Replace('\\', '/') : sDir;
+      if (!sDir.Contains(sSeparator + Branding.DirectoryName))
       {
         FKLogging.FKLog("Invalid path to write quota file: " + sDir, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Miscellaneous);
         return false;
       }
-      while (!sDir.EndsWith(@"\" + Branding.DirectoryName))
+      while (!sDir.EndsWith(sSeparator + Branding.DirectoryName))
       {
         sDir = Path.GetDirectoryName(sDir);
       }

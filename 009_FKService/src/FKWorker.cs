@@ -1103,6 +1103,8 @@ namespace FKService
             // server/share prefix.
             if ( xTrans.sVolumeID.Length == 2 && xTrans.sVolumeID[1] == '@' )
                 sFromVolume = xTrans.sVolumeID[0] + ":\\" + xTrans.sRenameFilename;
+            else if ( xTrans.sVolumeID == "@" ) // Linux
+                sFromVolume = "/" + xTrans.sRenameFilename;
             else
                 sFromVolume = "\\\\" + xTrans.sVolumeID + "\\" + xTrans.sRenameFilename;
             sFromVolume = sFromVolume.TrimEnd( '\\' );
@@ -1110,15 +1112,19 @@ namespace FKService
             xTrans.sFullTargetname = sFromVolume;
             DirectorySecurity xDirSD = null;
             FileInfo xFileInfo = new FileInfo( sFromVolume );
-            if ( xFileInfo.Exists )
-                FKSync.FKBuildDirectorySD( xFileInfo.GetAccessControl( AccessControlSections.All ), out xDirSD );
+            try
+            {
+                if ( xFileInfo.Exists )
+                    FKSync.FKBuildDirectorySD( xFileInfo.GetAccessControl( AccessControlSections.All ), out xDirSD );
+            }
+            catch ( PlatformNotSupportedException ) { } // no file security (Mono): the versions move without it
 
             xTrans.Target.ConnectUNC();
 
             // The hashed directory is the 8-digit hex hash split after two characters. For
             // example, the hash 1A2B3C4D gives "1A\2B3C4D".
-            sourceDir = Path.Combine( sourceDir, FKFilename.FKNameHash( Path.GetDirectoryName( xTrans.sFilename ) ).ToString( "X8" ).Insert( 2, "\\" ) ) + "\\" + Path.GetFileName( xTrans.sFilename );
-            String destinationPath = Path.Combine( requestDestination, FKFilename.FKNameHash( destinationDir ).ToString( "X8" ).Insert( 2, "\\" ) ) + "\\" + Path.GetFileName( xTrans.sRenameFilename );
+            sourceDir = Path.Combine( sourceDir, FKFilename.FKNameHash( Path.GetDirectoryName( xTrans.sFilename ).Replace( '/', '\\' ) ).ToString( "X8" ).Insert( 2, "\\" ) ) + "\\" + Path.GetFileName( xTrans.sFilename );
+            String destinationPath = Path.Combine( requestDestination, FKFilename.FKNameHash( destinationDir.Replace( '/', '\\' ) ).ToString( "X8" ).Insert( 2, "\\" ) ) + "\\" + Path.GetFileName( xTrans.sRenameFilename );
             FKLogging.FKLog( "FKWorkerThread",
                 sThread + "RENAME " + sourceDir + " to " + destinationPath, FKLogging.SEVERITY.Warning, FKLogging.CATEGORY.Copy, dbLite );
             try
@@ -1166,6 +1172,8 @@ namespace FKService
             String sFromVolume;
             if ( sVolumeID.Length == 2 && sVolumeID[1] == '@' )
                 sFromVolume = sVolumeID[0] + ":\\" + sDestPath;
+            else if ( sVolumeID == "@" ) // Linux
+                sFromVolume = "/" + sDestPath;
             else
                 sFromVolume = "\\\\" + sVolumeID + "\\" + sDestPath;
 
@@ -1352,8 +1360,8 @@ namespace FKService
 
             xTrans.Disposition = DISPOSITION.Fatal_Error;
 
-            // Except for NEW and deletes, the source must be a drive-letter path such as "C:\".
-            if ( !bDelete && xTrans.enumRequestType != FKRequests.FKREQUEST_TYPE.NEW &&
+            // Except for NEW and deletes, the source must be a drive-letter path such as "C:\" (or a Linux path).
+            if ( !bDelete && xTrans.enumRequestType != FKRequests.FKREQUEST_TYPE.NEW && !sSourceFile.StartsWith( "/" ) &&
                 ( sSourceFile.Length < 3 || !Char.IsLetter( sSourceFile[0] ) || sSourceFile[1] != ':' || sSourceFile[2] != '\\' ) )
             {
                 StackTrace xSt = new StackTrace( new StackFrame( true ) ); // grab the current stack information
@@ -2286,6 +2294,10 @@ namespace FKService
                 {
                     sRemoteFile = xTrans.Target.UriToComputer.LocalPath + "\\" + String.Join( "\\", sDir, 2, sDir.Length - 2 );
                 }
+            }
+            else if ( sNewFilename[0] == '/' ) // Linux: a file of the repository keeps its path below it, as the full copies name it
+            {
+                sRemoteFile = xTrans.Target.UriToComputer.LocalPath + "\\" + Branding.DirectoryName + sNewFilename.Substring( FKPurge.GetFKRepository().Length );
             }
             else
             {

@@ -533,8 +533,9 @@ static void track_known(void)
  * watched (inotify) for the files whose type the file protection policies protect. The stand-in keeps a
  * copy of each such file ($FK_DRIVER_DIR/cfp/<path>), its content as last reported, and sends the
  * service (the connections of \FKDriverServicePort) a request for each change, after doing what the
- * driver did before: a new file is reported as NEW; a changed one has its version (its content, named
- * by its last write time) saved in its repository folder, reported as VER; a deleted one has its last
+ * driver did before: a new file is reported as NEW; a changed one has its version from before the
+ * change (that copy, named by its last write time) saved in its repository folder, reported as VER
+ * (the copy-on-write the driver did at the first write); a deleted one has its last
  * content saved there as its version before the delete (PREDEL) and as its deleted version
  * (<time>_DELETED), both reported; a renamed one is reported as REN. */
 #define MAX_WATCHES 1024
@@ -699,7 +700,8 @@ static int take_new(const char *sPath)
   return 0;
 }
 
-/* A protected file written: NEW the first time, else its version saved (unless it is unchanged). */
+/* A protected file written: NEW the first time, else its version before the write (its content as last
+ * reported, named by its time) saved, unless it is unchanged. */
 static void cfp_written(const char *sPath, int bNew)
 {
   char sShadow[PATH_MAX], sVersion[PATH_MAX];
@@ -713,7 +715,7 @@ static void cfp_written(const char *sPath, int bNew)
       request("NEW", sPath, sPath, sPath);
   } else if (xShadow.st_mtim.tv_sec != xFile.st_mtim.tv_sec || xShadow.st_mtim.tv_nsec != xFile.st_mtim.tv_nsec ||
              xShadow.st_size != xFile.st_size) {
-    if (save_version(sPath, sPath, ms1601(&xFile.st_mtim), "", sVersion, sizeof sVersion) == 0 && copy_file(sPath, sShadow) == 0)
+    if (save_version(sPath, sShadow, ms1601(&xShadow.st_mtim), "", sVersion, sizeof sVersion) == 0 && copy_file(sPath, sShadow) == 0)
       request("VER", sVersion, sPath, sPath);
   }
 }
