@@ -658,6 +658,21 @@ static int save_version(const char *sPath, const char *sFrom, int64_t iTime, con
   return access(sOut, F_OK) == 0 ? 0 : copy_file(sFrom, sOut);
 }
 
+/* The requests no service took yet (its message connection not attached), sent when one attaches */
+static unsigned char gaQueue[1 << 20];
+static size_t giQueue;
+
+/* Sends the queued requests on a service's message connection. */
+static void send_queued(struct client *pClient)
+{
+  int i;
+
+  for (i = 0; i < giCount && gaClients[i].iId != pClient->iOwner; i++)
+    ;
+  if (i < giCount && gaClients[i].bService && giQueue > 0 && write_all(pClient->fd, gaQueue, giQueue) == 0)
+    giQueue = 0;
+}
+
 /* Sends a request to the service: the message header the service reads (ReplyLength @0, MessageId @8)
  * and, from @16, the UTF-16 text TYPE|SIDs|process|file|live file|hashed folder. The SID of a Unix user
  * is S-1-22-1-<uid>; the writing process is not known. */
@@ -668,7 +683,7 @@ static void request(const char *sType, const char *sFile, const char *sPath, con
   char sText[3 * PATH_MAX], sHashed[PATH_MAX];
   struct stat xStat;
   uint32_t n, iReply = 16;
-  int i, k;
+  int i, k, bSent = 0;
 
   hashed_dir(sOwner, sHashed, sizeof sHashed);
   snprintf(sText, sizeof sText, "%s|S-1-22-1-%u||%s|%s|%s", sType, stat(sPath, &xStat) == 0 ? (unsigned)xStat.st_uid : (unsigned)getuid(),
@@ -684,8 +699,13 @@ static void request(const char *sType, const char *sFile, const char *sPath, con
   fflush(stdout);
   for (i = 0; i < giCount; i++)
     for (k = 0; gaClients[i].bService && !gaClients[i].iOwner && k < giCount; k++)
-      if (gaClients[k].iOwner == gaClients[i].iId && (write_all(gaClients[k].fd, &n, 4) || write_all(gaClients[k].fd, w, n)))
+      if (gaClients[k].iOwner == gaClients[i].iId && ++bSent && (write_all(gaClients[k].fd, &n, 4) || write_all(gaClients[k].fd, w, n)))
         fprintf(stderr, "fkdriver: the service did not take a request: %s\n", strerror(errno));
+  if (!bSent && giQueue + 4 + n <= sizeof gaQueue) {
+    memcpy(gaQueue + giQueue, &n, 4);
+    memcpy(gaQueue + giQueue + 4, w, n);
+    giQueue += 4 + n;
+  }
 }
 
 static int take_new(const char *sPath)
@@ -810,6 +830,28 @@ static void watch_folders(void)
       watch_folder(sDir);
 }
 
+/* A protected file deleted just after a new name of it was linked (a rename done as link and unlink,
+ * as Mono's File.Move does): the new file not written yet whose time and size are those of the
+ * deleted file's copy is that file renamed. Returns 1 when it was. */
+static int linked_rename(const char *sPath)
+{
+  char sShadow[PATH_MAX], sTo[PATH_MAX];
+  struct stat xShadow, xNew;
+  int i;
+
+  shadow_path(sPath, sShadow, sizeof sShadow);
+  for (i = 0; stat(sShadow, &xShadow) == 0 && i < giNew; i++) {
+    if (stat(gasNew[i], &xNew) == 0 && xNew.st_size == xShadow.st_size && xNew.st_mtim.tv_sec == xShadow.st_mtim.tv_sec &&
+        xNew.st_mtim.tv_nsec == xShadow.st_mtim.tv_nsec) {
+      snprintf(sTo, sizeof sTo, "%s", gasNew[i]);
+      take_new(sTo);
+      cfp_renamed(sPath, sTo);
+      return 1;
+    }
+  }
+  return 0;
+}
+
 /* One inotify event of a watched folder; pNext: the events after it, of which a rename's second half is
  * taken too. */
 static void cfp_event(int i, struct inotify_event *pEvent, char *pNext, char *pEnd)
@@ -831,7 +873,7 @@ static void cfp_event(int i, struct inotify_event *pEvent, char *pNext, char *pE
     if (is_protected(sPath))
       cfp_written(sPath, 0);
   } else if (pEvent->mask & IN_DELETE) {
-    if (is_protected(sPath))
+    if (is_protected(sPath) && !linked_rename(sPath))
       cfp_deleted(sPath);
   } else if (pEvent->mask & IN_MOVED_FROM) {
     for (; pNext + sizeof(struct inotify_event) <= pEnd; pNext += sizeof(struct inotify_event) + pTo->len) {
@@ -1092,8 +1134,12 @@ static int serve(struct client *pClient)
     return -1;
   if (n == FRAME_ID)
     return write_all(pClient->fd, "\4\0\0\0", 4) || write_all(pClient->fd, &pClient->iId, 4);
-  if (n == FRAME_ATTACH)
-    return read_all(pClient->fd, &pClient->iOwner, 4);
+  if (n == FRAME_ATTACH) {
+    if (read_all(pClient->fd, &pClient->iOwner, 4))
+      return -1;
+    send_queued(pClient);
+    return 0;
+  }
   buf = malloc(n + 2);
   if (!buf || read_all(pClient->fd, buf, n)) {
     free(buf);
@@ -1159,9 +1205,16 @@ static void drop(int i)
 static void take_notified(void)
 {
   static char aEvents[65536] __attribute__((aligned(8)));
-  ssize_t n = read(giNotify, aEvents, sizeof aEvents), i;
-  struct inotify_event *pEvent;
+  ssize_t n = read(giNotify, aEvents, sizeof aEvents), i, m;
+  struct inotify_event *pEvent = NULL;
+  struct pollfd xPoll = { giNotify, POLLIN, 0 };
   int k;
+
+  /* a rename's second half may come a moment after its first */
+  for (i = 0; i + (ssize_t)sizeof(struct inotify_event) <= n; i += sizeof(struct inotify_event) + pEvent->len)
+    pEvent = (struct inotify_event *)(aEvents + i);
+  if (pEvent && (pEvent->mask & IN_MOVED_FROM) && poll(&xPoll, 1, 20) > 0 && (m = read(giNotify, aEvents + n, sizeof aEvents - (size_t)n)) > 0)
+    n += m;
 
   for (i = 0; i + (ssize_t)sizeof(struct inotify_event) <= n; i += sizeof(struct inotify_event) + pEvent->len) {
     pEvent = (struct inotify_event *)(aEvents + i);

@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using EvviRix;
+using Microsoft.Win32;
+using Xunit;
+
+namespace FK.Tests
+{
+  /// <summary>
+  /// Continuous protection: the driver stand-in watches a folder of the test's own for a file type of
+  /// its own; the service's request loop (run here, on the service port) records the driver's requests
+  /// and the worker's passes copy the versions to a folder target that keeps every version.
+  /// </summary>
+  public class ServiceTests : IDisposable
+  {
+    readonly string sDir = Programs.NewDir();
+    readonly string sExt = "fk" + Guid.NewGuid().ToString("N").Substring(0, 4);
+    readonly string sData;
+    readonly FKTarget xTarget = new FKTarget();
+    readonly Process xDriver;
+    readonly Thread xRequests = new Thread(FKService.FKRequests.RecordRequestLoop);
+
+    public ServiceTests()
+    {
+      // written out before the driver starts and reads them
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_POLICY_KEY + @"\Custom"))
+      {
+        xKey.SetValue("Service Test " + sExt, "Keep,5,Days,30");
+        xKey.Flush();
+      }
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_FILETYPES_KEY + @"\Custom"))
+      {
+        xKey.SetValue(sExt, "Service Test " + sExt);
+        xKey.Flush();
+      }
+      sData = Path.Combine(sDir, "data");
+      Directory.CreateDirectory(sData);
+      Directory.CreateDirectory(Path.Combine(sDir, "driver"));
+      xTarget.Name = "vault" + sExt;
+      xTarget.UriString = Path.Combine(sDir, "vault");
+      xTarget.Uri = new Uri(xTarget.UriString);
+      xTarget.Options = FKTargets.TARGET_OPTIONS.VERSION;
+      Assert.True(FKTargets.SaveTarget(xTarget, true), FKTargets.gsErrorMessage);
+
+      ProcessStartInfo xInfo = new ProcessStartInfo(Path.Combine(Programs.sBin, "fkdriver"));
+      xInfo.UseShellExecute = false;
+      xInfo.RedirectStandardOutput = true;
+      xInfo.EnvironmentVariables["FK_DRIVER_DIR"] = Path.Combine(sDir, "driver");
+      xInfo.EnvironmentVariables["FK_WATCH"] = sData;
+      xDriver = Process.Start(xInfo);
+      xDriver.StandardOutput.ReadLine();
+
+      // as FKService.OnStart connects
+      Environment.SetEnvironmentVariable("FK_DRIVER_DIR", Path.Combine(sDir, "driver"));
+      Assert.Equal(0, FKDriver.FilterConnectCommunicationPort("\\FKDriverServicePort", 0, 0, 0, 0, out FKService.FKService.ghHandle));
+      FKService.FKService.gbRunning = true;
+      xRequests.Start();
+    }
+
+    public void Dispose()
+    {
+      FKService.FKService.gbRunning = false;
+      FKService.FKService.giDelayNewFileCopy = 300;
+      FKDriver.CloseHandle(FKService.FKService.ghHandle);
+      FKService.FKService.ghHandle = IntPtr.Zero;
+      xDriver.Kill();
+      xDriver.WaitForExit();
+      xRequests.Join(5000);
+      FKTargets.DeleteTarget(xTarget);
+      Scalar("DELETE FROM Transactions WHERE RequestID IN (SELECT RequestID FROM Requests WHERE SourceFile LIKE @Ext);" +
+        "DELETE FROM Requests WHERE SourceFile LIKE @Ext", sExt);
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_POLICY_KEY + @"\Custom"))
+        xKey.DeleteValue("Service Test " + sExt, false);
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_FILETYPES_KEY + @"\Custom"))
+        xKey.DeleteValue(sExt, false);
+    }
+
+    static object Scalar(string sSql, string sExt)
+    {
+      SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.All);
+      try
+      {
+        using (SQLiteCommand xCmd = new SQLiteCommand(sSql, dbLite))
+        {
+          xCmd.Parameters.AddWithValue("@Ext", "%." + sExt);
+          return xCmd.ExecuteScalar();
+        }
+      }
+      finally
+      {
+        dbLite.Close();
+      }
+    }
+
+    // Waits until the request loop has recorded iCount requests of the test's files.
+    void WaitForRequests(int iCount)
+    {
+      for (int i = 0; i < 100 && Convert.ToInt32(Scalar("SELECT COUNT(*) FROM Requests WHERE SourceFile LIKE @Ext", sExt)) < iCount; i++)
+        Thread.Sleep(100);
+      Assert.Equal(iCount, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM Requests WHERE SourceFile LIKE @Ext", sExt)));
+    }
+
+    // One pass of the worker over the requests and the transactions of the test's target.
+    void WorkerPass()
+    {
+      SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.All);
+      try
+      {
+        FKTarget[] axTargets;
+        Assert.True(FKTargets.GetTargets(out axTargets, dbLite, true));
+        Programs.CallStatic(typeof(FKService.FKWorker), "FKProcessPendingRecords", dbLite, "",
+          Array.FindAll(axTargets, x => x.TargetID == xTarget.TargetID));
+      }
+      finally
+      {
+        dbLite.Close();
+      }
+    }
+
+    string[] TargetVersions()
+    {
+      return Directory.Exists(xTarget.UriString) ? Directory.GetFiles(xTarget.UriString, "????-??-??_??.??.??.???*", SearchOption.AllDirectories) : new string[0];
+    }
+
+    [Fact]
+    public void EachVersionOfAFileCreatedChangedRenamedAndDeletedReachesTheTarget()
+    {
+      FKService.FKService.giDelayNewFileCopy = 0;
+      string sFile = Path.Combine(sData, "a." + sExt), sRenamed = Path.Combine(sData, "b." + sExt);
+      int iRequests = 0;
+      foreach (string sContent in new string[] { "one", "two", "three" })
+      {
+        File.WriteAllText(sFile, sContent);
+        WaitForRequests(++iRequests);
+        WorkerPass();
+        Thread.Sleep(20);
+      }
+      File.Move(sFile, sRenamed);
+      WaitForRequests(++iRequests);
+      WorkerPass();
+      File.Delete(sRenamed);
+      WaitForRequests(iRequests += 2);
+      WorkerPass();
+
+      Assert.Equal(5L, Scalar("SELECT COUNT(*) FROM Transactions WHERE IsComplete=1 AND IsSuccessful=1 AND RequestID IN " +
+        "(SELECT RequestID FROM Requests WHERE SourceFile LIKE @Ext AND RequestType!='REN') AND TargetID=" + xTarget.TargetID, sExt));
+      Assert.NotEqual("", Scalar("SELECT LastGoodTime FROM Targets WHERE TargetID=" + xTarget.TargetID, sExt));
+
+      // NEW, the versions before each change, the one before the delete (compressed), its deleted
+      // version (copied as it is): all moved with the rename
+      List<string> asContents = new List<string>();
+      foreach (string sVersion in TargetVersions())
+      {
+        Assert.Equal("b." + sExt, Path.GetFileName(Path.GetDirectoryName(sVersion)));
+        string sOut = Path.Combine(sDir, "out");
+        if (sVersion.Contains(FKFilename.DeletedSuffix))
+          sOut = sVersion;
+        else
+          Assert.Equal(0, FKTargets.rs_decrypt_uncompress_file(sVersion, sOut, xTarget.SecretName));
+        asContents.Add((sOut == sVersion ? "deleted " : "") + File.ReadAllText(sOut));
+      }
+      asContents.Sort();
+      Assert.Equal(new string[] { "deleted three", "one", "three", "two" }, asContents);
+    }
+
+    [Fact]
+    public void AFileDeletedWhileItsNewCopyWaitsLeavesNothing()
+    {
+      string sFile = Path.Combine(sData, "temp." + sExt);
+      File.WriteAllText(sFile, "short-lived");
+      WaitForRequests(1);
+      File.Delete(sFile);
+      WaitForRequests(3);
+      WorkerPass();
+
+      // the NEW waits, so the version before the delete waits with it; the delete drops both, and
+      // their local versions
+      Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM Transactions WHERE TargetID=" + xTarget.TargetID, sExt));
+      Assert.False(Directory.Exists(FKPurge.DiskPathToFKPath(sFile)));
+      Assert.Empty(TargetVersions());
+    }
+  }
+}
