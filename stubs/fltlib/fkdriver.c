@@ -17,6 +17,8 @@
  * policies: no writer is known (context flags 0) and no quiescent time (0 seconds).
  *
  * It also listens on the service port \FKDriverServicePort, which the service connects to when it starts.
+ * Continuous protection: it watches the folders of $FK_WATCH and sends the service the file-change
+ * requests of the files the file protection policies protect (see "Continuous file protection" below).
  */
 #define _GNU_SOURCE
 #include <ctype.h>
@@ -708,6 +710,22 @@ static void request(const char *sType, const char *sFile, const char *sPath, con
   }
 }
 
+/* Whether two files hold the same bytes (two writes within one tick of the clock leave the same time) */
+static int same_content(const char *sOne, const char *sTwo)
+{
+  static char aOne[65536], aTwo[65536];
+  int fdOne = open(sOne, O_RDONLY), fdTwo = open(sTwo, O_RDONLY), bSame = fdOne >= 0 && fdTwo >= 0;
+  ssize_t n;
+
+  while (bSame && (n = read(fdOne, aOne, sizeof aOne)) > 0)
+    bSame = read_all(fdTwo, aTwo, (size_t)n) == 0 && memcmp(aOne, aTwo, (size_t)n) == 0;
+  if (fdOne >= 0)
+    close(fdOne);
+  if (fdTwo >= 0)
+    close(fdTwo);
+  return bSame;
+}
+
 static int take_new(const char *sPath)
 {
   int i;
@@ -734,7 +752,7 @@ static void cfp_written(const char *sPath, int bNew)
     if (copy_file(sPath, sShadow) == 0)
       request("NEW", sPath, sPath, sPath);
   } else if (xShadow.st_mtim.tv_sec != xFile.st_mtim.tv_sec || xShadow.st_mtim.tv_nsec != xFile.st_mtim.tv_nsec ||
-             xShadow.st_size != xFile.st_size) {
+             xShadow.st_size != xFile.st_size || !same_content(sPath, sShadow)) {
     if (save_version(sPath, sShadow, ms1601(&xShadow.st_mtim), "", sVersion, sizeof sVersion) == 0 && copy_file(sPath, sShadow) == 0)
       request("VER", sVersion, sPath, sPath);
   }
