@@ -23,6 +23,7 @@ namespace FK.Tests
     readonly FKTarget xTarget = new FKTarget();
     readonly Process xDriver;
     readonly Thread xRequests = new Thread(FKService.FKRequests.RecordRequestLoop);
+    readonly string sDriverDir = Environment.GetEnvironmentVariable("FK_DRIVER_DIR");
 
     public ServiceTests()
     {
@@ -67,6 +68,7 @@ namespace FK.Tests
       FKService.FKService.giDelayNewFileCopy = 300;
       FKDriver.CloseHandle(FKService.FKService.ghHandle);
       FKService.FKService.ghHandle = IntPtr.Zero;
+      Environment.SetEnvironmentVariable("FK_DRIVER_DIR", sDriverDir);
       xDriver.Kill();
       xDriver.WaitForExit();
       xRequests.Join(5000);

@@ -62,6 +62,7 @@ namespace FKService
     public static void RecordRequestLoop ()
     {
       IntPtr pMessage = Marshal.AllocHGlobal ( MESSAGE_SIZE );
+      uint iLastError = 0;
       try
       {
         while (FKService.gbRunning)
@@ -70,15 +71,18 @@ namespace FKService
           uint iError = FKDriver.FilterGetMessage ( FKService.ghHandle, pMessage, MESSAGE_SIZE, IntPtr.Zero );
           if (iError != 0)
           {
-            // the driver is gone, or the service closed the port as it stops
+            // the driver is gone (logged once), or the service closed the port as it stops
             if (FKService.gbRunning)
             {
-              FKLogging.FKLog ( "SvcRequest", "FilterGetMessage failed: " + FKIoControl.WinErrorMessage ( iError ),
-                  FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
+              if (iError != iLastError)
+                FKLogging.FKLog ( "SvcRequest", "FilterGetMessage failed: " + FKIoControl.WinErrorMessage ( iError ),
+                    FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
+              iLastError = iError;
               Thread.Sleep ( 1000 );
             }
             continue;
           }
+          iLastError = 0;
 
           FKDriver.FILTER_REPLY_HEADER xReply = new FKDriver.FILTER_REPLY_HEADER ();
           xReply.MessageId = (ulong) Marshal.ReadInt64 ( pMessage, 8 );
