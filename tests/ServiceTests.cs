@@ -74,14 +74,15 @@ namespace FK.Tests
       xRequests.Join(5000);
       FKTargets.DeleteTarget(xTarget);
       Scalar("DELETE FROM Transactions WHERE RequestID IN (SELECT RequestID FROM Requests WHERE SourceFile LIKE @Ext);" +
-        "DELETE FROM Requests WHERE SourceFile LIKE @Ext", sExt);
+        "DELETE FROM Requests WHERE SourceFile LIKE @Ext");
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_POLICY_KEY + @"\Custom"))
         xKey.DeleteValue("Service Test " + sExt, false);
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_FILETYPES_KEY + @"\Custom"))
         xKey.DeleteValue(sExt, false);
     }
 
-    static object Scalar(string sSql, string sExt)
+    // The first value of sSql; @Ext matches the test's files, @A and @B are the values given
+    object Scalar(string sSql, object xA = null, object xB = null)
     {
       SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.All);
       try
@@ -89,6 +90,8 @@ namespace FK.Tests
         using (SQLiteCommand xCmd = new SQLiteCommand(sSql, dbLite))
         {
           xCmd.Parameters.AddWithValue("@Ext", "%." + sExt);
+          xCmd.Parameters.AddWithValue("@A", xA);
+          xCmd.Parameters.AddWithValue("@B", xB);
           return xCmd.ExecuteScalar();
         }
       }
@@ -101,9 +104,9 @@ namespace FK.Tests
     // Waits until the request loop has recorded iCount requests of the test's files.
     void WaitForRequests(int iCount)
     {
-      for (int i = 0; i < 100 && Convert.ToInt32(Scalar("SELECT COUNT(*) FROM Requests WHERE SourceFile LIKE @Ext", sExt)) < iCount; i++)
+      for (int i = 0; i < 100 && Convert.ToInt32(Scalar("SELECT COUNT(*) FROM Requests WHERE SourceFile LIKE @Ext")) < iCount; i++)
         Thread.Sleep(100);
-      Assert.Equal(iCount, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM Requests WHERE SourceFile LIKE @Ext", sExt)));
+      Assert.Equal(iCount, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM Requests WHERE SourceFile LIKE @Ext")));
     }
 
     // One pass of the worker over the requests and the transactions of the test's target.
@@ -148,9 +151,9 @@ namespace FK.Tests
       WaitForRequests(iRequests += 2);
       WorkerPass();
 
-      Assert.Equal(5L, Scalar("SELECT COUNT(*) FROM Transactions WHERE IsComplete=1 AND IsSuccessful=1 AND RequestID IN " +
-        "(SELECT RequestID FROM Requests WHERE SourceFile LIKE @Ext AND RequestType!='REN') AND TargetID=" + xTarget.TargetID, sExt));
-      Assert.NotEqual("", Scalar("SELECT LastGoodTime FROM Targets WHERE TargetID=" + xTarget.TargetID, sExt));
+      Assert.Equal(6L, Scalar("SELECT COUNT(*) FROM Transactions WHERE IsComplete=1 AND IsSuccessful=1 AND RequestID IN " +
+        "(SELECT RequestID FROM Requests WHERE SourceFile LIKE @Ext OR HashedDir LIKE @Ext) AND TargetID=@A", xTarget.TargetID));
+      Assert.NotEqual("", Scalar("SELECT LastGoodTime FROM Targets WHERE TargetID=@A", xTarget.TargetID));
 
       // NEW, the versions before each change, the one before the delete (compressed), its deleted
       // version (copied as it is): all moved with the rename
@@ -181,9 +184,28 @@ namespace FK.Tests
 
       // the NEW waits, so the version before the delete waits with it; the delete drops both, and
       // their local versions
-      Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM Transactions WHERE TargetID=" + xTarget.TargetID, sExt));
+      Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM Transactions WHERE TargetID=@A", xTarget.TargetID));
       Assert.False(Directory.Exists(FKPurge.DiskPathToFKPath(sFile)));
       Assert.Empty(TargetVersions());
+    }
+
+    [Fact]
+    public void ADriverRequestForAnOpenFileMakesItsPatchForTheTargets()
+    {
+      string sFile = Path.Combine(sDir, "open." + sExt), sOut;
+      File.WriteAllBytes(sFile, new byte[200000]);
+      Assert.Equal(0, Programs.Run("FKOFP.exe", "-baseline " + sFile, Path.Combine(sDir, "driver"), out sOut));
+      using (FileStream xFile = new FileStream(sFile, FileMode.Open, FileAccess.Write))
+        xFile.Write(new byte[] { 1, 2, 3 }, 0, 3);
+      // the row the request loop records for the driver's OFP request
+      Scalar("INSERT INTO Requests (RequestType, SID, SourceFile) VALUES ('*OFP', 'S-1-22-1-0', @A)", sFile);
+      WorkerPass();
+
+      string[] asPatch = Directory.GetFiles(FKPurge.DiskPathToFKPath(sFile), "*_C*");
+      Assert.Single(asPatch);
+      Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM OFPChunks WHERE SourceChunk=@A AND TargetID=@B", asPatch[0], xTarget.TargetID));
+      Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM Requests WHERE SourceFile LIKE @Ext"));
+      Scalar("DELETE FROM OFPChunks WHERE SourceFile LIKE @Ext");
     }
   }
 }
