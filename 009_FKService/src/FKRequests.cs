@@ -25,8 +25,8 @@ namespace FKService
 
     /// <summary>
     /// One request of the driver: its text is TYPE|SIDs|process|file|live file|hashed folder. The
-    /// file is the version the driver saved in the repository (the live file for NEW, the old path for
-    /// REN); the live file is the one the request is about (the new path for REN).
+    /// file is the version the driver saved in the repository (the live file for NEW and OFP, the old
+    /// path for REN); the live file is the one the request is about (the new path for REN).
     /// </summary>
     public class DriverRequestData
     {
