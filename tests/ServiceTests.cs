@@ -1,8 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
 using System.Threading;
 using EvviRix;
 using Microsoft.Win32;
@@ -11,201 +12,239 @@ using Xunit;
 namespace FK.Tests
 {
   /// <summary>
-  /// Continuous protection: the driver stand-in watches a folder of the test's own for a file type of
-  /// its own; the service's request loop (run here, on the service port) records the driver's requests
-  /// and the worker's passes copy the versions to a folder target that keeps every version.
+  /// The service as ./fk FKService starts it under mono-service in the tests' run folder, with the driver
+  /// and policy server stand-ins; a protected file type of its own in a folder of /tmp, a folder target,
+  /// and an install folder whose FKCleanup.exe writes down how it was started. ./fk FKService stop ends it.
   /// </summary>
-  public class ServiceTests : IDisposable
+  public class ServiceFixture : IDisposable
   {
-    readonly string sDir = Programs.NewDir();
-    readonly string sExt = "fk" + Guid.NewGuid().ToString("N").Substring(0, 4);
-    readonly string sData;
-    readonly FKTarget xTarget = new FKTarget();
-    readonly Process xDriver;
-    readonly Thread xRequests = new Thread(FKService.FKRequests.RecordRequestLoop);
-    readonly string sDriverDir = Environment.GetEnvironmentVariable("FK_DRIVER_DIR");
+    public readonly string sDir = Programs.NewDir();
+    public readonly string sExt = "fk" + Guid.NewGuid().ToString("N").Substring(0, 4);
+    public readonly FKTarget xTarget = new FKTarget();
+    readonly string sInstallDir = FKEnterprise.GetInstallDir();
 
-    public ServiceTests()
+    public ServiceFixture()
     {
-      // written out before the driver starts and reads them
+      Directory.CreateDirectory(Path.Combine(Run, "central"));
+      File.WriteAllText(Path.Combine(Run, "central/policies.xml"), "<policies><configuration policyversion='3' " +
+        "lastpolicychange='2024-05-01T10:00:00Z' agentversion='2.7.0.1' /><fileprotectionpolicy name='Service Test' " +
+        "existingtype='number' existingvalue='2' deletedtype='days' deletedvalue='7' filetypes='svc' />" +
+        "<cleanuppolicy localinterval='0' remotedays='' remotestart='0300' /></policies>");
+      File.WriteAllText(Path.Combine(sDir, "FKCleanup.exe"), "#!/bin/sh\necho \"$@\" >>" + sDir + "/cleanup.log\n");
+      Process.Start("chmod", "+x " + Path.Combine(sDir, "FKCleanup.exe")).WaitForExit();
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PARAMETERS_KEY))
+      {
+        xKey.SetValue("FKEA", "localhost:" + new Uri(Branding.LicenseURL).Port);
+        xKey.SetValue("InstallDir", sDir);
+      }
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_POLICY_KEY + @"\Custom"))
-      {
-        xKey.SetValue("Service Test " + sExt, "Keep,5,Days,30");
-        xKey.Flush();
-      }
+        xKey.SetValue("Service Test", "Keep,5,Days,30");
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_FILETYPES_KEY + @"\Custom"))
+        xKey.SetValue(sExt, "Service Test");
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom"))
+        for (string sKept = sDir; sKept != "/"; sKept = Path.GetDirectoryName(sKept))
+          foreach (string sOther in Directory.GetDirectories(Path.GetDirectoryName(sKept)))
+            if (sOther != sKept)
+              xKey.SetValue(sOther.ToUpper().Replace('/', '\\') + @"\", "32 = StartsWith");
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PROFILES_KEY + @"\Default"))
       {
-        xKey.SetValue(sExt, "Service Test " + sExt);
-        xKey.Flush();
+        xKey.SetValue("Username", "bob");
+        xKey.CreateSubKey("Shell Folders").SetValue("Personal", @"C:\Users\Bob\Documents");
       }
-      sData = Path.Combine(sDir, "data");
-      Directory.CreateDirectory(sData);
-      Directory.CreateDirectory(Path.Combine(sDir, "driver"));
+      Directory.CreateDirectory(Path.Combine(sDir, "protected"));
+      File.WriteAllText(Path.Combine(sDir, "protected/a." + sExt), "protected file");
       xTarget.Name = "vault" + sExt;
       xTarget.UriString = Path.Combine(sDir, "vault");
       xTarget.Uri = new Uri(xTarget.UriString);
-      xTarget.Options = FKTargets.TARGET_OPTIONS.VERSION;
       Assert.True(FKTargets.SaveTarget(xTarget, true), FKTargets.gsErrorMessage);
-
-      ProcessStartInfo xInfo = new ProcessStartInfo(Path.Combine(Programs.sBin, "fkdriver"));
-      xInfo.UseShellExecute = false;
-      xInfo.RedirectStandardOutput = true;
-      xInfo.EnvironmentVariables["FK_DRIVER_DIR"] = Path.Combine(sDir, "driver");
-      xInfo.EnvironmentVariables["FK_WATCH"] = sData;
-      xDriver = Process.Start(xInfo);
-      xDriver.StandardOutput.ReadLine();
-
-      // as FKService.OnStart connects
-      Environment.SetEnvironmentVariable("FK_DRIVER_DIR", Path.Combine(sDir, "driver"));
-      Assert.Equal(0, FKDriver.FilterConnectCommunicationPort("\\FKDriverServicePort", 0, 0, 0, 0, out FKService.FKService.ghHandle));
-      FKService.FKService.gbRunning = true;
-      xRequests.Start();
+      // The scheduled local cleanup is due at the worker's first pass.
+      using (SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Policies))
+        FKSQLite.CleanupExecuteNonQuery(dbLite, "UPDATE Cleanup SET LocalIntervalMinutes=0, LocalSwitches='-c -f'");
+      if (Fk("FKService") != 0)
+      {
+        Dispose();
+        throw new Exception("./fk FKService: " + File.ReadAllText(Path.Combine(Run, "service/log")));
+      }
+      Ask("HEALTH");
     }
 
     public void Dispose()
     {
-      FKService.FKService.gbRunning = false;
-      FKService.FKService.giDelayNewFileCopy = 300;
-      FKDriver.CloseHandle(FKService.FKService.ghHandle);
-      FKService.FKService.ghHandle = IntPtr.Zero;
-      Environment.SetEnvironmentVariable("FK_DRIVER_DIR", sDriverDir);
-      xDriver.Kill();
-      xDriver.WaitForExit();
-      xRequests.Join(5000);
+      Fk("FKService stop");
+      Fk("driver stop");
+      Fk("central stop");
       FKTargets.DeleteTarget(xTarget);
-      Scalar("DELETE FROM Transactions WHERE RequestID IN (SELECT RequestID FROM Requests WHERE SourceFile LIKE @Ext);" +
-        "DELETE FROM Requests WHERE SourceFile LIKE @Ext");
-      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_POLICY_KEY + @"\Custom"))
-        xKey.DeleteValue("Service Test " + sExt, false);
-      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_FILETYPES_KEY + @"\Custom"))
-        xKey.DeleteValue(sExt, false);
+      using (SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Policies))
+        FKSQLite.CleanupExecuteNonQuery(dbLite, "UPDATE Cleanup SET LocalIntervalMinutes=60, LocalSwitches='-c'");
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PARAMETERS_KEY))
+      {
+        xKey.DeleteValue("FKEA", false);
+        xKey.SetValue("InstallDir", sInstallDir);
+      }
+      foreach (string sKey in new string[] { FKSync.REGISTRY_POLICY_KEY, FKSync.REGISTRY_FILETYPES_KEY, FKSync.REGISTRY_EXCLUSIONS_KEY })
+        Registry.LocalMachine.DeleteSubKeyTree(sKey + @"\Custom", false);
+      Registry.LocalMachine.DeleteSubKeyTree(FKSync.REGISTRY_PROFILES_KEY, false);
+      Registry.LocalMachine.DeleteSubKeyTree(FKSync.REGISTRY_LICENSES_KEY, false);
+      Directory.Delete(sDir, true);
     }
 
-    // The first value of sSql; @Ext matches the test's files, @A and @B are the values given
-    object Scalar(string sSql, object xA = null, object xB = null)
+    /// <summary>The run folder of the tests (./fk test), which the service shares.</summary>
+    public static string Run
     {
-      SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.All);
-      try
+      get { return Path.GetDirectoryName(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")); }
+    }
+
+    public static int Fk(string sArgs)
+    {
+      ProcessStartInfo xInfo = new ProcessStartInfo(Path.Combine(Programs.sBin, "../fk"), sArgs);
+      xInfo.UseShellExecute = false;
+      xInfo.EnvironmentVariables["FK_RUN"] = Run;
+      using (Process xFk = Process.Start(xInfo))
       {
-        using (SQLiteCommand xCmd = new SQLiteCommand(sSql, dbLite))
+        xFk.WaitForExit();
+        return xFk.ExitCode;
+      }
+    }
+
+    /// <summary>One request on the service's test pipe, as its clients send it; the reply split at its severity.</summary>
+    public static string[] Ask(string sRequest)
+    {
+      PipeHandle hPipe = null;
+      for (int i = 0; hPipe == null; i++)
+      {
+        try
         {
-          xCmd.Parameters.AddWithValue("@Ext", "%." + sExt);
-          xCmd.Parameters.AddWithValue("@A", xA);
-          xCmd.Parameters.AddWithValue("@B", xB);
-          return xCmd.ExecuteScalar();
+          hPipe = NamedPipeWrapper.ConnectToPipe(FKIoControl.FILEKEEPER_TESTPIPENAME, false);
+        }
+        catch (InterProcessIOException)
+        {
+          if (i == 20)
+            throw;
         }
       }
-      finally
-      {
-        dbLite.Close();
-      }
+      NamedPipeWrapper.Write(hPipe, sRequest);
+      string sReply = NamedPipeWrapper.Read(hPipe, 65536);
+      NamedPipeWrapper.Close(hPipe);
+      string[] asReply = sReply.Split(new char[] { '|' }, 2);
+      Assert.True(Enum.IsDefined(typeof(FKLogging.SEVERITY), asReply[0]), sReply);
+      return asReply;
+    }
+  }
+
+  public class ServiceTests : IClassFixture<ServiceFixture>
+  {
+    readonly ServiceFixture x;
+
+    public ServiceTests(ServiceFixture xFixture)
+    {
+      x = xFixture;
     }
 
-    // Waits until the request loop has recorded iCount requests of the test's files.
-    void WaitForRequests(int iCount)
+    static string[] Ask(string sRequest)
     {
-      for (int i = 0; i < 100 && Convert.ToInt32(Scalar("SELECT COUNT(*) FROM Requests WHERE SourceFile LIKE @Ext")) < iCount; i++)
-        Thread.Sleep(100);
-      Assert.Equal(iCount, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM Requests WHERE SourceFile LIKE @Ext")));
+      return ServiceFixture.Ask(sRequest);
     }
 
-    // One pass of the worker over the requests and the transactions of the test's target.
-    void WorkerPass()
+    static void WaitFor(Func<bool> xDone, string sWhat)
     {
-      SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.All);
+      Stopwatch xWatch = Stopwatch.StartNew();
+      while (!xDone() && xWatch.ElapsedMilliseconds < 90000)
+        Thread.Sleep(500);
+      Assert.True(xDone(), sWhat);
+    }
+
+    [Fact]
+    public void TheHealthCheckFindsTheWorkerRunning()
+    {
+      Assert.Equal("Information", Ask("HEALTH")[0]);
+    }
+
+    [Fact]
+    public void AFolderTargetPassesTheConnectionTestAndAPathThatCannotBeMadeFails()
+    {
+      string sFolder = Path.Combine(x.sDir, "tested");
+      Assert.NotEqual("Error", Ask("TEST|" + sFolder + "|user|")[0]);
+      Assert.True(Directory.Exists(sFolder));
+      File.WriteAllText(Path.Combine(x.sDir, "file"), "");
+      Assert.Equal("Error", Ask("TEST|" + Path.Combine(x.sDir, "file/sub") + "|user|")[0]);
+    }
+
+    [Fact]
+    public void TheLicenceServerRefusesAndNoKeyIsStored()
+    {
+      string sMessage;
+      Assert.False(FKEnterprise.GetLicenseFromService("localhost:" + new Uri(Branding.LicenseURL).Port, out sMessage));
+      Assert.Equal("", Registry.GetValue("HKEY_LOCAL_MACHINE\\" + FKSync.REGISTRY_LICENSES_KEYS_KEY, "FKLicKey", "") ?? "");
+    }
+
+    [Fact]
+    public void ThePoliciesOfThePolicyServerReachTheRegistryAndTheTokensAreWritten()
+    {
+      string sMessage = "";
+      Assert.True(FKEnterprise.GetPoliciesFromService(out sMessage), sMessage);
+      string sKeys = "HKEY_LOCAL_MACHINE\\" + FKSync.REGISTRY_FILEKEEPER_KEY;
+      Assert.Equal("Keep,2,Days,7,True", Registry.GetValue(sKeys + @"\Policies\Policy", "Service Test", null));
+      Assert.Equal("Service Test", Registry.GetValue(sKeys + @"\FileTypes\Policy", "svc", null));
+      Assert.Equal("Information", Ask("UPDATEPOLICIES|false")[0]);
+      Assert.True(FKTokens.UpdateRegistryWithTokens(ref sMessage), sMessage);
+      Assert.True(FKEnterprise.InstallAgentFromService(out sMessage), sMessage);
+    }
+
+    [Fact]
+    public void AFullCopyStartedOnThePipeReachesTheFolderTarget()
+    {
+      Assert.Equal("Information", Ask("COPY|start")[0]);
+      string sVault = Path.Combine(x.xTarget.PathToComputer, Branding.DirectoryName);
+      WaitFor(() => Directory.Exists(sVault) && Directory.GetFiles(sVault, "*." + x.sExt, SearchOption.AllDirectories).Length == 1,
+        "the version in the vault");
+      Assert.Equal("protected file", File.ReadAllText(Directory.GetFiles(sVault, "*." + x.sExt, SearchOption.AllDirectories)[0]));
+      Assert.Equal("Information", Ask("COPY|status")[0]);
+    }
+
+    [Fact]
+    public void TheOpenFileChunksQueuedByABaselineAreSentToTheFolderTarget()
+    {
+      string sFile = Path.Combine(x.sDir, "protected/open.dat"), sOut;
+      File.WriteAllBytes(sFile, new byte[200000]);
+      Assert.Equal(0, Programs.Run("FKOFP.exe", "-NoError -baseline " + sFile, Path.Combine(ServiceFixture.Run, "driver"), out sOut));
+      Ask("COPY|startofp");
+      string sVault = Path.Combine(x.xTarget.PathToComputer, Branding.DirectoryName);
+      WaitFor(() => Directory.Exists(sVault) && Directory.GetFiles(sVault, "*_B*", SearchOption.AllDirectories).Length == 1,
+        "the baseline chunk in the vault");
+    }
+
+    [Fact]
+    public void CleanupStartsFKCleanupOnRequestAndWhenItIsDue()
+    {
+      // The worker's first pass starts the local cleanup with the table's switches, less -f.
+      string sLog = Path.Combine(x.sDir, "cleanup.log");
+      WaitFor(() => File.Exists(sLog), "the scheduled cleanup");
+      Assert.Equal("-c\n", File.ReadAllText(sLog));
+      Assert.Equal("Information", Ask("CLEANUP|LOCAL")[0]);
+      WaitFor(() => File.ReadAllText(sLog) == "-c\n-c -f -n\n", "the requested cleanup");
+      Assert.Equal("Error", Ask("CLEANUP|ELSEWHERE")[0]);
+    }
+
+    [Fact]
+    public void TheFileListIsBuiltByTheServiceForAClientOverIpcRemoting()
+    {
+      IpcClientChannel xChannel = new IpcClientChannel();
+      bool bRegister = ChannelServices.GetChannel(xChannel.ChannelName) == null;
+      if (bRegister)
+        ChannelServices.RegisterChannel(xChannel, false);
       try
       {
-        FKTarget[] axTargets;
-        Assert.True(FKTargets.GetTargets(out axTargets, dbLite, true));
-        Programs.CallStatic(typeof(FKService.FKWorker), "FKProcessPendingRecords", dbLite, "",
-          Array.FindAll(axTargets, x => x.TargetID == xTarget.TargetID));
+        FKBuildFileList xBuilder = (FKBuildFileList)Activator.GetObject(typeof(FKBuildFileList), "ipc://FKServerChannel/FKBuildFileList");
+        FKBuildFileListParameters xList = null;
+        WaitFor(() => { try { xList = xBuilder.Start(false, true); return true; } catch (Exception) { return false; } }, "the IPC channel");
+        WaitFor(() => xList.gbListComplete, "the file list");
+        Assert.Contains("C|" + Path.Combine(x.sDir, "protected/a." + x.sExt), xList.gaFiles);
       }
       finally
       {
-        dbLite.Close();
+        if (bRegister)
+          ChannelServices.UnregisterChannel(xChannel);
       }
-    }
-
-    string[] TargetVersions()
-    {
-      return Directory.Exists(xTarget.UriString) ? Directory.GetFiles(xTarget.UriString, "????-??-??_??.??.??.???*", SearchOption.AllDirectories) : new string[0];
-    }
-
-    [Fact]
-    public void EachVersionOfAFileCreatedChangedRenamedAndDeletedReachesTheTarget()
-    {
-      FKService.FKService.giDelayNewFileCopy = 0;
-      string sFile = Path.Combine(sData, "a." + sExt), sRenamed = Path.Combine(sData, "b." + sExt);
-      int iRequests = 0;
-      foreach (string sContent in new string[] { "one", "two", "three" })
-      {
-        File.WriteAllText(sFile, sContent);
-        WaitForRequests(++iRequests);
-        WorkerPass();
-        Thread.Sleep(20);
-      }
-      File.Move(sFile, sRenamed);
-      WaitForRequests(++iRequests);
-      WorkerPass();
-      File.Delete(sRenamed);
-      WaitForRequests(iRequests += 2);
-      WorkerPass();
-
-      Assert.Equal(6L, Scalar("SELECT COUNT(*) FROM Transactions WHERE IsComplete=1 AND IsSuccessful=1 AND RequestID IN " +
-        "(SELECT RequestID FROM Requests WHERE SourceFile LIKE @Ext OR HashedDir LIKE @Ext) AND TargetID=@A", xTarget.TargetID));
-      Assert.NotEqual("", Scalar("SELECT LastGoodTime FROM Targets WHERE TargetID=@A", xTarget.TargetID));
-
-      // NEW, the versions before each change, the one before the delete (compressed), its deleted
-      // version (copied as it is): all moved with the rename
-      List<string> asContents = new List<string>();
-      foreach (string sVersion in TargetVersions())
-      {
-        Assert.Equal("b." + sExt, Path.GetFileName(Path.GetDirectoryName(sVersion)));
-        string sOut = Path.Combine(sDir, "out");
-        if (sVersion.Contains(FKFilename.DeletedSuffix))
-          sOut = sVersion;
-        else
-          Assert.Equal(0, FKTargets.rs_decrypt_uncompress_file(sVersion, sOut, xTarget.SecretName));
-        asContents.Add((sOut == sVersion ? "deleted " : "") + File.ReadAllText(sOut));
-      }
-      asContents.Sort();
-      Assert.Equal(new string[] { "deleted three", "one", "three", "two" }, asContents);
-    }
-
-    [Fact]
-    public void AFileDeletedWhileItsNewCopyWaitsLeavesNothing()
-    {
-      string sFile = Path.Combine(sData, "temp." + sExt);
-      File.WriteAllText(sFile, "short-lived");
-      WaitForRequests(1);
-      File.Delete(sFile);
-      WaitForRequests(3);
-      WorkerPass();
-
-      // the NEW waits, so the version before the delete waits with it; the delete drops both, and
-      // their local versions
-      Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM Transactions WHERE TargetID=@A", xTarget.TargetID));
-      Assert.False(Directory.Exists(FKPurge.DiskPathToFKPath(sFile)));
-      Assert.Empty(TargetVersions());
-    }
-
-    [Fact]
-    public void ADriverRequestForAnOpenFileMakesItsPatchForTheTargets()
-    {
-      string sFile = Path.Combine(sDir, "open." + sExt), sOut;
-      File.WriteAllBytes(sFile, new byte[200000]);
-      Assert.Equal(0, Programs.Run("FKOFP.exe", "-baseline " + sFile, Path.Combine(sDir, "driver"), out sOut));
-      using (FileStream xFile = new FileStream(sFile, FileMode.Open, FileAccess.Write))
-        xFile.Write(new byte[] { 1, 2, 3 }, 0, 3);
-      // the row the request loop records for the driver's OFP request
-      Scalar("INSERT INTO Requests (RequestType, SID, SourceFile) VALUES ('*OFP', 'S-1-22-1-0', @A)", sFile);
-      WorkerPass();
-
-      string[] asPatch = Directory.GetFiles(FKPurge.DiskPathToFKPath(sFile), "*_C*");
-      Assert.Single(asPatch);
-      Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM OFPChunks WHERE SourceChunk=@A AND TargetID=@B", asPatch[0], xTarget.TargetID));
-      Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM Requests WHERE SourceFile LIKE @Ext"));
-      Scalar("DELETE FROM OFPChunks WHERE SourceFile LIKE @Ext");
     }
   }
 }

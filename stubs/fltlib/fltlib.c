@@ -193,6 +193,20 @@ static int message_socket(intptr_t hPort)
   return fd;
 }
 
+/* Forgets a message connection that broke (the driver gone): the port's next wait attaches a new one,
+ * even where a new driver gives the port's new connection the same id. */
+static void forget_message_socket(int fd)
+{
+  int i;
+
+  pthread_mutex_lock(&gxLock);
+  for (i = 0; i < 64; i++)
+    if (gaMessages[i].fd == fd)
+      gaMessages[i].fd = 0;
+  pthread_mutex_unlock(&gxLock);
+  close(fd);
+}
+
 /* Waits for the next message of the port's driver. The wait ends early when the thread is interrupted
  * (a signal, as when the runtime aborts the thread): HRESULT_ABORTED. */
 unsigned FilterGetMessage(intptr_t hPort, void *lpMessageBuffer, int dwMessageBufferSize, void *lpOverlapped)
@@ -207,11 +221,14 @@ unsigned FilterGetMessage(intptr_t hPort, void *lpMessageBuffer, int dwMessageBu
   r = read(fd, &n, 4);
   if (r < 0 && errno == EINTR)
     return HRESULT_ABORTED;
-  if (r <= 0 || (r < 4 && read_all(fd, (char *)&n + r, 4 - (size_t)r)))
+  if (r <= 0 || (r < 4 && read_all(fd, (char *)&n + r, 4 - (size_t)r))) {
+    forget_message_socket(fd);
     return HRESULT_BROKEN_PIPE;
+  }
   buf = malloc(n ? n : 1);
   if (read_all(fd, buf, n)) {
     free(buf);
+    forget_message_socket(fd);
     return HRESULT_BROKEN_PIPE;
   }
   memcpy(lpMessageBuffer, buf, n < (uint32_t)dwMessageBufferSize ? n : (uint32_t)dwMessageBufferSize);
