@@ -17,9 +17,12 @@
  * policies: no writer is known (context flags 0) and no quiescent time (0 seconds).
  *
  * It also listens on the service port \FKDriverServicePort, which the service connects to when it starts.
+ * Continuous protection: it watches the folders of $FK_WATCH and sends the service the file-change
+ * requests of the files the file protection policies protect (see "Continuous file protection" below).
  */
 #define _GNU_SOURCE
 #include <ctype.h>
+#include <dirent.h>
 #include <errno.h>
 #include <fcntl.h>
 #include <limits.h>
@@ -71,6 +74,7 @@ struct client {
   uint32_t iId, iOwner;
   struct ofp_file *pFile; /* the file its Backup opened */
   int bNotify;            /* OFP Notify Enable */
+  int bService;           /* a connection of the service port */
   uint64_t iMessageId;
 };
 
@@ -133,32 +137,74 @@ static int64_t record_time(const unsigned char *p)
   return (int64_t)i32 | (int64_t)i16 << 32;
 }
 
-/* A string value of the product's Parameters key in the registry, as Mono keeps it (values.xml under
- * $MONO_REGISTRY_PATH); "" when there is none. */
-static void registry_value(const char *sName, char *sOut, size_t nOut)
+/* Copies XML text up to pEnd into sOut (at most nOut bytes), its entities decoded. */
+static void xml_text(const char *p, const char *pEnd, char *sOut, size_t nOut)
 {
-  char sFile[PATH_MAX], sText[65536], sKey[256], *p, *pEnd;
-  const char *sRoot = getenv("MONO_REGISTRY_PATH");
   const char *aEntities[][2] = { { "&amp;", "&" }, { "&lt;", "<" }, { "&gt;", ">" }, { "&quot;", "\"" }, { "&apos;", "'" } };
   size_t n = 0, k;
-  FILE *f;
 
-  *sOut = 0;
-  snprintf(sFile, sizeof sFile, "%s/LocalMachine/software/evvirix/fk/parameters/values.xml", sRoot ? sRoot : "");
-  if (!sRoot || !(f = fopen(sFile, "r")))
-    return;
-  sText[fread(sText, 1, sizeof sText - 1, f)] = 0;
-  fclose(f);
-  snprintf(sKey, sizeof sKey, "<value name=\"%s\"", sName);
-  if (!(p = strstr(sText, sKey)) || !(p = strchr(p, '>')) || p[-1] == '/' || !(pEnd = strstr(p, "</value>")))
-    return;
-  for (p++; p < pEnd && n + 1 < nOut; n++) {
+  for (; p < pEnd && n + 1 < nOut; n++) {
     for (k = 0; k < 5 && strncmp(p, aEntities[k][0], strlen(aEntities[k][0])); k++)
       ;
     sOut[n] = k < 5 ? aEntities[k][1][0] : *p;
     p += k < 5 ? strlen(aEntities[k][0]) : 1;
   }
   sOut[n] = 0;
+}
+
+typedef void (*value_handler)(const char *sName, const char *sValue, void *pData);
+
+/* Hands each value of a key under the product's key HKLM\SOFTWARE\EvviRix\FK ("parameters",
+ * "filetypes/policy", ...) to fn, as Mono keeps the registry (values.xml under $MONO_REGISTRY_PATH,
+ * folder names in lower case). */
+static void registry_values(const char *sKey, value_handler fn, void *pData)
+{
+  static char sText[262144];
+  char sFile[PATH_MAX], sName[1024], sValue[PATH_MAX], *p, *pEnd;
+  const char *sRoot = getenv("MONO_REGISTRY_PATH");
+  FILE *f;
+
+  snprintf(sFile, sizeof sFile, "%s/LocalMachine/software/evvirix/fk/%s/values.xml", sRoot ? sRoot : "", sKey);
+  if (!sRoot || !(f = fopen(sFile, "r")))
+    return;
+  sText[fread(sText, 1, sizeof sText - 1, f)] = 0;
+  fclose(f);
+  for (p = sText; (p = strstr(p, "<value name=\"")) != NULL; p = pEnd) {
+    p += 13;
+    if (!(pEnd = strchr(p, '"')))
+      return;
+    xml_text(p, pEnd, sName, sizeof sName);
+    if (!(p = strchr(pEnd, '>')))
+      return;
+    *sValue = 0;
+    if (p[-1] != '/' && (pEnd = strstr(p, "</value>")))
+      xml_text(p + 1, pEnd, sValue, sizeof sValue);
+    pEnd = p;
+    fn(sName, sValue, pData);
+  }
+}
+
+struct named_value {
+  const char *sName;
+  char *sOut;
+  size_t nOut;
+};
+
+static void match_value(const char *sName, const char *sValue, void *pData)
+{
+  struct named_value *pWanted = pData;
+
+  if (strcasecmp(sName, pWanted->sName) == 0)
+    snprintf(pWanted->sOut, pWanted->nOut, "%s", sValue);
+}
+
+/* A string value of the product's Parameters key; "" when there is none. */
+static void registry_value(const char *sName, char *sOut, size_t nOut)
+{
+  struct named_value xWanted = { sName, sOut, nOut };
+
+  *sOut = 0;
+  registry_values("parameters", match_value, &xWanted);
 }
 
 /* The repository, as FKPurge.GetFKRepository finds it: RepositoryDisk and RepositoryDirectory (on Linux
@@ -247,16 +293,17 @@ static void make_dirs(const char *sPath)
   mkdir(s, 0755);
 }
 
-/* Makes the repository folder of the file, and the desktop.ini of its hashed folder, which names the
- * folder it stands for (HashedDir=..., UTF-16), as FKPurge.FKPathToDiskPath reads it. */
-static void make_folder(struct ofp_file *pFile)
+/* Makes the repository folder of the file sPath (sInFolder: a file in it), and the desktop.ini of its
+ * hashed folder, which names the folder it stands for (HashedDir=..., UTF-16), as
+ * FKPurge.FKPathToDiskPath reads it. */
+static void make_folder(const char *sInFolder, const char *sPath)
 {
   static uint16_t w[PATH_MAX + 16];
   char sDir[PATH_MAX], sText[PATH_MAX + 16];
   size_t n;
   int fd;
 
-  snprintf(sDir, sizeof sDir, "%s", pFile->sRecords);
+  snprintf(sDir, sizeof sDir, "%s", sInFolder);
   *strrchr(sDir, '/') = 0;
   make_dirs(sDir);
   *strrchr(sDir, '/') = 0;
@@ -264,7 +311,7 @@ static void make_folder(struct ofp_file *pFile)
   if ((fd = open(sDir, O_WRONLY | O_CREAT | O_EXCL, 0644)) < 0)
     return;
   strcpy(sText, "HashedDir=");
-  hashed_dir(pFile->sPath, sText + 10, sizeof sText - 12);
+  hashed_dir(sPath, sText + 10, sizeof sText - 12);
   strcat(sText, "\r\n");
   w[0] = 0xFEFF;
   n = 1 + to_utf16(sText, w + 1, PATH_MAX + 15);
@@ -281,7 +328,7 @@ static void append_records(struct ofp_file *pFile, const unsigned char *p, size_
   int fd = open(pFile->sRecords, O_WRONLY | O_APPEND);
 
   if (fd < 0) {
-    make_folder(pFile);
+    make_folder(pFile->sRecords, pFile->sPath);
     fd = open(pFile->sRecords, O_WRONLY | O_APPEND | O_CREAT, 0644);
     put_record(aStamp, iFrom, 0, 0);
     if (fd >= 0 && write_all(fd, aStamp, 16))
@@ -321,30 +368,48 @@ static void notify(struct ofp_file *pFile, int64_t iOffset, int32_t iLength)
   }
 }
 
-/* The write records one take_writes call gathers */
+/* The write records one take_writes call gathers, stamped when they are appended */
 struct writes {
   struct ofp_file *pFile;
-  int64_t iTime, iFrom;
-  unsigned char aRecords[4096];
-  size_t n;
-  int iCount;
+  int fd;                  /* the file, read */
+  int64_t iTime, iFrom;    /* iTime: the file's last write time when the records were last appended */
+  int64_t aOffsets[256];
+  int32_t aLengths[256];
+  int n, iCount;
 };
+
+/* Appends the gathered records, stamped with the file's last write time now: the time of the last write
+ * whose bytes they hold, as the read that found them came before. */
+static void flush_writes(struct writes *pWrites)
+{
+  static unsigned char aRecords[16 * 256];
+  struct stat xStat;
+  int i;
+
+  if (fstat(pWrites->fd, &xStat) == 0)
+    pWrites->iTime = ms1601(&xStat.st_mtim);
+  for (i = 0; i < pWrites->n; i++)
+    put_record(aRecords + 16 * i, pWrites->iTime, pWrites->aOffsets[i], pWrites->aLengths[i]);
+  if (pWrites->n > 0)
+    append_records(pWrites->pFile, aRecords, 16 * (size_t)pWrites->n, pWrites->iFrom);
+  pWrites->n = 0;
+}
 
 static void add_write(struct writes *pWrites, int64_t iOffset, int64_t iLength)
 {
-  put_record(pWrites->aRecords + pWrites->n, pWrites->iTime, iOffset, (int32_t)iLength);
+  pWrites->aOffsets[pWrites->n] = iOffset;
+  pWrites->aLengths[pWrites->n] = (int32_t)iLength;
   notify(pWrites->pFile, iOffset, (int32_t)iLength);
-  pWrites->n += 16;
+  pWrites->n++;
   pWrites->iCount++;
-  if (pWrites->n == sizeof pWrites->aRecords) {
-    append_records(pWrites->pFile, pWrites->aRecords, pWrites->n, pWrites->iFrom);
-    pWrites->n = 0;
-  }
+  if (pWrites->n == 256)
+    flush_writes(pWrites);
 }
 
 /* Takes the writes the file had since its copy was made: each run of changed bytes (and any growth)
- * becomes a write record at the file's last write time (a run is cut at 1 GiB, as iLength has 32
- * bits), and the copy takes the new contents and time. Without bRecord only the copy is made. Returns
+ * becomes a write record at the file's last write time after the read (a run is cut at 1 GiB, as
+ * iLength has 32 bits), and the copy takes the new contents and that time. A file written again with
+ * no byte changed gets a timestamp record of its time. Without bRecord only the copy is made. Returns
  * the number of records, -1 when the file cannot be read. */
 static int take_writes(struct ofp_file *pFile, int bRecord)
 {
@@ -352,6 +417,7 @@ static int take_writes(struct ofp_file *pFile, int bRecord)
   static struct writes xWrites;
   struct stat xNew, xOld;
   struct timespec aTimes[2];
+  unsigned char aStamp[16];
   int64_t iPos = 0, iStart = -1;
   ssize_t n, m, i;
   int fdNew = open(pFile->sPath, O_RDONLY), fdCopy = open(pFile->sCopy, O_RDWR | O_CREAT, 0600);
@@ -366,7 +432,7 @@ static int take_writes(struct ofp_file *pFile, int bRecord)
   /* watched again, in case a new file has taken the name */
   pFile->iWatch = inotify_add_watch(giNotify, pFile->sPath, IN_MODIFY | IN_CLOSE_WRITE);
   xWrites.pFile = pFile;
-  xWrites.iTime = ms1601(&xNew.st_mtim);
+  xWrites.fd = fdNew;
   xWrites.iFrom = ms1601(&xOld.st_mtim);
   xWrites.n = 0;
   xWrites.iCount = 0;
@@ -395,10 +461,13 @@ static int take_writes(struct ofp_file *pFile, int bRecord)
   }
   if (iStart >= 0)
     add_write(&xWrites, iStart, iPos - iStart);
-  if (xWrites.n > 0)
-    append_records(pFile, xWrites.aRecords, xWrites.n, xWrites.iFrom);
+  flush_writes(&xWrites);
+  if (bRecord && xWrites.iCount == 0 && xWrites.iTime != xWrites.iFrom) {
+    put_record(aStamp, xWrites.iTime, 0, 0);
+    append_records(pFile, aStamp, 16, xWrites.iFrom);
+  }
   if (ftruncate(fdCopy, iPos) == 0) {
-    aTimes[0] = aTimes[1] = xNew.st_mtim;
+    aTimes[0] = aTimes[1] = (struct timespec){ (time_t)((xWrites.iTime - EPOCH_1601_MS) / 1000), (long)((xWrites.iTime - EPOCH_1601_MS) % 1000) * 1000000 };
     futimens(fdCopy, aTimes);
   }
   close(fdNew);
@@ -461,6 +530,387 @@ static void track_known(void)
   giNextFile = i;
 }
 
+
+/* Continuous file protection: the folders named in $FK_WATCH (separated by ':') and their subfolders are
+ * watched (inotify) for the files whose type the file protection policies protect. The stand-in keeps a
+ * copy of each such file ($FK_DRIVER_DIR/cfp/<path>), its content as last reported, and sends the
+ * service (the connections of \FKDriverServicePort) a request for each change, after doing what the
+ * driver did before: a new file is reported as NEW; a changed one has its version from before the
+ * change (that copy, named by its last write time) saved in its repository folder, reported as VER
+ * (the copy-on-write the driver did at the first write); a deleted one has its last
+ * content saved there as its version before the delete (PREDEL) and as its deleted version
+ * (<time>_DELETED), both reported; a renamed one is reported as REN. */
+#define MAX_WATCHES 1024
+#define MAX_TYPES   256
+#define MAX_NEW     64
+
+static struct { int iWatch; char sDir[PATH_MAX]; } gaWatches[MAX_WATCHES];
+static int giWatches;
+static char gasTypes[MAX_TYPES][32]; /* the protected file types (extensions without the dot) */
+static int giTypes;
+static char gasNew[MAX_NEW][PATH_MAX]; /* created files whose first write is not reported yet */
+static int giNew;
+static char gasPolicies[MAX_TYPES][2][256]; /* the enabled policies that keep versions, by name */
+static int giPolicies;
+
+static void add_policy(const char *sName, const char *sValue, void *pData)
+{
+  const char *pEnabled = strrchr(sValue, ',');
+
+  /* "VerType,VerValue,ResType,ResValue,Enabled": a policy of type None keeps no versions */
+  if (giPolicies < MAX_TYPES && strncasecmp(sValue, "None,", 5) != 0 &&
+      !(pEnabled && strcasecmp(pEnabled + 1, "False") == 0)) {
+    snprintf(gasPolicies[giPolicies][0], 256, "%s", sName);
+    giPolicies++;
+  }
+}
+
+static void add_type(const char *sExt, const char *sPolicy, void *pData)
+{
+  int i;
+
+  for (i = 0; i < giPolicies && strcmp(gasPolicies[i][0], sPolicy); i++)
+    ;
+  if (i < giPolicies && giTypes < MAX_TYPES)
+    snprintf(gasTypes[giTypes++], sizeof gasTypes[0], "%s", sExt + (*sExt == '.'));
+}
+
+/* The protected file types, as FKSync.BuildFileTypes reads them: FileTypes\Policy and \Custom, each
+ * type with its policy from Policies\Policy and \Custom. */
+static void read_policies(void)
+{
+  giPolicies = giTypes = 0;
+  registry_values("policies/policy", add_policy, NULL);
+  registry_values("policies/custom", add_policy, NULL);
+  registry_values("filetypes/policy", add_type, NULL);
+  registry_values("filetypes/custom", add_type, NULL);
+}
+
+static int is_protected(const char *sPath)
+{
+  const char *pName = strrchr(sPath, '/'), *pExt = strrchr(sPath, '.');
+  int i;
+
+  if (!pExt || pExt < pName || strncmp(sPath, gsRepository, strlen(gsRepository)) == 0)
+    return 0;
+  for (i = 0; i < giTypes; i++)
+    if (strcasecmp(gasTypes[i], pExt + 1) == 0)
+      return 1;
+  return 0;
+}
+
+/* Copies a file, its last write time kept; 0 when done. */
+static int copy_file(const char *sFrom, const char *sTo)
+{
+  static char aBuffer[65536];
+  struct stat xStat;
+  struct timespec aTimes[2];
+  ssize_t n = 0;
+  int fdIn = open(sFrom, O_RDONLY), fdOut;
+
+  if (fdIn < 0)
+    return -1;
+  fdOut = open(sTo, O_WRONLY | O_CREAT | O_TRUNC, 0600);
+  if (fdOut < 0 && errno == ENOENT) {
+    char sDir[PATH_MAX];
+    snprintf(sDir, sizeof sDir, "%s", sTo);
+    *strrchr(sDir, '/') = 0;
+    make_dirs(sDir);
+    fdOut = open(sTo, O_WRONLY | O_CREAT | O_TRUNC, 0600);
+  }
+  while (fdOut >= 0 && (n = read(fdIn, aBuffer, sizeof aBuffer)) > 0 && write_all(fdOut, aBuffer, (size_t)n) == 0)
+    ;
+  if (fdOut >= 0 && n == 0 && fstat(fdIn, &xStat) == 0) {
+    aTimes[0] = aTimes[1] = xStat.st_mtim;
+    futimens(fdOut, aTimes);
+  }
+  close(fdIn);
+  if (fdOut >= 0)
+    close(fdOut);
+  return fdOut < 0 || n != 0 ? -1 : 0;
+}
+
+static void shadow_path(const char *sPath, char *sOut, size_t nOut)
+{
+  snprintf(sOut, nOut, "%s/cfp%s", gsDir, sPath);
+}
+
+/* The path of a version of the file in its repository folder: its time (FKFilename's
+ * yyyy-MM-dd_HH.mm.ss.fff, UTC), the suffix, and the file's extension. */
+static int version_path(const char *sPath, int64_t iTime, const char *sSuffix, char *sOut, size_t nOut)
+{
+  char sFolder[PATH_MAX], sTime[32];
+  int k;
+
+  if (repository_folder(sPath, sFolder, sizeof sFolder))
+    return -1;
+  snprintf(sTime, sizeof sTime, "%s", time_text(iTime));
+  for (k = 0; sTime[k]; k++)
+    sTime[k] = sTime[k] == ' ' ? '_' : sTime[k] == ':' ? '.' : sTime[k];
+  snprintf(sOut, nOut, "%s/%s%s%s", sFolder, sTime, sSuffix, strrchr(sPath, '.'));
+  return 0;
+}
+
+/* Saves a copy of sFrom in the repository folder of the file sPath as its version of time iTime. */
+static int save_version(const char *sPath, const char *sFrom, int64_t iTime, const char *sSuffix, char *sOut, size_t nOut)
+{
+  if (version_path(sPath, iTime, sSuffix, sOut, nOut))
+    return -1;
+  make_folder(sOut, sPath);
+  return access(sOut, F_OK) == 0 ? 0 : copy_file(sFrom, sOut);
+}
+
+/* The requests no service took yet (its message connection not attached), sent when one attaches */
+static unsigned char gaQueue[1 << 20];
+static size_t giQueue;
+
+/* Sends the queued requests on a service's message connection. */
+static void send_queued(struct client *pClient)
+{
+  int i;
+
+  for (i = 0; i < giCount && gaClients[i].iId != pClient->iOwner; i++)
+    ;
+  if (i < giCount && gaClients[i].bService && giQueue > 0 && write_all(pClient->fd, gaQueue, giQueue) == 0)
+    giQueue = 0;
+}
+
+/* Sends a request to the service: the message header the service reads (ReplyLength @0, MessageId @8)
+ * and, from @16, the UTF-16 text TYPE|SIDs|process|file|live file|hashed folder. The SID of a Unix user
+ * is S-1-22-1-<uid>; the writing process is not known. */
+static void request(const char *sType, const char *sFile, const char *sPath, const char *sOwner)
+{
+  static uint16_t w[2048];
+  static uint64_t iMessageId;
+  char sText[3 * PATH_MAX], sHashed[PATH_MAX];
+  struct stat xStat;
+  uint32_t n, iReply = 16;
+  int i, k, bSent = 0;
+
+  hashed_dir(sOwner, sHashed, sizeof sHashed);
+  snprintf(sText, sizeof sText, "%s|S-1-22-1-%u||%s|%s|%s", sType, stat(sPath, &xStat) == 0 ? (unsigned)xStat.st_uid : (unsigned)getuid(),
+           sFile, sPath, sHashed);
+  memset(w, 0, 16);
+  n = 16 + 2 * (uint32_t)to_utf16(sText, w + 8, 2040);
+  w[n / 2] = 0;
+  n += 2;
+  memcpy(w, &iReply, 4);
+  iMessageId++;
+  memcpy(w + 4, &iMessageId, 8);
+  printf("fkdriver: %s\n", sText);
+  fflush(stdout);
+  for (i = 0; i < giCount; i++)
+    for (k = 0; gaClients[i].bService && !gaClients[i].iOwner && k < giCount; k++)
+      if (gaClients[k].iOwner == gaClients[i].iId && ++bSent && (write_all(gaClients[k].fd, &n, 4) || write_all(gaClients[k].fd, w, n)))
+        fprintf(stderr, "fkdriver: the service did not take a request: %s\n", strerror(errno));
+  if (!bSent && giQueue + 4 + n <= sizeof gaQueue) {
+    memcpy(gaQueue + giQueue, &n, 4);
+    memcpy(gaQueue + giQueue + 4, w, n);
+    giQueue += 4 + n;
+  }
+}
+
+/* Whether two files hold the same bytes (two writes within one tick of the clock leave the same time) */
+static int same_content(const char *sOne, const char *sTwo)
+{
+  static char aOne[65536], aTwo[65536];
+  int fdOne = open(sOne, O_RDONLY), fdTwo = open(sTwo, O_RDONLY), bSame = fdOne >= 0 && fdTwo >= 0;
+  ssize_t n;
+
+  while (bSame && (n = read(fdOne, aOne, sizeof aOne)) > 0)
+    bSame = read_all(fdTwo, aTwo, (size_t)n) == 0 && memcmp(aOne, aTwo, (size_t)n) == 0;
+  if (fdOne >= 0)
+    close(fdOne);
+  if (fdTwo >= 0)
+    close(fdTwo);
+  return bSame;
+}
+
+static int take_new(const char *sPath)
+{
+  int i;
+
+  for (i = 0; i < giNew; i++)
+    if (strcmp(gasNew[i], sPath) == 0) {
+      snprintf(gasNew[i], PATH_MAX, "%s", gasNew[--giNew]);
+      return 1;
+    }
+  return 0;
+}
+
+/* A protected file written: NEW the first time, else its version before the write (its content as last
+ * reported, named by its time) saved, unless it is unchanged. */
+static void cfp_written(const char *sPath, int bNew)
+{
+  char sShadow[PATH_MAX], sVersion[PATH_MAX];
+  struct stat xFile, xShadow;
+
+  shadow_path(sPath, sShadow, sizeof sShadow);
+  if (stat(sPath, &xFile) || !S_ISREG(xFile.st_mode))
+    return;
+  if (take_new(sPath) || bNew || stat(sShadow, &xShadow)) {
+    if (copy_file(sPath, sShadow) == 0)
+      request("NEW", sPath, sPath, sPath);
+  } else if (xShadow.st_mtim.tv_sec != xFile.st_mtim.tv_sec || xShadow.st_mtim.tv_nsec != xFile.st_mtim.tv_nsec ||
+             xShadow.st_size != xFile.st_size || !same_content(sPath, sShadow)) {
+    if (save_version(sPath, sShadow, ms1601(&xShadow.st_mtim), "", sVersion, sizeof sVersion) == 0 && copy_file(sPath, sShadow) == 0)
+      request("VER", sVersion, sPath, sPath);
+  }
+}
+
+/* A protected file deleted: its last content saved as its version before the delete and as its
+ * deleted version. */
+static void cfp_deleted(const char *sPath)
+{
+  char sShadow[PATH_MAX], sVersion[PATH_MAX], sDeleted[PATH_MAX];
+  struct stat xShadow;
+  struct timespec xNow;
+
+  shadow_path(sPath, sShadow, sizeof sShadow);
+  take_new(sPath);
+  if (stat(sShadow, &xShadow))
+    return;
+  clock_gettime(CLOCK_REALTIME, &xNow);
+  if (save_version(sPath, sShadow, ms1601(&xShadow.st_mtim), "", sVersion, sizeof sVersion) == 0 &&
+      save_version(sPath, sShadow, ms1601(&xNow), "_DELETED", sDeleted, sizeof sDeleted) == 0) {
+    request("PREDEL", sVersion, sPath, sPath);
+    request("DEL", sDeleted, sPath, sPath);
+  }
+  unlink(sShadow);
+}
+
+static void watch_folder(const char *sDir);
+
+/* A file of a watched folder renamed from sFrom (NULL: it came from elsewhere) to sTo (NULL: it left). */
+static void cfp_renamed(const char *sFrom, const char *sTo)
+{
+  char sOld[PATH_MAX], sNew[PATH_MAX];
+  int bFrom = sFrom && is_protected(sFrom), bTo = sTo && is_protected(sTo);
+
+  if (bFrom && bTo) {
+    shadow_path(sFrom, sOld, sizeof sOld);
+    shadow_path(sTo, sNew, sizeof sNew);
+    make_dirs(sNew);
+    rmdir(sNew);
+    if (rename(sOld, sNew) == 0)
+      request("REN", sFrom, sTo, sFrom);
+    else
+      cfp_written(sTo, 1);
+  } else if (bFrom) {
+    cfp_deleted(sFrom);
+  } else if (bTo) {
+    cfp_written(sTo, 0);
+  }
+}
+
+/* Watches a folder and its subfolders; the protected files in them get their copy if they have none. */
+static void watch_folder(const char *sDir)
+{
+  char sPath[PATH_MAX], sShadow[PATH_MAX];
+  struct dirent *pEntry;
+  struct stat xStat;
+  DIR *pDir;
+  int iWatch, i;
+
+  if (strncmp(sDir, gsRepository, strlen(gsRepository)) == 0 || strncmp(sDir, gsDir, strlen(gsDir)) == 0 ||
+      (iWatch = inotify_add_watch(giNotify, sDir, IN_CREATE | IN_CLOSE_WRITE | IN_DELETE | IN_MOVED_FROM | IN_MOVED_TO | IN_ONLYDIR)) < 0)
+    return;
+  for (i = 0; i < giWatches && gaWatches[i].iWatch != iWatch; i++)
+    ;
+  if (i == giWatches && giWatches < MAX_WATCHES)
+    giWatches++;
+  gaWatches[i].iWatch = iWatch;
+  snprintf(gaWatches[i].sDir, PATH_MAX, "%s", sDir);
+  if (!(pDir = opendir(sDir)))
+    return;
+  while ((pEntry = readdir(pDir)) != NULL) {
+    if (pEntry->d_name[0] == '.' && (!pEntry->d_name[1] || (pEntry->d_name[1] == '.' && !pEntry->d_name[2])))
+      continue;
+    snprintf(sPath, sizeof sPath, "%s/%s", strcmp(sDir, "/") ? sDir : "", pEntry->d_name);
+    shadow_path(sPath, sShadow, sizeof sShadow);
+    if (lstat(sPath, &xStat) == 0 && S_ISDIR(xStat.st_mode))
+      watch_folder(sPath);
+    else if (S_ISREG(xStat.st_mode) && is_protected(sPath) && access(sShadow, F_OK) != 0)
+      copy_file(sPath, sShadow);
+  }
+  closedir(pDir);
+}
+
+/* The folders of $FK_WATCH. */
+static void watch_folders(void)
+{
+  char sList[8192], *sDir, *pSave;
+  const char *sWatch = getenv("FK_WATCH");
+
+  snprintf(sList, sizeof sList, "%s", sWatch ? sWatch : "");
+  for (sDir = strtok_r(sList, ":", &pSave); sDir; sDir = strtok_r(NULL, ":", &pSave))
+    if (*sDir == '/')
+      watch_folder(sDir);
+}
+
+/* A protected file deleted just after a new name of it was linked (a rename done as link and unlink,
+ * as Mono's File.Move does): the new file not written yet whose time and size are those of the
+ * deleted file's copy is that file renamed. Returns 1 when it was. */
+static int linked_rename(const char *sPath)
+{
+  char sShadow[PATH_MAX], sTo[PATH_MAX];
+  struct stat xShadow, xNew;
+  int i;
+
+  shadow_path(sPath, sShadow, sizeof sShadow);
+  for (i = 0; stat(sShadow, &xShadow) == 0 && i < giNew; i++) {
+    if (stat(gasNew[i], &xNew) == 0 && xNew.st_size == xShadow.st_size && xNew.st_mtim.tv_sec == xShadow.st_mtim.tv_sec &&
+        xNew.st_mtim.tv_nsec == xShadow.st_mtim.tv_nsec) {
+      snprintf(sTo, sizeof sTo, "%s", gasNew[i]);
+      take_new(sTo);
+      cfp_renamed(sPath, sTo);
+      return 1;
+    }
+  }
+  return 0;
+}
+
+/* One inotify event of a watched folder; pNext: the events after it, of which a rename's second half is
+ * taken too. */
+static void cfp_event(int i, struct inotify_event *pEvent, char *pNext, char *pEnd)
+{
+  char sPath[PATH_MAX], sTo[PATH_MAX];
+  struct inotify_event *pTo;
+  int k;
+
+  snprintf(sPath, sizeof sPath, "%s/%s", gaWatches[i].sDir, pEvent->name);
+  if (pEvent->mask & IN_ISDIR) {
+    if (pEvent->mask & (IN_CREATE | IN_MOVED_TO))
+      watch_folder(sPath);
+    return;
+  }
+  if (pEvent->mask & IN_CREATE) {
+    if (is_protected(sPath) && giNew < MAX_NEW)
+      snprintf(gasNew[giNew++], PATH_MAX, "%s", sPath);
+  } else if (pEvent->mask & IN_CLOSE_WRITE) {
+    if (is_protected(sPath))
+      cfp_written(sPath, 0);
+  } else if (pEvent->mask & IN_DELETE) {
+    if (is_protected(sPath) && !linked_rename(sPath))
+      cfp_deleted(sPath);
+  } else if (pEvent->mask & IN_MOVED_FROM) {
+    for (; pNext + sizeof(struct inotify_event) <= pEnd; pNext += sizeof(struct inotify_event) + pTo->len) {
+      pTo = (struct inotify_event *)pNext;
+      for (k = 0; k < giWatches && gaWatches[k].iWatch != pTo->wd; k++)
+        ;
+      if ((pTo->mask & IN_MOVED_TO) && pTo->cookie == pEvent->cookie && k < giWatches) {
+        snprintf(sTo, sizeof sTo, "%s/%s", gaWatches[k].sDir, pTo->name);
+        pTo->mask = 0;
+        cfp_renamed(sPath, sTo);
+        return;
+      }
+    }
+    cfp_renamed(sPath, NULL);
+  } else if (pEvent->mask & IN_MOVED_TO) {
+    cfp_renamed(NULL, sPath);
+  }
+}
+
 typedef void (*handler)(char *sArgs);
 
 static void cmd_help(char *sArgs);
@@ -468,6 +918,8 @@ static void cmd_help(char *sArgs);
 static void cmd_reload(char *sArgs)
 {
   read_settings();
+  read_policies();
+  watch_folders();
   giReloads++;
   reply("+ Reload done\nSettings reloaded (%u)\n", giReloads);
 }
@@ -700,8 +1152,12 @@ static int serve(struct client *pClient)
     return -1;
   if (n == FRAME_ID)
     return write_all(pClient->fd, "\4\0\0\0", 4) || write_all(pClient->fd, &pClient->iId, 4);
-  if (n == FRAME_ATTACH)
-    return read_all(pClient->fd, &pClient->iOwner, 4);
+  if (n == FRAME_ATTACH) {
+    if (read_all(pClient->fd, &pClient->iOwner, 4))
+      return -1;
+    send_queued(pClient);
+    return 0;
+  }
   buf = malloc(n + 2);
   if (!buf || read_all(pClient->fd, buf, n)) {
     free(buf);
@@ -763,17 +1219,32 @@ static void drop(int i)
       drop(k);
 }
 
-/* Takes the writes of the files inotify reports changed. */
+/* Takes the writes of the files inotify reports changed, and the changes of the watched folders. */
 static void take_notified(void)
 {
-  char aEvents[16384] __attribute__((aligned(8)));
-  ssize_t n = read(giNotify, aEvents, sizeof aEvents), i;
+  static char aEvents[65536] __attribute__((aligned(8)));
+  ssize_t n = read(giNotify, aEvents, sizeof aEvents), i, m;
+  struct inotify_event *pEvent = NULL;
+  struct pollfd xPoll = { giNotify, POLLIN, 0 };
   int k;
 
-  for (i = 0; i + (ssize_t)sizeof(struct inotify_event) <= n; i += sizeof(struct inotify_event) + ((struct inotify_event *)(aEvents + i))->len)
+  /* a rename's second half may come a moment after its first */
+  for (i = 0; i + (ssize_t)sizeof(struct inotify_event) <= n; i += sizeof(struct inotify_event) + pEvent->len)
+    pEvent = (struct inotify_event *)(aEvents + i);
+  if (pEvent && (pEvent->mask & IN_MOVED_FROM) && poll(&xPoll, 1, 20) > 0 && (m = read(giNotify, aEvents + n, sizeof aEvents - (size_t)n)) > 0)
+    n += m;
+
+  for (i = 0; i + (ssize_t)sizeof(struct inotify_event) <= n; i += sizeof(struct inotify_event) + pEvent->len) {
+    pEvent = (struct inotify_event *)(aEvents + i);
     for (k = 0; k < giFiles; k++)
-      if (gaFiles[k].iWatch == ((struct inotify_event *)(aEvents + i))->wd)
+      if (gaFiles[k].iWatch == pEvent->wd)
         take_writes(&gaFiles[k], 1);
+    for (k = 0; pEvent->mask && pEvent->len && k < giWatches; k++)
+      if (gaWatches[k].iWatch == pEvent->wd) {
+        cfp_event(k, pEvent, aEvents + i + sizeof(struct inotify_event) + pEvent->len, aEvents + n);
+        break;
+      }
+  }
 }
 
 int main(void)
@@ -788,6 +1259,8 @@ int main(void)
   read_settings();
   giNotify = inotify_init1(IN_CLOEXEC);
   track_known();
+  read_policies();
+  watch_folders();
   gaPoll[0].fd = listen_on(gsDir, "FKDriverPort");
   gaPoll[0].events = POLLIN;
   gaPoll[1].fd = giNotify;
@@ -810,6 +1283,7 @@ int main(void)
         memset(&gaClients[giCount], 0, sizeof gaClients[giCount]);
         gaClients[giCount].fd = fd;
         gaClients[giCount].iId = iNextId++;
+        gaClients[giCount].bService = i == 2;
         gaPoll[giCount].fd = fd;
         gaPoll[giCount].events = POLLIN;
         gaPoll[giCount].revents = 0;
