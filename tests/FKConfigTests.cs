@@ -137,17 +137,14 @@ namespace FK.Tests
       Assert.True(bDone());
     }
 
-    // Protects two files of a file type of the test's own; only /tmp is walked.
+    // Protects two files of a file type of the test's own; only its folder is walked.
     string[] ProtectedFiles()
     {
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_POLICY_KEY + @"\Custom"))
         xKey.SetValue("Config Test", "Keep,5,Days,30");
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_FILETYPES_KEY + @"\Custom"))
         xKey.SetValue(sExt, "Config Test");
-      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom"))
-        foreach (string sTop in Directory.GetDirectories("/"))
-          if (sTop != "/tmp")
-            xKey.SetValue(sTop.ToUpper().Replace('/', '\\') + @"\", "32 = StartsWith");
+      Programs.ExcludeAllBut(sDir);
       Directory.CreateDirectory(Path.Combine(sDir, "data/sub"));
       string[] asFiles = { Path.Combine(sDir, "data/a." + sExt), Path.Combine(sDir, "data/sub/b." + sExt) };
       foreach (string sFile in asFiles)

@@ -100,6 +100,19 @@ namespace FK.Tests
       return xObject.GetType().GetMethod(sMethod, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(xObject, aArgs);
     }
 
+    /// <summary>
+    /// Excludes from the file list every folder beside sDir and beside each folder above it (custom
+    /// exclusions), so that a walk of the drive finds only what lies in sDir.
+    /// </summary>
+    public static void ExcludeAllBut(string sDir)
+    {
+      using (Microsoft.Win32.RegistryKey xKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(EvviRix.FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom"))
+        for (string sKept = sDir; sKept != "/"; sKept = Path.GetDirectoryName(sKept))
+          foreach (string sOther in Directory.GetDirectories(Path.GetDirectoryName(sKept)))
+            if (sOther != sKept)
+              xKey.SetValue(sOther.ToUpper().Replace('/', '\\') + @"\", "32 = StartsWith");
+    }
+
     public static object Field(Type xType, object xObject, string sName)
     {
       return xType.GetField(sName, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(xObject);

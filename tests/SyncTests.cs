@@ -15,7 +15,7 @@ namespace FK.Tests
 {
   /// <summary>
   /// Full syncs of a protected folder to folder targets, and the file list they copy, in the tests' run
-  /// folder: a file type of the test's own is protected, and only /tmp is walked.
+  /// folder: a file type of the test's own is protected, and only its folder is walked.
   /// </summary>
   public class SyncTests : IDisposable
   {
@@ -30,10 +30,7 @@ namespace FK.Tests
         xKey.SetValue("Sync Test", "Keep,5,Days,30");
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_FILETYPES_KEY + @"\Custom"))
         xKey.SetValue(sExt, "Sync Test");
-      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom"))
-        foreach (string sTop in Directory.GetDirectories("/"))
-          if (sTop != "/tmp")
-            xKey.SetValue(sTop.ToUpper().Replace('/', '\\') + @"\", "32 = StartsWith");
+      Programs.ExcludeAllBut(sDir);
       Directory.CreateDirectory(Path.Combine(sDir, "protected/sub"));
       sFileA = Path.Combine(sDir, "protected/a." + sExt);
       sFileB = Path.Combine(sDir, "protected/sub/b." + sExt);
