@@ -106,11 +106,15 @@ namespace FK.Tests
       return Directory.GetFiles(sFolder, "????-??-??_??.??.??.???*").Select(Path.GetFileName).OrderBy(s => s).ToArray();
     }
 
-    static object Scalar(FKSQLite.FKDB eDB, string sSQL)
+    // Runs sSQL on a database, @Value taking oValue.
+    static object Scalar(FKSQLite.FKDB eDB, string sSQL, object oValue = null)
     {
       using (SQLiteConnection dbLite = FKSQLite.FKOpen(eDB))
       using (SQLiteCommand dbCommand = new SQLiteCommand(sSQL, dbLite))
+      {
+        dbCommand.Parameters.AddWithValue("@Value", oValue);
         return dbCommand.ExecuteScalar();
+      }
     }
 
     void StartCentral(string sPolicies)
@@ -147,7 +151,7 @@ namespace FK.Tests
         xKey.SetValue("TEMP", sTemp);
       string sOldLog = FKSQLite.DateTimeString(DateTime.Now.AddDays(-60));
       Scalar(FKSQLite.FKDB.Log, "INSERT INTO Log (Application, Severity, Category, Message, LogTime) VALUES ('Test', 'Information', "
-        + "'Cleanup', 'old', '" + sOldLog + "')");
+        + "'Cleanup', 'old', @Value)", sOldLog);
       Scalar(FKSQLite.FKDB.Policies, "UPDATE Cleanup SET LocalDoneUtc='', LocalStatus=9");
       StartCentral("");
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PARAMETERS_KEY))
@@ -165,7 +169,7 @@ namespace FK.Tests
       Assert.Contains(Path.Combine(sDir, "data").Substring(1), File.ReadAllText(Path.Combine(sStore, "@", "DirIndex.txt"), Encoding.Unicode));
       Assert.True(File.Exists(Path.Combine(sStore, FKPurge.REPOSITORY_STATS)));
       Assert.Equal(new string[] { "fknew.tmp" }, Directory.GetFiles(sTemp).Select(Path.GetFileName));
-      Assert.Equal(0L, Convert.ToInt64(Scalar(FKSQLite.FKDB.Log, "SELECT COUNT(*) FROM Log WHERE LogTime='" + sOldLog + "'")));
+      Assert.Equal(0L, Convert.ToInt64(Scalar(FKSQLite.FKDB.Log, "SELECT COUNT(*) FROM Log WHERE LogTime=@Value", sOldLog)));
       Assert.NotEqual("", Scalar(FKSQLite.FKDB.Policies, "SELECT LocalDoneUtc FROM Cleanup"));
       Assert.Equal(0L, Convert.ToInt64(Scalar(FKSQLite.FKDB.Policies, "SELECT LocalStatus FROM Cleanup")));
       // The health report reaches the policy server; the agent update stops at the licence (none here).
