@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 using EvviRix;
+using FKConfig;
 
 namespace FKControlPanel
 {
@@ -996,15 +997,15 @@ namespace FKControlPanel
       FKTYPE VerType;
       int VerValue = 0;
 
-      VerType = FKTYPE.DEFAULT;
+      VerType = FKTYPE.Unknown;
 
       if (radAll.Checked)
       {
-        VerType = FKTYPE.ALL;
+        VerType = FKTYPE.All;
       }
       else if (radKeep.Checked)
       {
-        VerType = FKTYPE.KEEP;
+        VerType = FKTYPE.Keep;
         VerValue = (int)numKeep.Value;
       }
       else if (radTime.Checked)
@@ -1013,16 +1014,16 @@ namespace FKControlPanel
         {
           #region switch
           case 0:
-            VerType = FKTYPE.HOURS;
+            VerType = FKTYPE.Hours;
             break;
           case 1:
-            VerType = FKTYPE.DAYS;
+            VerType = FKTYPE.Days;
             break;
           case 2:
-            VerType = FKTYPE.WEEKS;
+            VerType = FKTYPE.Weeks;
             break;
           case 3:
-            VerType = FKTYPE.MONTHS;
+            VerType = FKTYPE.Months;
             break;
 
           #endregion
@@ -1032,11 +1033,11 @@ namespace FKControlPanel
       }
       else
       {
-        VerType = FKTYPE.DEFAULT;
+        VerType = FKTYPE.Unknown;
       }
 
       //if the user did not define any setting, give a warning
-      if (VerType == FKTYPE.DEFAULT)
+      if (VerType == FKTYPE.Unknown)
       {
         if (IsVer)
           MessageBox.Show(Strings.FKSettings_393, Strings.FKSettings_392);
@@ -1079,34 +1080,34 @@ namespace FKControlPanel
       switch (VerType)
       {
         #region switch
-        case FKTYPE.ALL:
+        case FKTYPE.All:
           radAll.Checked = true;
           break;
-        case FKTYPE.KEEP:
+        case FKTYPE.Keep:
           radKeep.Checked = true;
           numKeep.Value = VerValue;
           break;
-        case FKTYPE.HOURS:
+        case FKTYPE.Hours:
           radTime.Checked = true;
           numTime.Value = VerValue;
           cmbTime.SelectedIndex = 0;
           break;
-        case FKTYPE.DAYS:
+        case FKTYPE.Days:
           radTime.Checked = true;
           numTime.Value = VerValue;
           cmbTime.SelectedIndex = 1;
           break;
-        case FKTYPE.WEEKS:
+        case FKTYPE.Weeks:
           radTime.Checked = true;
           numTime.Value = VerValue;
           cmbTime.SelectedIndex = 2;
           break;
-        case FKTYPE.MONTHS:
+        case FKTYPE.Months:
           radTime.Checked = true;
           numTime.Value = VerValue;
           cmbTime.SelectedIndex = 3;
           break;
-        case FKTYPE.DEFAULT:
+        case FKTYPE.Unknown:
           // With no policy set, all three radios are cleared.
           radAll.Checked = false;
           radKeep.Checked = false;
@@ -1133,40 +1134,40 @@ namespace FKControlPanel
         switch(xPattern.PatternType)
         {
           #region switch
-          case FKPATTERNTYPE.FKP_EXC_FNSINGLE:
-          case FKPATTERNTYPE.FKP_EXC_EX_FNSINGLE:
+          case FKPATTERNTYPE.StartsWith:
+          case FKPATTERNTYPE.Exact:
             lvEntryArray =
                   new string[] { Strings.PanelExclude_488, xPattern.Pattern };
             break;
-          case FKPATTERNTYPE.FKP_EXC_PSINGLE:
+          case FKPATTERNTYPE.EndsWith:
             lvEntryArray =
                   new string[] { Strings.PanelExclude_489, xPattern.Pattern };
             break;
-          case FKPATTERNTYPE.FKP_EXC_TRINGLE:
+          case FKPATTERNTYPE.Contains:
             lvEntryArray =
                   new string[] { Strings.PanelExclude_490, xPattern.Pattern };
             break;
-          case FKPATTERNTYPE.FKP_EXC_EX_SINGLE:
+          case FKPATTERNTYPE.Wildcards:
             lvEntryArray =
                   new string[] { Strings.PanelExclude_491, xPattern.Pattern };
             break;
-          case FKPATTERNTYPE.FKP_EXC_DOUBLE:
+          case FKPATTERNTYPE.Contains2:
             lvEntryArray =
                   new string[] { Strings.PanelExclude_490, xPattern.Pattern1, Strings.PanelExclude_490, xPattern.Pattern2 };
             break;
-          case FKPATTERNTYPE.FKP_EXC_FNDOUBLE:
+          case FKPATTERNTYPE.StartsWithAndContains:
             lvEntryArray =
                   new string[] { Strings.PanelExclude_488, xPattern.Pattern1, Strings.PanelExclude_490, xPattern.Pattern2 };
             break;
-          case FKPATTERNTYPE.FKP_EXC_TRFNDOUBLE:
+          case FKPATTERNTYPE.ContainsAndEndsWith:
             lvEntryArray =
                   new string[] { Strings.PanelExclude_490, xPattern.Pattern1, Strings.PanelExclude_489, xPattern.Pattern2 };
             break;
-          case FKPATTERNTYPE.FKP_EXC_FNTRDOUBLE:
+          case FKPATTERNTYPE.StartsWithAndEndsWith:
             lvEntryArray =
                   new string[] { Strings.PanelExclude_488, xPattern.Pattern1, Strings.PanelExclude_489, xPattern.Pattern2 };
             break;
-          case FKPATTERNTYPE.FKP_EXC_UNPOSSIBLE:
+          case FKPATTERNTYPE.MultiplePatterns:
             // These entries are skipped and never shown.
             continue;
           default:

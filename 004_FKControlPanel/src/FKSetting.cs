@@ -23,8 +23,8 @@ namespace FKControlPanel
             FKSource = 0;
 
 			//set default of off for versioning/restore points
-			VerType = EvviRix.FKTYPE.OFF;
-			ResType = EvviRix.FKTYPE.OFF;
+			VerType = EvviRix.FKTYPE.None;
+			ResType = EvviRix.FKTYPE.None;
             //VerValue, ResValue, and Objects use system defaults by default
 		}
 

@@ -111,7 +111,7 @@ namespace FKControlPanel
 			{
 				// Policies of the REGISTRY type are left out of this second pass, which lists only
 				// the continuous policies kept by the main form.
-				if (xPolicy.VerType == FKTYPE.REGISTRY)
+				if (xPolicy.VerType == FKTYPE.Removed)
 					continue;
 
 				ListViewItem xli = new ListViewItem(new string[] { xPolicy.DisplayName, Strings.PanelPolicies_Continuous });
@@ -119,7 +119,7 @@ namespace FKControlPanel
 				xli.Checked = xPolicy.Enabled;
 				xli.Tag = xPolicy;
 
-				if (xPolicy.FKSource == FKSOURCE.HQ)
+				if (xPolicy.FKSource == FKSOURCE.Policy)
 				{
 					xli.ToolTipText = Strings.PanelPolicies_CannotChange;
 					xli.BackColor = System.Drawing.Color.Gainsboro;
@@ -203,7 +203,7 @@ namespace FKControlPanel
 				{
 					// Exclusions whose source is FORMERLY_INF are not written back to the
 					// registry.
-					if (xExclusion.Source == FKSOURCE.FORMERLY_INF)
+					if (xExclusion.Source == FKSOURCE.Default)
 						continue;
 
 					Int32 xiType = (Int32)xExclusion.PatternType;
@@ -434,7 +434,7 @@ namespace FKControlPanel
 				FilePolicy xPolicy = (FilePolicy)xTag;
 
 				if (!gbReadonlyWarning &&
-					xPolicy.FKSource == FKSOURCE.HQ)
+					xPolicy.FKSource == FKSOURCE.Policy)
 				{
 					gbReadonlyWarning = true;
 
@@ -477,7 +477,7 @@ namespace FKControlPanel
 				case DialogResult.OK:
 					// A new continuous policy starts with a default specification string, which
 					// the CFP dialog then edits.
-					FilePolicy xPolicy = new FilePolicy("", FKSOURCE.ADMIN, "Days,30,Days,15,True");
+					FilePolicy xPolicy = new FilePolicy("", FKSOURCE.Custom, "Days,30,Days,15,True");
 
 					frmCFPPolicy frmCFP = new frmCFPPolicy(frmMain, xPolicy);
 					frmCFP.ShowDialog(this);
@@ -487,8 +487,8 @@ namespace FKControlPanel
 				case DialogResult.Yes:
 					FKEA_OpenFilePolicy xOFP = new FKEA_OpenFilePolicy();
 
-					xOFP.Policy = new FilePolicy("", FKSOURCE.ADMIN, "Days,30,Days,15");
-					xOFP.Source = FKSOURCE.ADMIN;
+					xOFP.Policy = new FilePolicy("", FKSOURCE.Custom, "Days,30,Days,15");
+					xOFP.Source = FKSOURCE.Custom;
 
 					frmOFPPolicy frmOFP = new frmOFPPolicy(frmMain, xOFP);
 					dlgChoice = frmOFP.ShowDialog(this);
@@ -715,7 +715,7 @@ namespace FKControlPanel
 					e.NewValue == e.CurrentValue)
 					throw new Exception("INTERNAL ERROR - sanity check 2 failed in PanelPolicies.");
 
-				if (xPolicy.FKSource == FKSOURCE.HQ)
+				if (xPolicy.FKSource == FKSOURCE.Policy)
 				{
 					// Policies whose source is HQ are locked the same way as permanent open-file
 					// policies.
@@ -860,7 +860,7 @@ namespace FKControlPanel
 				throw new Exception("INTERNAL ERROR - could not resolve item: " + xTag.GetType().ToString());
 
 			// Only policies whose source is ADMIN can be removed from here.
-			btnRemove.Enabled = (xPolicy.FKSource == FKSOURCE.ADMIN);
+			btnRemove.Enabled = (xPolicy.FKSource == FKSOURCE.Custom);
 		}
 
 		private void PanelPolicies_Load(object sender, EventArgs e)

@@ -14,6 +14,7 @@ using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using EvviRix;
+using FKConfig;
 
 namespace FKControlPanel
 {

@@ -202,7 +202,7 @@ namespace FKControlPanel
 
 		private void btnOK_Click(object sender, System.EventArgs e)
 		{
-			EvviRix.FKPATTERNTYPE iPatternType = EvviRix.FKPATTERNTYPE.NONE;
+			EvviRix.FKPATTERNTYPE iPatternType = EvviRix.FKPATTERNTYPE.Undefined;
 			string sPattern;
 
 			// The second part only counts when its box is enabled and not blank; otherwise a
@@ -211,12 +211,12 @@ namespace FKControlPanel
 			{
 				// Both parts are checked with a plain type, so '*' and '?' are rejected here
 				// whatever WildcardsAllowed says; that flag only picks the message.
-				iPatternType = cmbPattern1.SelectedIndex == INDEX_STARTSWITH ? EvviRix.FKPATTERNTYPE.STARTSWITH : EvviRix.FKPATTERNTYPE.CONTAINS;
+				iPatternType = cmbPattern1.SelectedIndex == INDEX_STARTSWITH ? EvviRix.FKPATTERNTYPE.StartsWith : EvviRix.FKPATTERNTYPE.Contains;
 				if (!ValidateString(txtPattern.Text, iPatternType, ExclusionIn.WildcardsAllowed))
 				{
 					return;
 				}
-        iPatternType = cmbPattern2.SelectedIndex == INDEX2_ENDSWITH ? EvviRix.FKPATTERNTYPE.ENDSWITH : EvviRix.FKPATTERNTYPE.CONTAINS;
+        iPatternType = cmbPattern2.SelectedIndex == INDEX2_ENDSWITH ? EvviRix.FKPATTERNTYPE.EndsWith : EvviRix.FKPATTERNTYPE.Contains;
 				if (!ValidateString(txtPattern2.Text, iPatternType, false))
 				{
 					return;
@@ -229,10 +229,10 @@ namespace FKControlPanel
 						switch (cmbPattern2.SelectedIndex)
 						{
 							case INDEX2_ENDSWITH:
-								iPatternType = EvviRix.FKPATTERNTYPE.STARTTEXTANDENDTEXT;
+								iPatternType = EvviRix.FKPATTERNTYPE.StartsWithAndEndsWith;
 								break;
 							case INDEX2_CONTAINS:
-								iPatternType = EvviRix.FKPATTERNTYPE.STARTANDCONTAINS;
+								iPatternType = EvviRix.FKPATTERNTYPE.StartsWithAndContains;
 								break;
 						}
 						break;
@@ -240,10 +240,10 @@ namespace FKControlPanel
 						switch (cmbPattern2.SelectedIndex)
 						{
 							case INDEX2_ENDSWITH:
-								iPatternType = EvviRix.FKPATTERNTYPE.CONTAINSANDENDTEXT;
+								iPatternType = EvviRix.FKPATTERNTYPE.ContainsAndEndsWith;
 								break;
 							case INDEX2_CONTAINS:
-								iPatternType = EvviRix.FKPATTERNTYPE.CONTAINSANDCONTAINS;
+								iPatternType = EvviRix.FKPATTERNTYPE.Contains2;
 								break;
 						}
 						break;
@@ -269,16 +269,16 @@ namespace FKControlPanel
 				switch (cmbPattern1.SelectedIndex)
 				{
 					case 0:
-						iPatternType = EvviRix.FKPATTERNTYPE.STARTSWITH;
+						iPatternType = EvviRix.FKPATTERNTYPE.StartsWith;
 						break;
 					case 1:
-						iPatternType = EvviRix.FKPATTERNTYPE.CONTAINS;
+						iPatternType = EvviRix.FKPATTERNTYPE.Contains;
 						break;
 					case 2:
-						iPatternType = EvviRix.FKPATTERNTYPE.ENDSWITH;
+						iPatternType = EvviRix.FKPATTERNTYPE.EndsWith;
 						break;
 					case 3:
-						iPatternType = EvviRix.FKPATTERNTYPE.WILDCARDS;
+						iPatternType = EvviRix.FKPATTERNTYPE.Wildcards;
 						break;
 				}
 				if (!ValidateString(sPattern, iPatternType, ExclusionIn.WildcardsAllowed))
@@ -366,7 +366,7 @@ namespace FKControlPanel
 		{
 			txtPattern.Text = xExclusion.Pattern1;
 			// This relies on the combined types sitting at or above BOTH in the enum.
-			if (xExclusion.PatternType >= EvviRix.FKPATTERNTYPE.BOTH)
+			if (xExclusion.PatternType >= EvviRix.FKPATTERNTYPE.MultiplePatterns)
 			{
 				txtPattern2.Text = xExclusion.Pattern2;
 			}
@@ -379,35 +379,35 @@ namespace FKControlPanel
 
 			switch (xExclusion.PatternType)
 			{
-				case EvviRix.FKPATTERNTYPE.STARTSWITH:
+				case EvviRix.FKPATTERNTYPE.StartsWith:
 				// A LITERAL rule is shown as Starts with and is saved back as STARTSWITH.
-				case EvviRix.FKPATTERNTYPE.LITERAL:
+				case EvviRix.FKPATTERNTYPE.Exact:
 					cmbPattern1.SelectedIndex = 0;
 					break;
-				case EvviRix.FKPATTERNTYPE.CONTAINS:
+				case EvviRix.FKPATTERNTYPE.Contains:
 					cmbPattern1.SelectedIndex = 1;
 					break;
-				case EvviRix.FKPATTERNTYPE.ENDSWITH:
+				case EvviRix.FKPATTERNTYPE.EndsWith:
 					cmbPattern1.SelectedIndex = 2;
 					break;
-				case EvviRix.FKPATTERNTYPE.WILDCARDS:
+				case EvviRix.FKPATTERNTYPE.Wildcards:
 					cmbPattern1.SelectedIndex = 3;
 					break;
-				case EvviRix.FKPATTERNTYPE.CONTAINSANDCONTAINS:
+				case EvviRix.FKPATTERNTYPE.Contains2:
 					// cmbPattern1 is set first so that cmbPattern2's handler leaves txtPattern2
 					// enabled.
 					cmbPattern1.SelectedIndex = 1;
 					cmbPattern2.SelectedIndex = 2;
 					break;
-				case EvviRix.FKPATTERNTYPE.CONTAINSANDENDTEXT:
+				case EvviRix.FKPATTERNTYPE.ContainsAndEndsWith:
 					cmbPattern1.SelectedIndex = 1;
 					cmbPattern2.SelectedIndex = 1;
 					break;
-				case EvviRix.FKPATTERNTYPE.STARTANDCONTAINS:
+				case EvviRix.FKPATTERNTYPE.StartsWithAndContains:
 					cmbPattern1.SelectedIndex = 0;
 					cmbPattern2.SelectedIndex = 2;
 					break;
-				case EvviRix.FKPATTERNTYPE.STARTTEXTANDENDTEXT:
+				case EvviRix.FKPATTERNTYPE.StartsWithAndEndsWith:
 					cmbPattern1.SelectedIndex = 0;
 					cmbPattern2.SelectedIndex = 1;
 					break;
@@ -451,13 +451,13 @@ namespace FKControlPanel
 				return false;
 			}
 			// A Starts-with rule must begin at a backslash, e.g. "\Windows".
-			if (iType == EvviRix.FKPATTERNTYPE.STARTSWITH && sString[0] != '\\')
+			if (iType == EvviRix.FKPATTERNTYPE.StartsWith && sString[0] != '\\')
 			{
 				System.Windows.Forms.MessageBox.Show(this, Strings.AddExclusion_10);
 				return false;
 			}
 
-			if (iType != EvviRix.FKPATTERNTYPE.WILDCARDS && sString.IndexOfAny(new char[] { '*', '?' }) != -1)
+			if (iType != EvviRix.FKPATTERNTYPE.Wildcards && sString.IndexOfAny(new char[] { '*', '?' }) != -1)
 			{
 				if (bWildcardsAllowed)
 				{

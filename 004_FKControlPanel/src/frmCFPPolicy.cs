@@ -1,5 +1,6 @@
 using EvviRix;
 using Microsoft.Win32;
+using FortKnoxSTD;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -32,7 +33,7 @@ namespace FKControlPanel
       // Exclusions are editable only outside Lite and when the enterprise policy allows it. The
       // policy itself also needs a source other than FKOEM.
       this.gbExclusionChanges = !this.frmMain.gbIsFKLite && FKEnterprise.PolicyAllowsChanges("fileprotectionpolicy");
-      this.gbPolicyChanges = this.gbExclusionChanges && this.xPolicyIn.FKSource != FKSOURCE.FKOEM;
+      this.gbPolicyChanges = this.gbExclusionChanges && this.xPolicyIn.FKSource != FKSOURCE.HardCoded;
       if (!this.frmMain.gbIsFKLite)
         return;
       MessageBox.Show((IWin32Window) this, string.Format(Strings.EdtCFP_Lite, (object) Branding.ProfessionalProductName), Strings.EdtCFP_Lite2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -75,7 +76,7 @@ namespace FKControlPanel
       this.btnAdd.Enabled = false;
       if (this.frmMain.gbIsServerCleanupNode || this.frmMain.gbIsFKLite || !FKEnterprise.PolicyAllowsChanges("exclusionpolicy"))
         this.btnNewExclusion.Enabled = false;
-      if (this.frmMain.gbIsServerCleanupNode || this.frmMain.gbIsFKLite || this.xPolicyIn.FKSource == FKSOURCE.FKOEM)
+      if (this.frmMain.gbIsServerCleanupNode || this.frmMain.gbIsFKLite || this.xPolicyIn.FKSource == FKSOURCE.HardCoded)
       {
         this.txtName.ReadOnly = true;
         this.btnOK.Enabled = false;
@@ -103,7 +104,7 @@ namespace FKControlPanel
       if (str.Length > 0)
       {
         this.frmMain.DeleteExclusion(str);
-        FKSync.InvalidateFileList(Strings.Invalidate_CFPExclusions, NEEDS_INITIAL_COPY.NEEDS_INITIAL_COPY);
+        FKSync.InvalidateFileList(Strings.Invalidate_CFPExclusions, NEEDS_INITIAL_COPY.Continuous);
       }
       else
         FKSync.InvalidateFileList(Strings.Invalidate_CFPExclusions);
@@ -137,7 +138,7 @@ namespace FKControlPanel
         return;
       string pattern = ((FKPattern) this.ListView1.Items[this.ListView1.SelectedIndices[0]].Tag).Pattern;
       this.frmMain.DeleteExclusion(pattern);
-      FKSync.InvalidateFileList(Strings.Invalidate_CFPExclusions, NEEDS_INITIAL_COPY.NEEDS_INITIAL_COPY);
+      FKSync.InvalidateFileList(Strings.Invalidate_CFPExclusions, NEEDS_INITIAL_COPY.Continuous);
       this.RefreshExclusions();
     }
 
@@ -339,7 +340,7 @@ namespace FKControlPanel
 
     private void listAllFiletypes_SelectedIndexChanged(object sender, EventArgs e)
     {
-      this.btnAdd.Enabled = this.listAllFiletypes.SelectedItems.Count > 0 && this.xPolicyIn.FKSource != FKSOURCE.FKOEM;
+      this.btnAdd.Enabled = this.listAllFiletypes.SelectedItems.Count > 0 && this.xPolicyIn.FKSource != FKSOURCE.HardCoded;
       if (!this.btnAdd.Enabled)
         return;
       // Clearing the other list's selection also disables its button, so Add and Remove are never
@@ -354,7 +355,7 @@ namespace FKControlPanel
 
     private void listCurrentFiletypes_SelectedIndexChanged(object sender, EventArgs e)
     {
-      this.btnRemove.Enabled = this.listCurrentFiletypes.SelectedItems.Count > 0 && this.xPolicyIn.FKSource != FKSOURCE.FKOEM;
+      this.btnRemove.Enabled = this.listCurrentFiletypes.SelectedItems.Count > 0 && this.xPolicyIn.FKSource != FKSOURCE.HardCoded;
       if (!this.btnRemove.Enabled)
         return;
       this.listAllFiletypes.SelectedItems.Clear();
@@ -407,7 +408,7 @@ namespace FKControlPanel
         }
         // If types were both added and removed, the rebuild with NEEDS_INITIAL_COPY is requested.
         if (this.gbMoreFiles)
-          FKSync.InvalidateFileList(string.Format(Strings.Invalidate_ChangedCFP, (object) this.xPolicyIn.DisplayName), NEEDS_INITIAL_COPY.NEEDS_INITIAL_COPY);
+          FKSync.InvalidateFileList(string.Format(Strings.Invalidate_ChangedCFP, (object) this.xPolicyIn.DisplayName), NEEDS_INITIAL_COPY.Continuous);
         else if (this.gbLessFiles)
           FKSync.InvalidateFileList(string.Format(Strings.Invalidate_ChangedCFP, (object) this.xPolicyIn.DisplayName));
         this.frmMain.SavePolicy(this.xPolicyIn);

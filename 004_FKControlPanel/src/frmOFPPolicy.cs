@@ -143,8 +143,8 @@ namespace FKControlPanel
 			}
 			listExclude.Tag = list;
 			LoadInclusionsAndExclusions();
-			VerSettingControls = new SettingControls(radVerAll, radVerKeep, radVerTime, numVerKeep, numVerTime, cmbVerTime, xPolicy.Policy, isVersions: true);
-			ResSettingControls = new SettingControls(radResAll, radResKeep, radResTime, numResKeep, numResTime, cmbResTime, xPolicy.Policy, isVersions: false);
+			VerSettingControls = new SettingControls(radVerAll, radVerKeep, radVerTime, numVerKeep, numVerTime, cmbVerTime, xPolicy.Policy, bIsVer: true);
+			ResSettingControls = new SettingControls(radResAll, radResKeep, radResTime, numResKeep, numResTime, cmbResTime, xPolicy.Policy, bIsVer: false);
 			VerSettingControls.DisplayGroup();
 			ResSettingControls.DisplayGroup();
 			// Permanent policies without gbIsFKPro, and CFP policies, open view-only: every edit

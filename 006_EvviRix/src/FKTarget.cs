@@ -22,6 +22,12 @@ namespace EvviRix
     public ArrayList Netmasks = new ArrayList();
     public string CleanupMachine = "";
     public FKTargets.TARGET_OPTIONS Options = 0;
+
+    /// <summary>The option bits by the names the control panel uses.</summary>
+    public static class FKT_OPTION
+    {
+      public const FKTargets.TARGET_OPTIONS DDS = FKTargets.TARGET_OPTIONS.SHORTTERM;   // the temporary target
+    }
     public System.Uri Uri;
     public string UriString = "";
     public System.Uri UriToComputer;

@@ -27,7 +27,8 @@ namespace EvviRix
         Default = 2,
         HardCoded = 3,
         Policy = 4,
-        Custom = 5
+        Custom = 5,
+        CFP = 6                 // an open file group's exclusion taken from the global exclusions
     }
     // Types of time-based policies
     public enum FKTYPE
