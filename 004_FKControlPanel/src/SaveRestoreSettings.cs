@@ -55,7 +55,7 @@ namespace FKControlPanel
               // We have a -2 for the "previous " bytes and another -2 for the last 00 00
             for (int offset = 0; offset < ((bytesReturned * 2) - 2); offset += 2)
             {
-                charValue = Marshal.ReadInt16((IntPtr)((int)pReturnedString + offset));
+                charValue = Marshal.ReadInt16(pReturnedString, offset);
                 retVal.Append((char)charValue);
             }
             Marshal.FreeCoTaskMem(pReturnedString); // Release memory

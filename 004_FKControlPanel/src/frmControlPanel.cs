@@ -129,7 +129,9 @@ namespace FKControlPanel
 			AddPanel(new PanelPolicies(this));
 			AddPanel(new PanelCleanup(this));
 			AddPanel(new PanelLicenses(this));
-			AddPanel(new PanelAbout(this));
+			PanelAbout xAbout = new PanelAbout(this);
+			xAbout.DisplayVersions();
+			AddPanel(xAbout);
 			AddPanel(new PanelStartup(this));
 		}
 
@@ -147,8 +149,6 @@ namespace FKControlPanel
 				panelShown.Visible = false;
 			panelShown = xPanel;
 			xPanel.Visible = true;
-			if (xPanel is PanelAbout)
-				((PanelAbout)xPanel).DisplayVersions();
 		}
 
 		void listView1_SelectedIndexChanged(object sender, EventArgs e)
@@ -247,7 +247,9 @@ namespace FKControlPanel
 		/// <summary>Closes the control panel and starts it again, with the same argument.</summary>
 		public void Restart()
 		{
-			Process.Start(Path.Combine(Application.StartupPath, "FKControlPanel.exe"), gsArg1);
+			ProcessStartInfo xStart = new ProcessStartInfo(Path.Combine(Application.StartupPath, "FKControlPanel.exe"), gsArg1);
+			xStart.UseShellExecute = false;
+			Process.Start(xStart);
 			Close();
 		}
 
@@ -459,7 +461,6 @@ namespace FKControlPanel
 			{
 				w.WriteLine(Branding.ShortProductName + " " + Branding.FullProductVersionString + "  " + FKSQLite.DateTimeString(DateTime.Now));
 				PanelAbout xAbout = (PanelAbout)hashPanels["PanelAbout"];
-				xAbout.DisplayVersions();
 				foreach (ListViewItem lvi in xAbout.listVersions.Items)
 					w.WriteLine(lvi.Text + "\t" + (lvi.SubItems.Count > 1 ? lvi.SubItems[1].Text : ""));
 				w.WriteLine();

@@ -462,6 +462,12 @@ typedef void (*handler)(char *sArgs);
 
 static void cmd_help(char *sArgs);
 
+/* "V B": the driver's version, on the line after the status line. */
+static void cmd_version(char *sArgs)
+{
+  reply("+ V %s\n%s\n", sArgs, "0.0.0.0 stand-in");
+}
+
 static void cmd_reload(char *sArgs)
 {
   read_settings();
@@ -611,6 +617,7 @@ static const struct {
 } gaCommands[] = {
   { "Help", "Help - lists the commands", cmd_help },
   { "Reload", "Reload - reads the settings again", cmd_reload },
+  { "V", "V B - the driver's version", cmd_version },
   { "Backup", "Backup \"<file>\" - opens the file for backup, keeping its write records", cmd_backup },
   { "WriteRecords", "WriteRecords - brings the WriteRecords files up to date", cmd_writerecords },
   { "Truncate", "Truncate <yyyy-MM-dd HH:mm:ss.fff> - drops the write records up to that time", cmd_truncate },

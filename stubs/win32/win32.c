@@ -10,6 +10,7 @@
 #include <stdlib.h>
 #include <stdio.h>
 #include <string.h>
+#include <strings.h>
 #include <pwd.h>
 #include <grp.h>
 #include <sys/mman.h>
@@ -74,6 +75,58 @@ static int to_utf16(const char *s, uint16_t *w, uint32_t n)
   if (!w || len + 1 > n) return 0;
   for (size_t i = 0; i <= len; i++) w[i] = (unsigned char)s[i];
   return 1;
+}
+
+/* kernel32 GetPrivateProfileSection: the "key=value" lines of section [lpAppName] (case ignored) of
+ * the ini file lpFileName (UTF-16 with its byte order mark, or UTF-8), each ended by a null character,
+ * the last by two, into the UTF-16 buffer of nSize characters; gives the characters written less the
+ * final null, 0 when there is no such section. Comment lines (';') are left out. */
+uint32_t GetPrivateProfileSection(const char *lpAppName, uint16_t *lpReturnedString, uint32_t nSize,
+                                  const char *lpFileName)
+{
+  FILE *f = fopen(lpFileName, "rb");
+  uint16_t *text;
+  long len, n = 0, i = 0;
+  uint32_t out = 0;
+  int in_section = 0;
+
+  if (nSize < 2) return 0;
+  lpReturnedString[0] = lpReturnedString[1] = 0;
+  if (!f) return 0;
+  fseek(f, 0, SEEK_END);
+  len = ftell(f);
+  rewind(f);
+  text = malloc((len + 1) * sizeof(uint16_t));
+  if (len >= 2) {
+    unsigned char *raw = malloc(len);
+    len = fread(raw, 1, len, f);
+    if (raw[0] == 0xFF && raw[1] == 0xFE)
+      for (i = 2; i + 1 < len; i += 2) text[n++] = raw[i] | raw[i + 1] << 8;
+    else
+      for (i = 0; i < len; i++) text[n++] = raw[i];
+    free(raw);
+  }
+  fclose(f);
+  for (i = 0; i < n; ) {
+    long start = i, end, a, b;
+    while (i < n && text[i] != '\n') i++;
+    end = i++;
+    for (a = start; a < end && (text[a] == ' ' || text[a] == '\t'); a++);
+    for (b = end; b > a && (text[b - 1] == ' ' || text[b - 1] == '\t' || text[b - 1] == '\r'); b--);
+    if (a < b && text[a] == '[') {
+      char name[512];
+      long k = 0;
+      for (a++; a < b && text[a] != ']' && k < 511; a++) name[k++] = text[a] < 0x80 ? text[a] : '?';
+      name[k] = 0;
+      in_section = strcasecmp(name, lpAppName) == 0;
+    } else if (in_section && a < b && text[a] != ';' && out + (b - a) + 2 < nSize) {
+      while (a < b) lpReturnedString[out++] = text[a++];
+      lpReturnedString[out++] = 0;
+    }
+  }
+  lpReturnedString[out] = 0;
+  free(text);
+  return out;
 }
 
 /* mpr: Linux has no Windows network connections, so none can be made, found or cancelled. */
