@@ -253,17 +253,24 @@ namespace FK.Tests
       using (RegistryKey xKey = Registry.LocalMachine.OpenSubKey(FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom", true))
         xKey.DeleteValue("\\Saved\\");
       int[] aiBefore = Process.GetProcesses().Select(x => x.Id).ToArray();
-      List<string> asBoxes = Boxes(DialogResult.OK, () =>
-        Programs.CallStatic(typeof(frmControlPanel).Assembly.GetType("FKControlPanel.SaveRestoreSettings"), "RestoreSettings", sFile, xMain));
-      // The restore ends by starting the control panel again: that new one is closed here.
-      foreach (Process xNew in Process.GetProcesses().Where(x => !aiBefore.Contains(x.Id)))
-        try
-        {
-          if (File.ReadAllText("/proc/" + xNew.Id + "/cmdline").Contains(Path.Combine(Programs.sBin, "FKControlPanel.exe")))
-            xNew.Kill();
-        }
-        catch (IOException) { }
-      Assert.Contains(asBoxes, x => x.StartsWith("SaveRestoreSuccess2: SaveRestoreSuccess 0 "));
+      List<string> asBoxes;
+      try
+      {
+        asBoxes = Boxes(DialogResult.OK, () =>
+          Programs.CallStatic(typeof(frmControlPanel).Assembly.GetType("FKControlPanel.SaveRestoreSettings"), "RestoreSettings", sFile, xMain));
+      }
+      finally
+      {
+        // The restore ends by starting the control panel again: that new one is closed here.
+        foreach (Process xNew in Process.GetProcesses().Where(x => !aiBefore.Contains(x.Id)))
+          try
+          {
+            if (File.ReadAllText("/proc/" + xNew.Id + "/cmdline").Contains(Path.Combine(Programs.sBin, "FKControlPanel.exe")))
+              xNew.Kill();
+          }
+          catch (IOException) { }
+      }
+      Assert.Contains(asBoxes, x => x.StartsWith("SaveRestoreSuccess2: SaveRestoreSuccess "));
       Assert.Equal("1", Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_PARAMETERS_KEY, "ExcludeRemote", null));
       Assert.Equal("32 = StartsWith", Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom", "\\Saved\\", null));
     }

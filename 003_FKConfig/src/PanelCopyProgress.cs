@@ -320,13 +320,13 @@ namespace FKConfig
         gaDrives = new List<string>();
         foreach (string adrive in adrives)
           {
-          if (adrive[0] < 'C') //Not required - should always be going fwds from C: - but just being safe
+          if (adrive[0] < 'C' && adrive != "/") //Not required - should always be going fwds from C: - but just being safe
             {
             continue;
             }
 
           FKIoControl.DRIVETYPE type = FKIoControl.GetDriveType(adrive);
-          if (type == FKIoControl.DRIVETYPE.FIXED)
+          if (type == FKIoControl.DRIVETYPE.DRIVE_FIXED)
             {
             gaDrives.Add(adrive);
             }

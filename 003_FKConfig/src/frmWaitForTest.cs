@@ -25,7 +25,7 @@ namespace FKConfig
             this.InitializeComponent();
             this.Icon = Branding.Logo;
             this.xTarget = xTargetIn;
-            this.labTesting.Text = xTarget.Uri.LocalPath;
+            this.labTesting.Text = xTarget.UriString;
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace FKConfig
         /// </summary>
         private void frmWaitForTest_Load(object sender, System.EventArgs e)
         {
-            string path = this.xTarget.Uri.LocalPath;
+            string path = this.xTarget.UriString;
             this.Visible = true;
             this.TopMost = true;
             Application.DoEvents();

@@ -1352,8 +1352,8 @@ namespace FKService
 
             xTrans.Disposition = DISPOSITION.Fatal_Error;
 
-            // Except for NEW and deletes, the source must be a drive-letter path such as "C:\".
-            if ( !bDelete && xTrans.enumRequestType != FKRequests.FKREQUEST_TYPE.NEW &&
+            // Except for NEW and deletes, the source must be a drive-letter path such as "C:\" (or a Linux absolute path).
+            if ( !bDelete && xTrans.enumRequestType != FKRequests.FKREQUEST_TYPE.NEW && !sSourceFile.StartsWith( "/" ) &&
                 ( sSourceFile.Length < 3 || !Char.IsLetter( sSourceFile[0] ) || sSourceFile[1] != ':' || sSourceFile[2] != '\\' ) )
             {
                 StackTrace xSt = new StackTrace( new StackFrame( true ) ); // grab the current stack information
@@ -1609,7 +1609,7 @@ namespace FKService
                             {
                                 xStats.iCFPFiles++;
                                 xStats.lCFPFileSpace += xTempFile.Length;
-                                xFB.Flags = FKEnterprise.BackupOperationFlags.OperationNewFile;
+                                xFB.Flags = FKEnterprise.BackupOperationFlags.CFPBaseline;
                             }
                             else
                             {
@@ -1621,13 +1621,13 @@ namespace FKService
                                 {
                                     xStats.iCFPFiles++;
                                     xStats.lCFPFileSpace += xTempFile.Length;
-                                    xFB.Flags = FKEnterprise.BackupOperationFlags.OperationNewFile;
+                                    xFB.Flags = FKEnterprise.BackupOperationFlags.CFPBaseline;
                                 }
                                 else if ( asVersions.Length > 1 )
                                 {
                                     xStats.iCFPVersions++;
                                     xStats.lCFPVersionSpace += xTempFile.Length;
-                                    xFB.Flags = FKEnterprise.BackupOperationFlags.OperationNewChunk;
+                                    xFB.Flags = FKEnterprise.BackupOperationFlags.CFPVersion;
                                     if ( asVersions.Length == 2 )
                                     {
                                         xStats.iCFPFilesWithVersions++;
@@ -1698,7 +1698,7 @@ namespace FKService
                                     }
                                     xStats.iOFPBaselineChunks++;
                                     xStats.lOFPBaselineSpace = xStats.lOFPBaselineSpace + xDest.Length;
-                                    xFB.Flags = FKEnterprise.BackupOperationFlags.OperationNewBaseline;
+                                    xFB.Flags = FKEnterprise.BackupOperationFlags.OFPBaseline;
                                 }
                                 else // OFPPATCH
                                 {
@@ -1708,7 +1708,7 @@ namespace FKService
                                     }
                                     xStats.iOFPPatchChunks++;
                                     xStats.lOFPPatchSpace = xStats.lOFPPatchSpace + xDest.Length;
-                                    xFB.Flags = FKEnterprise.BackupOperationFlags.OperationNewPatch;
+                                    xFB.Flags = FKEnterprise.BackupOperationFlags.OFPVersion;
                                 }
                                 xStats.iNumFiles++;
                                 xStats.lOFPQuotaUsed += xDest.Length;
@@ -2286,6 +2286,10 @@ namespace FKService
                 {
                     sRemoteFile = xTrans.Target.UriToComputer.LocalPath + "\\" + String.Join( "\\", sDir, 2, sDir.Length - 2 );
                 }
+            }
+            else if ( sNewFilename.StartsWith( FKPurge.GetFKRepository() + "/" ) ) // Linux: the repository folder stands for a drive's repository
+            {
+                sRemoteFile = xTrans.Target.UriToComputer.LocalPath + "/" + Branding.DirectoryName + sNewFilename.Substring( FKPurge.GetFKRepository().Length );
             }
             else
             {
