@@ -20,8 +20,6 @@ namespace FKControlPanel
 			radContinuous.Checked = true;
 			radOpenFile.Text = Strings.PanelPolicies_OpenFile;
 			radOpenFile.SetBounds(16, 40, 270, 24);
-			// Open file policies are a Pro feature, as are new policies of either kind.
-			radOpenFile.Enabled = frmMain.gbIsFKPro;
 			Controls.AddRange(new Control[] { radContinuous, radOpenFile });
 			AddOKCancel((s, e) => DialogResult = radOpenFile.Checked ? DialogResult.Yes : DialogResult.OK);
 		}
