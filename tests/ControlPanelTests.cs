@@ -76,6 +76,22 @@ namespace FK.Tests
       x.GetMethod(sHandler, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly).Invoke(xForm, new object[] { null, EventArgs.Empty });
     }
 
+    static bool KillNew(int[] aiBefore, string sProgram)
+    {
+      bool bKilled = false;
+      foreach (Process xNew in Process.GetProcesses().Where(x => !aiBefore.Contains(x.Id)))
+        try
+        {
+          if (File.ReadAllText("/proc/" + xNew.Id + "/cmdline").Contains(sProgram))
+          {
+            xNew.Kill();
+            bKilled = true;
+          }
+        }
+        catch (IOException) { }
+      return bKilled;
+    }
+
     /// <summary>Opens a panel with its big button on the home panel.</summary>
     void Open(int iPanel)
     {
@@ -261,14 +277,9 @@ namespace FK.Tests
       }
       finally
       {
-        // The restore ends by starting the control panel again: that new one is closed here.
-        foreach (Process xNew in Process.GetProcesses().Where(x => !aiBefore.Contains(x.Id)))
-          try
-          {
-            if (File.ReadAllText("/proc/" + xNew.Id + "/cmdline").Contains(Path.Combine(Programs.sBin, "FKControlPanel.exe")))
-              xNew.Kill();
-          }
-          catch (IOException) { }
+        // The restore ends by starting the control panel again: that new one is closed here, once it runs.
+        for (int iTry = 0; iTry < 20 && !KillNew(aiBefore, Path.Combine(Programs.sBin, "FKControlPanel.exe")); iTry++)
+          System.Threading.Thread.Sleep(250);
       }
       Assert.Contains(asBoxes, x => x.StartsWith("SaveRestoreSuccess2: SaveRestoreSuccess "));
       Assert.Equal("1", Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_PARAMETERS_KEY, "ExcludeRemote", null));

@@ -207,7 +207,10 @@ namespace FKControlPanel
 		void menuFilesQueued_Click(object sender, EventArgs e)
 		{
 			FKCP_GetTargets(true);
-			new frmFilesQueued(this, gaTargets.Length > 0 ? gaTargets[0] : null).ShowDialog(this);
+			if (gaTargets.Length == 0)
+				MessageBox.Show(this, Strings.TargetStatus_61, Strings.TargetStatus_62);
+			else
+				new frmFilesQueued(this, gaTargets[0]).ShowDialog(this);
 		}
 
 		/// <summary>Reads the licence keys again, and the edition they give.</summary>
