@@ -26,5 +26,16 @@ namespace FKPanel
 			labPanelTitle.Size = new System.Drawing.Size(500, 24);
 			Controls.Add(labPanelTitle);
 		}
+
+		/// <summary>
+		/// A panel whose window was made before it had a parent (the owner of a message box of its
+		/// constructor) makes it anew inside its parent; Mono leaves the first one outside.
+		/// </summary>
+		protected override void OnParentChanged(EventArgs e)
+		{
+			base.OnParentChanged(e);
+			if (IsHandleCreated && Parent != null)
+				DestroyHandle();
+		}
 	}
 }
