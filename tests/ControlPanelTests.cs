@@ -119,6 +119,28 @@ namespace FK.Tests
     }
 
     [Fact]
+    public void AFileArgumentOpensRecoverSearchingForIt()
+    {
+      frmControlPanel xOther = null;
+      Boxes(DialogResult.OK, () => {
+        xOther = new frmControlPanel("db.dat");
+        xOther.Show();
+        Application.DoEvents();
+      });
+      try
+      {
+        PanelRecover xRecover = (PanelRecover)xOther.hashPanels["PanelRecover"];
+        Assert.True(xRecover.Visible);
+        Assert.Equal("db.dat", Get<TextBox>(xRecover, "txtSearch").Text);
+      }
+      finally
+      {
+        xOther.Close();
+        xOther.Dispose();
+      }
+    }
+
+    [Fact]
     public void AboutShowsTheVersionsTheLicenceAndTheDriver()
     {
       PanelAbout xAbout = Panel<PanelAbout>();
