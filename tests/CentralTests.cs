@@ -41,6 +41,8 @@ namespace FK.Tests
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PARAMETERS_KEY))
         xKey.DeleteValue("FKEA", false);
       FKEnterprise.InitFKEA(true);
+      // The server's file types (doc, xls) would otherwise stay protected for the tests that follow.
+      Registry.LocalMachine.DeleteSubKeyTree(FKSync.REGISTRY_FILETYPES_KEY + @"\Policy", false);
       xCentral.Kill();
       xCentral.WaitForExit();
       Directory.Delete(sDir, true);

@@ -208,7 +208,14 @@ namespace FK.Tests
       frmCFPPolicy xCFP = new frmCFPPolicy(xMain, new FilePolicy("", FKSOURCE.Custom, "Days,30,Days,15,True"));
       xCFP.Show();
       Get<TextBox>(xCFP, "txtName").Text = "Test Documents";
+      frmNewFileType xType = new frmNewFileType(xMain, Get<FilePolicy>(xCFP, "xPolicyIn"));
+      Get<TextBox>(xType, "txtExt").Text = ".Dat";
+      Click(xType, "btnOK_Click");
+      Assert.Equal(DialogResult.OK, xType.DialogResult);
+      xType.Dispose();
+      Programs.Call(xCFP, "DisplayPolicyFiletypes");
       Click(xCFP, "btnOK_Click");
+      Assert.Equal("Test Documents", Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_FILETYPES_KEY + @"\Custom", "dat", null));
       xCFP.Dispose();
       Assert.Equal("Days,30,Days,15,True", Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_POLICY_KEY + @"\Custom", "Test Documents", null));
 

@@ -336,10 +336,14 @@ namespace FKControlPanel
 			hashPolicies[xPolicy.PolicyName] = xPolicy;
 		}
 
+		/// <summary>Deletes the policy and the file types assigned to it.</summary>
 		public void DeletePolicy(string sName)
 		{
 			SetCustomValue(FKSync.REGISTRY_POLICY_KEY, sName, null);
 			hashPolicies.Remove(sName);
+			foreach (TypeInfo xType in new ArrayList(hashFileTypes.Values))
+				if (xType.Policy.PolicyName == sName && xType.Policy.FKSource == FKSOURCE.Custom)
+					DeleteFileType(xType.Ext);
 		}
 
 		public void SaveExclusion(FKPattern xPattern)

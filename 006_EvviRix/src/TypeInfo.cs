@@ -12,5 +12,10 @@ namespace FortKnoxSTD
         public bool Assigned;
         public FilePolicy Policy;
 
+        /// <summary>What the lists of file types show.</summary>
+        public override string ToString()
+        {
+            return Description;
+        }
     }
 }
