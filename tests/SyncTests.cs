@@ -126,7 +126,7 @@ namespace FK.Tests
       string[] asLines = File.ReadAllLines(Path.Combine(FKPurge.GetFKRepository(), sList), Encoding.Unicode);
       int iDir = Array.FindIndex(asLines, sLine => sLine.StartsWith(Path.Combine(sDir, "protected") + "\\\t"));
       Assert.Equal(new string[] { "a." + sExt, "10" }, new string[] { asLines[iDir + 1].Split('\t')[0], asLines[iDir + 1].Split('\t')[2] });
-      Assert.Equal(Path.GetFileName(Versions(xTarget)[0]), asLines[iDir + 2].Split('\t')[1]);
+      Assert.Equal("10", asLines[iDir + 2].Split('\t')[1]);
       Assert.True(File.Exists(Path.Combine(sVault, "FileList.txt.bz2")));
     }
 

@@ -129,6 +129,10 @@ namespace FKControlPanel
     {
       get 
       {
+        // Linux: the one root
+        if (DirectoryOnLocalComputer.StartsWith("/"))
+          return "/";
+
         if (DirectoryElements.Length < 1)
           throw new Exception("INTERNAL ERROR - invalid directory array: " + FullPath);
 
@@ -151,7 +155,7 @@ namespace FKControlPanel
           // picked up. Only the first element is upper-cased.
           m_DirectoryElements = DirectoryOnLocalComputer.Split(new char[] { Path.DirectorySeparatorChar },
                                  StringSplitOptions.RemoveEmptyEntries);
-          if (m_DirectoryElements.Length > 0)
+          if (m_DirectoryElements.Length > 0 && !DirectoryOnLocalComputer.StartsWith("/"))
             m_DirectoryElements[0] = m_DirectoryElements[0].ToUpper();
         }
 
@@ -731,8 +735,8 @@ namespace FKControlPanel
 
         m_DirectoryOnDV = Path.Combine(m_DirectoryOnDV, HashedDir);
         m_DirectoryOnDV = Path.Combine(m_DirectoryOnDV, Filename);
-        // The path always ends in exactly one backslash.
-        m_DirectoryOnDV = m_DirectoryOnDV.TrimEnd(new char[] { '\\' }) + "\\";
+        // The path always ends in exactly one separator.
+        m_DirectoryOnDV = m_DirectoryOnDV.TrimEnd(new char[] { '\\', Path.DirectorySeparatorChar }) + Path.DirectorySeparatorChar;
       }
 
       return m_DirectoryOnDV;

@@ -625,7 +625,8 @@ namespace FKControlPanel
                     }
                     else if (rgs.Length >= 2 && rgs[0].EndsWith("\\"))
                     {
-                        sDirectoryOnLocalComputer = rgs[0];
+                        // A Linux folder ("/dir\\" in the list) ends in '/'.
+                        sDirectoryOnLocalComputer = rgs[0].StartsWith("/") ? rgs[0].TrimEnd('\\') + "/" : rgs[0];
                         sHashedDir = rgs[1];
                         // Clearing e1 stops version lines after a directory header from attaching
                         // to the last file of the previous directory.
@@ -892,7 +893,7 @@ namespace FKControlPanel
 							if (e1.Filename.ToLower() == sFile.ToLower())
 							{
 								string sDir = e1.DirectoryOnLocalComputer.ToLower();
-								if (sDir.TrimEnd('\\') == sDirFromLink)
+								if (sDir.TrimEnd('\\', '/') == sDirFromLink)
 								{
 									lvi.Selected = true;
 									lvi.EnsureVisible();

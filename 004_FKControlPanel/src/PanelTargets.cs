@@ -116,12 +116,13 @@ namespace FKControlPanel
 
             DialogResult dr;
 
+            // Read before the box: its repaint of the title reloads the list, which drops the selection.
+            int iIndex = (int)ListView1.Items[ListView1.SelectedIndices[0]].Tag;
+
             dr = MessageBox.Show(this, Strings.PanelTargets_663, Strings.PanelTargets_664, MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
 
             if (dr != DialogResult.OK)
                 return;
-
-            int iIndex = (int)ListView1.Items[ListView1.SelectedIndices[0]].Tag;
 
             if (!FKTargets.DeleteTarget(frmMain.gaTargets[iIndex]))
             {

@@ -211,7 +211,8 @@ namespace FKControlPanel
             if (gxFileListKeys.Length == 0) return;
 
             string sStarting = xNode.PathFromNode;
-            string sDir = sStarting.TrimEnd('\\') + "\\";
+            char cSep = sStarting.StartsWith("/") ? '/' : '\\';
+            string sDir = sStarting.TrimEnd(cSep) + cSep;
             string sLastDir = "";
             string[] sDirElements = sDir.Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
             // The drive or share element is upper-cased here so it compares the same way as the
@@ -320,7 +321,8 @@ namespace FKControlPanel
             // The trailing backslash makes the prefix test and Substring below cut at a directory
             // boundary. For example, "C:\Data" becomes "C:\Data\", and "C:\Data\x\f.txt" maps to
             // "x\f.txt".
-            sStartingDir = sStartingDir.TrimEnd('\\') + "\\";
+            char cSep = sStartingDir.StartsWith("/") ? '/' : '\\';
+            sStartingDir = sStartingDir.TrimEnd(cSep) + cSep;
             gbAbort = false;
             EnableControls(false);
 
@@ -1441,10 +1443,10 @@ namespace FKControlPanel
                 if (gbAbort) return;
                 if (xElement.DirectoryOnLocalComputer.StartsWith(sUNCPortion, StringComparison.OrdinalIgnoreCase)) continue;
 
-                sUNCPortion = xElement.DirectoryElements[0];
-                if (sUNCPortion.Length == 2 && sUNCPortion[1] == ':')     // local drives
+                sUNCPortion = xElement.Root == "/" ? "/" : xElement.DirectoryElements[0];
+                if (sUNCPortion == "/" || sUNCPortion.Length == 2 && sUNCPortion[1] == ':')     // local drives, or Linux's root
                 {
-                    sDocs = sUNCPortion + "\\";
+                    sDocs = sUNCPortion == "/" ? "/" : sUNCPortion + "\\";
                     xLocal = new FKNode(sDocs, NODETYPE.DIRECTORY);          // local dirs
                     xLocal.ImageIndex = 3;
                     xLocal.SelectedImageIndex = xLocal.ImageIndex;

@@ -259,6 +259,13 @@ int AdjustTokenPrivileges(void *hToken, int bDisableAll, const token_privileges 
   return 1;
 }
 
+/* shell32 SHGetFileInfo: Linux keeps no shell display names or icons of files; 0 (no information), as
+ * Windows answers for a path it cannot describe. */
+void *SHGetFileInfo(const char *path, uint32_t attributes, void *info, uint32_t size, uint32_t flags)
+{
+  return 0;
+}
+
 /* shlwapi PathMatchSpec: fnmatch does the same wildcard match ('*', '?', '\' a plain character) on the
  * lower-cased strings; the spec may hold several patterns separated by ';'. Strings arrive as UTF-8. */
 #include <ctype.h>

@@ -1,0 +1,214 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Windows.Forms;
+using EvviRix;
+using FKControlPanel;
+using Xunit;
+
+namespace FK.Tests
+{
+  /// <summary>
+  /// The control panel's recovery (search, restore, versions, explore, rescan) and backup locations, on a
+  /// file of the test's own with versions in the repository of the tests' run folder.
+  /// </summary>
+  [Collection("ControlPanel")]
+  public class ControlPanelRecoverTests : IDisposable
+  {
+    readonly string sDir = Programs.NewDir();
+    readonly string sName = "cp" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".txt";
+    readonly string sFile, sVersions;
+    readonly DateTime dFirst = new DateTime(2026, 12, 1, 10, 0, 0, DateTimeKind.Utc);
+    readonly frmControlPanel frmMain;
+
+    public ControlPanelRecoverTests()
+    {
+      sFile = Path.Combine(sDir, sName);
+      File.WriteAllText(sFile, "current text");
+      // The versions as the service keeps them: plain, compressed, and a delta against the first.
+      sVersions = FKPurge.DiskPathToFKPath(sFile);
+      int iError;
+      string sError;
+      Assert.True(FKSync.SyncFileCreateRepositoryDirectories(sVersions, sDir, true, null, out iError, out sError), sError);
+      string sPlain = Path.Combine(sVersions, FKFilename.FilenameTimestamp(dFirst) + ".txt");
+      File.WriteAllText(sPlain, "version one, plain");
+      File.WriteAllText(sFile + ".2", "version two, compressed");
+      Assert.Equal(0, FKTargets.rs_compress(sFile + ".2", Path.Combine(sVersions,
+        new FKFilename(FKFilename.FilenameTimestamp(dFirst.AddHours(1)) + ".txt").BuildCompressedName(23))));
+      string sNew = Path.Combine(sVersions, FKFilename.FilenameTimestamp(dFirst.AddHours(2)) + ".txt");
+      File.WriteAllText(sNew, "version one, plain, and three as its delta");
+      Assert.Equal(0, FKTargets.rs_fkdelta(sPlain, sNew, new StringBuilder(500), 500));
+      File.Delete(sNew);
+      File.Delete(sFile + ".2");
+
+      // The main form without its own constructor, whose other panels are not these tests' part.
+      frmMain = (frmControlPanel)FormatterServices.GetUninitializedObject(typeof(frmControlPanel));
+      typeof(Form).GetConstructor(Type.EmptyTypes).Invoke(frmMain, null);
+      frmMain.gsArg1 = "";
+      frmMain.hashIcons = new Hashtable();
+      frmMain.imageIcons = new ImageList();
+      for (int i = 0; i < 12; i++)
+        frmMain.imageIcons.Images.Add(new System.Drawing.Bitmap(16, 16));
+      frmMain.gaTargets = new FKTarget[0];
+      PanelRecover.gxFileLists = null;
+    }
+
+    public void Dispose()
+    {
+      Directory.Delete(Path.GetDirectoryName(sVersions), true);
+      Directory.Delete(sDir, true);
+      frmMain.Dispose();
+    }
+
+    // The panel on the main form, shown (a list's selection needs its window).
+    T Shown<T>(T xPanel) where T : Control
+    {
+      frmMain.Controls.Add(xPanel);
+      frmMain.Show();
+      return xPanel;
+    }
+
+    static T Get<T>(object x, string sField)
+    {
+      return (T)Programs.Field(x.GetType(), x, sField);
+    }
+
+    // Runs a search on the panel as the Search button does; the captions of the message boxes it shows.
+    List<string> Search(PanelRecover xPanel, string sPattern)
+    {
+      Get<TextBox>(xPanel, "txtSearch").Text = sPattern;
+      return Answer("OK", () => Programs.Call(xPanel, "btnSearch_Click", null, null));
+    }
+
+    // Runs xJob, answering each message box with the button sButton as a user would.
+    static List<string> Answer(string sButton, Action xJob)
+    {
+      List<string> asCaptions = new List<string>();
+      using (new System.Threading.Timer(_ => {
+        foreach (Form xOpen in Application.OpenForms.Cast<Form>().ToArray())
+          if (xOpen.Modal)
+          {
+            lock (asCaptions)
+              asCaptions.Add(xOpen.Text);
+            xOpen.BeginInvoke(new MethodInvoker(() => {
+              foreach (Button xButton in xOpen.Controls.OfType<Button>())
+                if (xButton.Text.Replace("&", "") == sButton)
+                  xButton.PerformClick();
+            }));
+          }
+      }, null, 500, 500))
+        xJob();
+      return asCaptions;
+    }
+
+    static string[] Rows(ListView x)
+    {
+      return x.Items.Cast<ListViewItem>().Select(lvi => lvi.Text + "|" + lvi.SubItems[lvi.SubItems.Count - 1].Text).ToArray();
+    }
+
+    [Fact]
+    public void ASearchFindsAFileByNameOrWildcardAfterRescanningTheRepository()
+    {
+      PanelRecover xPanel = Shown(new PanelRecover(frmMain));
+      ListView xList = Get<ListView>(xPanel, "listView1");
+      Search(xPanel, sName.Substring(2, 6).ToLower());
+      Assert.Equal(new string[] { sName + "|" + sDir + "/" }, Rows(xList));
+      Search(xPanel, "*" + sName.Substring(0, 4) + "?" + sName.Substring(5, 3) + "*.T?T");
+      Assert.Single(Rows(xList));
+      Search(xPanel, sName.Substring(0, 4) + "X*");
+      Assert.Empty(Rows(xList));
+    }
+
+    [Fact]
+    public void ASearchWithACharacterNoFileNameTakesIsRefused()
+    {
+      PanelRecover xPanel = Shown(new PanelRecover(frmMain));
+      Assert.Single(Search(xPanel, "a/b"));
+      Assert.Null(PanelRecover.gxFileLists);
+    }
+
+    FileListElement Found(PanelRecover xPanel)
+    {
+      Search(xPanel, sName);
+      ListView xList = Get<ListView>(xPanel, "listView1");
+      xList.Items[0].Selected = true;
+      return (FileListElement)xList.Items[0].Tag;
+    }
+
+    [Fact]
+    public void EachVersionComesBackByteForByteThroughTheCodec()
+    {
+      FileListElement e1 = Found(Shown(new PanelRecover(frmMain)));
+      frmRecoverVersion xVersions = new frmRecoverVersion(frmMain, null, e1);
+      Assert.Equal(3, Get<ListView>(xVersions, "listView1").Items.Count);   // the current copy and the two older ones
+      string[] asExpected = { "version one, plain", "version two, compressed", "version one, plain, and three as its delta" };
+      for (int i = 0; i < 3; i++)
+      {
+        string sDest = Path.Combine(sDir, "v" + i);
+        Assert.True(e1.CopyTo(dFirst.AddHours(i), sDest, null));
+        Assert.Equal(asExpected[i], File.ReadAllText(sDest));
+      }
+    }
+
+    [Fact]
+    public void RestorePutsTheNewestVersionBackInItsPlace()
+    {
+      PanelRecover xPanel = Shown(new PanelRecover(frmMain));
+      Found(xPanel);
+      File.Delete(sFile);
+      Programs.Call(xPanel, "btnRestore_Click", null, null);
+      Assert.Equal("version one, plain, and three as its delta", File.ReadAllText(sFile));
+    }
+
+    [Fact]
+    public void ExploreOpensTheRepositoryTreeOnTheFileWithItsVersions()
+    {
+      PanelRecover xPanel = Shown(new PanelRecover(frmMain));
+      FileListElement e1 = Found(xPanel);
+      using (RecoverBrowse xBrowse = new RecoverBrowse(xPanel, frmMain, e1))
+      {
+        TreeNode xNode = Get<TreeView>(xBrowse, "treeDataVault").SelectedNode;
+        Assert.Equal(new string[] { sName, Path.GetFileName(sDir), Path.GetFileName(Path.GetDirectoryName(sDir)) }, new string[] { xNode.Text, xNode.Parent.Text, xNode.Parent.Parent.Text });
+        Assert.Equal(3, xNode.Nodes.Count);
+      }
+    }
+
+    [Fact]
+    public void RescanListsAFileStoredAfterTheFirstSearch()
+    {
+      PanelRecover xPanel = Shown(new PanelRecover(frmMain));
+      Found(xPanel);
+      string sLater = Path.Combine(Path.GetDirectoryName(sVersions), "later.txt");
+      Directory.CreateDirectory(sLater);
+      File.WriteAllText(Path.Combine(sLater, FKFilename.FilenameTimestamp(dFirst) + ".txt"), "later");
+      using (frmRescanRepository xRescan = new frmRescanRepository(frmMain))
+        Programs.Call(xRescan, "btnRescan_Click", null, null);
+      PanelRecover.gxFileLists = null;
+      Search(xPanel, "later.txt");
+      Assert.Contains("later.txt|" + sDir + "/", Rows(Get<ListView>(xPanel, "listView1")));
+    }
+
+    [Fact]
+    public void ADeletedBackupLocationIsGoneFromTheTargetsTable()
+    {
+      FKTarget xTarget = new FKTarget();
+      xTarget.Name = "vault" + sName;
+      xTarget.UriString = Path.Combine(sDir, "vault");
+      xTarget.Uri = new Uri(xTarget.UriString);
+      Assert.True(FKTargets.SaveTarget(xTarget, true), FKTargets.gsErrorMessage);
+      frmMain.FKCP_GetTargets(true);
+      PanelTargets xPanel = Shown(new PanelTargets(frmMain));
+      ListView xList = Get<ListView>(xPanel, "ListView1");
+      ListViewItem xItem = xList.Items.Cast<ListViewItem>().First(lvi => lvi.Text == xTarget.Name);
+      xItem.Selected = true;
+      Answer("OK", () => Programs.Call(xPanel, "btnRemove_Click", null, null));
+      frmMain.FKCP_GetTargets(true);
+      Assert.DoesNotContain(frmMain.gaTargets, x => x.Name == xTarget.Name);
+      Assert.DoesNotContain(xList.Items.Cast<ListViewItem>(), lvi => lvi.Text == xTarget.Name);
+    }
+  }
+}
