@@ -192,15 +192,61 @@ namespace FK.Tests
       Assert.Contains("later.txt|" + sDir + "/", Rows(Get<ListView>(xPanel, "listView1")));
     }
 
-    [Fact]
-    public void ADeletedBackupLocationIsGoneFromTheTargetsTable()
+    FKTarget NewTarget(FKTargets.TARGET_OPTIONS iOptions)
     {
       FKTarget xTarget = new FKTarget();
       xTarget.Name = "vault" + sName;
       xTarget.UriString = Path.Combine(sDir, "vault");
       xTarget.Uri = new Uri(xTarget.UriString);
+      xTarget.Options = iOptions;
       Assert.True(FKTargets.SaveTarget(xTarget, true), FKTargets.gsErrorMessage);
       frmMain.FKCP_GetTargets(true);
+      return xTarget;
+    }
+
+    [Fact]
+    public void TheSecretSetInTheEncryptionDialogEncryptsAVaultVersionFoundAndRestoredFromTheVault()
+    {
+      frmEncryption xSecret = new frmEncryption(frmMain);
+      Get<TextBox>(xSecret, "txtPassword").Text = Get<TextBox>(xSecret, "txtConfirm").Text = "secret " + sName;
+      Answer("OK", () => Programs.Call(xSecret, "btnSave_Click", null, null));
+      string sStored = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_PARAMETERS_KEY, "LocalSecret", "");
+      FKTarget xTarget = NewTarget(FKTargets.TARGET_OPTIONS.CURRENT);
+      try
+      {
+        Assert.NotEqual("", sStored);
+        Assert.DoesNotContain("secret", Encoding.Unicode.GetString(Convert.FromBase64String(sStored)));
+        // A version copied to the vault as a sync copies it: compressed and encrypted with the secret.
+        string sVaultDir = Path.Combine(xTarget.PathToComputer, Branding.DirectoryName,
+          sVersions.Substring(FKPurge.GetFKRepository().Length).TrimStart('/'));
+        int iError;
+        string sError;
+        Assert.True(FKSync.SyncFileCreateRepositoryDirectories(sVaultDir, sDir, true, null, out iError, out sError), sError);
+        Assert.Equal(0, FKTargets.rs_compress_encrypt_file(sFile, Path.Combine(sVaultDir, new FKFilename(
+          FKFilename.FilenameTimestamp(dFirst.AddHours(3)) + ".txt", xTarget).BuildCompressedName(12)), xTarget.SecretName));
+        using (frmRescanRepository xRescan = new frmRescanRepository(frmMain))
+        {
+          xRescan.Show();
+          Get<ListView>(xRescan, "listTargets").Items.Cast<ListViewItem>().First(x => ((FKTarget)x.Tag).Name == xTarget.Name).Selected = true;
+          Programs.Call(xRescan, "btnRescanExternal_Click", null, null);
+        }
+        FileListElement e1 = Found(Shown(new PanelRecover(frmMain)));
+        Assert.Contains(e1.asVersions, x => x.EndsWith("\t" + xTarget.Name));
+        File.Delete(sFile);
+        Assert.True(e1.CopyTo(dFirst.AddHours(3), sFile, xTarget));
+        Assert.Equal("current text", File.ReadAllText(sFile));
+      }
+      finally
+      {
+        Microsoft.Win32.Registry.LocalMachine.OpenSubKey(FKSync.REGISTRY_PARAMETERS_KEY, true).DeleteValue("LocalSecret", false);
+        FKTargets.DeleteTarget(xTarget);
+      }
+    }
+
+    [Fact]
+    public void ADeletedBackupLocationIsGoneFromTheTargetsTable()
+    {
+      FKTarget xTarget = NewTarget(0);
       PanelTargets xPanel = Shown(new PanelTargets(frmMain));
       ListView xList = Get<ListView>(xPanel, "ListView1");
       ListViewItem xItem = xList.Items.Cast<ListViewItem>().First(lvi => lvi.Text == xTarget.Name);
