@@ -244,6 +244,43 @@ namespace FK.Tests
     }
 
     [Fact]
+    public void TheStatusAndTheQueueOfALocationShowTheFileWaitingForIt()
+    {
+      FKTarget xTarget = NewTarget(0);
+      try
+      {
+        System.Data.SQLite.SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Requests);
+        using (System.Data.SQLite.SQLiteCommand dbCommand = new System.Data.SQLite.SQLiteCommand("INSERT INTO Requests "
+          + "(RequestType, SourceFile, RequestTime) VALUES ('NEW', @File, @Time); INSERT INTO Transactions (RequestID, TargetID) "
+          + "VALUES (last_insert_rowid(), @TargetID)", dbLite))
+        {
+          dbCommand.Parameters.AddWithValue("@File", sFile);
+          dbCommand.Parameters.AddWithValue("@Time", FKSQLite.DateTimeString(DateTime.Now));
+          dbCommand.Parameters.AddWithValue("@TargetID", xTarget.TargetID);
+          dbCommand.ExecuteNonQuery();
+        }
+        dbLite.Close();
+        bool bOK;
+        using (frmTargetStatus xStatus = new frmTargetStatus(xTarget.Name, frmMain, out bOK))
+        {
+          Assert.True(bOK);
+          Assert.Equal(new string[] { sName + "|Queued" }, Get<ListView>(xStatus, "listRequests").Items.Cast<ListViewItem>()
+            .Select(x => x.SubItems[1].Text + "|" + x.SubItems[2].Text).ToArray());
+        }
+        using (frmFilesQueued xQueue = new frmFilesQueued(frmMain, xTarget))
+        {
+          Programs.Call(xQueue, "RefreshList", true);
+          Assert.Equal(new string[] { sName + "|" + sDir }, Get<ListView>(xQueue, "listRequests").Items.Cast<ListViewItem>()
+            .Select(x => x.SubItems[1].Text + "|" + x.SubItems[2].Text).ToArray());
+        }
+      }
+      finally
+      {
+        FKTargets.DeleteTarget(xTarget);
+      }
+    }
+
+    [Fact]
     public void ADeletedBackupLocationIsGoneFromTheTargetsTable()
     {
       FKTarget xTarget = NewTarget(0);

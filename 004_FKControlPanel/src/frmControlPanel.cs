@@ -199,15 +199,17 @@ namespace FKControlPanel
 		{
 			bool bOK;
 			FKCP_GetTargets(true);
+			// The status window shows itself (modeless) while it loads.
 			frmTargetStatus xStatus = new frmTargetStatus(gaTargets.Length > 0 ? gaTargets[0].Name : "", this, out bOK);
-			if (bOK)
-				xStatus.ShowDialog(this);
+			if (!bOK)
+				xStatus.Dispose();
 		}
 
 		void menuFilesQueued_Click(object sender, EventArgs e)
 		{
 			FKCP_GetTargets(true);
-			new frmFilesQueued(this, gaTargets.Length > 0 ? gaTargets[0] : null).ShowDialog(this);
+			if (gaTargets.Length > 0)
+				new frmFilesQueued(this, gaTargets[0]).ShowDialog(this);
 		}
 
 		/// <summary>Reads the licence keys again, and the edition they give.</summary>

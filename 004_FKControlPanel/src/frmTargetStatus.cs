@@ -516,6 +516,11 @@ namespace FKControlPanel
                 long iTotalRows = (long)FKSQLite.FKExecuteScalar(cmd);
                 this.labNumRows.Text = "of " + iTotalRows.ToString("N0") + " rows";
 
+                // The retry wait is the target's (Targets), not a request's.
+                cmd = new SQLiteCommand("SELECT MinToNextRetry FROM Targets WHERE TargetID=@TargetID", conn);
+                cmd.Parameters.AddWithValue("@TargetID", fkt.TargetID);
+                int iMinToNextRetry = Convert.ToInt32(FKSQLite.FKExecuteScalar(cmd));
+
                 // Newest requests first, capped by numRows (1 to 10,000,000, default 1000).
                 sql = "SELECT * FROM Transactions, Requests WHERE Transactions.TargetID=" + fkt.TargetID + " AND Transactions.RequestID=Requests.RequestID " + " ORDER BY RequestTime DESC LIMIT " + numRows.Value.ToString();
                 cmd = new SQLiteCommand(sql, conn);
@@ -563,9 +568,8 @@ namespace FKControlPanel
                         lvi.StatusMessage = reader.IsDBNull(iStartTime) ? "Not started." : (string)reader["Disposition"] + ".  Started " + (string)reader[iStartTime] + " " + ((string)reader["ErrorMessage"]);
                         if (!reader.IsDBNull(iCompletionTime))
                         {
-                            int iMinToNextRetry = reader.GetInt32(reader.GetOrdinal("MinToNextRetry"));
-                            DateTime dtFailedTime = FKSQLite.DateTimeParse((string)reader["LastFailedTime"]);
-                            lvi.NextRetry = "NextRetryTime " + FKFilename.PrettyTimestamp(dtFailedTime);
+                            DateTime dtFailedTime = fkt.LastFailedTime;
+                            lvi.NextRetry = "NextRetryTime " + FKFilename.PrettyTimestamp(dtFailedTime.AddMinutes(iMinToNextRetry));
                         }
                         else
                         {
