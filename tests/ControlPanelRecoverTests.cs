@@ -155,6 +155,15 @@ namespace FK.Tests
     }
 
     [Fact]
+    public void ACopyElsewhereRunsInTheProgressWindow()
+    {
+      FileListElement e1 = Found(Shown(new PanelRecover(frmMain)));
+      e1.DestFilename = Path.Combine(sDir, "copy.txt");
+      Answer("RecoverProgress_Close", () => new frmRecoverProgress(frmMain, new List<FileListElement> { e1 }).ShowDialog());
+      Assert.Equal("version one, plain, and three as its delta", File.ReadAllText(e1.DestFilename));
+    }
+
+    [Fact]
     public void RestorePutsTheNewestVersionBackInItsPlace()
     {
       PanelRecover xPanel = Shown(new PanelRecover(frmMain));

@@ -807,6 +807,7 @@ namespace FKControlPanel
 								e1.SkipCopy = true;
 								continue;
 							case YESNOALL.Cancel:
+								als.ForEach(x => x.SkipCopy = false);
 								return;
 							}
 						}
@@ -821,6 +822,8 @@ namespace FKControlPanel
 				}
 				frmRecoverProgress fProgCopy = new frmRecoverProgress(frmMain, als);
 				fProgCopy.ShowDialog(this);
+				// A skipped file is skipped by this copy only: its later restore, open or copy works.
+				als.ForEach(x => x.SkipCopy = false);
 			}
 		} // btnCopy_Click
 

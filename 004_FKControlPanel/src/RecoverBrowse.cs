@@ -375,6 +375,7 @@ namespace FKControlPanel
                                 // Cancel abandons the whole copy. The progress window is never
                                 // shown, so no file is written.
                                 case YESNOALL.Cancel:
+                                    xList.ForEach(x => x.SkipCopy = false);
                                     return;
                             }
                         }
@@ -395,6 +396,8 @@ namespace FKControlPanel
 
                 frmRecoverProgress frm = new frmRecoverProgress(frmMain, xList);
                 frm.ShowDialog(this);
+                // A skipped file is skipped by this copy only: its later restore, open or copy works.
+                xList.ForEach(x => x.SkipCopy = false);
             }
             catch (Exception x)
             {
