@@ -296,8 +296,13 @@ namespace FKControlPanel
         /// </summary>
         private void listView1_SelectedIndexChanged(Object sender, EventArgs e)
         {
+            // Nothing selected: nothing to copy, open, restore or list (Open and Versions read the first selection).
             if (listView1.SelectedItems.Count < 1)
             {
+                btnCopy.Enabled = false;
+                btnOpen.Enabled = false;
+                btnVersions.Enabled = false;
+                btnRestore.Enabled = false;
                 return;
             }
 

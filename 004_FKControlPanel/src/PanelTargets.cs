@@ -260,12 +260,14 @@ namespace FKControlPanel
         }
 
         /// <summary>
-        /// Wired to the title label's Paint event, so targets reload whenever the title repaints.
-        /// The flag stops RefreshTargets' own Refresh call from re-entering here.
+        /// Wired to the title label's Paint event, so targets reload when the title repaints after
+        /// something changed them (the only time RefreshTargets reads them again). The flag stops
+        /// RefreshTargets' own Refresh call from re-entering here; under Mono that Refresh paints
+        /// the title again afterwards, so an unconditional reload repainted without end.
         /// </summary>
         private void btnCopy_Paint(object sender, PaintEventArgs e)
         {
-            if (bRefreshCopy)
+            if (bRefreshCopy || !frmMain.gbUpdateTargets)
                 return;
             bRefreshCopy = true;
             RefreshTargets();
