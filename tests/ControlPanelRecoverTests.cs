@@ -84,8 +84,8 @@ namespace FK.Tests
       return Answer("OK", () => Programs.Call(xPanel, "btnSearch_Click", null, null));
     }
 
-    // Runs xJob, answering each message box with the button sButton as a user would.
-    static List<string> Answer(string sButton, Action xJob)
+    // Runs xJob, answering each message box with the first of the buttons asButtons it has, as a user would.
+    static List<string> Answer(string sButton, Action xJob, params string[] asButtons)
     {
       List<string> asCaptions = new List<string>();
       using (new System.Threading.Timer(_ => {
@@ -96,7 +96,7 @@ namespace FK.Tests
               asCaptions.Add(xOpen.Text);
             xOpen.BeginInvoke(new MethodInvoker(() => {
               foreach (Button xButton in xOpen.Controls.OfType<Button>())
-                if (xButton.Text.Replace("&", "") == sButton)
+                if (xButton.Text.Replace("&", "") == sButton || asButtons.Contains(xButton.Text))
                   xButton.PerformClick();
             }));
           }
@@ -174,7 +174,7 @@ namespace FK.Tests
     }
 
     [Fact]
-    public void ExploreOpensTheRepositoryTreeOnTheFileWithItsVersions()
+    public void ExploreOpensTheRepositoryTreeOnTheFileWithItsVersionsAndRestoresFromIt()
     {
       PanelRecover xPanel = Shown(new PanelRecover(frmMain));
       FileListElement e1 = Found(xPanel);
@@ -183,6 +183,15 @@ namespace FK.Tests
         TreeNode xNode = Get<TreeView>(xBrowse, "treeDataVault").SelectedNode;
         Assert.Equal(new string[] { sName, Path.GetFileName(sDir), Path.GetFileName(Path.GetDirectoryName(sDir)) }, new string[] { xNode.Text, xNode.Parent.Text, xNode.Parent.Parent.Text });
         Assert.Equal(3, xNode.Nodes.Count);
+        // The oldest version, restored from the tree, then the folder, its file overwritten (Yes).
+        File.Delete(sFile);
+        xBrowse.Show();
+        Get<TreeView>(xBrowse, "treeDataVault").SelectedNode = xNode.Nodes[2];
+        Answer("RecoverProgress_Close", () => Programs.Call(xBrowse, "btnRestore_Click", null, null));
+        Assert.Equal("version one, plain", File.ReadAllText(sFile));
+        Get<TreeView>(xBrowse, "treeDataVault").SelectedNode = xNode.Parent;
+        Answer("RecoverProgress_Close", () => Programs.Call(xBrowse, "btnRestore_Click", null, null), "Yes");
+        Assert.Equal("version one, plain, and three as its delta", File.ReadAllText(sFile));
       }
     }
 
