@@ -131,6 +131,15 @@ namespace FK.Tests
       Assert.Null(PanelRecover.gxFileLists);
     }
 
+    [Fact]
+    public void StartedWithAnAtPathThePanelSelectsTheFileAndOpensItsVersions()
+    {
+      frmMain.gsArg1 = "@" + sFile;
+      PanelRecover xPanel = null;
+      Assert.Single(Answer("btnClose", () => xPanel = Shown(new PanelRecover(frmMain))));
+      Assert.Equal(sName, Get<ListView>(xPanel, "listView1").SelectedItems[0].Text);
+    }
+
     FileListElement Found(PanelRecover xPanel)
     {
       Search(xPanel, sName);
