@@ -277,28 +277,34 @@ namespace FK.Tests
       try
       {
         System.Data.SQLite.SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Requests);
-        using (System.Data.SQLite.SQLiteCommand dbCommand = new System.Data.SQLite.SQLiteCommand("INSERT INTO Requests "
-          + "(RequestType, SourceFile, RequestTime) VALUES ('NEW', @File, @Time); INSERT INTO Transactions (RequestID, TargetID) "
-          + "VALUES (last_insert_rowid(), @TargetID)", dbLite))
-        {
-          dbCommand.Parameters.AddWithValue("@File", sFile);
-          dbCommand.Parameters.AddWithValue("@Time", FKSQLite.DateTimeString(DateTime.Now));
-          dbCommand.Parameters.AddWithValue("@TargetID", xTarget.TargetID);
-          dbCommand.ExecuteNonQuery();
-        }
+        // A new file, and a version in the repository (its folder named by HashedDir).
+        foreach (string[] asRequest in new string[][] { new string[] { "NEW", sFile, "" },
+          new string[] { "VER", Directory.GetFiles(sVersions)[0], sDir.TrimStart('/') } })
+          using (System.Data.SQLite.SQLiteCommand dbCommand = new System.Data.SQLite.SQLiteCommand("INSERT INTO Requests "
+            + "(RequestType, SourceFile, HashedDir, RequestTime) VALUES (@Type, @File, @Hashed, @Time); "
+            + "INSERT INTO Transactions (RequestID, TargetID) VALUES (last_insert_rowid(), @TargetID)", dbLite))
+          {
+            dbCommand.Parameters.AddWithValue("@Type", asRequest[0]);
+            dbCommand.Parameters.AddWithValue("@File", asRequest[1]);
+            dbCommand.Parameters.AddWithValue("@Hashed", asRequest[2]);
+            dbCommand.Parameters.AddWithValue("@Time", FKSQLite.DateTimeString(DateTime.Now));
+            dbCommand.Parameters.AddWithValue("@TargetID", xTarget.TargetID);
+            dbCommand.ExecuteNonQuery();
+          }
         dbLite.Close();
         bool bOK;
         using (frmTargetStatus xStatus = new frmTargetStatus(xTarget.Name, frmMain, out bOK))
         {
           Assert.True(bOK);
-          Assert.Equal(new string[] { sName + "|Queued" }, Get<ListView>(xStatus, "listRequests").Items.Cast<ListViewItem>()
-            .Select(x => x.SubItems[1].Text + "|" + x.SubItems[2].Text).ToArray());
+          ListViewItem[] axRows = Get<ListView>(xStatus, "listRequests").Items.Cast<ListViewItem>().ToArray();
+          Assert.Equal(new string[] { "Queued", "Queued" }, axRows.Select(x => x.SubItems[2].Text).ToArray());
+          Assert.Contains(axRows, x => x.SubItems[1].Text == sName);
         }
         using (frmFilesQueued xQueue = new frmFilesQueued(frmMain, xTarget))
         {
-          Programs.Call(xQueue, "RefreshList", true);
-          Assert.Equal(new string[] { sName + "|" + sDir }, Get<ListView>(xQueue, "listRequests").Items.Cast<ListViewItem>()
-            .Select(x => x.SubItems[1].Text + "|" + x.SubItems[2].Text).ToArray());
+          Assert.Empty(Answer("OK", () => Programs.Call(xQueue, "RefreshList", true)));
+          Assert.Equal(new string[] { sName + "|" + sDir, sName + "|" + sDir }, Get<ListView>(xQueue, "listRequests").Items
+            .Cast<ListViewItem>().Select(x => x.SubItems[1].Text + "|" + x.SubItems[2].Text).ToArray());
         }
       }
       finally

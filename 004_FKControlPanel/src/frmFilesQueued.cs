@@ -173,6 +173,14 @@ namespace FKControlPanel
 						case "EFS":
 							if (!sRequest.StartsWith(FKPurge.GetFKRepository()))
 								throw new Exception("INTERNAL ERROR - expected version path: " + sRequest);
+							// Linux: <repository>/@/XX/XXXXXX/<file>/<version>, its folder read as the service reads it.
+							if (sRequest.StartsWith("/"))
+							{
+								string sDiskFile = Path.GetDirectoryName(FKPurge.FKPathToDiskPath(sRequest, sHashedDir));
+								qdDetail.Directory = Path.GetDirectoryName(sDiskFile);
+								qdDetail.Filename = Path.GetFileName(sDiskFile);
+								break;
+							}
 							string sSourceFile = sRequest;
 							char[] acSep = new char[1];
 							acSep[0] = Path.DirectorySeparatorChar;
