@@ -257,8 +257,21 @@ namespace FK.Tests
           Get<ListView>(xRescan, "listTargets").Items.Cast<ListViewItem>().First(x => ((FKTarget)x.Tag).Name == xTarget.Name).Selected = true;
           Programs.Call(xRescan, "btnRescanExternal_Click", null, null);
         }
-        FileListElement e1 = Found(Shown(new PanelRecover(frmMain)));
+        PanelRecover xPanel = Shown(new PanelRecover(frmMain));
+        FileListElement e1 = Found(xPanel);
         Assert.Contains(e1.asVersions, x => x.EndsWith("\t" + xTarget.Name));
+        // Explore shows the vault's tree, down to the file.
+        using (RecoverBrowse xBrowse = new RecoverBrowse(xPanel, frmMain))
+        {
+          ListBox xLocations = Get<ListBox>(xBrowse, "listLocations");
+          Assert.Empty(Answer("OK", () => xLocations.SelectedItem = xLocations.Items.OfType<FKTarget>().First(x => x.Name == xTarget.Name)));
+          TreeNode xNode = Get<TreeView>(xBrowse, "treeDataVault").Nodes[0].Nodes.Cast<TreeNode>().First(x => x.Text == "/");
+          foreach (string sPart in sFile.Split('/').Skip(1))
+          {
+            xNode.Expand();
+            xNode = xNode.Nodes.Cast<TreeNode>().First(x => x.Text == sPart);
+          }
+        }
         File.Delete(sFile);
         Assert.True(e1.CopyTo(dFirst.AddHours(3), sFile, xTarget));
         Assert.Equal("current text", File.ReadAllText(sFile));
