@@ -296,8 +296,13 @@ namespace FKControlPanel
         /// </summary>
         private void listView1_SelectedIndexChanged(Object sender, EventArgs e)
         {
+            // Nothing selected: nothing to copy, open, restore or list (Open and Versions read the first selection).
             if (listView1.SelectedItems.Count < 1)
             {
+                btnCopy.Enabled = false;
+                btnOpen.Enabled = false;
+                btnVersions.Enabled = false;
+                btnRestore.Enabled = false;
                 return;
             }
 
@@ -625,7 +630,8 @@ namespace FKControlPanel
                     }
                     else if (rgs.Length >= 2 && rgs[0].EndsWith("\\"))
                     {
-                        sDirectoryOnLocalComputer = rgs[0];
+                        // A Linux folder ("/dir\\" in the list) ends in '/'.
+                        sDirectoryOnLocalComputer = rgs[0].StartsWith("/") ? rgs[0].TrimEnd('\\') + "/" : rgs[0];
                         sHashedDir = rgs[1];
                         // Clearing e1 stops version lines after a directory header from attaching
                         // to the last file of the previous directory.
@@ -806,6 +812,7 @@ namespace FKControlPanel
 								e1.SkipCopy = true;
 								continue;
 							case YESNOALL.Cancel:
+								als.ForEach(x => x.SkipCopy = false);
 								return;
 							}
 						}
@@ -820,6 +827,8 @@ namespace FKControlPanel
 				}
 				frmRecoverProgress fProgCopy = new frmRecoverProgress(frmMain, als);
 				fProgCopy.ShowDialog(this);
+				// A skipped file is skipped by this copy only: its later restore, open or copy works.
+				als.ForEach(x => x.SkipCopy = false);
 			}
 		} // btnCopy_Click
 
@@ -892,7 +901,7 @@ namespace FKControlPanel
 							if (e1.Filename.ToLower() == sFile.ToLower())
 							{
 								string sDir = e1.DirectoryOnLocalComputer.ToLower();
-								if (sDir.TrimEnd('\\') == sDirFromLink)
+								if (sDir.TrimEnd('\\', '/') == sDirFromLink)
 								{
 									lvi.Selected = true;
 									lvi.EnsureVisible();
