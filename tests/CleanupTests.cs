@@ -416,6 +416,7 @@ namespace FK.Tests
       File.Delete(Path.Combine(sFolder, Path.GetFileName(asChunks[3])));
 
       typeof(frmFKCleanup).GetField("gxMode").SetValue(null, FKPurge.enumCleanupMode.INTERACTIVE);
+      typeof(frmFKCleanup).GetField("gbKillAll").SetValue(null, false); // the window test's kill-all stays set in this process
       bool bDisplay;
       using (frmFKCleanup xForm = new frmFKCleanup(out bDisplay))
       {
