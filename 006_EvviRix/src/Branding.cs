@@ -131,7 +131,7 @@ namespace EvviRix
 				if ((sReturn == null) || (sReturn.Length == 0))				
 					sReturn = sDefault;
 				
-				hashStrings.Add(sKey,sReturn);
+				lock (hashStrings) hashStrings[sKey] = sReturn;	// the service's threads may look up the same key at once
 				return sReturn;
 			}
 		}

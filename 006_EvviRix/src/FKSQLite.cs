@@ -29,12 +29,13 @@ namespace EvviRix
                 if (_DBDir.Length == 0)
                 {
                     // Place  Database in same location as our other config data which is a folder like C:\ProgramData\Company\ProductName
-                    _DBDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                    // Built in a local and set once: another of the service's threads may read it meanwhile.
+                    string sDBDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                     // Linux: Mono gives the read-only /usr/share; the start script names the run's folder
-                    _DBDir = Environment.GetEnvironmentVariable("FK_DATA_DIR") ?? _DBDir;
-                    _DBDir = Path.Combine(_DBDir, Branding.ShortCompanyName);
-                    _DBDir = Path.Combine(_DBDir, Branding.ShortProductName);
-                    _DBDir = Path.Combine(_DBDir, "FKDB");
+                    sDBDir = Environment.GetEnvironmentVariable("FK_DATA_DIR") ?? sDBDir;
+                    sDBDir = Path.Combine(sDBDir, Branding.ShortCompanyName);
+                    sDBDir = Path.Combine(sDBDir, Branding.ShortProductName);
+                    _DBDir = Path.Combine(sDBDir, "FKDB");
                 }
                 return _DBDir;
             }
