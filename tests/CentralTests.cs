@@ -40,6 +40,8 @@ namespace FK.Tests
     {
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PARAMETERS_KEY))
         xKey.DeleteValue("FKEA", false);
+      foreach (string sKey in new string[] { FKSync.REGISTRY_POLICY_KEY, FKSync.REGISTRY_FILETYPES_KEY, FKSync.REGISTRY_EXCLUSIONS_KEY })
+        Registry.LocalMachine.DeleteSubKeyTree(sKey + @"\Policy", false);
       FKEnterprise.InitFKEA(true);
       xCentral.Kill();
       xCentral.WaitForExit();

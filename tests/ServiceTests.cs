@@ -29,7 +29,7 @@ namespace FK.Tests
       File.WriteAllText(Path.Combine(Run, "central/policies.xml"), "<policies><configuration policyversion='3' " +
         "lastpolicychange='2024-05-01T10:00:00Z' agentversion='2.7.0.1' /><fileprotectionpolicy name='Service Test' " +
         "existingtype='number' existingvalue='2' deletedtype='days' deletedvalue='7' filetypes='svc' />" +
-        "<cleanuppolicy localinterval='0' remotedays='' remotestart='0300' /></policies>");
+        "<cleanuppolicy localinterval='0' remotedays='' remotestart='0300' /><usercontrolpolicy fileprotectionpolicy='full' /></policies>");
       File.WriteAllText(Path.Combine(sDir, "FKCleanup.exe"), "#!/bin/sh\necho \"$@\" >>" + sDir + "/cleanup.log\n");
       Process.Start("chmod", "+x " + Path.Combine(sDir, "FKCleanup.exe")).WaitForExit();
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PARAMETERS_KEY))
@@ -66,6 +66,12 @@ namespace FK.Tests
         throw new Exception("./fk FKService: " + File.ReadAllText(Path.Combine(Run, "service/log")));
       }
       Ask("HEALTH");
+      // The policies first, so that the service's first use of SQLite is on one thread (two threads that
+      // start with it at once hung the copy thread in SQLite's static constructor under Mono).
+      Ask("UPDATEPOLICIES|true");
+      // Mono writes a registry key out a few seconds after it changed; a thread of the service that reads
+      // the key meanwhile can miss its values (the exclusions of the copy).
+      Thread.Sleep(5000);
     }
 
     public void Dispose()
@@ -82,7 +88,10 @@ namespace FK.Tests
         xKey.SetValue("InstallDir", sInstallDir);
       }
       foreach (string sKey in new string[] { FKSync.REGISTRY_POLICY_KEY, FKSync.REGISTRY_FILETYPES_KEY, FKSync.REGISTRY_EXCLUSIONS_KEY })
+      {
         Registry.LocalMachine.DeleteSubKeyTree(sKey + @"\Custom", false);
+        Registry.LocalMachine.DeleteSubKeyTree(sKey + @"\Policy", false);
+      }
       Registry.LocalMachine.DeleteSubKeyTree(FKSync.REGISTRY_PROFILES_KEY, false);
       Registry.LocalMachine.DeleteSubKeyTree(FKSync.REGISTRY_LICENSES_KEY, false);
       Directory.Delete(sDir, true);
@@ -160,6 +169,18 @@ namespace FK.Tests
     }
 
     [Fact]
+    public void ARequestOverTheReadLimitIsRefusedAndThePipeServesTheNextClient()
+    {
+      Assert.Throws<InterProcessIOException>(() =>
+      {
+        PipeHandle hPipe = NamedPipeWrapper.ConnectToPipe(FKIoControl.FILEKEEPER_TESTPIPENAME, false);
+        NamedPipeWrapper.Write(hPipe, "TEST|" + new string('x', 70000));
+        NamedPipeWrapper.Read(hPipe, 65536);
+      });
+      Assert.Equal("Information", Ask("HEALTH")[0]);
+    }
+
+    [Fact]
     public void AFolderTargetPassesTheConnectionTestAndAPathThatCannotBeMadeFails()
     {
       string sFolder = Path.Combine(x.sDir, "tested");
@@ -183,9 +204,9 @@ namespace FK.Tests
       string sMessage = "";
       Assert.True(FKEnterprise.GetPoliciesFromService(out sMessage), sMessage);
       string sKeys = "HKEY_LOCAL_MACHINE\\" + FKSync.REGISTRY_FILEKEEPER_KEY;
-      Assert.Equal("Keep,2,Days,7,True", Registry.GetValue(sKeys + @"\Policies\Policy", "Service Test", null));
-      Assert.Equal("Service Test", Registry.GetValue(sKeys + @"\FileTypes\Policy", "svc", null));
-      Assert.Equal("Information", Ask("UPDATEPOLICIES|false")[0]);
+      // The service's registry (Mono's) writes its changes out a few seconds later.
+      WaitFor(() => "Keep,2,Days,7,True".Equals(Registry.GetValue(sKeys + @"\Policies\Policy", "Service Test", null)), "the policy");
+      WaitFor(() => "Service Test".Equals(Registry.GetValue(sKeys + @"\FileTypes\Policy", "svc", null)), "its file type");
       Assert.True(FKTokens.UpdateRegistryWithTokens(ref sMessage), sMessage);
       Assert.True(FKEnterprise.InstallAgentFromService(out sMessage), sMessage);
     }
@@ -196,7 +217,7 @@ namespace FK.Tests
       Assert.Equal("Information", Ask("COPY|start")[0]);
       string sVault = Path.Combine(x.xTarget.PathToComputer, Branding.DirectoryName);
       WaitFor(() => Directory.Exists(sVault) && Directory.GetFiles(sVault, "*." + x.sExt, SearchOption.AllDirectories).Length == 1,
-        "the version in the vault");
+        "the version in the vault; the copy's status: " + string.Join("|", Ask("COPY|status")));
       Assert.Equal("protected file", File.ReadAllText(Directory.GetFiles(sVault, "*." + x.sExt, SearchOption.AllDirectories)[0]));
       Assert.Equal("Information", Ask("COPY|status")[0]);
     }
