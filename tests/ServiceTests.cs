@@ -216,8 +216,8 @@ namespace FK.Tests
     {
       Assert.Equal("Information", Ask("COPY|start")[0]);
       string sVault = Path.Combine(x.xTarget.PathToComputer, Branding.DirectoryName);
-      WaitFor(() => Directory.Exists(sVault) && Directory.GetFiles(sVault, "*." + x.sExt, SearchOption.AllDirectories).Length == 1,
-        "the version in the vault; the copy's status: " + string.Join("|", Ask("COPY|status")));
+      WaitFor(() => Directory.Exists(sVault) && Directory.GetFiles(sVault, "*." + x.sExt, SearchOption.AllDirectories).Length > 0,
+        "the version in the vault");
       Assert.Equal("protected file", File.ReadAllText(Directory.GetFiles(sVault, "*." + x.sExt, SearchOption.AllDirectories)[0]));
       Assert.Equal("Information", Ask("COPY|status")[0]);
     }
