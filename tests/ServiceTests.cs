@@ -66,11 +66,10 @@ namespace FK.Tests
         throw new Exception("./fk FKService: " + File.ReadAllText(Path.Combine(Run, "service/log")));
       }
       Ask("HEALTH");
-      // The policies first, so that the service's first use of SQLite is on one thread (two threads that
-      // start with it at once hung the copy thread in SQLite's static constructor under Mono).
+      // The policies first (their user control keeps the test's own settings), then time for the service
+      // to write them out: Mono writes a registry key a few seconds after it changed, and a thread of the
+      // service that reads the key meanwhile can miss its values (the exclusions of the copy).
       Ask("UPDATEPOLICIES|true");
-      // Mono writes a registry key out a few seconds after it changed; a thread of the service that reads
-      // the key meanwhile can miss its values (the exclusions of the copy).
       Thread.Sleep(5000);
     }
 
