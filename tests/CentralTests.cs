@@ -40,6 +40,8 @@ namespace FK.Tests
     {
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PARAMETERS_KEY))
         xKey.DeleteValue("FKEA", false);
+      foreach (string sKey in new string[] { FKSync.REGISTRY_POLICY_KEY, FKSync.REGISTRY_FILETYPES_KEY, FKSync.REGISTRY_EXCLUSIONS_KEY })
+        Registry.LocalMachine.DeleteSubKeyTree(sKey + @"\Policy", false);
       FKEnterprise.InitFKEA(true);
       // The server's file types (doc, xls) would otherwise stay protected for the tests that follow.
       Registry.LocalMachine.DeleteSubKeyTree(FKSync.REGISTRY_FILETYPES_KEY + @"\Policy", false);
