@@ -56,6 +56,9 @@ namespace FK.Tests
       xTarget.Name = "vault" + sExt;
       xTarget.UriString = Path.Combine(sDir, "vault");
       xTarget.Uri = new Uri(xTarget.UriString);
+      // The other tests' locations, whose folders are gone, are out of use; the service copies to this one.
+      using (SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Policies))
+        FKSQLite.CleanupExecuteNonQuery(dbLite, "UPDATE Targets SET Options=Options | 1");
       Assert.True(FKTargets.SaveTarget(xTarget, true), FKTargets.gsErrorMessage);
       // The scheduled local cleanup is due at the worker's first pass.
       using (SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Policies))

@@ -100,6 +100,7 @@ namespace EvviRix
 
             // tokens can have multiple patterns associated with them, such as can happen if you add a custom
             // token for each user profile.
+            lock (FKSync.gxRegistryLock) // Mono: TokensLoad may delete the key while it is read
             try
             {
                 // A missing Tokens key leaves every token without patterns, and the return skips
@@ -338,6 +339,8 @@ namespace EvviRix
         {
             RegistryKey xTokensKey = null;
 
+            lock (FKSync.gxRegistryLock) // the constructor reads the key under the same lock
+            {
             try
             {
                 // The key is deleted and recreated so that token names no longer present leave no
@@ -370,6 +373,7 @@ namespace EvviRix
             finally
             {
                 if (xTokensKey != null) xTokensKey.Close();
+            }
             }
         }
 
