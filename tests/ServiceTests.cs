@@ -56,6 +56,8 @@ namespace FK.Tests
       xTarget.Name = "vault" + sExt;
       xTarget.UriString = Path.Combine(sDir, "vault");
       xTarget.Uri = new Uri(xTarget.UriString);
+      // A change of the policies forgets the stored file list, as the control panel's does.
+      FKSync.InvalidateFileList("Service Test");
       // The other tests' locations, whose folders are gone, are out of use; the service copies to this one.
       using (SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Policies))
         FKSQLite.CleanupExecuteNonQuery(dbLite, "UPDATE Targets SET Options=Options | 1");
