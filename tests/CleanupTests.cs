@@ -106,17 +106,6 @@ namespace FK.Tests
       return Directory.GetFiles(sFolder, "????-??-??_??.??.??.???*").Select(Path.GetFileName).OrderBy(s => s).ToArray();
     }
 
-    // Runs sSQL on a database, @Value taking oValue.
-    static object Scalar(FKSQLite.FKDB eDB, string sSQL, object oValue = null)
-    {
-      using (SQLiteConnection dbLite = FKSQLite.FKOpen(eDB))
-      using (SQLiteCommand dbCommand = new SQLiteCommand(sSQL, dbLite))
-      {
-        dbCommand.Parameters.AddWithValue("@Value", oValue);
-        return dbCommand.ExecuteScalar();
-      }
-    }
-
     void StartCentral(string sPolicies)
     {
       File.WriteAllText(Path.Combine(sDir, "policies.xml"), "<policies><configuration policyversion='7' lastpolicychange='2024-05-01T10:00:00Z' "
@@ -150,9 +139,9 @@ namespace FK.Tests
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PROFILES_KEY + @"\CleanupTest\Environment"))
         xKey.SetValue("TEMP", sTemp);
       string sOldLog = FKSQLite.DateTimeString(DateTime.Now.AddDays(-60));
-      Scalar(FKSQLite.FKDB.Log, "INSERT INTO Log (Application, Severity, Category, Message, LogTime) VALUES ('Test', 'Information', "
+      Programs.Sql(FKSQLite.FKDB.Log, "INSERT INTO Log (Application, Severity, Category, Message, LogTime) VALUES ('Test', 'Information', "
         + "'Cleanup', 'old', @Value)", sOldLog);
-      Scalar(FKSQLite.FKDB.Policies, "UPDATE Cleanup SET LocalDoneUtc='', LocalStatus=9");
+      Programs.Sql(FKSQLite.FKDB.Policies, "UPDATE Cleanup SET LocalDoneUtc='', LocalStatus=9");
       StartCentral("");
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PARAMETERS_KEY))
         xKey.SetValue("Updates", "A");
@@ -169,9 +158,9 @@ namespace FK.Tests
       Assert.Contains(Path.Combine(sDir, "data").Substring(1), File.ReadAllText(Path.Combine(sStore, "@", "DirIndex.txt"), Encoding.Unicode));
       Assert.True(File.Exists(Path.Combine(sStore, FKPurge.REPOSITORY_STATS)));
       Assert.Equal(new string[] { "fknew.tmp" }, Directory.GetFiles(sTemp).Select(Path.GetFileName));
-      Assert.Equal(0L, Convert.ToInt64(Scalar(FKSQLite.FKDB.Log, "SELECT COUNT(*) FROM Log WHERE LogTime=@Value", sOldLog)));
-      Assert.NotEqual("", Scalar(FKSQLite.FKDB.Policies, "SELECT LocalDoneUtc FROM Cleanup"));
-      Assert.Equal(0L, Convert.ToInt64(Scalar(FKSQLite.FKDB.Policies, "SELECT LocalStatus FROM Cleanup")));
+      Assert.Equal(0L, Convert.ToInt64(Programs.Sql(FKSQLite.FKDB.Log, "SELECT COUNT(*) FROM Log WHERE LogTime=@Value", sOldLog)));
+      Assert.NotEqual("", Programs.Sql(FKSQLite.FKDB.Policies, "SELECT LocalDoneUtc FROM Cleanup"));
+      Assert.Equal(0L, Convert.ToInt64(Programs.Sql(FKSQLite.FKDB.Policies, "SELECT LocalStatus FROM Cleanup")));
       // The health report reaches the policy server; the agent update stops at the licence (none here).
       Assert.Contains(Received(), s => s.EndsWith("clienthealth.xml"));
       Assert.Null(Registry.GetValue("HKEY_LOCAL_MACHINE\\" + FKSync.REGISTRY_PARAMETERS_KEY, "UpdateCleanupChecked", null));
@@ -183,14 +172,14 @@ namespace FK.Tests
       string sPolicyFolder, sUserFolder;
       Location("policy", FKTargets.TARGET_OPTIONS.IsUNC, out sPolicyFolder);
       Location("user", 0, out sUserFolder);
-      Scalar(FKSQLite.FKDB.Policies, "UPDATE Cleanup SET RemoteDoneUtc=''");
+      Programs.Sql(FKSQLite.FKDB.Policies, "UPDATE Cleanup SET RemoteDoneUtc=''");
 
       Assert.Equal(0, Cleanup("-e -n"));
       Assert.Single(Versions(sPolicyFolder));
       Assert.Equal(3, Versions(sUserFolder).Length);
       Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(sPolicyFolder)))),
         "FileList.txt.bz2")));
-      Assert.NotEqual("", Scalar(FKSQLite.FKDB.Policies, "SELECT RemoteDoneUtc FROM Cleanup"));
+      Assert.NotEqual("", Programs.Sql(FKSQLite.FKDB.Policies, "SELECT RemoteDoneUtc FROM Cleanup"));
 
       Assert.Equal(0, Cleanup("-e -u -n"));
       Assert.Single(Versions(sUserFolder));
@@ -205,18 +194,18 @@ namespace FK.Tests
       StartCentral("<backuplocationpolicy name='Server " + sExt + "' destination='" + sVault + "' username='' users='all' password='' "
         + "disabled='false' cleanupmachine='" + Environment.MachineName + "' copycurrentfile='true' copyversions='true' sequence='1' />"
         + "<cleanuppolicy localinterval='2' remotedays='sun|mon|tue|wed|thu|fri|sat' remotestart='0000' />");
-      Scalar(FKSQLite.FKDB.Policies, "UPDATE Cleanup SET RemoteStartUtc='', RemoteDoneUtc=''");
+      Programs.Sql(FKSQLite.FKDB.Policies, "UPDATE Cleanup SET RemoteStartUtc='', RemoteDoneUtc=''");
       try
       {
         Assert.Equal(0, Cleanup("-s -n"));
         Assert.Single(Versions(sFolder));
         Assert.Contains(Received(), s => s.EndsWith("backuplocationstatus.xml"));
-        string sDone = (string)Scalar(FKSQLite.FKDB.Policies, "SELECT RemoteDoneUtc FROM Cleanup");
+        string sDone = (string)Programs.Sql(FKSQLite.FKDB.Policies, "SELECT RemoteDoneUtc FROM Cleanup");
         Assert.NotEqual("", sDone);
 
         VaultVersions(sFolder);
         Assert.Equal(0, Cleanup("-s -n"));
-        Assert.Equal(sDone, Scalar(FKSQLite.FKDB.Policies, "SELECT RemoteDoneUtc FROM Cleanup"));
+        Assert.Equal(sDone, Programs.Sql(FKSQLite.FKDB.Policies, "SELECT RemoteDoneUtc FROM Cleanup"));
         Assert.Equal(4, Versions(sFolder).Length);
       }
       finally
@@ -234,7 +223,7 @@ namespace FK.Tests
       Assert.Equal(1, Programs.Main(typeof(frmFKCleanup), new string[] { "-x" }, asCaptions));
       Assert.Contains(asCaptions, s => s.EndsWith(" Usage"));
       Assert.Equal(1, Cleanup("-c -e"));
-      Assert.Contains("Invalid combination of arguments", (string)Scalar(FKSQLite.FKDB.Log,
+      Assert.Contains("Invalid combination of arguments", (string)Programs.Sql(FKSQLite.FKDB.Log,
         "SELECT Message FROM Log WHERE Severity='Error' ORDER BY rowid DESC LIMIT 1"));
     }
 

@@ -29,15 +29,6 @@ namespace FK.Tests
       return Array.Find(axTargets, delegate(FKTarget x) { return x.Name == sName; });
     }
 
-    static object Scalar(FKSQLite.FKDB eDB, string sSQL)
-    {
-      using (SQLiteConnection dbLite = FKSQLite.FKOpen(eDB))
-      using (SQLiteCommand dbCommand = new SQLiteCommand(sSQL, dbLite))
-      {
-        return dbCommand.ExecuteScalar();
-      }
-    }
-
     [Fact]
     public void ASavedTargetComesBackWithItsGroupsAndNetworksForItsUsersAndIsDeleted()
     {
@@ -71,7 +62,7 @@ namespace FK.Tests
       Assert.True(FKTargets.DeleteTarget(xRead));
       Assert.True(FKTargets.GetTargets(out axTargets));
       Assert.Null(Find(axTargets, "Vault A"));
-      Assert.Equal(0L, Scalar(FKSQLite.FKDB.Policies, "SELECT COUNT(*) FROM UserGroups WHERE TargetID=" + xRead.TargetID));
+      Assert.Equal(0L, Programs.Sql(FKSQLite.FKDB.Policies, "SELECT COUNT(*) FROM UserGroups WHERE TargetID=@Value", xRead.TargetID));
       FKTargets.DeleteTarget(Find(axTargets, "Vault B"));
     }
 
@@ -95,7 +86,7 @@ namespace FK.Tests
         Assert.Equal("secret", Encoding.Unicode.GetString(xTarget.EncPassword.Value).TrimEnd('\0'));
         Assert.True(FKTargets.DeleteTarget(xTarget));
       }
-      Assert.Equal(0L, Scalar(FKSQLite.FKDB.Requests, "SELECT COUNT(*) FROM Transactions"));
+      Assert.Equal(0L, Programs.Sql(FKSQLite.FKDB.Requests, "SELECT COUNT(*) FROM Transactions"));
     }
 
     [Fact]

@@ -48,7 +48,7 @@ namespace FK.Tests
       xCloser.Dispose();
       Unregister();
       // The test's locations go out of use with its folder.
-      Sql("UPDATE Targets SET Options=Options | 1 WHERE Uri LIKE @Value", sDir + "%");
+      Programs.Sql(FKSQLite.FKDB.All, "UPDATE Targets SET Options=Options | 1 WHERE Uri LIKE @Value", sDir + "%");
       foreach (string sKey in new string[] { FKSync.REGISTRY_POLICY_KEY, FKSync.REGISTRY_FILETYPES_KEY, FKSync.REGISTRY_EXCLUSIONS_KEY })
         Registry.LocalMachine.DeleteSubKeyTree(sKey + @"\Custom", false);
       Directory.Delete(sDir, true);
@@ -152,17 +152,6 @@ namespace FK.Tests
       return asFiles;
     }
 
-    // Runs sSQL on the databases, @Value taking oValue.
-    static void Sql(string sSQL, object oValue = null)
-    {
-      using (SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.All))
-      using (SQLiteCommand dbCommand = new SQLiteCommand(sSQL, dbLite))
-      {
-        dbCommand.Parameters.AddWithValue("@Value", oValue);
-        dbCommand.ExecuteNonQuery();
-      }
-    }
-
     FKTarget Location(string sName)
     {
       FKTarget xTarget = new FKTarget();
@@ -225,7 +214,7 @@ namespace FK.Tests
       Process xService = Service();
       try
       {
-        Sql("DELETE FROM SyncFiles");
+        Programs.Sql(FKSQLite.FKDB.All, "DELETE FROM SyncFiles");
         using (frmFKConfig xForm = Wizard("-copy", xTarget.TargetID.ToString()))
         {
           Assert.Same(xForm.PanelAskCopy, xForm.CurrentPanel);
@@ -258,7 +247,7 @@ namespace FK.Tests
       Process xService = Service();
       try
       {
-        Sql("UPDATE Targets SET Options=Options | 1 WHERE TargetID<>@Value", xTarget.TargetID);
+        Programs.Sql(FKSQLite.FKDB.All, "UPDATE Targets SET Options=Options | 1 WHERE TargetID<>@Value", xTarget.TargetID);
         using (SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.All))
         {
           int iError = 0;

@@ -100,6 +100,17 @@ namespace FK.Tests
       return xObject.GetType().GetMethod(sMethod, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(xObject, aArgs);
     }
 
+    /// <summary>Runs sSQL on a database, @Value taking oValue; its first value.</summary>
+    public static object Sql(EvviRix.FKSQLite.FKDB eDB, string sSQL, object oValue = null)
+    {
+      using (System.Data.SQLite.SQLiteConnection dbLite = EvviRix.FKSQLite.FKOpen(eDB))
+      using (System.Data.SQLite.SQLiteCommand dbCommand = new System.Data.SQLite.SQLiteCommand(sSQL, dbLite))
+      {
+        dbCommand.Parameters.AddWithValue("@Value", oValue);
+        return dbCommand.ExecuteScalar();
+      }
+    }
+
     /// <summary>
     /// Excludes from the file list every folder beside sDir and beside each folder above it (custom
     /// exclusions), so that a walk of the drive finds only what lies in sDir.
