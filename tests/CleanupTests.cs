@@ -146,7 +146,16 @@ namespace FK.Tests
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(FKSync.REGISTRY_PARAMETERS_KEY))
         xKey.SetValue("Updates", "A");
 
-      Assert.Equal(0, Cleanup("-c -n"));
+      // Started from a folder that holds a Temp folder: with no Windows folder, that one is left alone.
+      string sCurrent = Path.Combine(sDir, "current", "Temp");
+      Directory.CreateDirectory(sCurrent);
+      File.WriteAllText(Path.Combine(sCurrent, "fkold.tmp"), "");
+      File.SetLastWriteTime(Path.Combine(sCurrent, "fkold.tmp"), DateTime.Now.AddDays(-2));
+      string sWasCurrent = Environment.CurrentDirectory;
+      Environment.CurrentDirectory = Path.GetDirectoryName(sCurrent);
+      try { Assert.Equal(0, Cleanup("-c -n")); }
+      finally { Environment.CurrentDirectory = sWasCurrent; }
+      Assert.True(File.Exists(Path.Combine(sCurrent, "fkold.tmp")));
 
       // The built-in policy keeps 30 days: the newest delta becomes a full version, the older ones go.
       string[] asLeft = Versions(sFolder);

@@ -176,6 +176,31 @@ namespace FK.Tests
     }
 
     [Fact]
+    public void TheRepositoryCheckLeavesTheLocationsListsThatTheProductKeepsThere()
+    {
+      string sStore = FKPurge.GetFKRepository();
+      string[] asOwn = { Path.Combine(sStore, FKTargets.FilenameForDataVault("FileList.txt.bz2", xTarget.Name)),
+        Path.Combine(sStore, FKTargets.FilenameForDataVault("RepositoryStats.txt", xTarget.Name, "PC2")) };
+      Directory.CreateDirectory(sStore);
+      foreach (string sOwn in asOwn)
+        File.WriteAllText(sOwn, "");
+      try
+      {
+        List<string> asCaptions = Check("No", xForm => {
+          CheckedListBox xList = Control<CheckedListBox>(xForm, "listDrives");
+          for (int i = 0; i < xList.Items.Count; i++)
+            xList.SetItemChecked(i, i == 0);
+        });
+        Assert.DoesNotContain(asCaptions, s => s.StartsWith("File in top-level directory"));
+      }
+      finally
+      {
+        foreach (string sOwn in asOwn)
+          File.Delete(sOwn);
+      }
+    }
+
+    [Fact]
     public void CancelInABoxStopsTheCheck()
     {
       for (int i = 1; i <= 2; i++)

@@ -1071,8 +1071,8 @@ namespace FKCleanup {
                     if (FKSync.SystemBootTime.AddMinutes(60) < DateTime.Now) {
                         string sVacs = "", sVacEx = "";
                         sSQL = "";
-                        // Visits the FKDB values as powers of two from DataVault up to, but not
-                        // including, Parameters. Numbers not defined in the enum are skipped.
+                        // Visits the FKDB values as powers of two from Log up to, but not
+                        // including, All. Numbers not defined in the enum are skipped.
                         for (int zz = (int)FKSQLite.FKDB.Log; zz < (int)FKSQLite.FKDB.All; zz *= 2) {
                             if (Enum.IsDefined(typeof(FKSQLite.FKDB), (FKSQLite.FKDB)zz)) {
                                 var fkdb = (FKSQLite.FKDB)zz;
@@ -1971,9 +1971,11 @@ namespace FKCleanup {
                     }
                 }
                 var sb = new System.Text.StringBuilder(256);
-                FKTargets.GetSystemWindowsDirectory(sb, 256);
+                bool bWindows = FKTargets.GetSystemWindowsDirectory(sb, 256) > 0;
                 string sWindows = Path.Combine(sb.ToString(), "Temp");
-                CleanupTempDirs(sWindows);
+                if (bWindows) {
+                    CleanupTempDirs(sWindows);
+                }
                 if (Path.GetTempPath() != sWindows) {
                     CleanupTempDirs(Path.GetTempPath());
                 }

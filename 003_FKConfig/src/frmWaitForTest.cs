@@ -100,7 +100,7 @@ namespace FKConfig
         /// <summary>
         /// The whole test runs in Load on the UI thread, and DoEvents paints the dialog before the
         /// blocking pipe calls. The outcome is returned in DialogResult: OK for success, Abort for
-        /// failures, Cancel for critical, Ignore for an ACL warning, and Retry when the user agrees
+        /// failures, Cancel for a warning, Ignore for a notice (no ACL support), and Retry when the user agrees
         /// to create the share.
         /// </summary>
         private void frmWaitForTest_Load(object sender, System.EventArgs e)
@@ -219,7 +219,7 @@ namespace FKConfig
             }
 
             // The response is "SEVERITY|text", split at the first '|' only, so the text may itself
-            // contain '|'. For example, "Success|Connected" gives Success and "Connected".
+            // contain '|'. For example, "Information|Connected" gives Information and "Connected".
             string[] asResponse = sInput.Split(new char[] { '|' }, 2);
 
             if (asResponse.Length != 2)

@@ -201,7 +201,7 @@ namespace FKControlPanel
 
 				foreach (FKPattern xExclusion in xOFP.Exclusions)
 				{
-					// Exclusions whose source is FORMERLY_INF are not written back to the
+					// Exclusions whose source is Default are not written back to the
 					// registry.
 					if (xExclusion.Source == FKSOURCE.Default)
 						continue;

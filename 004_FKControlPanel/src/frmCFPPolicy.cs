@@ -31,7 +31,7 @@ namespace FKControlPanel
       this.Icon = Branding.Logo;
       this.xPolicyIn = xPolicy;
       // Exclusions are editable only outside Lite and when the enterprise policy allows it. The
-      // policy itself also needs a source other than FKOEM.
+      // policy itself also needs a source other than HardCoded.
       this.gbExclusionChanges = !this.frmMain.gbIsFKLite && FKEnterprise.PolicyAllowsChanges("fileprotectionpolicy");
       this.gbPolicyChanges = this.gbExclusionChanges && this.xPolicyIn.FKSource != FKSOURCE.HardCoded;
       if (!this.frmMain.gbIsFKLite)

@@ -398,11 +398,15 @@ namespace EvviRix
 
     /// <summary>
     /// Name in the local repository of a data vault's copy of a file (FileList.txt.bz2,
-    /// RepositoryStats.txt...): "vault_file", or "vault_computer_file" for another computer's copy.
+    /// RepositoryStats.txt...): the file's name with "_vault", or "_vault_computer" for another
+    /// computer's copy, before its first dot ("FileList_vault.txt.bz2"), so that it starts and ends as
+    /// the file's own name does.
     /// </summary>
     public static string FilenameForDataVault(string sFile, string sDataVault, string sComputer)
     {
-      string sName = sDataVault + "_" + (sComputer.Length > 0 ? sComputer + "_" : "") + Path.GetFileName(sFile);
+      string sName = Path.GetFileName(sFile);
+      int iDot = sName.IndexOf('.');
+      sName = sName.Insert(iDot < 0 ? sName.Length : iDot, "_" + sDataVault + (sComputer.Length > 0 ? "_" + sComputer : ""));
       foreach (char c in Path.GetInvalidFileNameChars())
       {
         sName = sName.Replace(c, '_');
