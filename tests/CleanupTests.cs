@@ -121,10 +121,10 @@ namespace FK.Tests
       return Directory.Exists(sReceived) ? Directory.GetFiles(sReceived).Select(Path.GetFileName).ToArray() : new string[0];
     }
 
-    static int Cleanup(string sArgs)
+    static int Cleanup(string sArgs, string sCurrentDir = "")
     {
       string sOutput;
-      return Programs.Run("FKCleanup.exe", sArgs, Path.GetTempPath(), out sOutput);
+      return Programs.Run("FKCleanup.exe", sArgs, Path.GetTempPath(), out sOutput, sCurrentDir);
     }
 
     [Fact]
@@ -151,10 +151,7 @@ namespace FK.Tests
       Directory.CreateDirectory(sCurrent);
       File.WriteAllText(Path.Combine(sCurrent, "fkold.tmp"), "");
       File.SetLastWriteTime(Path.Combine(sCurrent, "fkold.tmp"), DateTime.Now.AddDays(-2));
-      string sWasCurrent = Environment.CurrentDirectory;
-      Environment.CurrentDirectory = Path.GetDirectoryName(sCurrent);
-      try { Assert.Equal(0, Cleanup("-c -n")); }
-      finally { Environment.CurrentDirectory = sWasCurrent; }
+      Assert.Equal(0, Cleanup("-c -n", Path.GetDirectoryName(sCurrent)));
       Assert.True(File.Exists(Path.Combine(sCurrent, "fkold.tmp")));
 
       // The built-in policy keeps 30 days: the newest delta becomes a full version, the older ones go.

@@ -173,12 +173,14 @@ namespace FK.Tests
     }
 
     [Fact]
-    public void RestorePutsTheNewestVersionBackInItsPlace()
+    public void RestorePutsTheNewestVersionOfADeletedFileBackInItsPlace()
     {
+      // Deleted: its newest entry is the (empty) deletion marker.
+      File.WriteAllText(Path.Combine(sVersions, FKFilename.FilenameTimestamp(dFirst.AddHours(3)) + "_DELETED.txt"), "");
+      File.Delete(sFile);
       PanelRecover xPanel = Shown(new PanelRecover(frmMain));
       Found(xPanel);
-      File.Delete(sFile);
-      Programs.Call(xPanel, "btnRestore_Click", null, null);
+      Assert.Empty(Answer("OK", () => Programs.Call(xPanel, "btnRestore_Click", null, null)));
       Assert.Equal("version one, plain, and three as its delta", File.ReadAllText(sFile));
     }
 

@@ -33,13 +33,20 @@ namespace FK.Tests
     public FKConfigTests()
     {
       xCloser = new System.Threading.Timer(_ => {
-        foreach (Form xOpen in Application.OpenForms)
-          if (!(xOpen is frmFKConfig) && !(xOpen is frmWaitForTest))
-          {
-            lock (asCaptions)
-              asCaptions.Add(xOpen.Text);
-            xOpen.BeginInvoke(new MethodInvoker(xOpen.Close));
-          }
+        try
+        {
+          foreach (Form xOpen in Application.OpenForms)
+            if (!(xOpen is frmFKConfig) && !(xOpen is frmWaitForTest))
+            {
+              lock (asCaptions)
+                asCaptions.Add(xOpen.Text);
+              xOpen.BeginInvoke(new MethodInvoker(xOpen.Close));
+            }
+        }
+        catch (InvalidOperationException)
+        {
+          // a form opened or closed meanwhile: the next tick looks again
+        }
       }, null, 500, 300);
     }
 
@@ -84,6 +91,7 @@ namespace FK.Tests
         "  RemotingConfiguration.RegisterWellKnownServiceType(xType, xType.Name, WellKnownObjectMode.SingleCall);\n" +
         "System.Console.WriteLine(\"ready\"); System.Console.ReadLine();\n");
       ProcessStartInfo xInfo = new ProcessStartInfo("csharp", "-r:EvviRix.dll -r:System.Runtime.Remoting " + Path.Combine(sDir, "service.csx"));
+      xInfo.WorkingDirectory = Programs.sBin;   // where -r finds EvviRix.dll (the library moves this process's folder)
       xInfo.UseShellExecute = false;
       xInfo.RedirectStandardInput = true;
       xInfo.RedirectStandardOutput = true;

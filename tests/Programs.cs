@@ -15,10 +15,11 @@ namespace FK.Tests
   {
     public static readonly string sBin = AppDomain.CurrentDomain.BaseDirectory;
 
-    public static int Run(string sExe, string sArgs, string sDriverDir, out string sOutput)
+    public static int Run(string sExe, string sArgs, string sDriverDir, out string sOutput, string sCurrentDir = "")
     {
       ProcessStartInfo xInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(sBin, sExe) + "\" " + sArgs);
       xInfo.UseShellExecute = false;
+      xInfo.WorkingDirectory = sCurrentDir;
       xInfo.RedirectStandardOutput = true;
       xInfo.RedirectStandardError = true;
       xInfo.EnvironmentVariables["FK_DRIVER_DIR"] = sDriverDir;

@@ -170,7 +170,7 @@ namespace FK.Tests
         asContents.Add((sOut == sVersion ? "deleted " : "") + File.ReadAllText(sOut));
       }
       asContents.Sort();
-      Assert.Equal(new string[] { "deleted three", "one", "three", "two" }, asContents);
+      Assert.Equal(new string[] { "deleted ", "one", "three", "two" }, asContents);
     }
 
     [Fact]
@@ -188,6 +188,12 @@ namespace FK.Tests
       Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM Transactions WHERE TargetID=@A", xTarget.TargetID));
       Assert.False(Directory.Exists(FKPurge.DiskPathToFKPath(sFile)));
       Assert.Empty(TargetVersions());
+
+      // Put back from outside the watched folder, as a restore does (Mono's move: a link and an unlink): a new file.
+      File.WriteAllText(Path.Combine(sDir, "restored"), "short-lived");
+      File.Move(Path.Combine(sDir, "restored"), sFile);
+      WaitForRequests(4);
+      Assert.Equal("NEW", Scalar("SELECT RequestType FROM Requests WHERE SourceFile=@A ORDER BY RequestID DESC LIMIT 1", sFile));
     }
 
     [Fact]

@@ -192,6 +192,8 @@ namespace FK.Tests
       Assert.True(Directory.Exists(sFolder));
       File.WriteAllText(Path.Combine(x.sDir, "file"), "");
       Assert.Equal("Error", Ask("TEST|" + Path.Combine(x.sDir, "file/sub") + "|user|")[0]);
+      // A share is connected to (no network here: ERROR_NO_NETWORK), never taken for a local folder.
+      Assert.EndsWith("#1222", string.Join("|", Ask(@"TEST|\\fileserver\share|user|")));
     }
 
     [Fact]

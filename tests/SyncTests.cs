@@ -134,6 +134,10 @@ namespace FK.Tests
     {
       // The host registers the builder as the service does (FKService.FKIpcThread).
       string sPort = "FKTest" + Process.GetCurrentProcess().Id;
+      // A backup location on the walked drive: its versions keep their file's type, and stay out of the list.
+      FKTarget xTarget = NewTarget("vault", 0);
+      Directory.CreateDirectory(xTarget.UriString);
+      File.WriteAllText(Path.Combine(xTarget.UriString, "2024-01-01_10.00.00.000." + sExt), "a version");
       File.WriteAllText(Path.Combine(sDir, "host.csx"), "using System.Runtime.Remoting; using System.Runtime.Remoting.Channels;\n" +
         "var xProperties = new System.Collections.Hashtable(); xProperties[\"portName\"] = \"" + sPort + "\";\n" +
         "var xProvider = new BinaryServerFormatterSinkProvider();\n" +
@@ -142,6 +146,7 @@ namespace FK.Tests
         "RemotingConfiguration.RegisterWellKnownServiceType(typeof(EvviRix.FKBuildFileList), \"FKBuildFileList\", WellKnownObjectMode.SingleCall);\n" +
         "System.Console.WriteLine(\"ready\"); System.Console.ReadLine();\n");
       ProcessStartInfo xInfo = new ProcessStartInfo("csharp", "-r:EvviRix.dll -r:System.Runtime.Remoting " + Path.Combine(sDir, "host.csx"));
+      xInfo.WorkingDirectory = Programs.sBin;   // where -r finds EvviRix.dll (the library moves this process's folder)
       xInfo.UseShellExecute = false;
       xInfo.RedirectStandardInput = true;
       xInfo.RedirectStandardOutput = true;

@@ -858,7 +858,8 @@ namespace EvviRix
         // IsRemoteShare without retrying.
         bCheckedRemote = true;
         string sMsg;
-        if ( ! FKIoControl.IsRemote( Uri.LocalPath, out IsRemoteShare, out HostName, out ShareName, out sMsg ) )
+        // Mono's LocalPath of \\host\share is /share: a share is asked by its UNC path.
+        if ( ! FKIoControl.IsRemote( Uri.IsUnc ? UriString : Uri.LocalPath, out IsRemoteShare, out HostName, out ShareName, out sMsg ) )
         {
           throw new Exception( "Failed to determine if " + UriString + " is a remote share: " + sMsg );
         }

@@ -233,6 +233,11 @@ namespace FKService
             {
                 gxTarget.Uri = new Uri(asFields[1]);
                 gxTarget.UriString = gxTarget.Uri.LocalPath;
+                // Mono's LocalPath of \\host\share is /share; the share keeps its host.
+                if (gxTarget.Uri.IsUnc && !gxTarget.UriString.StartsWith(@"\\"))
+                {
+                    gxTarget.UriString = @"\\" + gxTarget.Uri.Host + gxTarget.UriString.Replace('/', '\\');
+                }
 
                 if (gxTarget.UriString != asFields[1])
                 {

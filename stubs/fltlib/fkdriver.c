@@ -538,8 +538,9 @@ static void track_known(void)
  * driver did before: a new file is reported as NEW; a changed one has its version from before the
  * change (that copy, named by its last write time) saved in its repository folder, reported as VER
  * (the copy-on-write the driver did at the first write); a deleted one has its last
- * content saved there as its version before the delete (PREDEL) and as its deleted version
- * (<time>_DELETED), both reported; a renamed one is reported as REN. */
+ * content saved there as its version before the delete (PREDEL) and an empty deleted version
+ * (<time>_DELETED), both reported; a renamed one is reported as REN; a name linked to a file from
+ * outside (no write follows) is reported as a written file once its other name is gone. */
 #define MAX_WATCHES 1024
 #define MAX_TYPES   256
 #define MAX_NEW     64
@@ -549,6 +550,7 @@ static int giWatches;
 static char gasTypes[MAX_TYPES][32]; /* the protected file types (extensions without the dot) */
 static int giTypes;
 static char gasNew[MAX_NEW][PATH_MAX]; /* created files whose first write is not reported yet */
+static int gabOpened[MAX_NEW];          /* whether each was opened since (a linked name never is) */
 static int giNew;
 static char gasPolicies[MAX_TYPES][2][256]; /* the enabled policies that keep versions, by name */
 static int giPolicies;
@@ -733,6 +735,7 @@ static int take_new(const char *sPath)
   for (i = 0; i < giNew; i++)
     if (strcmp(gasNew[i], sPath) == 0) {
       snprintf(gasNew[i], PATH_MAX, "%s", gasNew[--giNew]);
+      gabOpened[i] = gabOpened[giNew];
       return 1;
     }
   return 0;
@@ -758,8 +761,8 @@ static void cfp_written(const char *sPath, int bNew)
   }
 }
 
-/* A protected file deleted: its last content saved as its version before the delete and as its
- * deleted version. */
+/* A protected file deleted: its last content saved as its version before the delete, and its deleted
+ * version, an empty marker. */
 static void cfp_deleted(const char *sPath)
 {
   char sShadow[PATH_MAX], sVersion[PATH_MAX], sDeleted[PATH_MAX];
@@ -772,7 +775,7 @@ static void cfp_deleted(const char *sPath)
     return;
   clock_gettime(CLOCK_REALTIME, &xNow);
   if (save_version(sPath, sShadow, ms1601(&xShadow.st_mtim), "", sVersion, sizeof sVersion) == 0 &&
-      save_version(sPath, sShadow, ms1601(&xNow), "_DELETED", sDeleted, sizeof sDeleted) == 0) {
+      save_version(sPath, "/dev/null", ms1601(&xNow), "_DELETED", sDeleted, sizeof sDeleted) == 0) {
     request("PREDEL", sVersion, sPath, sPath);
     request("DEL", sDeleted, sPath, sPath);
   }
@@ -813,7 +816,7 @@ static void watch_folder(const char *sDir)
   int iWatch, i;
 
   if (strncmp(sDir, gsRepository, strlen(gsRepository)) == 0 || strncmp(sDir, gsDir, strlen(gsDir)) == 0 ||
-      (iWatch = inotify_add_watch(giNotify, sDir, IN_CREATE | IN_CLOSE_WRITE | IN_DELETE | IN_MOVED_FROM | IN_MOVED_TO | IN_ONLYDIR)) < 0)
+      (iWatch = inotify_add_watch(giNotify, sDir, IN_CREATE | IN_OPEN | IN_CLOSE_WRITE | IN_DELETE | IN_MOVED_FROM | IN_MOVED_TO | IN_ONLYDIR)) < 0)
     return;
   for (i = 0; i < giWatches && gaWatches[i].iWatch != iWatch; i++)
     ;
@@ -885,8 +888,13 @@ static void cfp_event(int i, struct inotify_event *pEvent, char *pNext, char *pE
     return;
   }
   if (pEvent->mask & IN_CREATE) {
-    if (is_protected(sPath) && giNew < MAX_NEW)
+    if (is_protected(sPath) && giNew < MAX_NEW) {
+      gabOpened[giNew] = 0;
       snprintf(gasNew[giNew++], PATH_MAX, "%s", sPath);
+    }
+  } else if (pEvent->mask & IN_OPEN) {
+    for (k = 0; k < giNew; k++)
+      gabOpened[k] |= strcmp(gasNew[k], sPath) == 0;
   } else if (pEvent->mask & IN_CLOSE_WRITE) {
     if (is_protected(sPath))
       cfp_written(sPath, 0);
@@ -908,6 +916,25 @@ static void cfp_event(int i, struct inotify_event *pEvent, char *pNext, char *pE
     cfp_renamed(sPath, NULL);
   } else if (pEvent->mask & IN_MOVED_TO) {
     cfp_renamed(NULL, sPath);
+  }
+}
+
+/* The created files no one opened once the folders are quiet: names linked to a file (a move in from
+ * outside the watched folders, as Mono's File.Move does it: link and unlink), which bring no write.
+ * Once the file's other name is gone, it is reported as a written file: new, or changed when its copy
+ * is known. */
+static void cfp_linked(void)
+{
+  char sPath[PATH_MAX];
+  struct stat xStat;
+  int i;
+
+  for (i = giNew - 1; i >= 0; i--) {
+    if (gabOpened[i] || lstat(gasNew[i], &xStat) || xStat.st_nlink > 1)
+      continue;
+    snprintf(sPath, sizeof sPath, "%s", gasNew[i]);
+    take_new(sPath);
+    cfp_written(sPath, 0);
   }
 }
 
@@ -1279,11 +1306,16 @@ int main(void)
   fflush(stdout);
 
   for (;;) {
-    if (poll(gaPoll, (nfds_t)giCount, -1) < 0) {
+    /* while a created file waits for its open, a moment with no event ends the wait (cfp_linked) */
+    for (i = 0; i < giNew && gabOpened[i]; i++)
+      ;
+    if ((i = poll(gaPoll, (nfds_t)giCount, i < giNew ? 100 : -1)) < 0) {
       if (errno == EINTR)
         continue;
       return 1;
     }
+    if (i == 0)
+      cfp_linked();
     for (i = 0; i < FIRST_CLIENT; i += 2) {
       int fd = (gaPoll[i].revents & POLLIN) && giCount < MAX_CLIENTS + FIRST_CLIENT ? accept4(gaPoll[i].fd, NULL, NULL, SOCK_CLOEXEC) : -1;
       if (fd >= 0) {
