@@ -85,9 +85,11 @@ namespace FK.Tests
     }
 
     // Runs xJob, answering each message box with the first of the buttons asButtons it has, as a user would.
+    // A button that fails closes its window (else it is pressed again and again), and the job fails with it.
     static List<string> Answer(string sButton, Action xJob, params string[] asButtons)
     {
       List<string> asCaptions = new List<string>();
+      Exception xFailed = null;
       using (new System.Threading.Timer(_ => {
         foreach (Form xOpen in Application.OpenForms.Cast<Form>().ToArray())
           if (xOpen.Modal)
@@ -97,11 +99,21 @@ namespace FK.Tests
             xOpen.BeginInvoke(new MethodInvoker(() => {
               foreach (Button xButton in xOpen.Controls.OfType<Button>())
                 if (xButton.Text.Replace("&", "") == sButton || asButtons.Contains(xButton.Text))
-                  xButton.PerformClick();
+                  try
+                  {
+                    xButton.PerformClick();
+                  }
+                  catch (Exception x)
+                  {
+                    xFailed = x;
+                    xOpen.DialogResult = DialogResult.Cancel;
+                  }
             }));
           }
       }, null, 500, 500))
         xJob();
+      if (xFailed != null)
+        throw xFailed;
       return asCaptions;
     }
 
@@ -161,6 +173,10 @@ namespace FK.Tests
         Assert.True(e1.CopyTo(dFirst.AddHours(i), sDest, null));
         Assert.Equal(asExpected[i], File.ReadAllText(sDest));
       }
+      // Open, with no desktop opener here, says the open failed, as the panel's own Open does.
+      xVersions.Show();
+      Assert.Equal(new[] { "RestoreBLFailed2" }, Answer("OK", () => Programs.Call(xVersions, "btnOpen_Click", null, null)));
+      xVersions.Dispose();
     }
 
     [Fact]
@@ -192,14 +208,16 @@ namespace FK.Tests
         TreeNode xNode = Get<TreeView>(xBrowse, "treeDataVault").SelectedNode;
         Assert.Equal(new string[] { sName, Path.GetFileName(sDir), Path.GetFileName(Path.GetDirectoryName(sDir)) }, new string[] { xNode.Text, xNode.Parent.Text, xNode.Parent.Parent.Text });
         Assert.Equal(3, xNode.Nodes.Count);
-        // The oldest version, restored from the tree, then the folder, its file overwritten (Yes).
+        // The oldest version, restored from the tree, then the folder, its file kept (No to all), then overwritten (Yes to all).
         File.Delete(sFile);
         xBrowse.Show();
         Get<TreeView>(xBrowse, "treeDataVault").SelectedNode = xNode.Nodes[2];
         Answer("RecoverProgress_Close", () => Programs.Call(xBrowse, "btnRestore_Click", null, null));
         Assert.Equal("version one, plain", File.ReadAllText(sFile));
         Get<TreeView>(xBrowse, "treeDataVault").SelectedNode = xNode.Parent;
-        Answer("RecoverProgress_Close", () => Programs.Call(xBrowse, "btnRestore_Click", null, null), "Yes");
+        Answer("RecoverProgress_Close", () => Programs.Call(xBrowse, "btnRestore_Click", null, null), "NoAll");
+        Assert.Equal("version one, plain", File.ReadAllText(sFile));
+        Answer("RecoverProgress_Close", () => Programs.Call(xBrowse, "btnRestore_Click", null, null), "YesAll");
         Assert.Equal("version one, plain, and three as its delta", File.ReadAllText(sFile));
       }
     }
@@ -227,7 +245,6 @@ namespace FK.Tests
       xTarget.Uri = new Uri(xTarget.UriString);
       xTarget.Options = iOptions;
       Assert.True(FKTargets.SaveTarget(xTarget, true), FKTargets.gsErrorMessage);
-      frmMain.FKCP_GetTargets(true);
       return xTarget;
     }
 
@@ -305,10 +322,11 @@ namespace FK.Tests
             dbCommand.ExecuteNonQuery();
           }
         dbLite.Close();
-        bool bOK;
-        using (frmTargetStatus xStatus = new frmTargetStatus(xTarget.Name, frmMain, out bOK))
+        // Tools > Target status: the window shows itself on the first location; the test's own is picked.
+        Programs.Call(frmMain, "menuTargetStatus_Click", null, null);
+        using (frmTargetStatus xStatus = Application.OpenForms.OfType<frmTargetStatus>().Single())
         {
-          Assert.True(bOK);
+          Get<ComboBox>(xStatus, "comboTargets").SelectedIndex = Array.FindIndex(frmMain.gaTargets, x => x.Name == xTarget.Name);
           ListViewItem[] axRows = Get<ListView>(xStatus, "listRequests").Items.Cast<ListViewItem>().ToArray();
           Assert.Equal(new string[] { "Queued", "Queued" }, axRows.Select(x => x.SubItems[2].Text).ToArray());
           Assert.Contains(axRows, x => x.SubItems[1].Text == sName);
@@ -327,10 +345,12 @@ namespace FK.Tests
     }
 
     [Fact]
-    public void ADeletedBackupLocationIsGoneFromTheTargetsTable()
+    public void AnAddedBackupLocationIsListedAndADeletedOneIsGoneFromTheTargetsTable()
     {
-      FKTarget xTarget = NewTarget(0);
       PanelTargets xPanel = Shown(new PanelTargets(frmMain));
+      // Saved as Add's wizard saves it, in a process of its own; Add lists the locations again when the wizard ends.
+      FKTarget xTarget = NewTarget(0);
+      Programs.Call(xPanel, "RefreshTargets");
       ListView xList = Get<ListView>(xPanel, "ListView1");
       ListViewItem xItem = xList.Items.Cast<ListViewItem>().First(lvi => lvi.Text == xTarget.Name);
       xItem.Selected = true;

@@ -76,6 +76,15 @@ namespace FK.Tests
       x.GetMethod(sHandler, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly).Invoke(xForm, new object[] { null, EventArgs.Empty });
     }
 
+    /// <summary>True when the whole of x lies within its parent, and its parent within its own, up to the window.</summary>
+    static bool Shows(Control x)
+    {
+      for (; x.Parent != null; x = x.Parent)
+        if (!x.Parent.ClientRectangle.Contains(x.Bounds))
+          return false;
+      return true;
+    }
+
     static bool KillNew(int[] aiBefore, string sProgram)
     {
       bool bKilled = false;
@@ -207,6 +216,9 @@ namespace FK.Tests
       Open(2);
       frmCFPPolicy xCFP = new frmCFPPolicy(xMain, new FilePolicy("", FKSOURCE.Custom, "Days,30,Days,15,True"));
       xCFP.Show();
+      // The first tab: both lists of file types and the buttons between them.
+      foreach (string sName in new[] { "listAllFiletypes", "btnNewFiletype", "btnRemove", "btnAdd", "listCurrentFiletypes" })
+        Assert.True(Shows(Get<Control>(xCFP, sName)), sName);
       Get<TextBox>(xCFP, "txtName").Text = "Test Documents";
       frmNewFileType xType = new frmNewFileType(xMain, Get<FilePolicy>(xCFP, "xPolicyIn"));
       Get<TextBox>(xType, "txtExt").Text = ".Dat";
@@ -281,6 +293,9 @@ namespace FK.Tests
       Assert.Equal("4", Get<ComboBox>(xCleanup, "comboLocal").Text);
       Assert.Equal(5, Get<ComboBox>(xCleanup, "comboTime").SelectedIndex);
       Assert.Equal("0001001", string.Concat(new[] { "Sun", "Mon", "Tue", "Wed", "Thu", "Fri", "Sat" }.Select(x => Get<CheckBox>(xCleanup, "chk" + x).Checked ? 1 : 0)));
+      // The schedule's controls show in the main window.
+      foreach (Control x in Get<GroupBox>(xCleanup, "groupBox1").Controls)
+        Assert.True(Shows(x), x.Name);
       // Only the Pro edition edits the schedule; the product starts unlicensed.
       Assert.False(Get<ComboBox>(xCleanup, "comboLocal").Enabled);
       if (!File.Exists(Path.Combine(Programs.sBin, "FKCleanup.exe")))
@@ -311,6 +326,8 @@ namespace FK.Tests
           System.Threading.Thread.Sleep(250);
       }
       Assert.Contains(asBoxes, x => x.StartsWith("SaveRestoreSuccess2: SaveRestoreSuccess "));
+      // The old control panel ends.
+      Assert.True(xMain.IsDisposed);
       Assert.Equal("1", Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_PARAMETERS_KEY, "ExcludeRemote", null));
       Assert.Equal("32 = StartsWith", Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom", "\\Saved\\", null));
     }

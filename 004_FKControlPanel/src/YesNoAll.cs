@@ -5,8 +5,8 @@ using System.Windows.Forms;
 namespace FKControlPanel
 {
 	/// <summary>
-	/// The answers of YesNoAll; Yes, No and Cancel are those of DialogResult, so that ShowDialog's
-	/// result casts to them.
+	/// The answers of YesNoAll; each is a DialogResult the dialog can return (Yes to all and No to all
+	/// take two that no other answer uses), so that ShowDialog's result casts to them.
 	/// </summary>
 	public enum YESNOALL
 	{
@@ -14,8 +14,8 @@ namespace FKControlPanel
 		Cancel = DialogResult.Cancel,
 		Yes = DialogResult.Yes,
 		No = DialogResult.No,
-		YesAll = 100,
-		NoAll = 101
+		YesAll = DialogResult.OK,
+		NoAll = DialogResult.Ignore
 	}
 
 	/// <summary>

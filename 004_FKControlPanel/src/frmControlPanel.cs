@@ -68,7 +68,7 @@ namespace FKControlPanel
 			gsArg1 = sArg1;
 			Text = Branding.ShortProductName;
 			Icon = Branding.Logo;
-			ClientSize = new Size(800, 560);
+			ClientSize = new Size(800, 660);
 			StartPosition = FormStartPosition.CenterScreen;
 
 			gFK = new FKDriver();
@@ -195,13 +195,14 @@ namespace FKControlPanel
 		}
 
 		// The target status and the queue of the first target (the status window picks another).
+		// The window shows itself as it loads; one that did not load is let go.
 		void menuTargetStatus_Click(object sender, EventArgs e)
 		{
 			bool bOK;
 			FKCP_GetTargets(true);
 			frmTargetStatus xStatus = new frmTargetStatus(gaTargets.Length > 0 ? gaTargets[0].Name : "", this, out bOK);
-			if (bOK)
-				xStatus.ShowDialog(this);
+			if (!bOK)
+				xStatus.Dispose();
 		}
 
 		void menuFilesQueued_Click(object sender, EventArgs e)
@@ -253,6 +254,8 @@ namespace FKControlPanel
 			ProcessStartInfo xStart = new ProcessStartInfo(Path.Combine(Application.StartupPath, "FKControlPanel.exe"), gsArg1);
 			xStart.UseShellExecute = false;
 			Process.Start(xStart);
+			// A restore disables the form, and Mono does not close a disabled form.
+			Enabled = true;
 			Close();
 		}
 
@@ -376,10 +379,13 @@ namespace FKControlPanel
 			FKCP_GetTargets(false);
 		}
 
-		/// <summary>Reads the targets again when asked, or when a dialog changed them.</summary>
+		/// <summary>
+		/// Reads the targets again when asked, when a dialog changed them, or when their database was
+		/// written since (the configuration wizard's Add saves a target in its own process).
+		/// </summary>
 		public void FKCP_GetTargets(bool bForce)
 		{
-			if (!bForce && !gbUpdateTargets)
+			if (!bForce && !gbUpdateTargets && FKSQLite.LastWriteTime(FKSQLite.FKDB.Policies) <= gdTargetsCached)
 				return;
 			SQLiteConnection dbLite = null;
 			FKTarget[] axTargets = null;
@@ -409,13 +415,24 @@ namespace FKControlPanel
 			return Path.Combine(sDir, e.Filename);
 		}
 
-		/// <summary>Opens the file with the program the desktop gives its type.</summary>
+		/// <summary>
+		/// Opens the file with the program the desktop gives its type; when none opens it, says so (the
+		/// versions window's Open has no box of its own for it).
+		/// </summary>
 		public static void OpenFile(string sPath)
 		{
-			if (Environment.OSVersion.Platform == PlatformID.Unix)
-				Process.Start("xdg-open", "\"" + sPath + "\"");
-			else
-				Process.Start(sPath);
+			try
+			{
+				if (Environment.OSVersion.Platform == PlatformID.Unix)
+					Process.Start("xdg-open", "\"" + sPath + "\"");
+				else
+					Process.Start(sPath);
+			}
+			catch (Exception x)
+			{
+				MessageBox.Show(string.Format(Strings.Restore_OpenFailed, sPath, new ErrorWrapper(x).ErrorCode.ToString("X"), x.Message),
+					Strings.RestoreBLFailed2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+			}
 		}
 
 		/// <summary>The path of the node: its parent's path, then its name.</summary>
