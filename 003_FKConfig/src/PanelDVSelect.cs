@@ -257,12 +257,7 @@ namespace FKConfig
 			}
 
 			frmMain.gxTarget.Uri = uri;
-			frmMain.gxTarget.UriString = uri.LocalPath;
-			// Mono's LocalPath of \\host\share is /share; the share keeps its host.
-			if (uri.IsUnc && !uri.LocalPath.StartsWith(@"\\"))
-			{
-				frmMain.gxTarget.UriString = @"\\" + uri.Host + uri.LocalPath.Replace('/', '\\');
-			}
+			frmMain.gxTarget.UriString = EvviRix.FKTarget.LocalPath(uri);
 			return true;
 		}
 

@@ -850,6 +850,19 @@ namespace EvviRix
     public bool IsRemoteShare;
     public bool bCheckedRemote = false;
 
+    /// <summary>
+    /// The local path of a location's URI; a share keeps its host (Mono's LocalPath of \\host\share
+    /// is /share).
+    /// </summary>
+    public static string LocalPath( Uri xUri )
+    {
+      if ( xUri.IsUnc && !xUri.LocalPath.StartsWith( @"\\" ) )
+      {
+        return @"\\" + xUri.Host + xUri.LocalPath.Replace( '/', '\\' );
+      }
+      return xUri.LocalPath;
+    }
+
     public bool IsRemote()
     {
       if ( ! bCheckedRemote )
@@ -858,8 +871,7 @@ namespace EvviRix
         // IsRemoteShare without retrying.
         bCheckedRemote = true;
         string sMsg;
-        // Mono's LocalPath of \\host\share is /share: a share is asked by its UNC path.
-        if ( ! FKIoControl.IsRemote( Uri.IsUnc ? UriString : Uri.LocalPath, out IsRemoteShare, out HostName, out ShareName, out sMsg ) )
+        if ( ! FKIoControl.IsRemote( LocalPath( Uri ), out IsRemoteShare, out HostName, out ShareName, out sMsg ) )
         {
           throw new Exception( "Failed to determine if " + UriString + " is a remote share: " + sMsg );
         }

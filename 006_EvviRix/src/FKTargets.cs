@@ -269,7 +269,7 @@ namespace EvviRix
           dbCommand.Parameters.AddWithValue("@TargetID", xTarget.TargetID);
           dbCommand.Parameters.AddWithValue("@Name", xTarget.Name);
           dbCommand.Parameters.AddWithValue("@Options", (long)(uint)xTarget.Options);
-          dbCommand.Parameters.AddWithValue("@URI", xTarget.Uri != null ? xTarget.Uri.LocalPath : xTarget.UriString);
+          dbCommand.Parameters.AddWithValue("@URI", xTarget.Uri != null ? FKTarget.LocalPath(xTarget.Uri) : xTarget.UriString);
           dbCommand.Parameters.AddWithValue("@Username", xTarget.UserName);
           dbCommand.Parameters.AddWithValue("@EncPassword", xTarget.EncPassword.IsNull ? new byte[0] : xTarget.EncPassword.Value);
           dbCommand.Parameters.AddWithValue("@CleanupMachine", xTarget.CleanupMachine);

@@ -232,12 +232,7 @@ namespace FKService
             try
             {
                 gxTarget.Uri = new Uri(asFields[1]);
-                gxTarget.UriString = gxTarget.Uri.LocalPath;
-                // Mono's LocalPath of \\host\share is /share; the share keeps its host.
-                if (gxTarget.Uri.IsUnc && !gxTarget.UriString.StartsWith(@"\\"))
-                {
-                    gxTarget.UriString = @"\\" + gxTarget.Uri.Host + gxTarget.UriString.Replace('/', '\\');
-                }
+                gxTarget.UriString = FKTarget.LocalPath(gxTarget.Uri);
 
                 if (gxTarget.UriString != asFields[1])
                 {
