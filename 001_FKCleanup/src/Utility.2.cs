@@ -329,8 +329,9 @@ public class FKECleanup
                     {
                         command = new SqlCommand("DELETE FROM CopyOperation WHERE Machine = @Machine "
                         + "AND TargetID = " + mi.target.ToString() + " "
-                        + "AND StartTime < '" + nextTime.ToString("yyyy-MM-dd HH:mm:ss") + "' ", dbConnection);
+                        + "AND StartTime < @NextTime ", dbConnection);
                         command.Parameters.AddWithValue("@Machine", mi.name);
+                        command.Parameters.AddWithValue("@NextTime", nextTime);
                         command.CommandTimeout = 300;
                         recordsModified += command.ExecuteNonQuery();
                     }
@@ -338,8 +339,9 @@ public class FKECleanup
                     {
                         command = new SqlCommand("SELECT COUNT(*) FROM CopyOperation WHERE Machine = @Machine "
                         + "AND TargetID = " + mi.target.ToString() + " "
-                        + "AND StartTime < '" + nextTime.ToString("yyyy-MM-dd HH:mm:ss") + "' ", dbConnection);
+                        + "AND StartTime < @NextTime ", dbConnection);
                         command.Parameters.AddWithValue("@Machine", mi.name);
+                        command.Parameters.AddWithValue("@NextTime", nextTime);
                         command.CommandTimeout = 300;
                         recordsModified += (int)command.ExecuteScalar();
                     }
