@@ -451,12 +451,16 @@ namespace FKCleanup
                     // create searcher
                     searcher = new DirectorySearcher(deEnterpriseDirectory);
                     // The OU is located by name alone; FindOne returns the first match, so OUs
-                    // sharing a name elsewhere in the tree can be confused, and no match leaves
-                    // result2 null.
+                    // sharing a name elsewhere in the tree can be confused, and no match skips
+                    // the OU.
                     sFilter = "(ou=" + fo.Name + ")";
                     searcher.Filter = sFilter;
                     //
                     SearchResult result2 = searcher.FindOne();
+                    if (result2 == null)
+                    {
+                        continue;
+                    }
                     //
                     objects = new ArrayList();
                     ListGroupsInContainer(result2.GetDirectoryEntry(), ref objects);
