@@ -42,6 +42,7 @@ namespace FKConfig
 			// Assigned to the field directly, skipping the setter so TargetFKFilename is not
 			// rebuilt.
 			this.m_sTarget = OldNode.sTarget;
+			this.TargetFKFilename = OldNode.TargetFKFilename;
 			
 			this.Chunks = OldNode.Chunks;
 			this.fkBaseline = OldNode.fkBaseline;
@@ -129,7 +130,7 @@ namespace FKConfig
 		/// </summary>
 		public DateTime LastWriteTime(bool bUTC)
 		{
-			if (this.TargetFKFilename.IsVersionName)
+			if (this.TargetFKFilename != null && this.TargetFKFilename.IsVersionName)
 			{
 				if (bUTC)
 				{
