@@ -307,8 +307,8 @@ namespace FKConfig
           string sPath = reader[0].ToString();
 
           // Paths starting with "O|" are online files. They are skipped unless that option is
-          // ticked.
-          if (this.frmMain.PanelCopySelectDVs.chkIncludeOFP.Checked || !sPath.StartsWith("O|"))
+          // ticked or its checkbox is disabled.
+          if (this.frmMain.PanelCopySelectDVs.chkIncludeOFP.Enabled == false || this.frmMain.PanelCopySelectDVs.chkIncludeOFP.Checked || !sPath.StartsWith("O|"))
             {
             gaFiles.Add(sPath);
             }
