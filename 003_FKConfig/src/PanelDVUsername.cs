@@ -236,7 +236,7 @@ namespace FKConfig
 				}
 			}
 
-			string sPassword = txtPassword.Text.Trim();
+			string sPassword = txtPassword.Text;
 			if (sPassword.Length == 0)
 			{
 				// An empty password is stored as a zero-length buffer rather than left unchanged.
