@@ -48,7 +48,7 @@ namespace FKConfig
 	public struct SHFILEINFO
 	{
 		public IntPtr hIcon;
-		public IntPtr iIcon;
+		public int iIcon;
 		public uint dwAttributes;
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string szDisplayName;
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)] public string szTypeName;
