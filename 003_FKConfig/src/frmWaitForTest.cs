@@ -126,6 +126,7 @@ namespace FKConfig
                     {
                         MessageBox.Show(String.Format(Strings.VolumeOffline, path), "Volume Not Available", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                         this.CloseWithResult(DialogResult.Abort);
+                        return;
                     }
                     // The path is read again after FixVolume, so the directory check and the
                     // request use the Uri as it stands after that call.
