@@ -58,6 +58,14 @@ namespace FK.Tests
       string sOut = Path.Combine(sDir, "patched.dat");
       FKOFP(0, "-patch " + asPatch[0] + " " + sOut);
       Assert.Equal(File.ReadAllBytes(sFile), File.ReadAllBytes(sOut));
+      // The control panel's restore of the patch's version: its baseline and the patch itself.
+      FKControlPanel.FileListElement e1 = new FKControlPanel.FileListElement();
+      e1.FilenameLine = "db.dat";
+      e1.DirectoryOnLocalComputer = Path.GetDirectoryName(sFile);
+      e1.HashedDir = Path.GetDirectoryName(sRepository);
+      e1.dModifiedUtc = new FKFilename(asPatch[0]).TimestampUtc;
+      Assert.True(e1.CopyTo(Path.Combine(sDir, "restored.dat")));
+      Assert.Equal(File.ReadAllBytes(sFile), File.ReadAllBytes(Path.Combine(sDir, "restored.dat")));
       FKOFP(0, "-unchunk " + Path.Combine(sRepository, "*_B*") + " " + sOut);
       Assert.Equal(abOriginal, File.ReadAllBytes(sOut));
     }

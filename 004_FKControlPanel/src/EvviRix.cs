@@ -242,7 +242,7 @@ namespace FKControlPanel
     List<FKFilename> m_ChunksRequiredToReconstruct;
     /// <summary>
     /// For a baseline, this returns its own chunks. For a patch, it returns every chunk from the
-    /// nearest preceding baseline up to, but not including, the series whose timestamp matches this
+    /// nearest preceding baseline up to and including the series whose timestamp matches this
     /// version. The list is cached, like ChunksInFile.
     /// </summary>
     public List<FKFilename> ChunksRequiredToReconstruct()
@@ -294,7 +294,7 @@ namespace FKControlPanel
 
             //
             // Grab all the chunks needed for this patch
-            for (int i = iEndingBaseline; i < iStartingBaseline; i++)
+            for (int i = iEndingBaseline; i <= iStartingBaseline; i++)
             {
               ChunkInfo ci = (ChunkInfo)ai[i];
               m_ChunksRequiredToReconstruct.AddRange(ci.afkChunks);
@@ -406,10 +406,10 @@ namespace FKControlPanel
     }
 
     /// <summary>
-    /// Rebuilds an OFP version into a temp file, then renames it over DestFilename. The chunk list
+    /// Rebuilds an OFP version into a temp file, then renames it over sDest. The chunk list
     /// must hold the first baseline's chunks 1..N in order, followed by patch chunk series, each
     /// running from chunk 1 to its final chunk. It returns false when validation fails, the user
-    /// aborts, or an exception occurs; in each of these cases DestFilename is left untouched.
+    /// aborts, or an exception occurs; in each of these cases sDest is left untouched.
     /// </summary>
     private unsafe bool CopyOFPInternal(FKFilename xSource, string sDest)
     {
@@ -471,9 +471,9 @@ namespace FKControlPanel
 
       // Every temp name ends in "." + DirectoryName + "...tmp". This lets the finally block sweep
       // them all with one wildcard.
-      string szSourceFile = DestFilename + "." + Branding.DirectoryName + ".chunk.tmp";
+      string szSourceFile = sDest + "." + Branding.DirectoryName + ".chunk.tmp";
       string szOFPTempFile;
-      szOFPTempFile = DestFilename + "." + Branding.DirectoryName + ".tmp";
+      szOFPTempFile = sDest + "." + Branding.DirectoryName + ".tmp";
 
       MD5 md5 = new MD5CryptoServiceProvider();
 
@@ -502,10 +502,10 @@ namespace FKControlPanel
 
             // Support OFP-encrypted versions when target specified
             if (xTest.KeyHash.Length > 0)
-              szSourceFile = DestFilename + "." + Branding.DirectoryName
+              szSourceFile = sDest + "." + Branding.DirectoryName
                  + "._K" + xTest.KeyHash + ".tmp";
             else
-              szSourceFile = DestFilename + "." + Branding.DirectoryName + ".chunk.tmp";
+              szSourceFile = sDest + "." + Branding.DirectoryName + ".chunk.tmp";
 
             // Each chunk is copied to a local temp file before it is decompressed. The delete
             // first keeps File.Copy from failing on a leftover file.
@@ -674,8 +674,8 @@ namespace FKControlPanel
         // closing it a second time.
         oOutput.Close();
         oOutput = null;
-        File.Delete(DestFilename);
-        File.Move(szOFPTempFile, DestFilename);
+        File.Delete(sDest);
+        File.Move(szOFPTempFile, sDest);
         return true;
       }
       catch (Exception e)
@@ -690,7 +690,7 @@ namespace FKControlPanel
         // Cleanup errors are swallowed so that they cannot hide the real result of the restore.
         try
         {
-          string[] files2Delete = Directory.GetFiles(Path.GetDirectoryName(DestFilename), "*."+Branding.DirectoryName+"*tmp");
+          string[] files2Delete = Directory.GetFiles(Path.GetDirectoryName(sDest), "*."+Branding.DirectoryName+"*tmp");
           foreach (string del in files2Delete)
             File.Delete(del);
         }
