@@ -622,7 +622,8 @@ namespace FKControlPanel
                 string sPath = xNode.PathFromNode;
                 if (xNode.IsDirectory)
                 {
-                    if (!xElement.DirectoryOnLocalComputer.StartsWith(sPath, StringComparison.OrdinalIgnoreCase)) continue;
+                    char cSep = sPath.StartsWith("/") ? '/' : '\\';
+                    if (!(xElement.DirectoryOnLocalComputer.TrimEnd(cSep) + cSep).StartsWith(sPath.TrimEnd(cSep) + cSep, StringComparison.OrdinalIgnoreCase)) continue;
                     return FindNode(xElement, xNode);
                 }
 
@@ -1338,12 +1339,11 @@ namespace FKControlPanel
             {
                 string sComputer = "";
                 if (null != comboComputers.SelectedItem) sComputer = comboComputers.SelectedItem.ToString();
-                // This computer's own list is stored under an empty computer name. Another
-                // computer also redirects the target's path to that computer.
+                // This computer's own list is stored under an empty computer name. The
+                // target's path is pointed at the selected computer.
+                gxTarget.PathToComputer = sComputer;
                 if (sComputer == gsThisComputer)
                     sComputer = "";
-                else
-                    gxTarget.PathToComputer = sComputer;
 
                 sFileList = FKTargets.FilenameForDataVault("FileList.txt.bz2", gxTarget.Name, sComputer);      // local copy on repository of DataVault
                 sFileList = Path.Combine(FKPurge.GetFKRepository(), sFileList);
@@ -1444,7 +1444,7 @@ namespace FKControlPanel
             foreach (FileListElement xElement in gxFileListElements)
             {
                 if (gbAbort) return;
-                if (xElement.DirectoryOnLocalComputer.StartsWith(sUNCPortion, StringComparison.OrdinalIgnoreCase)) continue;
+                if ((xElement.DirectoryOnLocalComputer + "\\").StartsWith(sUNCPortion == "/" ? "/" : sUNCPortion + "\\", StringComparison.OrdinalIgnoreCase)) continue;
 
                 sUNCPortion = xElement.Root == "/" ? "/" : xElement.DirectoryElements[0];
                 if (sUNCPortion == "/" || sUNCPortion.Length == 2 && sUNCPortion[1] == ':')     // local drives, or Linux's root
