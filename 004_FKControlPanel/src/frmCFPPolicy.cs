@@ -75,11 +75,11 @@ namespace FKControlPanel
       this.btnRemove.Enabled = false;
       this.btnAdd.Enabled = false;
       if (this.frmMain.gbIsServerCleanupNode || this.frmMain.gbIsFKLite || !FKEnterprise.PolicyAllowsChanges("exclusionpolicy"))
-        this.btnNewExclusion.Enabled = false;
+        this.btnNewExclusion.Enabled = this.gbExclusionChanges = false;
       if (this.frmMain.gbIsServerCleanupNode || this.frmMain.gbIsFKLite || this.xPolicyIn.FKSource == FKSOURCE.HardCoded)
       {
         this.txtName.ReadOnly = true;
-        this.btnOK.Enabled = false;
+        this.btnOK.Enabled = this.gbPolicyChanges = false;
         this.btnNewFiletype.Enabled = false;
       }
       else
