@@ -107,6 +107,8 @@ namespace FKControlPanel
 		
 		bool gbClosing = false;
 		bool gbRefreshInProgress = false;
+		long glCFPCount = 0;
+		long glInitialCopyCount = 0;
 
 		//-------------------------------------------------
 		string gsFormatCFP;
@@ -143,6 +145,7 @@ namespace FKControlPanel
 					sSQL = sSQL.Replace(" * ", " COUNT(*) ");
 					cmdMonitor = new SQLiteCommand(sSQL, dbLite);
 					long lResults = (long)FKSQLite.FKExecuteScalar(cmdMonitor);
+					glCFPCount = lResults;
 					chkCFP.Text = string.Format(gsFormatCFP, lResults.ToString("N0"));
 					return false;
 				}
@@ -274,8 +277,10 @@ namespace FKControlPanel
 					// that sync's StartTime and Type.
 					if (!drChunk.Read())
 					{
+						this.axInitialCopy = new List<QueuedFileDetail>();
+						glInitialCopyCount = 0;
 						chkInitialCopy.Text = string.Format(gsFormatInitialCopy, 0);
-						return false;
+						return true;
 					}
 
 					QueuedFileDetail qdDetail = new QueuedFileDetail();
@@ -297,6 +302,7 @@ namespace FKControlPanel
 						cmdMonitor.CommandText = sSQL;
 
 						long lResults = (long)FKSQLite.FKExecuteScalar(cmdMonitor);
+						glInitialCopyCount = lResults;
 						chkInitialCopy.Text = string.Format(gsFormatInitialCopy, lResults.ToString("N0"));
 						return false;
 					}
@@ -436,6 +442,8 @@ namespace FKControlPanel
             // label.
             bool bUpdated = bForceUpdate;
 			gbRefreshInProgress = true;
+			if (bForceUpdate)
+				gdLastListUpdate = DateTime.MinValue;
 
 			SQLiteConnection dbLite = null;
 			try
@@ -539,7 +547,8 @@ namespace FKControlPanel
 				listRequests.ListViewItemSorter = dateComparer; // Set the ListViewItemSorter property
 
 				// Number of items waiting = all queued items
-				int nWaiting = axCFP.Count + axOFP.Count + axInitialCopy.Count;
+				long nWaiting = (chkCFP.Checked ? axCFP.Count : glCFPCount) + axOFP.Count
+					+ (chkInitialCopy.Checked ? axInitialCopy.Count : glInitialCopyCount);
 				labTotalWaiting.Text = string.Format(gsFormatTotal, nWaiting.ToString("N0"));
 
 				// btnDetails stays disabled until the selection changes, because the list was
