@@ -388,6 +388,8 @@ namespace FKControlPanel
 
 		private void listInclude_SelectedIndexChanged(object sender, EventArgs e)
 		{
+			btnRemoveInclude.Enabled = false;
+			btnEditInclude.Enabled = false;
 			if (listInclude.SelectedIndices.Count != 0)
 			{
 				int index = listInclude.SelectedIndices[0];
@@ -408,6 +410,8 @@ namespace FKControlPanel
 
 		private void listExclude_SelectedIndexChanged(object sender, EventArgs e)
 		{
+			btnRemoveExclude.Enabled = false;
+			btnEditExclude.Enabled = false;
 			if (listExclude.SelectedIndices.Count != 0)
 			{
 				int index = listExclude.SelectedIndices[0];
