@@ -429,7 +429,26 @@ namespace FKControlPanel
 			// The version is copied to a temporary name and opened from there, leaving the
 			// original untouched.
 			string text = frmControlPanel.TempElementName(this.gxElement);
-			this.gxElement.CopyTo(versionElement.dModifiedUtc, text, versionElement.Target);
+			try
+			{
+				if (versionElement.Target != null)
+				{
+					versionElement.Target.ConnectUNC(this.frmMain.Handle, true);
+				}
+				this.gxElement.CopyTo(versionElement.dModifiedUtc, text, versionElement.Target);
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show(this, string.Format(FKControlPanel.Strings.Restore_CopyFailed, this.gxElement.Filename, text, ex.Message), FKControlPanel.Strings.Restore_CopyFailed2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+				return;
+			}
+			finally
+			{
+				if (versionElement.Target != null)
+				{
+					versionElement.Target.DisconnectUNC();
+				}
+			}
 			frmControlPanel.OpenFile(text);
 		}
 
