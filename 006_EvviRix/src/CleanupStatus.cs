@@ -148,7 +148,15 @@ public class CleanupStatus
 
     public TimeSpan tRemoteRuntime
     {
-        get { return dRemoteDone - dRemoteStart; }
+        get
+        {
+            // Zero while a run is in progress or before any finished run.
+            if (bRemoteHasRun && dRemoteDone >= dRemoteStart)
+            {
+                return dRemoteDone - dRemoteStart;
+            }
+            return new TimeSpan();
+        }
     }
 
     public CleanupStatus(SQLiteConnection dbLite)
