@@ -2019,6 +2019,7 @@ namespace EvviRix
                                 {
                                     i--;
                                 }
+                                i++;
                             }
                         }
                         else
@@ -2597,7 +2598,25 @@ namespace EvviRix
                         // the chunk was not patched, so the baseline chunk is used as it is
                         FKFilename fkOldChunk = xBaseline.afkChunks[iChunksCreated - 1];
                         sDest = Path.Combine(sDestDir, String.Format(sChunkFilename, iChunksCreated, fkOldChunk.MD5String));
-                        if (bDeleteOldChunks)
+                        if (sSecretHash.Length > 0 && !fkOldChunk.IsEncrypted)
+                        {
+                            // the unencrypted baseline chunk is stored again under the current key
+                            fixed (byte* p = &(bData[0]))
+                            {
+                                IntPtr ip = new IntPtr(p);
+                                int iOldLength = bData.Length;
+                                int iRet = FKTargets.rs_uncompress_buff(fkOldChunk.FullPath, ip, ref iOldLength, null);
+                                if (iRet == 0)
+                                {
+                                    iRet = FKTargets.rs_compress_buff(ip, iOldLength, sDest, xTarget.SecretName);
+                                }
+                                if (iRet != 0)
+                                {
+                                    throw new Exception("Failed to compress/encrypt " + sDest + " - " + new String(FKTargets.rs_strerror(iRet)));
+                                }
+                            }
+                        }
+                        else if (bDeleteOldChunks)
                         {
                             File.Move(fkOldChunk.FullPath, sDest);
                         }
