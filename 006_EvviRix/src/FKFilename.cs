@@ -188,8 +188,8 @@ namespace EvviRix {
                     case 6:
                         // UncompressedSize
                         UncompressedSize = ExtractSize((string)aParts[4]);
-                        // ExtractSize returns 0 rather than a negative value for a malformed
-                        // field, so this check only catches a size that was already negative.
+                        // ExtractSize returns a negative value for a malformed size field, so
+                        // this check rejects it.
                         if(UncompressedSize < 0) {
                             break; // Dubious filename format for fig file
                         }
@@ -249,8 +249,8 @@ namespace EvviRix {
                         break;
                     case 4: // Might be delta
                         // "name.Bbase.Ssize.ext" names a compressed delta with its base; a name
-                        // that ends in "_d" is skipped here.
-                        if(aParts[1].Length > 0 && aParts[2].Length > 0 && aParts[1][0] == 'B' && aParts[2][0] == 'S' && !IsDelta) {
+                        // that does not end in "_d" is skipped here.
+                        if(aParts[1].Length > 0 && aParts[2].Length > 0 && aParts[1][0] == 'B' && aParts[2][0] == 'S' && IsDelta) {
                             UncompressedSize = ExtractSize((string)aParts[2]);
                             if(UncompressedSize >= 0) {
                                 m_UncompressedName = aParts[0] + "." + aParts[3];
@@ -533,7 +533,7 @@ namespace EvviRix {
                 UncompressedSize = Int64.Parse(sSize);
                 return UncompressedSize;
             }
-            return 0;
+            return -1;
         }
 
         public static string DecryptedFilename(string sFilename) {
