@@ -61,7 +61,7 @@ namespace EvviRix {
         }
 
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return ((int)PatternType * 397) ^ Pattern1.Trim().ToLower().GetHashCode();
         }
 
         /// <summary>
@@ -100,8 +100,10 @@ namespace EvviRix {
 
         public FKPattern(string sPattern, FKSOURCE xSource) {
             // Parsing sets Drive, Server and Share as well as the pattern. If parsing returns
-            // false, this constructor ignores the result.
-            ParsePattern(sPattern);
+            // false, this constructor throws.
+            if (!ParsePattern(sPattern)) {
+                throw (new Exception("INTERNAL ERROR -- invalid network pattern: " + sPattern));
+            }
             Source = xSource;
             // WildcardsAllowed is a field initialised to true. It is still true at this point, so
             // within a constructor this check can only pass.
