@@ -22,7 +22,7 @@ namespace FK.Tests
   <configuration policyversion='7' lastpolicychange='2024-05-01T10:00:00Z' agentversion='2.7.0.1' />
   <fileprotectionpolicy name='Office Documents' existingtype='number' existingvalue='5' deletedtype='days' deletedvalue='30' filetypes='doc|xls' />
   <backuplocationpolicy name='Central Vault' destination='/srv/central-vault' username='' users='all' password='' disabled='false'
-    cleanupmachine='' copycurrentfile='true' copyversions='true' sequence='1' />
+    cleanupmachine='' copycurrentfile='true' copyversions='true' sequence='1' recurringverification='second&amp;fourth tue 0200 tue 0400' />
   <exclusionpolicy position1='starts' string1='\SCRATCH\' position2='' string2='' />
   <cleanuppolicy localinterval='2' remotedays='sun|sat' remotestart='0300' />
 </policies>";
@@ -67,6 +67,9 @@ namespace FK.Tests
       FKTarget xVault = Array.Find(axTargets, x => x.Name == "Central Vault");
       Assert.Equal("/srv/central-vault", xVault.UriString);
       Assert.True(xVault.IsOptionSet(FKTargets.TARGET_OPTIONS.FROM_FKEA));
+      // Its verification runs on the second and fourth Tuesday (December 2026 starts on one).
+      Assert.True(xVault.IsHourValidForRecurringVerification(new DateTime(2026, 12, 22, 3, 0, 0)));
+      Assert.False(xVault.IsHourValidForRecurringVerification(new DateTime(2026, 12, 29, 3, 0, 0)));
       using (SQLiteConnection dbLite = FKSQLite.FKOpen(FKSQLite.FKDB.Policies))
       using (SQLiteCommand dbCommand = new SQLiteCommand("SELECT LocalIntervalMinutes FROM Cleanup", dbLite))
         Assert.Equal(120L, Convert.ToInt64(dbCommand.ExecuteScalar()));

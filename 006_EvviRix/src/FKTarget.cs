@@ -501,7 +501,8 @@ namespace EvviRix
       }
       // First step past any window already open at dFrom, so the result is the start of the next
       // window rather than dFrom itself.
-      while ( IsHourValidForRecurringVerification( dFrom ) )
+      int iSteps = 0;
+      while ( iSteps++ < HOURS_IN_WEEK && IsHourValidForRecurringVerification( dFrom ) )
       {
         dFrom = dFrom.AddHours( 1 );
       }
@@ -672,7 +673,7 @@ namespace EvviRix
         case "second&fourth":
           iHourInMonth += HOURS_IN_WEEK;
           CopyWeekToMonth( iHourInWeek, iHourInMonth );
-          iHourInMonth += ( 3 * HOURS_IN_WEEK );
+          iHourInMonth += ( 2 * HOURS_IN_WEEK );
           CopyWeekToMonth( iHourInWeek, iHourInMonth );
           break;
         default:
