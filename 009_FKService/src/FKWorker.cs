@@ -1146,7 +1146,7 @@ namespace FKService
 
         /// <summary>
         /// A missing or empty source directory counts as success. The source directory is deleted
-        /// only when no move failed with a non-IO error.
+        /// only when every version was moved or already exists at the destination.
         /// </summary>
         static bool FKRenameProcess( 
             String sFrom, 
@@ -1214,6 +1214,8 @@ namespace FKService
                 }
                 catch ( IOException ) // Exists
                 {
+                    if ( !File.Exists( sTo2 ) )
+                        bDeleteOriginal = false;
                 }
                 catch ( Exception e )
                 {
