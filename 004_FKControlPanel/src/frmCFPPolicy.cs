@@ -144,6 +144,7 @@ namespace FKControlPanel
 
     private void ListView1_SelectedIndexChanged(object sender, EventArgs e)
     {
+      this.btnRemoveExclusion.Enabled = this.btnEditExclusion.Enabled = false;
       if (this.ListView1.SelectedIndices.Count == 0)
         return;
       int selectedIndex = this.ListView1.SelectedIndices[0];
