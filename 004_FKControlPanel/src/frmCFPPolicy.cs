@@ -75,11 +75,11 @@ namespace FKControlPanel
       this.btnRemove.Enabled = false;
       this.btnAdd.Enabled = false;
       if (this.frmMain.gbIsServerCleanupNode || this.frmMain.gbIsFKLite || !FKEnterprise.PolicyAllowsChanges("exclusionpolicy"))
-        this.btnNewExclusion.Enabled = false;
+        this.btnNewExclusion.Enabled = this.gbExclusionChanges = false;
       if (this.frmMain.gbIsServerCleanupNode || this.frmMain.gbIsFKLite || this.xPolicyIn.FKSource == FKSOURCE.HardCoded)
       {
         this.txtName.ReadOnly = true;
-        this.btnOK.Enabled = false;
+        this.btnOK.Enabled = this.gbPolicyChanges = false;
         this.btnNewFiletype.Enabled = false;
       }
       else
@@ -144,6 +144,7 @@ namespace FKControlPanel
 
     private void ListView1_SelectedIndexChanged(object sender, EventArgs e)
     {
+      this.btnRemoveExclusion.Enabled = this.btnEditExclusion.Enabled = false;
       if (this.ListView1.SelectedIndices.Count == 0)
         return;
       int selectedIndex = this.ListView1.SelectedIndices[0];
