@@ -182,12 +182,12 @@ namespace FKControlPanel
 			this.frmMain = frmCtrlPanel;
 			this.gxTargets = axTargets;
 			this.gxElement = xElement;
-			FileInfo fileInfo = new FileInfo(xElement.FullPath);
-			string text;
-			if (fileInfo.Exists)
+			FileInfo xFileInfo = new FileInfo(xElement.FullPath);
+			string sLocation;
+			if (xFileInfo.Exists)
 			{
-				this.labSize.Text = string.Format(FKControlPanel.Strings.RecoverVersion_Size, FKFilename.FormatSize(fileInfo.Length, false), fileInfo.Length.ToString("N0"));
-				this.labDateModified.Text = fileInfo.LastWriteTime.ToString("g");
+				this.labSize.Text = string.Format(FKControlPanel.Strings.RecoverVersion_Size, FKFilename.FormatSize(xFileInfo.Length, false), xFileInfo.Length.ToString("N0"));
+				this.labDateModified.Text = xFileInfo.LastWriteTime.ToString("g");
 			}
 			else
 			{
@@ -196,30 +196,30 @@ namespace FKControlPanel
 			}
 			if (xElement.Target == null)
 			{
-				text = Branding.Repository;
+				sLocation = Branding.Repository;
 			}
 			else
 			{
-				text = xElement.Target.Name;
+				sLocation = xElement.Target.Name;
 			}
-			string text2 = xElement.dModifiedUtc.ToLocalTime().ToString("g");
+			string sDate = xElement.dModifiedUtc.ToLocalTime().ToString("g");
 			frmRecoverVersion.VersionElement versionElement = new frmRecoverVersion.VersionElement(this);
-			string text3 = "";
+			string sSize = "";
 			versionElement.dModifiedUtc = xElement.dModifiedUtc;
 			versionElement.Target = xElement.Target;
 			if (xElement.iSize >= 0L)
 			{
-				text3 = string.Format(FKControlPanel.Strings.RecoverVersion_Size, FKFilename.FormatSize(xElement.iSize, false), xElement.iSize.ToString("N0"));
+				sSize = string.Format(FKControlPanel.Strings.RecoverVersion_Size, FKFilename.FormatSize(xElement.iSize, false), xElement.iSize.ToString("N0"));
 			}
 			else
 			{
-				text3 = "";
+				sSize = "";
 			}
 			ListViewItem listViewItem = new ListViewItem(new string[]
 			{
-				text2,
-				text3,
-				text
+				sDate,
+				sSize,
+				sLocation
 			});
 			listViewItem.Tag = versionElement;
 			this.listView1.Items.Clear();
@@ -229,62 +229,62 @@ namespace FKControlPanel
 			this.gxElement.asVersions.Sort();
 			for (int i = xElement.asVersions.Count - 1; i >= 0; i--)
 			{
-				string text4 = xElement.asVersions[i];
+				string sVersion = xElement.asVersions[i];
 				versionElement = new frmRecoverVersion.VersionElement(this);
-				string[] array = text4.Split(new char[]
+				string[] asFields = sVersion.Split(new char[]
 				{
 					'\t'
 				});
 				// Each entry is "date<TAB>size<TAB>target name". An entry with a different field
 				// count adds no row.
-				if (array.Length == 3)
+				if (asFields.Length == 3)
 				{
-					DateTime d = DateTime.Parse(array[0]);
+					DateTime d = DateTime.Parse(asFields[0]);
 					// The current version is already the first row, so a matching date would list
 					// it twice.
 					if (d != xElement.dModifiedUtc)
 					{
 						versionElement.dModifiedUtc = d;
-						text2 = d.ToLocalTime().ToString("g");
+						sDate = d.ToLocalTime().ToString("g");
 						// An empty target name means the version is held in the repository, and
 						// Target then resolves to null.
-						bool flag = array[2].Length == 0;
-						versionElement.sTargetName = array[2];
-						if (flag)
+						bool bInRepository = asFields[2].Length == 0;
+						versionElement.sTargetName = asFields[2];
+						if (bInRepository)
 						{
-							text = Branding.Repository;
+							sLocation = Branding.Repository;
 						}
 						else
 						{
-							text = array[2];
+							sLocation = asFields[2];
 						}
-						long num = long.Parse(array[1]);
+						long lSize = long.Parse(asFields[1]);
 						// A negative size means the size was not recorded. It is only worked out
 						// for repository versions, and any failure leaves the size blank.
-						if (num >= 0L)
+						if (lSize >= 0L)
 						{
-							text3 = string.Format(FKControlPanel.Strings.RecoverVersion_Size, FKFilename.FormatSize(num, false), num.ToString("N0"));
+							sSize = string.Format(FKControlPanel.Strings.RecoverVersion_Size, FKFilename.FormatSize(lSize, false), lSize.ToString("N0"));
 						}
 						else
 						{
-							text3 = "";
-							if (flag)
+							sSize = "";
+							if (bInRepository)
 							{
 								try
 								{
 									string sSourceFile = xElement.SourceFile(d, null);
-									FKFilename fKFilename = new FKFilename(sSourceFile, xElement.Target);
-									if (fKFilename.IsDelta)
+									FKFilename xVersionName = new FKFilename(sSourceFile, xElement.Target);
+									if (xVersionName.IsDelta)
 									{
-										fKFilename.BaseName();
-										num = fKFilename.ExpandedSize;
+										xVersionName.BaseName();
+										lSize = xVersionName.ExpandedSize;
 									}
 									else
 									{
-										FileInfo fileInfo2 = new FileInfo(sSourceFile);
-										num = fileInfo2.Length;
+										FileInfo xVersionInfo = new FileInfo(sSourceFile);
+										lSize = xVersionInfo.Length;
 									}
-									text3 = string.Format(FKControlPanel.Strings.RecoverVersion_Size, FKFilename.FormatSize(num, false), num.ToString("N0"));
+									sSize = string.Format(FKControlPanel.Strings.RecoverVersion_Size, FKFilename.FormatSize(lSize, false), lSize.ToString("N0"));
 								}
 								catch
 								{
@@ -293,9 +293,9 @@ namespace FKControlPanel
 						}
 						listViewItem = new ListViewItem(new string[]
 						{
-							text2,
-							text3,
-							text
+							sDate,
+							sSize,
+							sLocation
 						});
 						listViewItem.Tag = versionElement;
 						this.listView1.Items.Add(listViewItem);
@@ -389,8 +389,8 @@ namespace FKControlPanel
 			frmRecoverVersion.VersionElement versionElement = (frmRecoverVersion.VersionElement)listViewItem.Tag;
 			// The original extension is offered first, then all files. For example, ".txt" gives
 			// "*.txt|*.txt|*.*|*.*".
-			string text = "*" + Path.GetExtension(this.gxElement.Filename);
-			this.saveFileDialog1.Filter = text + "|" + text + "|*.*|*.*";
+			string sPattern = "*" + Path.GetExtension(this.gxElement.Filename);
+			this.saveFileDialog1.Filter = sPattern + "|" + sPattern + "|*.*|*.*";
 			this.saveFileDialog1.FileName = this.gxElement.Filename;
 			this.saveFileDialog1.InitialDirectory = this.gxElement.DirectoryOnLocalComputer;
 			if (DialogResult.OK == this.saveFileDialog1.ShowDialog(this))
@@ -428,18 +428,18 @@ namespace FKControlPanel
 			frmRecoverVersion.VersionElement versionElement = (frmRecoverVersion.VersionElement)listViewItem.Tag;
 			// The version is copied to a temporary name and opened from there, leaving the
 			// original untouched.
-			string text = frmControlPanel.TempElementName(this.gxElement);
+			string sTempFile = frmControlPanel.TempElementName(this.gxElement);
 			try
 			{
 				if (versionElement.Target != null)
 				{
 					versionElement.Target.ConnectUNC(this.frmMain.Handle, true);
 				}
-				this.gxElement.CopyTo(versionElement.dModifiedUtc, text, versionElement.Target);
+				this.gxElement.CopyTo(versionElement.dModifiedUtc, sTempFile, versionElement.Target);
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show(this, string.Format(FKControlPanel.Strings.Restore_CopyFailed, this.gxElement.Filename, text, ex.Message), FKControlPanel.Strings.Restore_CopyFailed2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+				MessageBox.Show(this, string.Format(FKControlPanel.Strings.Restore_CopyFailed, this.gxElement.Filename, sTempFile, ex.Message), FKControlPanel.Strings.Restore_CopyFailed2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 				return;
 			}
 			finally
@@ -449,7 +449,7 @@ namespace FKControlPanel
 					versionElement.Target.DisconnectUNC();
 				}
 			}
-			frmControlPanel.OpenFile(text);
+			frmControlPanel.OpenFile(sTempFile);
 		}
 
 		private void frmRecoverVersion_Load(object sender, EventArgs e)
