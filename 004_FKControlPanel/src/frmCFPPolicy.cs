@@ -93,7 +93,7 @@ namespace FKControlPanel
     {
       // Taken before the dialog runs, so the pattern being replaced can still be deleted after an
       // edit.
-      string str = xExclusion.Pattern;
+      string sOldPattern = xExclusion.Pattern;
       // Reset here because the dialog sets it only when the user confirms.
       this.frmMain.gbUpdateTargets = false;
       new frmAddExclusion(this.frmMain, xExclusion).ShowDialog();
@@ -101,9 +101,9 @@ namespace FKControlPanel
         return;
       // Across this dialog, NEEDS_INITIAL_COPY is passed when a change can add files (an exclusion
       // removed or replaced, file types added). Changes that only narrow the list omit it.
-      if (str.Length > 0)
+      if (sOldPattern.Length > 0)
       {
-        this.frmMain.DeleteExclusion(str);
+        this.frmMain.DeleteExclusion(sOldPattern);
         FKSync.InvalidateFileList(Strings.Invalidate_CFPExclusions, NEEDS_INITIAL_COPY.Continuous);
       }
       else
@@ -115,7 +115,7 @@ namespace FKControlPanel
     private void btnNewExclusion_Click(object sender, EventArgs e)
     {
       FKPattern xExclusion = new FKPattern();
-      if (new frmNewExclusion(this.frmMain, xExclusion).ShowDialog((IWin32Window) this) != DialogResult.OK)
+      if (new frmNewExclusion(this.frmMain, xExclusion).ShowDialog(this) != DialogResult.OK)
         return;
       FKSync.InvalidateFileList(Strings.Invalidate_CFPExclusions);
       this.frmMain.SaveExclusion(xExclusion);
@@ -134,7 +134,7 @@ namespace FKControlPanel
 
     private void btnRemoveExclusion_Click(object sender, EventArgs e)
     {
-      if (!this.btnRemoveExclusion.Enabled || MessageBox.Show((IWin32Window) this, Strings.PanelExclude_484, Strings.PanelExclude_485, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK)
+      if (!this.btnRemoveExclusion.Enabled || MessageBox.Show(this, Strings.PanelExclude_484, Strings.PanelExclude_485, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK)
         return;
       string pattern = ((FKPattern) this.ListView1.Items[this.ListView1.SelectedIndices[0]].Tag).Pattern;
       this.frmMain.DeleteExclusion(pattern);
@@ -164,14 +164,14 @@ namespace FKControlPanel
 
     private void ListView1_DoubleClick(object sender, EventArgs e)
     {
-      MessageBox.Show((IWin32Window) this, SettingControls.ItemDescription(this.ListView1.SelectedItems[0]), Strings.PanelExclude_503);
+      MessageBox.Show(this, SettingControls.ItemDescription(this.ListView1.SelectedItems[0]), Strings.PanelExclude_503);
     }
 
     public void RefreshExclusions()
     {
       if (this.frmMain.GlobalExclusions == null)
       {
-        MessageBox.Show((IWin32Window) this, "Internal error - no exclusions??", Strings.PanelExclude_487);
+        MessageBox.Show(this, "Internal error - no exclusions??", Strings.PanelExclude_487);
         Application.Exit();
       }
       SettingControls.DisplayPatterns(this.frmMain.GlobalExclusions, this.ListView1);
@@ -194,21 +194,21 @@ namespace FKControlPanel
       foreach (DictionaryEntry current in this.frmMain.hashIcons)
       {
         TypeInfo typeInfo = (TypeInfo) current.Value;
-        if (this.frmMain.hashFileTypes.ContainsKey((object) typeInfo.Ext))
+        if (this.frmMain.hashFileTypes.ContainsKey(typeInfo.Ext))
         {
-          typeInfo = (TypeInfo) this.frmMain.hashFileTypes[(object) typeInfo.Ext];
+          typeInfo = (TypeInfo) this.frmMain.hashFileTypes[typeInfo.Ext];
           if (typeInfo.Assigned)
             continue;
         }
         stringList.Add(typeInfo.Ext);
-        this.listAllFiletypes.Items.Add((object) typeInfo);
+        this.listAllFiletypes.Items.Add(typeInfo);
       }
       foreach (TypeInfo current in this.frmMain.hashFileTypes.Values)
       {
         if (!current.Assigned && !stringList.Contains(current.Ext))
         {
           stringList.Add(current.Ext);
-          this.listAllFiletypes.Items.Add((object) current);
+          this.listAllFiletypes.Items.Add(current);
         }
       }
       this.listAllFiletypes.Sorted = true;
@@ -220,7 +220,7 @@ namespace FKControlPanel
       this.listCurrentFiletypes.BeginUpdate();
       this.listCurrentFiletypes.Items.Clear();
       foreach (TypeInfo fileType in this.xPolicyIn.FileTypes)
-        this.listCurrentFiletypes.Items.Add((object) fileType);
+        this.listCurrentFiletypes.Items.Add(fileType);
       this.listCurrentFiletypes.Sorted = true;
       this.listCurrentFiletypes.EndUpdate();
     }
@@ -228,9 +228,9 @@ namespace FKControlPanel
     private void GetPolicyFiletypes()
     {
       this.xPolicyIn.FileTypes = new List<TypeInfo>();
-      foreach (string index in this.frmMain.hashFileTypes.Keys)
+      foreach (string sExt in this.frmMain.hashFileTypes.Keys)
       {
-        TypeInfo typeInfo = (TypeInfo) this.frmMain.hashFileTypes[(object) index];
+        TypeInfo typeInfo = (TypeInfo) this.frmMain.hashFileTypes[sExt];
         if (typeInfo.Policy.PolicyName == this.xPolicyIn.PolicyName)
           this.xPolicyIn.FileTypes.Add(typeInfo);
       }
@@ -244,36 +244,35 @@ namespace FKControlPanel
     /// </summary>
     public void LoadFileTypesFromRegistry()
     {
-      List<string> stringList = new List<string>();
-      RegistryKey registryKey1 = Registry.ClassesRoot.OpenSubKey("");
-      string[] subKeyNames = registryKey1.GetSubKeyNames();
-      stringList.AddRange((IEnumerable<string>) subKeyNames);
-      stringList.Sort();
+      List<string> asKeyNames = new List<string>();
+      RegistryKey xClassesRoot = Registry.ClassesRoot.OpenSubKey("");
+      asKeyNames.AddRange(xClassesRoot.GetSubKeyNames());
+      asKeyNames.Sort();
       // After sorting, the loop skips names before the first dot-prefixed key and stops at the
       // first name without a dot after that. This relies on the sort keeping all extension keys
       // together.
-      bool flag = false;
-      foreach (string str1 in stringList)
+      bool bInExtensions = false;
+      foreach (string sKeyName in asKeyNames)
       {
-        if ('.' == str1[0])
+        if ('.' == sKeyName[0])
         {
-          flag = true;
+          bInExtensions = true;
           TypeInfo typeInfo = new TypeInfo();
-          string lower = str1.Substring(1).ToLower();
-          if (lower.Trim().Length != 0 && !this.frmMain.hashIcons.ContainsKey((object) lower) && !this.frmMain.hashFileTypes.ContainsKey((object) lower))
+          string sExt = sKeyName.Substring(1).ToLower();
+          if (sExt.Trim().Length != 0 && !this.frmMain.hashIcons.ContainsKey(sExt) && !this.frmMain.hashFileTypes.ContainsKey(sExt))
           {
-            RegistryKey registryKey2 = registryKey1.OpenSubKey(str1);
-            typeInfo.Ext = lower;
-            typeInfo.Description = lower.ToUpper() + " " + FKSync.FKLocalStringSubstitution("!File!");
+            RegistryKey xExtensionKey = xClassesRoot.OpenSubKey(sKeyName);
+            typeInfo.Ext = sExt;
+            typeInfo.Description = sExt.ToUpper() + " " + FKSync.FKLocalStringSubstitution("!File!");
             // The key's default value names another class key whose default value is the
             // description. A missing class key or a non-string value throws here, and the
             // generated description is kept.
             try
             {
-              string str2 = (string) registryKey2.GetValue("");
-              if (str2 != null && str2.Length > 0)
+              string sClassName = (string) xExtensionKey.GetValue("");
+              if (sClassName != null && sClassName.Length > 0)
               {
-                string s = (string) Registry.ClassesRoot.OpenSubKey(str2).GetValue("");
+                string s = (string) Registry.ClassesRoot.OpenSubKey(sClassName).GetValue("");
                 if (s != null && s.Length > 0)
                   typeInfo.Description = s;
               }
@@ -281,13 +280,13 @@ namespace FKControlPanel
             catch
             {
             }
-            this.frmMain.hashIcons.Add((object) lower, (object) typeInfo);
+            this.frmMain.hashIcons.Add(sExt, typeInfo);
           }
         }
-        else if (flag)
+        else if (bInExtensions)
           break;
       }
-      registryKey1.Close();
+      xClassesRoot.Close();
       frmCFPPolicy.bGotFileTypes = true;
     }
 
@@ -301,7 +300,7 @@ namespace FKControlPanel
       foreach (object selectedItem in this.listAllFiletypes.SelectedItems)
         typeInfoList.Add((TypeInfo) selectedItem);
       foreach (TypeInfo item in typeInfoList)
-        this.listAllFiletypes.Items.Remove((object) item);
+        this.listAllFiletypes.Items.Remove(item);
       // Held in memory only; the stored file types change on OK.
       this.xPolicyIn.FileTypes.AddRange((IEnumerable<TypeInfo>) typeInfoList);
       this.gbMoreFiles = true;
@@ -310,7 +309,7 @@ namespace FKControlPanel
 
     private void btnNewFiletype_Click(object sender, EventArgs e)
     {
-      if (new frmNewFileType(this.frmMain, this.xPolicyIn).ShowDialog((IWin32Window) this) != DialogResult.OK)
+      if (new frmNewFileType(this.frmMain, this.xPolicyIn).ShowDialog(this) != DialogResult.OK)
         return;
       this.gbMoreFiles = true;
       this.DisplayPolicyFiletypes();
@@ -327,7 +326,7 @@ namespace FKControlPanel
       {
         // Removed types return to the left list. On OK, any that are still Assigned are deleted
         // from storage.
-        this.listAllFiletypes.Items.Add((object) typeInfo);
+        this.listAllFiletypes.Items.Add(typeInfo);
         this.xPolicyIn.FileTypes.Remove(typeInfo);
       }
       this.gbLessFiles = true;
@@ -373,7 +372,7 @@ namespace FKControlPanel
       string Name = this.txtName.Text.Trim();
       if (Name.Length == 0)
       {
-        MessageBox.Show((IWin32Window) this, Strings.FKSettings_391, Strings.FKSettings_392, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+        MessageBox.Show(this, Strings.FKSettings_391, Strings.FKSettings_392, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         this.txtName.Focus();
       }
       else
@@ -385,7 +384,7 @@ namespace FKControlPanel
         {
           if (this.frmMain.CheckPolicyName(Name))
           {
-            MessageBox.Show((IWin32Window) this, Strings.Policy_NameExists, Strings.Policy_NameExists2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            MessageBox.Show(this, Strings.Policy_NameExists, Strings.Policy_NameExists2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             this.txtName.Focus();
             return;
           }
@@ -409,9 +408,9 @@ namespace FKControlPanel
         }
         // If types were both added and removed, the rebuild with NEEDS_INITIAL_COPY is requested.
         if (this.gbMoreFiles)
-          FKSync.InvalidateFileList(string.Format(Strings.Invalidate_ChangedCFP, (object) this.xPolicyIn.DisplayName), NEEDS_INITIAL_COPY.Continuous);
+          FKSync.InvalidateFileList(string.Format(Strings.Invalidate_ChangedCFP, this.xPolicyIn.DisplayName), NEEDS_INITIAL_COPY.Continuous);
         else if (this.gbLessFiles)
-          FKSync.InvalidateFileList(string.Format(Strings.Invalidate_ChangedCFP, (object) this.xPolicyIn.DisplayName));
+          FKSync.InvalidateFileList(string.Format(Strings.Invalidate_ChangedCFP, this.xPolicyIn.DisplayName));
         this.frmMain.SavePolicy(this.xPolicyIn);
         // The caller checks this flag; Load clears it, so a cancel leaves it false.
         this.frmMain.gbChangedSettings = true;
