@@ -169,8 +169,8 @@ namespace FKControlPanel
 		private void btnOK_Click(object sender, EventArgs e)
 		{
 			RegistryKey registryKey = null;
-			string text = txtName.Text.Trim();
-			if (text.Length == 0)
+			string sName = txtName.Text.Trim();
+			if (sName.Length == 0)
 			{
 				MessageBox.Show(this, Strings.FKSettings_391, Strings.FKSettings_392);
 				txtName.Focus();
@@ -184,9 +184,9 @@ namespace FKControlPanel
 			{
 				// The duplicate-name check and the removal of the old registry entry happen only
 				// when the name has changed.
-				if (xPolicy.DisplayName != text)
+				if (xPolicy.DisplayName != sName)
 				{
-					if (frmMain.CheckPolicyName(text))
+					if (frmMain.CheckPolicyName(sName))
 					{
 						MessageBox.Show(this, Strings.Policy_NameExists, Strings.Policy_NameExists2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 						txtName.Focus();
@@ -211,7 +211,7 @@ namespace FKControlPanel
 						}
 					}
 				}
-				xPolicy.PolicyName = text;
+				xPolicy.PolicyName = sName;
 				xPolicy.Enabled = !chkDisabled.Checked;
 				System.Collections.Generic.List<FKPattern> list = new System.Collections.Generic.List<FKPattern>();
 				// CFP exclusions come first, followed by the user's list, so entries hidden by the
@@ -248,19 +248,19 @@ namespace FKControlPanel
 		/// </summary>
 		private bool AddExclusion(ListView ListView1)
 		{
-			FKPattern fKPattern = new FKPattern();
-			fKPattern.WildcardsAllowed = false;
+			FKPattern xPattern = new FKPattern();
+			xPattern.WildcardsAllowed = false;
 			// Reset first so that a true value left from an earlier dialog is not read as
 			// acceptance.
 			frmMain.gbUpdateTargets = false;
-			frmAddExclusion frmAddExclusion = new frmAddExclusion(frmMain, fKPattern);
-			frmAddExclusion.ShowDialog();
+			frmAddExclusion xAddExclusion = new frmAddExclusion(frmMain, xPattern);
+			xAddExclusion.ShowDialog();
 			if (!frmMain.gbUpdateTargets)
 			{
 				return false;
 			}
-			System.Collections.Generic.List<FKPattern> obj = (System.Collections.Generic.List<FKPattern>)ListView1.Tag;
-			obj.Add(fKPattern);
+			System.Collections.Generic.List<FKPattern> axPatterns = (System.Collections.Generic.List<FKPattern>)ListView1.Tag;
+			axPatterns.Add(xPattern);
 			LoadInclusionsAndExclusions();
 			return true;
 		}
@@ -270,18 +270,18 @@ namespace FKControlPanel
 			// The pattern is edited on a clone, so cancelling leaves the original unchanged. On
 			// accept the original is removed and the clone is appended, which moves the entry to
 			// the end of the list.
-			FKPattern fKPattern = (FKPattern)xExclusion.Clone();
-			fKPattern.WildcardsAllowed = false;
+			FKPattern xPattern = (FKPattern)xExclusion.Clone();
+			xPattern.WildcardsAllowed = false;
 			frmMain.gbUpdateTargets = false;
-			frmAddExclusion frmAddExclusion = new frmAddExclusion(frmMain, fKPattern);
-			frmAddExclusion.ShowDialog();
+			frmAddExclusion xAddExclusion = new frmAddExclusion(frmMain, xPattern);
+			xAddExclusion.ShowDialog();
 			if (!frmMain.gbUpdateTargets)
 			{
 				return false;
 			}
-			System.Collections.Generic.List<FKPattern> list = (System.Collections.Generic.List<FKPattern>)ListView1.Tag;
-			list.Remove(xExclusion);
-			list.Add(fKPattern);
+			System.Collections.Generic.List<FKPattern> axPatterns = (System.Collections.Generic.List<FKPattern>)ListView1.Tag;
+			axPatterns.Remove(xExclusion);
+			axPatterns.Add(xPattern);
 			LoadInclusionsAndExclusions();
 			return true;
 		}
@@ -348,9 +348,9 @@ namespace FKControlPanel
 
 		private void btnRemoveExclude_Click(object sender, EventArgs e)
 		{
-			FKPattern fKPattern = (FKPattern)listExclude.Items[listExclude.SelectedIndices[0]].Tag;
-			System.Collections.Generic.List<FKPattern> obj = (System.Collections.Generic.List<FKPattern>)listExclude.Tag;
-			obj.Remove(fKPattern);
+			FKPattern xPattern = (FKPattern)listExclude.Items[listExclude.SelectedIndices[0]].Tag;
+			System.Collections.Generic.List<FKPattern> axPatterns = (System.Collections.Generic.List<FKPattern>)listExclude.Tag;
+			axPatterns.Remove(xPattern);
 			LoadInclusionsAndExclusions();
 			xPolicy.SequenceNumber++;
 			gbMoreFiles = true;
@@ -377,9 +377,9 @@ namespace FKControlPanel
 
 		private void btnRemoveInclude_Click(object sender, EventArgs e)
 		{
-			FKPattern fKPattern = (FKPattern)listInclude.Items[listInclude.SelectedIndices[0]].Tag;
-			System.Collections.Generic.List<FKPattern> obj = (System.Collections.Generic.List<FKPattern>)listInclude.Tag;
-			obj.Remove(fKPattern);
+			FKPattern xPattern = (FKPattern)listInclude.Items[listInclude.SelectedIndices[0]].Tag;
+			System.Collections.Generic.List<FKPattern> axPatterns = (System.Collections.Generic.List<FKPattern>)listInclude.Tag;
+			axPatterns.Remove(xPattern);
 			LoadInclusionsAndExclusions();
 			// Removing an inclusion can only shrink the file set, so the sequence number is not
 			// bumped.
@@ -392,8 +392,8 @@ namespace FKControlPanel
 			btnEditInclude.Enabled = false;
 			if (listInclude.SelectedIndices.Count != 0)
 			{
-				int index = listInclude.SelectedIndices[0];
-				if (listInclude.Items[index].Tag.GetType() == typeof(FKPattern))
+				int iIndex = listInclude.SelectedIndices[0];
+				if (listInclude.Items[iIndex].Tag.GetType() == typeof(FKPattern))
 				{
 					// The buttons follow the Add button, so they stay disabled in the view-only
 					// case. Rows whose Tag is not an FKPattern cannot be edited.
@@ -414,8 +414,8 @@ namespace FKControlPanel
 			btnEditExclude.Enabled = false;
 			if (listExclude.SelectedIndices.Count != 0)
 			{
-				int index = listExclude.SelectedIndices[0];
-				if (listExclude.Items[index].Tag.GetType() == typeof(FKPattern))
+				int iIndex = listExclude.SelectedIndices[0];
+				if (listExclude.Items[iIndex].Tag.GetType() == typeof(FKPattern))
 				{
 					btnRemoveExclude.Enabled = btnAddExclude.Enabled;
 					btnEditExclude.Enabled = btnAddExclude.Enabled;
