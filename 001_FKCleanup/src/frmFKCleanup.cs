@@ -1073,9 +1073,9 @@ namespace FKCleanup {
                         sSQL = "";
                         // Visits the FKDB values as powers of two from Log up to, but not
                         // including, All. Numbers not defined in the enum are skipped.
-                        for (int zz = (int)FKSQLite.FKDB.Log; zz < (int)FKSQLite.FKDB.All; zz *= 2) {
-                            if (Enum.IsDefined(typeof(FKSQLite.FKDB), (FKSQLite.FKDB)zz)) {
-                                var fkdb = (FKSQLite.FKDB)zz;
+                        for (int iDB = (int)FKSQLite.FKDB.Log; iDB < (int)FKSQLite.FKDB.All; iDB *= 2) {
+                            if (Enum.IsDefined(typeof(FKSQLite.FKDB), (FKSQLite.FKDB)iDB)) {
+                                var fkdb = (FKSQLite.FKDB)iDB;
                                 var fi = new FileInfo(FKSQLite.LiteFile(fkdb));
                                 iVacBegin += fi.Length;
                                 ++iVacFiles;

@@ -876,10 +876,10 @@ namespace FKControlPanel
 					// A leading '@' means a full path: after searching by file name, the entry in
 					// the same directory (case-insensitive, trailing backslashes ignored) is
 					// selected and its versions opened.
-					bool ag = frmMain.gsArg1.Length > 1 && frmMain.gsArg1.StartsWith("@");
+					bool bAtPath = frmMain.gsArg1.Length > 1 && frmMain.gsArg1.StartsWith("@");
 					string sFile;
 					string sPath;
-					if (ag)
+					if (bAtPath)
 					{
 						sFile = Path.GetFileName(frmMain.gsArg1.Substring(1));
 						sPath = frmMain.gsArg1.Substring(1).ToLower();
@@ -893,7 +893,7 @@ namespace FKControlPanel
 					btnSearch_Click(null, null);
 					string sDirFromLink = Path.GetDirectoryName(sPath);
 					sDirFromLink = sDirFromLink.TrimEnd('\\');
-					if (ag && sDirFromLink.Length > 0)
+					if (bAtPath && sDirFromLink.Length > 0)
 					{
 						foreach (ListViewItem lvi in listView1.Items)
 						{

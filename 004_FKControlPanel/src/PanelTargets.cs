@@ -101,9 +101,9 @@ namespace FKControlPanel
 
             // The Tag holds the array index, not the display position, because the list is sorted
             // and display order differs from gaTargets order.
-            int iRoad = (int)ListView1.Items[ListView1.SelectedIndices[0]].Tag;
+            int iIndex = (int)ListView1.Items[ListView1.SelectedIndices[0]].Tag;
             
-            AddTarget(frmMain.gaTargets[iRoad]);
+            AddTarget(frmMain.gaTargets[iIndex]);
 		}
 
         private void btnRemove_Click(object sender, EventArgs e)

@@ -2863,9 +2863,9 @@ namespace EvviRix
                                 }
 
                                 // zero it out so there's no data from previous iterations
-                                for ( int doit = iBaselineLength; doit < thisChunkLength; doit++)
+                                for ( int iByte = iBaselineLength; iByte < thisChunkLength; iByte++)
                                 {
-                                    bBaseline[doit] = (byte)0;
+                                    bBaseline[iByte] = 0;
                                 }
 
                                 // "Patch" the memory region

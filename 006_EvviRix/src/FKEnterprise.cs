@@ -644,13 +644,13 @@ namespace EvviRix
 
 		private static  bool CheckFilesSequence(
                                 int iPolicySequence, RegistryKey regKey,
-                                string sSequenceNmae, 
+                                string sSequenceName, 
                                 string sReason,
                                 NEEDS_INITIAL_COPY iUpdateFlags
                             )
 		{
 			int iStoredSequence = -1;
-			string sCurrentSequence = regKey.GetValue(sSequenceNmae,"-1").ToString();
+			string sCurrentSequence = regKey.GetValue(sSequenceName,"-1").ToString();
 			
 			if (sCurrentSequence.Length > 0 && FKFilename.IsNumeric(sCurrentSequence))
 				iStoredSequence = int.Parse(sCurrentSequence);
@@ -660,7 +660,7 @@ namespace EvviRix
 
 			FKSync.InvalidateFileList(sReason, iUpdateFlags);
 
-			regKey.SetValue(sSequenceNmae, iPolicySequence.ToString());
+			regKey.SetValue(sSequenceName, iPolicySequence.ToString());
 
 			return true;
 		}
@@ -4395,9 +4395,9 @@ namespace EvviRix
 
 				if (FK_Central.LastPolicyChangeUtc > FKEnterprise.gdatePolicyTimestampUtc)
 				{
-					var lock_IAm = System.Security.Principal.WindowsIdentity.GetCurrent();
+					var xIdentity = System.Security.Principal.WindowsIdentity.GetCurrent();
 
-					if (lock_IAm.IsSystem)
+					if (xIdentity.IsSystem)
 						return GetPoliciesFromFKEA(out sErrorMessage);
 					
 					return GetPoliciesFromService(out sErrorMessage);

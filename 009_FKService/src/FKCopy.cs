@@ -248,8 +248,8 @@ namespace FKService {
 						do {
 							EvviRix.FKSync.IdleCheck();
 
-							var sThing = "SELECT * FROM OFPChunks WHERE TransactionID=" + xTransaction.TransactionID;
-							using (var xQuery = new System.Data.SQLite.SQLiteCommand(sThing, dbLite)) {
+							var sSelect = "SELECT * FROM OFPChunks WHERE TransactionID=" + xTransaction.TransactionID;
+							using (var xQuery = new System.Data.SQLite.SQLiteCommand(sSelect, dbLite)) {
 								try {
 									xReader = xQuery.ExecuteReader();
 									if (!xReader.Read() || !xReader.HasRows) {
@@ -261,7 +261,7 @@ namespace FKService {
 										xReader.Close();
 									}
 									xTransaction.IsComplete = true;
-									FKWorker.FKRealError(xE, "SELECT " + sThing, ref xTransaction);
+									FKWorker.FKRealError(xE, "SELECT " + sSelect, ref xTransaction);
 									EvviRix.FKLogging.FKLog("CopyOFP", sThread + xTransaction.ErrorMessage,
 										EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.OFP);
 									break;
@@ -276,9 +276,9 @@ namespace FKService {
 								xReader = null;
 								int iTargetID = xTransaction.Target.TargetID;
 								xTransaction.Target = null;
-								for (int ixx = 0; ixx < axTargets.Length; ixx++) {
-									if (axTargets[ixx].TargetID == iTargetID) {
-										xTransaction.Target = axTargets[ixx];
+								for (int iTarget = 0; iTarget < axTargets.Length; iTarget++) {
+									if (axTargets[iTarget].TargetID == iTargetID) {
+										xTransaction.Target = axTargets[iTarget];
 										break;
 									}
 								}

@@ -65,10 +65,10 @@ namespace FKService
 
       FKSQLite.CleanupExecuteNonQuery ( dbRequests, sCleanupCommand );
 
-      int iT, iR;
-      FKSQLite.FKCleanTransactions ( dbRequests, out iT, out iR );
+      int iTransactions, iRequests;
+      FKSQLite.FKCleanTransactions ( dbRequests, out iTransactions, out iRequests );
       FKLogging.FKLog ( "FKService", "The database was successfully initialized in FKService - deleted " +
-          iT.ToString () + " transactions, " + iR.ToString () + " requests", FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
+          iTransactions.ToString () + " transactions, " + iRequests.ToString () + " requests", FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
     } // FKInitDatabase
 
     private static string sLastDevice = "";

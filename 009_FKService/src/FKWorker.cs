@@ -1957,8 +1957,8 @@ namespace FKService
                     Int32 iSecondsToWait = Int32.Parse( asWait );
                     FKSync.RebootedSinceInstallation();
                     DateTime dbt = FKSync.SystemBootTime;
-                    DateTime bset = dbt.AddSeconds( iSecondsToWait );
-                    TimeSpan delaytime = bset - DateTime.Now;
+                    DateTime dWaitUntil = dbt.AddSeconds( iSecondsToWait );
+                    TimeSpan delaytime = dWaitUntil - DateTime.Now;
                     if ( delaytime.TotalMilliseconds > 0 )
                     {
                         FKLogging.FKLog( "FKWorkerThread", sThread + "WorkerThread waiting " + delaytime.TotalMilliseconds + " ms...",
