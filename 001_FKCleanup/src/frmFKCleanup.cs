@@ -1614,7 +1614,7 @@ namespace FKCleanup {
                     }
                     CopyOFPFile.CreateTransactions(true, sFile, "", asFiles);
                     FKLogging.FKLog(@"Created " + asFiles.Length + " OFP baseline chunks " +
-                        Path.GetFileName(asFiles[0]).Substring(0, 23) + " for " + sFile,
+                        Path.GetFileName(asFiles[0]).Substring(0, FKFilename.TIMESTAMP_LENGTH) + " for " + sFile,
                         FKLogging.SEVERITY.Debug, FKLogging.CATEGORY.Cleanup);
                 } catch (System.Exception e) {
                     // A too-busy failure is only logged at debug level, and the method still
@@ -2828,9 +2828,9 @@ namespace FKCleanup {
                         var sFilename = Path.GetFileName(s);
                         // Only names whose first 23 characters parse as yyyy-MM-dd_HH.mm.ss.fff
                         // are counted. desktop.ini, WriteRecords and similar files are dropped.
-                        if (sFilename.Length > 23) {
+                        if (sFilename.Length > FKFilename.TIMESTAMP_LENGTH) {
                             try {
-                                var sDateTime = sFilename.Substring(0, 23);
+                                var sDateTime = sFilename.Substring(0, FKFilename.TIMESTAMP_LENGTH);
                                 DateTime.ParseExact(sDateTime, "yyyy\\-MM\\-dd\\_HH\\.mm\\.ss\\.fff", CultureInfo.InvariantCulture, DateTimeStyles.None);
                                 asFiles.Add(s);
                             } catch { }

@@ -386,7 +386,7 @@ namespace FKControlPanel
 
 						// If chunk filename is longer than typical timestamp-hosting filename,
 						// compare first 23 characters to the timestamp of the last real chunk
-						if (sChunkFile.Length > 23 && !sChunkFile.StartsWith(sLastReal))
+						if (sChunkFile.Length > FKFilename.TIMESTAMP_LENGTH && !sChunkFile.StartsWith(sLastReal))
 						{
 							if (qdFileDetail != null)
 								axOFP.Add(qdFileDetail);
@@ -402,7 +402,7 @@ namespace FKControlPanel
 							qdFileDetail.Directory = Path.GetDirectoryName(sSourceFile);
 							qdFileDetail.RequestTime = FKSQLite.DateTimeParse(drChunk.GetString(2)).ToLocalTime();
 
-							sLastReal = sChunkFile.Substring(0, 23); // chars allocated for timestamp
+							sLastReal = sChunkFile.Substring(0, FKFilename.TIMESTAMP_LENGTH); // chars allocated for timestamp
 						}
 						else
 							qdFileDetail.ChunksQueued++;

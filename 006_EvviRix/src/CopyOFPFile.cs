@@ -1435,7 +1435,7 @@ namespace EvviRix
                 string sFilename = Path.GetFileNameWithoutExtension(sFile);
                 // Chunk names are longer than the 23-character timestamp and contain a _S size
                 // field. Other files are ignored.
-                if (sFilename.Length > 23 && sFilename.Contains("_S"))
+                if (sFilename.Length > FKFilename.TIMESTAMP_LENGTH && sFilename.Contains("_S"))
                 {
                     FKFilename fkCheck = new FKFilename(sFile);
                     if (fkCheck.IsChunked)
@@ -1526,7 +1526,7 @@ namespace EvviRix
                 chunksCheck.dCreatedUtc = xLastChunk.CreationTimeUtc;
                 chunksCheck.dWrittenUtc = xLastChunk.LastWriteTimeUtc;
                 // The first 23 characters are the timestamp prefix that all chunks of a set share.
-                chunksCheck.sPrefix = sDir + "\\" + xLastChunk.Name.Substring(0, 23);
+                chunksCheck.sPrefix = sDir + "\\" + xLastChunk.Name.Substring(0, FKFilename.TIMESTAMP_LENGTH);
             }
 
             return axChunkInfo;
@@ -2475,7 +2475,7 @@ namespace EvviRix
                 // empty file is one empty chunk
                 int iChunks = (int)(((lEOF - 1) / (CHUNK_SIZE))) + 1;
                 string sFillFormat = "".PadLeft(iChunks.ToString().Length, '0');
-                sChunkFilename = xBaselineChunk.Name.Substring(0, 23) + "_{0:" + sFillFormat + "}_" + iChunks + "_B{1}_S" + lEOF;
+                sChunkFilename = xBaselineChunk.Name.Substring(0, FKFilename.TIMESTAMP_LENGTH) + "_{0:" + sFillFormat + "}_" + iChunks + "_B{1}_S" + lEOF;
 
                 // encrypt if needed
                 string sSecretHash = xTarget.EncSecretHash;
