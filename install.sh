@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # The install step (what the Windows installer did), for one run folder: creates the databases from
-# the schema in 006_EvviRix/sql and writes the registry values the code reads (install folder,
+# the schema in EvviRix/sql and writes the registry values the code reads (install folder,
 # repository location, the policy server stand-in's URL) into Mono's registry folder. ./fk calls it
 # when the run folder is not installed yet.   ./install.sh RUN_FOLDER
 set -e
@@ -9,7 +9,7 @@ run="$1"
 # FKSQLite.LiteDir: <data folder>/<ShortCompanyName>/<ShortProductName>/FKDB
 db="$run/data/EvviRix/FK/FKDB"
 mkdir -p "$db" "$run/repository"
-for sql in "$top"/006_EvviRix/sql/FKDB*.sql; do
+for sql in "$top"/EvviRix/sql/FKDB*.sql; do
   file="$db/$(basename "$sql" .sql).fkdb"
   rm -f "$file"
   sqlite3 "$file" <"$sql"
