@@ -1526,7 +1526,7 @@ namespace EvviRix
                 chunksCheck.dCreatedUtc = xLastChunk.CreationTimeUtc;
                 chunksCheck.dWrittenUtc = xLastChunk.LastWriteTimeUtc;
                 // The first 23 characters are the timestamp prefix that all chunks of a set share.
-                chunksCheck.sPrefix = sDir + "\\" + xLastChunk.Name.Substring(0, FKFilename.TIMESTAMP_LENGTH);
+                chunksCheck.sPrefix = Path.Combine(sDir, xLastChunk.Name.Substring(0, FKFilename.TIMESTAMP_LENGTH));
             }
 
             return axChunkInfo;
