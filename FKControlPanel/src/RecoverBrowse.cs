@@ -611,6 +611,16 @@ namespace FKControlPanel
         }
 
         /// <summary>
+        /// Whether sDirectory is sFolder or lies below it, compared whole name by whole name (C:\DATA2
+        /// is not in C:\DATA); Linux paths separate with '/', the others with '\'.
+        /// </summary>
+        private static bool IsInFolder(string sDirectory, string sFolder)
+        {
+            char cSep = sFolder.StartsWith("/") ? '/' : '\\';
+            return (sDirectory.TrimEnd(cSep) + cSep).StartsWith(sFolder.TrimEnd(cSep) + cSep, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
         /// Walks down directory nodes whose path is a prefix of the element's directory. If the
         /// file is not among the loaded children, the level is loaded and searched again. That
         /// retry would recurse without end if the file never appears at this level.
@@ -622,8 +632,7 @@ namespace FKControlPanel
                 string sPath = xNode.PathFromNode;
                 if (xNode.IsDirectory)
                 {
-                    char cSep = sPath.StartsWith("/") ? '/' : '\\';
-                    if (!(xElement.DirectoryOnLocalComputer.TrimEnd(cSep) + cSep).StartsWith(sPath.TrimEnd(cSep) + cSep, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!IsInFolder(xElement.DirectoryOnLocalComputer, sPath)) continue;
                     return FindNode(xElement, xNode);
                 }
 
@@ -1444,7 +1453,7 @@ namespace FKControlPanel
             foreach (FileListElement xElement in gxFileListElements)
             {
                 if (gbAbort) return;
-                if ((xElement.DirectoryOnLocalComputer + "\\").StartsWith(sUNCPortion == "/" ? "/" : sUNCPortion + "\\", StringComparison.OrdinalIgnoreCase)) continue;
+                if (IsInFolder(xElement.DirectoryOnLocalComputer, sUNCPortion)) continue;
 
                 sUNCPortion = xElement.Root == "/" ? "/" : xElement.DirectoryElements[0];
                 if (sUNCPortion == "/" || sUNCPortion.Length == 2 && sUNCPortion[1] == ':')     // local drives, or Linux's root
