@@ -155,11 +155,6 @@ namespace FKControlPanel
         this.btnRemoveExclusion.Enabled = this.btnNewExclusion.Enabled;
         this.btnEditExclusion.Enabled = this.btnNewExclusion.Enabled;
       }
-      else
-      {
-        this.btnRemoveExclusion.Enabled = false;
-        this.btnEditExclusion.Enabled = false;
-      }
     }
 
     private void ListView1_DoubleClick(object sender, EventArgs e)

@@ -400,11 +400,6 @@ namespace FKControlPanel
 					btnRemoveInclude.Enabled = btnAddInclude.Enabled;
 					btnEditInclude.Enabled = btnAddInclude.Enabled;
 				}
-				else
-				{
-					btnRemoveInclude.Enabled = false;
-					btnEditInclude.Enabled = false;
-				}
 			}
 		}
 
@@ -419,11 +414,6 @@ namespace FKControlPanel
 				{
 					btnRemoveExclude.Enabled = btnAddExclude.Enabled;
 					btnEditExclude.Enabled = btnAddExclude.Enabled;
-				}
-				else
-				{
-					btnRemoveExclude.Enabled = false;
-					btnEditExclude.Enabled = false;
 				}
 			}
 		}
