@@ -426,5 +426,38 @@ namespace FK.Tests
       }
       Assert.Equal(asChunks.Skip(4).Select(Path.GetFileName), Directory.GetFiles(sFolder).Select(Path.GetFileName).OrderBy(s => s));
     }
+
+    [Fact]
+    public void TheChunksOfAFileAnOpenFilePolicyProtectsStayThoughALaterPolicyExcludesIt()
+    {
+      string sFile = Path.Combine(sDir, "kept.dat"), sOut;
+      File.WriteAllBytes(sFile, new byte[200000]);
+      Assert.Equal(0, Programs.Run("FKOFP.exe", "-baseline " + sFile, sDir, out sOut));
+      string sFolder = FKPurge.DiskPathToFKPath(sFile), sPolicy = FKSync.REGISTRY_OFP_KEY + @"\" + Path.GetFileName(sDir);
+      string[] asChunks = Directory.GetFiles(sFolder, "*_B*");
+      using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(sPolicy + @"\Filespecs"))
+        xKey.SetValue("kept.dat", "33 = EndsWith");
+      foreach (string sList in new string[] { @"\Filespecs", @"\Exclusions" })
+        using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(sPolicy + "z" + sList))
+          xKey.SetValue("kept.dat", "33 = EndsWith");
+      typeof(frmFKCleanup).GetField("gxMode").SetValue(null, FKPurge.enumCleanupMode.CLIENT);
+      typeof(frmFKCleanup).GetField("gbKillAll").SetValue(null, false);
+      bool bDisplay;
+      try
+      {
+        using (frmFKCleanup xForm = new frmFKCleanup(out bDisplay))
+        {
+          // The open file policies in the order of their names, as Windows lists the registry's keys.
+          xForm.gxPolicySettings.gaOFPPolicies.Sort((a, b) => string.CompareOrdinal(a.PolicyName, b.PolicyName));
+          Programs.Call(xForm, "RemoveStaleVersions", sDir, Directory.GetFiles(sFolder, "????-??-??_??.??.??.???*"), sFolder, null);
+        }
+      }
+      finally
+      {
+        Registry.LocalMachine.DeleteSubKeyTree(sPolicy);
+        Registry.LocalMachine.DeleteSubKeyTree(sPolicy + "z");
+      }
+      Assert.Equal(asChunks, Directory.GetFiles(sFolder, "*_B*"));
+    }
   }
 }

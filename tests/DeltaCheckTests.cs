@@ -146,6 +146,8 @@ namespace FK.Tests
         Control<RadioButton>(xForm, "radDirectory").Checked = true;
         Control<TextBox>(xForm, "txtDirectory").Text = sFolder;
         Control<CheckBox>(xForm, "chkValidateMD5").Checked = true;
+        // The open file policies in the order of their names, as Windows lists the registry's keys.
+        xForm.gaOFPPolicies.Sort((a, b) => string.CompareOrdinal(a.PolicyName, b.PolicyName));
       });
     }
 
@@ -225,7 +227,7 @@ namespace FK.Tests
     public void TheChunksOfAFileAnOFPPolicyProtectsAreCheckedByTheirMD5()
     {
       string sName = "dc" + Path.GetFileName(sDir) + ".dat", sOut;
-      string sFile = Path.Combine(sDir, sName), sPolicy = FKSync.REGISTRY_OFP_KEY + @"\" + sName;
+      string sFile = Path.Combine(sDir, sName), sPolicy = FKSync.REGISTRY_OFP_KEY + @"\" + sName, sLater = sPolicy + "z";
       byte[] abFile = new byte[1100000];
       new Random(5).NextBytes(abFile);
       File.WriteAllBytes(sFile, abFile);
@@ -238,6 +240,10 @@ namespace FK.Tests
       File.WriteAllBytes(asChunks[1], abChunk);
       using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(sPolicy + @"\Filespecs"))
         xKey.SetValue(sName, "33 = EndsWith");
+      // A later policy that names the file and excludes it leaves it protected by the first.
+      foreach (string sList in new string[] { @"\Filespecs", @"\Exclusions" })
+        using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(sLater + sList))
+          xKey.SetValue(sName, "33 = EndsWith");
       try
       {
         Assert.Equal(new string[] { "OFP chunk " + asChunks[1] + " fails the MD5 checksum:" },
@@ -246,6 +252,7 @@ namespace FK.Tests
       finally
       {
         Registry.LocalMachine.DeleteSubKeyTree(sPolicy);
+        Registry.LocalMachine.DeleteSubKeyTree(sLater);
       }
     }
   }

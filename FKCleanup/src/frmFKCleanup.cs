@@ -2733,6 +2733,8 @@ namespace FKCleanup {
                         if (null != xSetting)
                             break;
                     }
+                    if (xCleanupSettings.bIsOFP)
+                        break;
                 }
 
                 if (xCleanupSettings.bIsOFP) {

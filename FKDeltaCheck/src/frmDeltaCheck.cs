@@ -1192,8 +1192,7 @@ namespace FKDeltaCheck
 			{
 				FKPattern pattern;
 				// A file counts as OFP when some policy's file spec matches and none of that
-				// policy's exclusions do. The policy loop keeps running after a match, so a later
-				// policy with a matching spec and a matching exclusion clears the flag again.
+				// policy's exclusions do.
 				if ( gsRealDir.Length > 0 )
 				{
 					// Create a glob of the original filename for a match attempt.
@@ -1220,6 +1219,8 @@ namespace FKDeltaCheck
 									break;
 							}
 						}
+						if ( bIsOFPFile )
+							break;
 					}
 
 					// For OFP files only incomplete chunk series are offered for deletion. For
