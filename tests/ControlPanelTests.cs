@@ -308,10 +308,16 @@ namespace FK.Tests
       string sFile = Path.Combine(sDir, "settings.ini");
       Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_PARAMETERS_KEY, "ExcludeRemote", "1");
       Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom", "\\Saved\\", "32 = StartsWith");
+      // A section of more than 32K characters, which the restore reads whole.
+      using (RegistryKey xKey = Registry.LocalMachine.OpenSubKey(FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom", true))
+        for (int i = 0; i < 400; i++)
+          xKey.SetValue("\\Saved" + i + new string('x', 80) + "\\", "32 = StartsWith");
       Programs.CallStatic(typeof(frmControlPanel).Assembly.GetType("FKControlPanel.SaveRestoreSettings"), "SaveSettings", sFile, xMain);
       Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_PARAMETERS_KEY, "ExcludeRemote", "0");
       using (RegistryKey xKey = Registry.LocalMachine.OpenSubKey(FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom", true))
-        xKey.DeleteValue("\\Saved\\");
+        foreach (string sName in xKey.GetValueNames())
+          if (sName.StartsWith("\\Saved"))
+            xKey.DeleteValue(sName);
       int[] aiBefore = Process.GetProcesses().Select(x => x.Id).ToArray();
       List<string> asBoxes;
       try
@@ -330,6 +336,7 @@ namespace FK.Tests
       Assert.True(xMain.IsDisposed);
       Assert.Equal("1", Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_PARAMETERS_KEY, "ExcludeRemote", null));
       Assert.Equal("32 = StartsWith", Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom", "\\Saved\\", null));
+      Assert.Equal("32 = StartsWith", Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + FKSync.REGISTRY_EXCLUSIONS_KEY + @"\Custom", "\\Saved399" + new string('x', 80) + "\\", null));
     }
   }
 }

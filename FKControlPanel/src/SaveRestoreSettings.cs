@@ -29,7 +29,7 @@ namespace FKControlPanel
             }
 
             UInt32 MAX_BUFFER = 65534;
-            IntPtr pReturnedString = Marshal.AllocCoTaskMem((int)MAX_BUFFER);
+            IntPtr pReturnedString = Marshal.AllocCoTaskMem((int)MAX_BUFFER * 2); // MAX_BUFFER wide chars
             if (System.IntPtr.Zero == pReturnedString)
             {
                 return false;
