@@ -226,6 +226,11 @@ namespace FK.Tests
         "the version in the vault");
       Assert.Equal("protected file", File.ReadAllText(Directory.GetFiles(sVault, "*." + x.sExt, SearchOption.AllDirectories)[0]));
       Assert.Equal("Information", Ask("COPY|status")[0]);
+      // An aborted copy still sends its report and goes back to idle.
+      string sIdle = (string)Programs.CallStatic(typeof(FKService.FKService).Assembly.GetType("FKService.Strings"), "get_FKCopy_1");
+      Ask("COPY|start");
+      Ask("COPY|abort");
+      WaitFor(() => Ask("COPY|status")[1] == sIdle, "the idle state after the abort");
     }
 
     [Fact]

@@ -705,6 +705,7 @@ namespace FKService {
 			catch (System.Threading.ThreadAbortException) {
 				EvviRix.FKLogging.FKLog("CopyThread", sThreadInfo + Strings.FKCopy_124,
 					EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Copy);
+				Thread.ResetAbort();
 			}
 			catch {
 			}
@@ -766,6 +767,7 @@ namespace FKService {
 			catch (System.Threading.ThreadAbortException) {
 				EvviRix.FKLogging.FKLog("CopyOFP", sThreadInfo + Strings.FKCopy_140,
 					EvviRix.FKLogging.SEVERITY.Error, EvviRix.FKLogging.CATEGORY.Copy);
+				Thread.ResetAbort();
 			}
 			catch {
 			}
