@@ -131,6 +131,9 @@ namespace FK.Tests
       Assert.Equal(new string[] { sName + "|" + sDir + "/" }, Rows(xList));
       Search(xPanel, "*" + sName.Substring(0, 4) + "?" + sName.Substring(5, 3) + "*.T?T");
       Assert.Single(Rows(xList));
+      // Stars around other wildcards stay: the wildcard match takes the whole name.
+      Search(xPanel, "*" + sName.Substring(2, 3) + "?" + sName.Substring(6, 2) + "*");
+      Assert.Single(Rows(xList));
       Search(xPanel, sName.Substring(0, 4) + "X*");
       Assert.Empty(Rows(xList));
     }

@@ -356,8 +356,9 @@ namespace FKControlPanel
 			    return;
 			}
             // Leading and trailing '*' are dropped so "*doc*" becomes a plain substring search for
-            // "DOC"; a lone "*" is kept so it still matches everything.
-            if (sPattern != "*")
+            // "DOC"; a lone "*" is kept so it still matches everything, and so are they when other
+            // wildcards stay, since the wildcard match takes the whole name.
+            if (sPattern != "*" && sPattern.Trim('*').IndexOfAny(new char[] { '*', '?' }) < 0)
             {
                 sPattern = sPattern.Trim('*');
             }
