@@ -561,7 +561,7 @@ namespace FKCleanup
 								}
 
 								StringBuilder sBuf = new StringBuilder( sVers.Length + 10 );
-								ret = FKTargets.rs_fkdelta( sBasefile, sTmpName, sBuf, sBuf.Capacity * 2 );
+								ret = FKTargets.rs_fkdelta( sBasefile, sTmpName, sBuf, sBuf.Capacity );
 								string sBuffer = sBuf.ToString();
 								if( ret != 0 )
 								{
@@ -594,6 +594,7 @@ namespace FKCleanup
 			{
 				xCleanupSettings.sErrorMessage = e.ToString();
 				FKLogging.FKLog( "REBASE -- Exception " + e.ToString(), FKLogging.SEVERITY.Error, FKLogging.CATEGORY.Initialization );
+				return false;
 			}
 			finally
 			{
