@@ -57,7 +57,7 @@ namespace FK.Tests
 
       // as FKService.OnStart connects
       Environment.SetEnvironmentVariable("FK_DRIVER_DIR", Path.Combine(sDir, "driver"));
-      Assert.Equal(0, FKDriver.FilterConnectCommunicationPort("\\FKDriverServicePort", 0, 0, 0, 0, out FKService.FKService.ghHandle));
+      Assert.Equal(0, FKDriver.FilterConnectCommunicationPort("\\FKDriverServicePort", 0, IntPtr.Zero, 0, 0, out FKService.FKService.ghHandle));
       FKService.FKService.gbRunning = true;
       xRequests.Start();
     }

@@ -51,7 +51,7 @@ namespace EvviRix
     public static extern int FilterConnectCommunicationPort(
       string                              lpPortName,
       uint                                dwOptions,
-      uint                                lpContext,
+      IntPtr                              lpContext,
       uint                                dwSizeOfContext,
       uint                                lpSecurityAttributes,
       out IntPtr                          hPort);
@@ -111,7 +111,7 @@ namespace EvviRix
       // is meaningful only when it is 0.
       iErr = FKDriver.FilterConnectCommunicationPort("\\FKDriverPort", // lpPortName,
                                                       0,               // dwOptions,
-                                                      0,               // lpContext,
+                                                      IntPtr.Zero,     // lpContext,
                                                       0,               // dwSizeOfContext,
                                                       0,               // lpSecurityAttributes,
                                                       out ghHandle);   // hPort);

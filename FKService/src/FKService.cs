@@ -234,7 +234,7 @@ namespace FKService
       int iError;
       int iProcess = Process.GetCurrentProcess ().Id;
       if ((iError = FKDriver.FilterConnectCommunicationPort (
-          "\\FKDriverServicePort", 0, (uint) &iProcess, (uint) Marshal.SizeOf ( iProcess ), 0, out ghHandle )) != 0)
+          "\\FKDriverServicePort", 0, (IntPtr) (&iProcess), (uint) Marshal.SizeOf ( iProcess ), 0, out ghHandle )) != 0)
       {
         ghHandle = IntPtr.Zero;
         string sError = Strings.FKService_230 + FKIoControl.WinErrorMessage ( (uint) iError );

@@ -104,7 +104,7 @@ static uint32_t transact(int fd, uint32_t iHead, const void *pIn, uint32_t nIn, 
 
 /* lpPortName "\FKDriverPort" names the socket $FK_DRIVER_DIR/FKDriverPort. The connection context
  * is not passed on. */
-int FilterConnectCommunicationPort(const char *lpPortName, uint32_t dwOptions, uint32_t lpContext,
+int FilterConnectCommunicationPort(const char *lpPortName, uint32_t dwOptions, const void *lpContext,
                                    uint32_t dwSizeOfContext, uint32_t lpSecurityAttributes, intptr_t *hPort)
 {
   struct sockaddr_un addr;
