@@ -359,6 +359,7 @@ namespace FK.Tests
             xTimer.Stop();
           }
         };
+        frmFKCleanup.gsCurrentDir = null; // an earlier test's walk may have left a store folder here
         xTimer.Start();
         ((Button)Programs.Field(typeof(frmFKCleanup), xForm, "btnStart")).PerformClick();
         Assert.Equal(3, iHeld);
@@ -440,7 +441,7 @@ namespace FK.Tests
       foreach (string sList in new string[] { @"\Filespecs", @"\Exclusions" })
         using (RegistryKey xKey = Registry.LocalMachine.CreateSubKey(sPolicy + "z" + sList))
           xKey.SetValue("kept.dat", "33 = EndsWith");
-      typeof(frmFKCleanup).GetField("gxMode").SetValue(null, FKPurge.enumCleanupMode.CLIENT);
+      typeof(frmFKCleanup).GetField("gxMode").SetValue(null, FKPurge.enumCleanupMode.INTERACTIVE);
       typeof(frmFKCleanup).GetField("gbKillAll").SetValue(null, false);
       bool bDisplay;
       try
